@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using SQLite;
+
+namespace BRINOFEN.Base
+{
+    public partial class BaseRepositoryAsync
+    {
+        /// <summary>
+        /// Any query failure is swallowed and yields null rather than an empty list, so callers
+        /// must check for null.
+        /// </summary>
+        protected async Task<List<T>> GetFromQueryAsync<T>(string query)
+            where T : BRINOFEN.Base.Models.IContentNode, new()
+        {
+            try
+            {
+                var list = await conn.QueryAsync<T>(query);
+                return list;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+        
+        /// <summary>
+        /// Returns false on failure after recording the message under the 'UpdateError' key in
+        /// Settings. INSERT OR REPLACE keeps only the latest error. If that write also fails, its
+        /// exception propagates.
+        /// </summary>
+        protected async Task<bool> ExecuteQueryAsync(string command)
+        {
+            try
+            {
+                await conn.ExecuteAsync(command);
+                return true;
+            }
+            catch (Exception exc)
+            {
+                string sqlExc = "INSERT OR REPLACE INTO Settings ([Key], [Value]) VALUES('UpdateError', ?)";
+                await conn.ExecuteAsync(sqlExc, exc.Message);
+                return false;
+            }
+        }
+        
+        /// <summary>
+        /// Returns the number of rows deleted, or -1 if the delete threw.
+        /// </summary>
+        protected async Task<int> DeleteItemAsync<T>(T item)
+        {
+            try
+            {
+                return await conn.DeleteAsync(item);
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
+    }
+}

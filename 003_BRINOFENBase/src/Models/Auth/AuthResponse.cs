@@ -1,0 +1,15 @@
+namespace BRINOFEN.Base.Models.Auth
+{
+    /// <summary>
+    /// Sign-in result with user identity, token and login type.
+    /// </summary>
+    public class AuthResponse
+    {
+        public int Status { get; set; }
+        public string Name { get; set; }
+        public string Email { get; set; }
+        public string UserId { get; set; }
+        public string UserToken { get; set; }
+        public string LoginType { get; set; }
+    }
+}

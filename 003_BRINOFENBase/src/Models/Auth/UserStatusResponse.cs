@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace BRINOFEN.Base.Models.Auth
+{
+    /// <summary>
+    /// Permission and feature names returned for a user's status.
+    /// </summary>
+    public class UserStatusResponse
+    {
+        public List<string> Permissions { get; set; }
+        public List<string> Features { get; set; }
+    }
+}

@@ -1,0 +1,392 @@
+namespace BRINOFEN.Base.Models
+{
+    #region Using Directives
+
+    using BRINOFEN.Base.CustomRenderers;
+    using BRINOFEN.Base.Infrastructure;
+    using BRINOFEN.Base.Models.Templates;
+    using BRINOFEN.Base.RestServices.UtilityModels;
+    using BRINOFEN.Base.Services;
+    using BRINOFEN.Base.Services.Interfaces;
+    using Newtonsoft.Json;
+    using Prism.Commands;
+    using Prism.Events;
+    using Prism.Navigation;
+    using Prism.Services;
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Threading.Tasks;
+    using Xamarin.Essentials;
+    using Xamarin.Forms;
+
+    #endregion
+
+    /// <summary>
+    /// A flat row of data built from either a folder or an article, before conversion to
+    /// TemplateWidgetNode.
+    /// </summary>
+    public class CollectionViewNode
+    {
+        #region Properties
+
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string Summary { get; set; }
+
+        public string ImageId { get; set; }
+
+        public string PublishedDate { get; set; }
+
+        public bool IsDownloaded { get; set; }
+
+        // Used to determine if folder or article asset
+        public string ParentName { get; set; }
+
+        #endregion
+    }
+
+    public class CollectionWidgetSettings
+    {
+        #region Properties
+
+        public string CellType { get; set; }
+
+        public int CellHeight { get; set; }
+
+        public float ImageAspect { get; set; }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Lists either folders (level 0) or articles (level 1) under ParentNodeId, chosen by whether
+    /// the widget's name contains "Folder". Tapping an entry runs the same authorization check as
+    /// the carousel.
+    /// </summary>
+    internal class CollectionViewWidget : WidgetBase, IAuthorizableContent
+    {
+        #region Constants
+
+        private const int IDENTIFIER_LEVEL_ZERO = 0;
+        private const int IDENTIFIER_LEVEL_ONE = 1;
+
+        #endregion
+
+        #region Fields
+
+        private IEventAggregator _eventAggregator;
+        private Repository _contentRepository;
+        private StringsManager _stringsManager;
+        private INavigationService _navigationService;
+        private readonly IPageDialogService _dialogService;
+        private readonly IErrorLog _errorLog;
+
+        // Tap gesturerecognizer handler (view's event)
+        private EventHandler ImageTappedHandler;
+
+        /// <summary>
+        /// Stays at -1 until LoadSelf picks a branch. Every item in one load gets the same level.
+        /// </summary>
+        private int current_level = -1;
+
+        #endregion
+
+        #region Constructors
+
+        public CollectionViewWidget(
+                IEventAggregator eventAggregator,
+                Repository contentRepository,
+                StringsManager stringsManager,
+                INavigationService navigationService,
+                IPageDialogService dialogService,
+                IErrorLog errorLog)
+        {
+            _eventAggregator = eventAggregator;
+            _contentRepository = contentRepository;
+            _stringsManager = stringsManager;
+            _navigationService = navigationService;
+            _dialogService = dialogService;
+            _errorLog = errorLog;
+        }
+
+        #endregion
+
+        #region Properties
+
+        public CollectionWidgetSettings WidgetSettings { get; set; }
+
+        #endregion
+
+        #region Methods
+
+        #region Instantiates the view
+
+        public override View LoadSelf()
+        {
+            var dataItems = new List<CollectionViewNode>();
+            var widget = _contentRepository.GetWidgetById(Id);
+            WidgetSettings = InstantiateSettings(widget.StyleProperties);
+
+            string parentName = _contentRepository.GetFolderName(ParentNodeId)?.Name;
+
+            // The check is a case-sensitive substring match on the widget name, not on its type.
+            if (widget.Name.Contains("Folder"))
+            {
+                // The query's [NODE_ID] placeholder is replaced with the parent id wrapped in
+                // single quotes, so the id ends up as a quoted literal in the query text.
+                var items = _contentRepository.GetFoldersByQuery(
+                    widget.DataQuery.Replace("[NODE_ID]", "'" + ParentNodeId + "'"));
+
+                const int ITEMS_COUNT_BE_ALLOWED = 51;
+                // Caps the folder list at 51 entries. For example, 80 results are cut to the first
+                // 51, and 51 or fewer are kept as they are.
+                if (items.Count >= ITEMS_COUNT_BE_ALLOWED)
+                {
+                    items = items.GetRange(0, ITEMS_COUNT_BE_ALLOWED);
+                }
+
+                current_level = IDENTIFIER_LEVEL_ZERO;
+                foreach (var collectionItem in items)
+                {
+                    string imageString = string.Empty;
+                    // Feed cells take their cover image from the folder's continuous-publishing
+                    // content rather than the folder's own ImageId.
+                    if (WidgetSettings != null && WidgetSettings.CellType == "Feed")
+                    {
+                        imageString = _contentRepository.GetCoverImageIdForContinuousPublishing(collectionItem.Id);
+                    }
+                    else
+                    {
+                        imageString = collectionItem.ImageId;
+                    }
+
+                    dataItems.Add(new CollectionViewNode
+                    {
+                        Id = collectionItem.Id,
+                        Name = collectionItem.Name,
+                        Summary = collectionItem.Subtitle,
+                        ImageId = imageString,
+                        PublishedDate = collectionItem.PublishedDate,
+                        IsDownloaded = collectionItem.IsDownloaded,
+                        ParentName = _contentRepository.GetFolderName(collectionItem.Id)?.Name
+                    });
+                }
+                items = null;
+            }
+            else
+            {
+                // Articles are not capped, unlike folders.
+                var articles = _contentRepository.GetArticleHtmlsByQuery(widget.DataQuery.Replace("[NODE_ID]", "'" + ParentNodeId + "'"));
+
+                current_level = IDENTIFIER_LEVEL_ONE;
+                foreach (var articleContnentNode in articles)
+                {
+                    dataItems.Add(new CollectionViewNode
+                    {
+                        Id = articleContnentNode.Id,
+                        Name = articleContnentNode.Name,
+                        Summary = articleContnentNode.Summary,
+                        PublishedDate = articleContnentNode.PublishedDate,
+                        ImageId = GetFirstImageForParentIfImageNotSet(articleContnentNode),
+                        ParentName = string.IsNullOrWhiteSpace(parentName) ? 
+                            _contentRepository.GetParentFolderForNodeId(articleContnentNode.Id)?.Name : parentName,
+                        IsDownloaded = true
+                    });
+                }
+            }
+
+            // Convert to TemplateWidgetNode
+            var templateItems = new List<TemplateWidgetNode>();
+            foreach (var item in dataItems)
+            {
+                // Get image for current item
+                string imageUri = _contentRepository.GetImageLocationById(item.ImageId)?.Location;
+                templateItems.Add(new TemplateWidgetNode
+                {
+                    Id = item.Id,
+                    LevelIdentifier = current_level, //Distingush folder item and article item
+                    Title = item.Name,
+                    SubTitle = item.Summary,
+                    ImagePath = ImageHandler.GetImageLocation(imageUri),
+                    PublishedDate = FormatDateText(item.PublishedDate),
+                    ParentName = item.ParentName,
+                    IsDownloaded = item.IsDownloaded
+                });
+                imageUri = null;
+            }
+
+            // WidgetSettings is dereferenced here without a null check. This is the point where
+            // InstantiateSettings must have returned an object.
+            var collectionView = new CollectionView
+            {
+                VerticalOptions = LayoutOptions.StartAndExpand,
+                CellType = WidgetSettings.CellType,
+                CellHeight = WidgetSettings.CellHeight,
+                ImageAspect = WidgetSettings.ImageAspect
+            };
+
+            //=========Necessary prerequisites for calculating the parent control heights======
+            var columnCount = MXGlobalInfo.GetInstance().CalculateColletctionViewColumns(templateItems.Count, WidgetSettings.CellType);
+            // The height is computed up front because the parent layout needs an explicit
+            // HeightRequest to size the list.
+            float collectionViewHeight = CalculateCollectionViewHeight(templateItems.Count);
+            //=======================================================
+
+            if (Device.RuntimePlatform == Device.iOS)
+            {
+                //It is OK both iOS Tablet and Phone
+                collectionView.HeightRequest = collectionViewHeight + 100;
+            }
+            else if (Device.RuntimePlatform == Device.Android)
+            {
+                //Retrieve single item height to resize position for its child controls.
+                collectionView.CellHeight = (int)Math.Round(MXGlobalInfo.GetInstance().CalculateSingleItemHeight(columnCount, WidgetSettings.CellType, WidgetSettings.ImageAspect));
+
+                //In Android, for Parent control, just increase/decrease certain height of its each row.
+                var adjustH = (Device.Idiom == TargetIdiom.Tablet) ?
+                            (int)Application.Current.Resources["CollectionViewAndroidCellHeightAdjust"] :
+                            (int)Application.Current.Resources["CollectionViewAndroidCellHeightAdjustPhone"];
+
+                if (WidgetSettings.CellType != "Issue")
+                {
+                    collectionViewHeight += templateItems.Count * adjustH;
+                }
+                else
+                {
+                    collectionViewHeight += templateItems.Count * adjustH;
+                }
+
+                collectionView.HeightRequest = collectionViewHeight;
+            }
+
+            // The handler is attached before Items is set.
+            collectionView.ItemSelected += DoCollectioTemplateItemTapped;
+            if (templateItems != null)
+            {
+                collectionView.Items = templateItems;
+            }
+
+            dataItems = null;
+            templateItems = null;
+
+            return collectionView;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Returns the date as a two-digit day, full month name and four-digit year, using the
+        /// current culture's month names. An unparseable or null input gives an empty string.
+        /// </summary>
+        private string FormatDateText(string publishedDate)
+        {
+            if (DateTime.TryParse(publishedDate, out DateTime result))
+            {
+                return result.ToString("dd MMMM yyyy");
+            }
+            else
+            {
+                return string.Empty;
+            }
+        }
+
+        private string GetFirstImageForParentIfImageNotSet(ArticleHtml articleContnentNode)
+        {
+            if (string.IsNullOrEmpty(articleContnentNode.ImageId))
+            {
+                return _contentRepository.GetFirstArticleImageId(articleContnentNode.Id);
+            }
+            else
+            {
+                return articleContnentNode.ImageId;
+            }
+        }
+
+        /// <summary>
+        /// A zero ImageAspect or CellHeight, whether missing from the JSON or given explicitly, is
+        /// treated as unset and replaced by the app-resource default.
+        /// </summary>
+        private CollectionWidgetSettings InstantiateSettings(string styleProperties)
+        {
+            var settings = JsonConvert.DeserializeObject<CollectionWidgetSettings>(styleProperties);
+
+            if (settings.ImageAspect == 0)
+            {
+                // The resource is boxed as a double, so it is unboxed to double before narrowing
+                // to float. Unboxing straight to float would throw InvalidCastException.
+                settings.ImageAspect = (float)(double)Application.Current.Resources["templateImageAspect"];
+            }
+
+            if (settings.CellHeight == 0)
+            {
+                settings.CellHeight = (int)Application.Current.Resources["CollectionViewTextAreaHeight"];
+            }
+
+            return settings;
+        }
+
+        // Necessary prerequisites for calculating the parent control heights...
+        private float CalculateCollectionViewHeight(int collectionItemsCount)
+        {
+            // How many columns will there be?
+            int columnCount = MXGlobalInfo.GetInstance().CalculateColletctionViewColumns(collectionItemsCount, WidgetSettings.CellType);
+
+            // How tall will each cell be? (We want all cells to be the same height)
+            var singleItemHeight = MXGlobalInfo.GetInstance().CalculateSingleItemHeight(columnCount, WidgetSettings.CellType, WidgetSettings.ImageAspect);
+
+            // How many rows in the collection view (number of items displayed)?
+            int columnRows = collectionItemsCount / columnCount;
+            // Only full rows get the 10-unit gap. For example, 7 items in 3 columns with a
+            // 200-high cell: 2 full rows give 2×200 + 2×10 = 420, and the remaining item adds one
+            // more 200 with no gap, for 620. columnCount must be non-zero or the division throws.
+            float collectionViewHeight = columnRows * singleItemHeight + (columnRows * 10); //Little space near cell item            
+            if (collectionItemsCount % columnCount > 0)
+            {
+                collectionViewHeight += singleItemHeight;
+            }
+
+            return collectionViewHeight;
+        }
+
+        #region Tapped Events
+        // Collection item tapped
+        private async void DoCollectioTemplateItemTapped(object sender, SelectedItemChangedEventArgs e)
+        {
+            // SelectedItem is cast with "as", so a selection that isn't a TemplateWidgetNode, or a
+            // cleared selection, fails with a null dereference inside this async void handler.
+            var requiresUserAuthenticationResult = await RequiresUserAuthentication((e.SelectedItem as TemplateWidgetNode).Id);
+            await HandleUserAuthorizationAsHelper(requiresUserAuthenticationResult, sender, e);
+        }
+
+        private async Task<bool> HandleAuthenticationRequiredEvent(bool isFreeContent)
+        {
+            return true;
+        }
+        #endregion
+
+        #region Authorization Methods
+
+        /// <summary>
+        /// Returns a <see cref="Task"/> containing a <see cref="bool"/> value in the <see cref="Task.Result"/> property indicating whether or not
+        /// the device has (or was able to get) authorization to interact with the selected article, which has the ID passed in
+        /// as <see cref="nodeId"/>.
+        /// </summary>
+        /// <param name="nodeId">
+        /// The ID of the node to which the user has requested to be authorized for access.
+        /// </param>
+        public Task<bool> HandleUserAuthorizationAsync(string nodeId)
+        {
+            return new TaskCompletionSource<bool>().Task;
+        }
+        #endregion // Authorization Methods
+
+        public override void Cleanup()
+        {
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using BRINOFEN.Base.Services.Interfaces;
+using Prism.Events;
+using BRINOFEN.Base.Messages;
+using BRINOFEN.Base.Services;
+using Rg.Plugins.Popup.Extensions;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Prism.Navigation;
+using Newtonsoft.Json;
+using Prism.Services;
+using Prism.Commands;
+
+namespace BRINOFEN.Base.Models
+{
+    /// <summary>
+    /// Grid of articles under the widget's parent node; each item carries a coloured bar chosen by
+    /// keywords in its title.
+    /// </summary>
+    class GridViewWidget : WidgetBase, IAuthorizableContent
+    {
+        private IEventAggregator _eventAggregator;
+        private Repository _contentRepository;
+        private StringsManager _stringsManager;
+        private INavigationService _navigationService;
+        private readonly IPageDialogService _dialogService;
+        private readonly IErrorLog _errorLog;
+
+        public DelegateCommand<string> ChildItemSelected { get; set; }
+
+        public GridViewWidget(IEventAggregator eventAggregator
+                          , Repository contentRepository
+                          , StringsManager stringsManager
+                          , INavigationService navigationService
+                          , IPageDialogService dialogService
+                          , IErrorLog errorLog)
+        {
+            _eventAggregator = eventAggregator;
+            _contentRepository = contentRepository;
+            _stringsManager = stringsManager;
+            _navigationService = navigationService;
+            _dialogService = dialogService;
+            _errorLog = errorLog;
+            ChildItemSelected = new DelegateCommand<string>(DoChildItemSelected);
+        }
+
+        public override View LoadSelf()
+        {
+            var GV_FullGrid = new Grid()
+            {
+                Style = (Style)Application.Current.Resources["W_GV_GridStyle"]
+            };
+
+            var _gridMembers = new List<CollectionViewNode>();
+            var node = _contentRepository.GetWidgetById(Id);           
+            // A missing widget yields an empty grid rather than an exception.
+            if (node == null) return GV_FullGrid;
+
+            // The query template's [NODE_ID] placeholder is replaced with the quoted ParentNodeId.
+            // The value is concatenated, so a quote inside the Id changes the query.
+            var articles = _contentRepository.GetArticleHtmlsByQuery(node.DataQuery.Replace("[NODE_ID]", "'" + (ParentNodeId) + "'"));
+
+            // Column counts and row height come from app resources and must be ints; a missing key
+            // or another boxed type throws on the cast.
+            var columnsNumber = Device.Idiom == TargetIdiom.Phone ? (int)Application.Current.Resources["W_GV_ControlsColumnCount"] : (int)Application.Current.Resources["W_GV_ControlsColumnCountTablet"];
+
+            for (var x = 0; x < columnsNumber; x++)
+            {
+                GV_FullGrid.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(1, GridUnitType.Star),
+                });
+            }
+            // Round up: 5 articles over 2 columns give 3 rows, each of the fixed W_GV_RowHeight.
+            var _RowCount = articles.Count / columnsNumber;
+            if (articles.Count % columnsNumber > 0)
+            {
+                _RowCount++;
+            }
+
+            for (var x = 0; x < _RowCount; x++)
+            {
+                GV_FullGrid.RowDefinitions.Add(new RowDefinition
+                {
+                    Height = new GridLength((int)Application.Current.Resources["W_GV_RowHeight"], GridUnitType.Absolute),
+                });
+            }
+            var _index = 0;
+
+            //Row
+            for (int i = 0; i < _RowCount; i++)
+            {
+                //Column
+                for (int j = 0; j < columnsNumber; j++)
+                {
+                    // Stops filling the final partial row once the articles run out.
+                    if (_index >= articles.Count) { break; }
+                    var Frame_Holder = new Frame
+                    {
+                        Style = (Style)Application.Current.Resources["formEditorFrame"]
+                    };
+
+                    var Stacklayout_Main = new StackLayout
+                    {
+                        Orientation = StackOrientation.Horizontal,
+                    };
+                    var GV_Item_Border_Box = new BoxView
+                    {
+                        WidthRequest = 10,
+                        Style = (Style)Application.Current.Resources[String.Format("W_GV_ParentStack_{0}", GetStyleForName(articles[_index].Name))],
+                    };
+                    var GV_ParentStack = new StackLayout()
+                    {
+                        Orientation = StackOrientation.Vertical,
+                        Style = (Style)Application.Current.Resources["W_GV_TitlesParent"],
+
+                    };
+                    var GV_Item_Label = new Label()
+                    {
+                        Text = articles[_index].Name,
+                        Style = (Style)Application.Current.Resources["W_GV_Label"],
+                    };
+
+                    var tapEvent = new TapGestureRecognizer();
+                    tapEvent.Command = ChildItemSelected;
+                    tapEvent.CommandParameter = articles[_index].Id;
+
+                    // The Frame itself carries no recognizer; taps land through the label or the
+                    // horizontal stack.
+                    GV_Item_Label.GestureRecognizers.Add(tapEvent);
+                    Stacklayout_Main.GestureRecognizers.Add(tapEvent);
+
+
+
+                    GV_ParentStack.Children.Add(GV_Item_Label);
+                    Stacklayout_Main.Children.Add(GV_Item_Border_Box);
+                    Stacklayout_Main.Children.Add(GV_ParentStack);
+                    Frame_Holder.Content = Stacklayout_Main;
+
+
+                    GV_FullGrid.Children.Add(Frame_Holder, j, i);
+
+
+                    _index++;
+                }
+            }
+
+
+
+            return new ScrollView
+            {
+                Content = GV_FullGrid,
+            };
+        }
+
+        private async void DoChildItemSelected(string nodeId)
+        {
+            var isAuthorized = CheckResponseForAbandonment(await HandleUserAuthorizationAsync(nodeId));
+            return;
+        }
+
+        /// <summary>
+        /// First match wins in order green, amber, red, case-insensitively, so "Green to Red" gets
+        /// 1. A null name throws.
+        /// </summary>
+        private int GetStyleForName(string name)
+        {
+            if (name.ToLower().Contains("green"))
+            {
+                return 1;
+            }
+            else if (name.ToLower().Contains("amber"))
+            {
+                return 2;
+            }
+            else if (name.ToLower().Contains("red"))
+            {
+                return 3;
+            }
+            else
+            {
+                return 0;
+            }
+
+        }
+
+        /// <summary>
+        /// Publishes one message to both the content menu and the carousel navigation events.
+        /// </summary>
+        private void DoTemplateItemTapped(string id, string title)
+        {
+            var message = new Messages.ContentNavigationMessage { NodeId = id, NodeTitle = title };
+            _eventAggregator.GetEvent<Events.ContentMenuNavigationEvent>().Publish(message);
+            _eventAggregator.GetEvent<Events.CarouselContentNavigationEvent>().Publish(message);
+        }
+
+		public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
+        {
+            var contentAccessCandidates = await _contentRepository.GetContentAccessCandidatesByNodeId(
+                new List<string> { nodeId, "BC47E8A8-E29E-4D2B-9E02-878DCB25753E"});
+            return SharedAuthorizableContentMethods.HandleUserAuthorization(contentAccessCandidates, nodeId, 
+                                                                            _contentRepository, _dialogService, _eventAggregator, _navigationService, _stringsManager);
+
+        }
+
+        public override void Cleanup()
+        {
+        }
+
+    }
+
+}

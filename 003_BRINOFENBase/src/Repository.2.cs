@@ -1,0 +1,514 @@
+using FFImageLoading.Forms;
+using FFImageLoading.Transformations;
+using BRINOFEN.Base.Models;
+using BRINOFEN.Base.Models.Content;
+using BRINOFEN.Base.Models.Content.Learning;
+using BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Models.Logging;
+using BRINOFEN.Base.Models.Profile;
+using BRINOFEN.Base.Models.Structure;
+using BRINOFEN.Base.Services;
+using BRINOFEN.Base.Services.Cache;
+using PCLStorage;
+using Prism.Navigation;
+using Rebex;
+using Rebex.IO.Compression;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using PR = BRINOFEN.Properties.Resources;
+using System.Text.RegularExpressions;
+using BRINOFEN.Base.Services.Network;
+using Newtonsoft.Json;
+using Xamarin.Forms;
+using BRINOFEN.Base.Services.Security;
+using Image = BRINOFEN.Base.Models.Structure.Image;
+
+namespace BRINOFEN.Base
+{
+    public partial class Repository
+    {
+        #region Constructors
+
+        #endregion
+
+        #region Command
+
+        public async Task<bool> ExecuteSQLCommandAsync(string command)
+        {
+            return await baseRepoAsync.ExecuteScalarCommand(command);
+        }
+
+        /// <summary>
+        /// Doubles every single quote so the value stays inside the quoted SQL literal it is placed
+        /// in, e.g. O'Neil becomes O''Neil. A null input returns null, which interpolates as
+        /// nothing, leaving ''.
+        /// </summary>
+        private static string SqlEscape(string value)
+        {
+            return value?.Replace("'", "''");
+        }
+
+        #endregion
+
+        #region Content
+
+        #region Write
+
+        #endregion
+
+        #region Read
+
+
+        public async Task<bool> GetUserArticlesAvailableAsync(string nodeId)
+        {
+            // Always reports false, whatever nodeId is.
+            const bool isAvailable = false;
+
+            return isAvailable;
+        }
+
+        public async Task<string> GetArticleHtmlAsync(string articleId)
+        {
+            var query = $"SELECT a.Content FROM ArticleHtml a WHERE a.Id = '{SqlEscape(articleId)}'";
+            // Only Content is selected, so the other fields of the returned ArticleHtml are left
+            // unfilled.
+            return (await baseRepoAsync.GetQueryAsync<ArticleHtml>(query)).FirstOrDefault().Content;
+        }
+
+        public async Task<List<ArticleHtml>> GetArticlesSearchAsync(string searchTerm)
+        {
+            // The search term is matched anywhere in the plain text. Only Id and Name are
+            // selected.
+            var query = $"SELECT Id, Name FROM ArticleHtml WHERE PlainTextContent LIKE '%{SqlEscape(searchTerm)}%'";
+            return await baseRepoAsync.GetQueryAsync<ArticleHtml>(query);
+        }
+
+        public async Task<List<Structure>> GetGroupMembershipAsync(string group)
+        {
+            var query = $"SELECT s.NodeId, s.TableName, x.PublishedDate as NodePublishedDate FROM Structure s INNER JOIN Folder x ON s.NodeId = x.Id WHERE x.[Group] = '{SqlEscape(group)}'";
+            return await baseRepoAsync.GetQueryAsync<Structure>(query);
+        }
+
+        public async Task<List<Structure>> GetCarouselMembershipAsync(string parentId)
+        {
+            var query = $"SELECT TableName FROM Structure WHERE ParentId = '{SqlEscape(parentId)}' LIMIT 1";
+            List<Structure> structureTableName;
+            try
+            {
+                structureTableName = await baseRepoAsync.GetQueryAsync<Structure>(query);
+            }
+            catch (Exception)
+            {
+                // A failing lookup is treated the same as a parent with no children.
+                return new List<Structure>();
+            }
+           
+            if (structureTableName == null || structureTableName.Count == 0)
+                return new List<Structure>();
+
+            // The table of the first child row decides which table every child is joined to.
+            // Children stored in another table are not matched by the INNER JOIN.
+            var tableName = structureTableName.FirstOrDefault().TableName;
+
+            //display articles
+            query = $"SELECT s.NodeId, s.TableName, x.PublishedDate as NodePublishedDate FROM Structure s INNER JOIN {tableName} x ON s.NodeId = x.Id WHERE ParentId = '{SqlEscape(parentId)}'";
+
+            // Only the Folder table is filtered on Deleted here. Rows from other tables are
+            // returned whatever their state.
+            if (tableName == "Folder")
+                query += " AND x.Deleted = 0";
+
+            return await baseRepoAsync.GetQueryAsync<Structure>(query);
+        }
+
+        public async Task<List<Structure>> GetNodeDetailByTableAsync(string table, string id)
+        {
+            string query = string.Empty;
+            // Folder is checked before ArticleHtml, so a table name containing both words takes
+            // the folder column set. Only folders supply IsDownloaded and IsMasterFolder.
+            if (table.Contains("Folder"))
+            {
+                query = $@"SELECT Name as NodeName, IsDownloaded, IsMasterFolder as NodeIsMasterFolder, PublishedDate as NodePublishedDate FROM {table}
+                                        WHERE Id = '{SqlEscape(id)}'";
+            }
+            else if (table.Contains("ArticleHtml"))
+            {
+                query = $@"SELECT Name as NodeName, PublishedDate as NodePublishedDate FROM {table}
+                                        WHERE Id = '{SqlEscape(id)}'";
+            }
+            else
+            {
+                query = $@"SELECT Name as NodeName FROM {table}
+                                        WHERE Id = '{SqlEscape(id)}'";
+            }
+
+            return await baseRepoAsync.GetQueryAsync<Structure>(query);
+        }
+
+        public async Task<ArticleHtml> GetArticleHTMLMetaDetailAsync(string articleId)
+        {
+            var query = $"SELECT Name, WebLink FROM ArticleHtml WHERE Id = '{SqlEscape(articleId)}'";
+            return (await baseRepoAsync.GetQueryAsync<ArticleHtml>(query)).FirstOrDefault();
+        }
+
+        #endregion
+
+        #endregion
+
+        #region Widget
+
+        #region Read
+
+        public async Task<string> GetWidgetLayoutIdsAsync(string folderId)
+        {
+            const string query = "SELECT WidgetLayoutId FROM Folder WHERE Id = '{0}'";
+            var layout = await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, SqlEscape(folderId)));
+            // No matching folder gives an empty string rather than null.
+            if (layout.Count == 0) return string.Empty;
+            return layout.FirstOrDefault().WidgetLayoutId;
+        }
+
+        public async Task<string> GetWidgetWidgetLayoutIdsAsync(string widgetLayoutId, string widgetId)
+        {
+            const string query = "SELECT ContentNodeIds FROM WidgetLayout WHERE ParentId = '{0}' AND WidgetId = '{1}'";
+            var layout = await baseRepoAsync.GetQueryAsync<WidgetLayout>(string.Format(query, SqlEscape(widgetLayoutId), SqlEscape(widgetId)));
+            // No layout row for this parent and widget pair gives an empty string.
+            if (layout.Count == 0) return string.Empty;
+            return layout.FirstOrDefault().ContentNodeIds;
+        }
+
+        public async Task<List<Structure>> GetNavigationListAsync(string parentId)
+        {
+            var query = string.Format("SELECT s.NodeId as NodeId, f.Name as NodeName FROM Structure s\r\n                                        INNER JOIN Folder f\r\n                                            ON s.NodeId = f.Id\r\n                                        WHERE ParentId = '{0}'",
+                                      SqlEscape(parentId));
+            return await baseRepoAsync.GetQueryAsync<Structure>(query);
+        }
+
+        public async Task<List<Structure>> GetStructureParentsByNodeIdAsync(string parentId)
+        {
+            string query = $"SELECT s.NodeId, s.TableName FROM Structure s WHERE ParentId = '{SqlEscape(parentId)}'";
+            var structures = await baseRepoAsync.GetQueryAsync<Structure>(query);
+
+            return structures;
+        }
+
+        public async Task<List<Folder>> GetFoldersAsync(List<string> nodeIds)
+        {
+            // Ids are lowercased before matching, so this finds only folders whose stored Id is
+            // lowercase.
+            var query = "SELECT * FROM Folder WHERE Id IN ( " + string.Join(",", nodeIds.Select(n => ("'" + SqlEscape(n.ToLower()) + "'"))) + " )";
+            return await baseRepoAsync.GetQueryAsync<Folder>(query);
+        }
+
+        public async Task<string> GetHomeNodeForNodeIdAsync(string id)
+        {
+            const string query = @"SELECT f.Id FROM Folder f
+                        WHERE Id = (SELECT s.ParentId FROM Structure s
+                        WHERE s.NodeId = '{0}')";
+            var structureItem = await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, SqlEscape(id)));
+            // A node with no parent row, or whose parent is not a folder, yields an empty string.
+            if (structureItem != null && structureItem.Count > 0)
+            {
+                return structureItem.FirstOrDefault().Id;
+            }
+            return string.Empty;
+        }
+
+        public async Task<Folder> GetParentMasterFolderForNodeIdAsync(string carouselNodeId)
+        {
+            var query = $@"SELECT * FROM Folder f
+                        WHERE Id = (SELECT s.ParentId FROM Structure s
+                        WHERE s.NodeId = '{SqlEscape(carouselNodeId)}')";
+
+            var structureItem = await baseRepoAsync.GetQueryAsync<Folder>(query);
+            if (structureItem.FirstOrDefault() == null)
+                return null;
+
+            // Walks up the Structure tree one parent at a time until it reaches a folder flagged
+            // IsMasterFolder. It returns null as soon as a node has no parent folder row, so the
+            // walk ends at the top of the tree.
+            return structureItem.FirstOrDefault().IsMasterFolder ? structureItem.FirstOrDefault() : await GetParentMasterFolderForNodeIdAsync(structureItem.FirstOrDefault().Id);
+
+        }
+
+        public async Task<ContentPublishingType> GetIssueContentPublishingTypeAsync(string issueId)
+        {
+            var query = $"SELECT * FROM Folder WHERE Id = '{SqlEscape(issueId)}'";
+            var folders = await baseRepoAsync.GetQueryAsync<Folder>(query);
+            // Besides this null check, an empty result also reaches None through the
+            // null-conditional below.
+            if (folders == null)
+                return ContentPublishingType.None;
+
+            // ContentPublishingType is stored as the enum member's name. Enum.Parse is case
+            // sensitive and throws on a name it does not know. A missing row or a null column
+            // gives None.
+            var publishingType = folders.FirstOrDefault()?.ContentPublishingType;
+            if (publishingType != null)
+                return (ContentPublishingType)Enum.Parse(typeof(ContentPublishingType), publishingType);
+
+            return ContentPublishingType.None;
+        }
+
+        public async Task<List<string>> GetArticleReferencesAsync(string articleId, string referenceIds)
+        {
+            // referenceIds is space separated. Joining with "','" inside the outer quotes of the
+            // IN clause turns "r1 r2" into 'r1','r2'.
+            var ids = string.Join("','", referenceIds.Split(' ').Select(SqlEscape));
+            var query = $"SELECT ReferenceId, Text FROM ContentReferences WHERE ParentId = '{SqlEscape(articleId)}' AND ReferenceId IN ('{ids}')";
+            var references = await baseRepoAsync.GetQueryAsync<ContentReference>(query);
+            if (references.Count > 0)
+            {
+                var distinctReferences = new List<ContentReference>();
+                foreach (var item in references)
+                {
+                    if (!distinctReferences.Any(x => x.ReferenceId == item.ReferenceId))
+                        distinctReferences.Add(item);
+                }
+
+                // Keeps only the digits of each reference id as the list number, so id "ref12"
+                // with text "Smith" becomes "12. Smith". Because of the check above, only the
+                // first row for each ReferenceId is kept.
+                return distinctReferences.Select(x => Regex.Replace(x.ReferenceId, "[^\\d]", "") + ". " + x.Text).ToList();
+            }
+
+            return new List<string>();
+        }
+
+        public async Task<Widget> GetLayoutItemWidgetAsync(string widgetLayoutId)
+        {
+            var query = $@"SELECT w.Id, w.Name, w.StyleProperties, w.ClassName FROM Widget w
+                                        INNER JOIN WidgetLayout wl
+                                            ON wl.WidgetId = w.Id
+                                        WHERE wl.Id = '{SqlEscape(widgetLayoutId)}'";
+            var widgets = await baseRepoAsync.GetQueryAsync<Widget>(query);
+            // Null when the layout id has no matching widget.
+            return widgets.FirstOrDefault();
+        }
+
+        public async Task<List<Widget>> GetLayoutItemsWidgetAsync(string widgetLayoutId)
+        {
+            const string query = @"SELECT w.Id, w.Name, w.StyleProperties, w.ClassName FROM Widget w
+                                        INNER JOIN WidgetLayout wl
+                                            ON wl.WidgetId = w.Id
+                                        WHERE wl.ParentId = '{0}'";
+            return await baseRepoAsync.GetQueryAsync<Widget>(string.Format(query, SqlEscape(widgetLayoutId)));
+        }
+
+        public async Task<List<Folder>> GetFoldersByRootNodeIdAsync(List<string> rootNodeIdsRaw)
+        {
+            var ids = string.Join("','", rootNodeIdsRaw.Select(SqlEscape));
+            // Only Id and PublishedDate are filled. The ids are joined inside a single quoted IN
+            // list, as in GetArticleReferencesAsync.
+            const string query = "SELECT Id, PublishedDate FROM Folder WHERE Id IN ('{0}')";
+            return await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, ids));
+        }
+
+        public async Task<WidgetLayout> GetLayoutItemFromWidgetLayoutAsync(string widgetLayoutId)
+        {
+            var query = $@"SELECT * FROM WidgetLayout wl
+                                        WHERE wl.Id = '{SqlEscape(widgetLayoutId)}'";
+            var widgetLayouts = await baseRepoAsync.GetQueryAsync<WidgetLayout>(query);
+            // Returns null when no layout has this id.
+            if (widgetLayouts.Count == 0)
+            {
+                return null;
+            }
+            var widgetLayout = widgetLayouts.FirstOrDefault();
+            return widgetLayout;
+        }
+
+        #endregion
+
+        #endregion
+
+        #region Settings
+
+        #endregion
+
+        #region Image
+
+        #region Write
+
+        public async Task<int> DeleteImageAsync(Image image)
+        {
+            return await baseRepoAsync.DeleteValueAsync(image);
+        }
+
+        #endregion
+
+        #region Read
+
+        public async Task<List<Image>> GetImageAsync(string articleId)
+        {
+            const string query = @"SELECT Id, Location FROM Image WHERE ParentId = '{0}' ORDER BY Id";
+            // Runs the synchronous repository query, so the caller's thread is blocked for the
+            // query. A null result becomes an empty list.
+            var images = baseRepo.GetQuery<Image>(string.Format(query, SqlEscape(articleId)));
+            return images ?? new List<Image>();
+        }
+        #endregion
+
+        #endregion
+
+
+        #region NodeConfiguration
+
+        #region Write
+
+        public async Task<int> DeleteValueAsync(Image image)
+        {
+            return await baseRepoAsync.DeleteValueAsync(image);
+        }
+
+        #endregion
+
+        #region Read
+
+        public async Task<string> GetRootNodeIdAsync()
+        {
+            var query =
+                string.Format("SELECT Value FROM Settings WHERE Key = 'RootNodeId'");
+
+            var settings = await baseRepoAsync.GetQueryAsync<Settings>(query);
+
+            // Returns an empty string when the setting is absent.
+            if (settings == null || settings.Count == 0)
+                return string.Empty;
+
+            return settings.FirstOrDefault().Value;
+        }
+
+        public async Task<List<string>> GetUserCategoryIdsAvailableAsync()
+        {
+            var query =
+                string.Format("SELECT Value FROM Settings WHERE Key = 'RootNodeId'");
+
+            var settings = await baseRepoAsync.GetQueryAsync<Settings>(query);
+
+            // Unlike GetRootNodeIdAsync, this returns null rather than an empty value when the key
+            // is absent. Duplicate rows collapse through Distinct.
+            if (settings == null || settings.Count == 0)
+                return null;
+            return settings.Select(x => x.Value).Distinct().ToList();
+        }
+
+        public async Task ExecuteTextSizeUpdateCommand_DeleteSetting(string size)
+        {
+            var result = await ExecuteSQLCommandAsync("DELETE FROM Settings WHERE [Key] = 'TextSize'");
+
+            // Inserts the new TextSize 100 ms after the delete, on the UI timer. Returning false
+            // makes the timer fire only once. The insert's task is not awaited, so this method
+            // completes before the new value is written.
+            Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () =>
+            {
+                ExecuteSQLCommandAsync($"INSERT INTO Settings ([Key], [Value]) VALUES('TextSize', '{SqlEscape(size)}')");
+                return false;
+            });
+        }
+
+        public async Task InsertValueIntoSettingsAsync(string key, string value)
+        {
+            //write new value
+            var result = await ExecuteSQLCommandAsync($"INSERT INTO Settings ([Key], [Value]) VALUES('{SqlEscape(key)}', '{SqlEscape(value)}')");
+        }
+
+        public async Task UpdateCPDDataDownloadedInSettingsAsync(bool didForceCPDDataDownload)
+        {
+            var result = $"0";
+            if (didForceCPDDataDownload)
+            {
+                result = $"1";
+            }
+
+            // INSERT OR REPLACE keeps a single value for this key. It is stored as the text "1" or
+            // "0" rather than a boolean.
+            await ExecuteSQLCommandAsync($"INSERT OR REPLACE INTO Settings ([Key], [Value]) VALUES('hasForcedInitialCPDDataDownload', '{result}')");
+        }
+
+        public async Task UpdateUserContentUpdateDateAsync(string userId)
+        {
+            // Only the user's most recently updated UserContent row is stamped. The fixed-width
+            // UTC format with seven fractional digits makes text ordering on UpdateDate match time
+            // ordering.
+            await baseRepoAsync.ExecuteScalarCommand($"UPDATE UserContent SET UpdateDate = '{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff")}' WHERE Id = (SELECT Id FROM UserContent WHERE UserId = '{SqlEscape(userId)}' ORDER BY UpdateDate DESC LIMIT 1)");
+        }
+
+        public async Task<List<BRINOFEN.Base.Models.Structure.Settings>> GetSettingsForKeyAsync(string key)
+        {
+            var query =
+                string.Format("SELECT * FROM Settings a WHERE a.Key = '{0}'", SqlEscape(key));
+
+            var setting = await baseRepoAsync.GetQueryAsync<BRINOFEN.Base.Models.Structure.Settings>(query);
+
+            return setting;
+        }
+        #endregion
+        #endregion
+
+
+        #region Learning
+
+        #region Read
+        /// <summary>
+        ///     Get the user form records by type.
+        /// </summary>
+        /// <param name="formType">Record type description..</param>
+        /// <param name="userId">Current logged in user id</param>
+        /// <returns>User form list</returns>
+        public async Task<List<UserContent>> GetUserFormRecordsAsync(string formType, string userId)
+        {
+            // Newest records come first. Records marked Deleted are left out.
+            var query = $"SELECT * FROM UserContent a WHERE a.ContentType = '{SqlEscape(formType)}' AND a.UserId = '{SqlEscape(userId)}' AND Deleted = 0 ORDER BY UpdateDate DESC";
+            var items = await baseRepoAsync.GetQueryAsync<UserContent>(query);
+
+            return items;
+        }
+
+        public async Task<List<UserContent>> GetUserShareLogAsync(string userId)
+        {
+            // Share log entries are told apart from other user content by an Id starting with '-'.
+            var query = $"SELECT * FROM UserContent a WHERE a.UserId = '{SqlEscape(userId)}' AND a.Id LIKE '-%'";
+            var items = await baseRepoAsync.GetQueryAsync<UserContent>(query);
+
+            return items;
+        }
+        #endregion
+        #endregion
+
+        #region User
+
+        public async Task<AppUser> GetCurrentUserAsync()
+        {
+            // IsCurrentUser is compared with the text '1'. If several rows match, the first one
+            // returned is used.
+            var query = "SELECT * FROM User a WHERE a.IsCurrentUser = '1'";
+            var currentUsers = await baseRepoAsync.GetQueryAsync<AppUser>(query);
+            return currentUsers?.FirstOrDefault();
+        }
+
+        public async Task<AppUser> GetCurrentUserAuthorisationStatusAsync()
+        {
+            // Only IsAuthorized is selected, so the other fields of the returned user are left
+            // unfilled.
+            var query = "SELECT IsAuthorized FROM User a WHERE a.IsCurrentUser = '1'";
+            var currentUsers = await baseRepoAsync.GetQueryAsync<AppUser>(query);
+            return currentUsers?.FirstOrDefault();
+        }
+        #endregion
+
+        #region Logging
+
+        public async Task<List<ErrorLogModel>> GetErrorLogsAsync()
+        {
+            //Pull current logs
+            var query = $@"SELECT * FROM ErrorLog";
+            return await baseRepoAsync.GetQueryAsync<ErrorLogModel>(query);
+        }
+
+        #endregion
+
+    }
+}

@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+namespace BRINOFEN.Base.Services
+{
+    public partial class ImageHandler
+    {
+        /// <summary>
+        /// Copies the archive into local image storage, unpacks it there, then deletes the archive.
+        /// Returns true only if all three steps report success.
+        /// </summary>
+        public async Task<bool> UpdateImage(string archiveFileName)
+        {
+            IFileAccessService fileAccessService = DependencyService.Get<IFileAccessService>();
+            bool bCopy =  fileAccessService.CopyFile(archiveFileName, ImagesLocalPath + "/" + archiveFileName);
+            // Extraction runs even when the copy failed, and the delete runs even when extraction
+            // failed, so a false result does not show which step went wrong.
+            bool bExtract = Compression.Extract(IMAGES_DIRECTORY, archiveFileName, IMAGES_DIRECTORY);            
+            var bDelete = await FileManager.DeleteFile(IMAGES_DIRECTORY, archiveFileName);
+            return bCopy && bExtract && bDelete;
+        }
+
+        /// <summary>
+        /// Despite the name, this deletes the file when it exists. Returns false when the file is
+        /// absent or the delete fails.
+        /// </summary>
+        public async Task<bool> IsImageExist(string fileName)
+        {
+            if (await FileManager.FileExists(IMAGES_DIRECTORY, fileName))
+            {
+                var resultDeleteFile = await FileManager.DeleteFile(IMAGES_DIRECTORY, fileName);
+                // The result of this second check is discarded.
+                await FileManager.FileExists(IMAGES_DIRECTORY, fileName);
+                return resultDeleteFile;
+            }
+            else
+                return false;
+        }
+
+        /// <summary>
+        /// Returns the number of files copied. Failed copies are skipped, and an exception returns
+        /// 0 even if some files were already copied.
+        /// </summary>
+        public async Task<int> AutoUpdateImages(string updateImagesFolder)
+        {
+            IFileAccessService fileAccessService = DependencyService.Get<IFileAccessService>();
+            // The file list is read outside the try block, so an exception here propagates to the
+            // caller.
+            IList<string> imagesFileNames = await FileManager.GetFileListInSubFolder(updateImagesFolder, "images");
+            try
+            {
+                var platformFolder = await FileManager.CreateDirectory(updateImagesFolder);
+                int countSuccessCopied = 0;
+                foreach (string filename in imagesFileNames)
+                {
+                    string sourceFile = platformFolder + "/images/" + filename;
+                    string destinationFile = ImagesLocalPath + "/" + filename;
+                    if (fileAccessService.CopyFile(sourceFile, destinationFile))
+                        countSuccessCopied++;
+                }
+                return countSuccessCopied;
+            }
+            catch (System.Exception)
+            {
+                return 0;
+            }
+        }
+
+        public async Task<bool> ExtractImages(string archiveFileName)
+        {
+            bool bExtract = Compression.Extract(IMAGES_DIRECTORY, archiveFileName, IMAGES_DIRECTORY);
+            var bDelete = await FileManager.DeleteFile(IMAGES_DIRECTORY, archiveFileName);
+            return bExtract && bDelete;
+        }
+
+    }
+}

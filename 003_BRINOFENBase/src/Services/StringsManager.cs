@@ -1,0 +1,92 @@
+using System;
+using Newtonsoft.Json;
+using PCLStorage;
+using Xamarin.Forms;
+
+namespace BRINOFEN.Base.Services
+{
+    public class StringsManager : IDisposable
+    {
+        public StringsManager()
+        {
+        }
+
+        /// <summary>
+        /// Clear the resources
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
+        public string TrunicateTitleForMenu(string title, int lineLengthTablet, int lineLengthPhone)
+        {
+            try
+            {
+                string trimmedTitle = string.Empty;
+
+                int charLinesCount = Device.Idiom == TargetIdiom.Tablet
+                  ? lineLengthTablet
+                  : lineLengthPhone;
+                // Titles shorter than the line length are returned whole. For example, with 30 and
+                // a 40-character title, a space at index 25 (which is greater than 20) gives the
+                // first 24 characters followed by "...".
+                if (title.Length < charLinesCount)
+                {
+                    trimmedTitle = title;
+                }
+                else
+                {
+                    int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
+
+                    if (firstWhiteSpace > charLinesCount - 10)
+                    {
+                        // Cutting at firstWhiteSpace - 1 also drops the character just before the
+                        // space.
+                        trimmedTitle = title.Substring(0, firstWhiteSpace - 1) + "...";
+                    }
+                    else
+                    {
+                        trimmedTitle = title.Substring(0, charLinesCount - 3) + "...";
+                    }
+                }
+
+                return trimmedTitle;
+            }
+            catch (Exception)
+            { }
+
+            // Any exception, a null title included, yields the literal "Error".
+            return "Error";
+        }
+
+        public string TrunicateTitleForMenuTwoRows(string title, int lineLengthTablet, int lineLengthPhone)
+        {
+            string trimmedTitle = string.Empty;
+
+            int charLinesCount = Device.Idiom == TargetIdiom.Tablet
+              ? lineLengthTablet
+              : lineLengthPhone;
+
+            int doubleTheCharLinesCount = charLinesCount * 2;
+
+            if (title.Length < charLinesCount)
+            {
+                trimmedTitle = title;
+            }
+            else if (title.Length > doubleTheCharLinesCount)
+            {
+                int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
+                // When no space falls within the first line, LastIndexOf returns -1 and Remove
+                // throws; this method has no catch.
+                trimmedTitle = title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n").Substring(0, doubleTheCharLinesCount) + "...";
+            }
+            else
+            {
+                int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
+                trimmedTitle = title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n");
+            }
+
+            return trimmedTitle;
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using BRINOFEN.Base.Repositories.Interfaces.Current;
+using Prism.Navigation;
+
+namespace BRINOFEN.Base.ViewModels.Auxiliary.User
+{
+    /// <summary>
+    /// Page shown after a failed login. It offers the mobile-apps information page or a plain
+    /// return.
+    /// </summary>
+    public class LoginErrorPageViewModel : MasterDetailRoot.BaseViewModel
+    {
+        public LoginErrorPageViewModel(IContentRepository contentRepository, INavigationService navigationService)
+            : base(contentRepository, navigationService)
+        {
+        }
+
+        public override void OnPopImpl()
+        {
+            base.OnPopImpl();
+        }
+
+        public async void GoToLogin()
+        {
+            var parameters = new NavigationParameters { { "url", "http://www.journal.example/information/mobile-apps" } };
+            // Opens the information page in the external web content page, then takes one step
+            // back once that navigation has finished.
+            await _navigationService.NavigateAsync("ExternalWebContentPage", parameters);
+            await _navigationService.GoBackAsync();
+        }
+
+        public async void GoBack()
+        {
+            await _navigationService.GoBackAsync();
+        }
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using BRINOFEN.Base.Entities.General;
+using BRINOFEN.Base.Models.Content.Learning;
+using BRINOFEN.Base.Models.Content.Lists;
+using BRINOFEN.Base.Models.Profile;
+using BRINOFEN.Base.Models.Structure;
+using BRINOFEN.Base.Services.Device;
+using BRINOFEN.Base.Services.ErrorLog;
+using BRINOFEN.Base.Services.UserData;
+using BRINOFEN.Base.ViewModels.Auxiliary.ContinuingProfessionalDevelopment;
+using BRINOFEN.Base.ViewModels.Auxiliary.Form;
+using BRINOFEN.Base.ViewModels.Auxiliary.Learning;
+using BRINOFEN.Base.ViewModels.MasterDetailRoot;
+using Newtonsoft.Json;
+using Prism.Events;
+using Prism.Mvvm;
+using Prism.Navigation;
+using Prism.Services;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BRINOFEN.Base.ViewModels.Auxiliary.User
+{
+    public partial class ProfilePageViewModel : BaseViewModel
+    {
+        #region -- Private helpers --
+
+        private async Task ExportCPDUserContent()
+        {
+            await _navigationService.NavigateAsync("ExportSummaryPage");
+        }
+
+        private async Task TappedCpdOptionsButton()
+        {
+            await _navigationService.NavigateAsync("CpdOptionsPage");
+        }
+
+        public async Task TappedUserEdit()
+        {
+            await _navigationService.NavigateAsync("EditProfilePage");
+        }
+
+        /// <summary>
+        /// A record that is listed but missing from the repository is treated as still updating.
+        /// The user is told to retry and the sections are rebuilt.
+        /// </summary>
+        private async Task TappedRecord(GroupedLearningItem title)
+        {
+            if (_contentRepository.GetUserContentForId(title.Id) == null)
+            {
+                await _dialogService.DisplayAlertAsync("Record updating", "Your record is updating. Please try again.", "OK");
+                InitSections();
+            }
+            else
+            {
+                OpenRespectiveForm(title);
+            }
+        }
+
+        /// <summary>
+        /// Declared async void, so the caller cannot await it. An exception thrown on the
+        /// generic-form path is never observed by TappedRecord.
+        /// </summary>
+        private async void OpenRespectiveForm(GroupedLearningItem title)
+        {
+            // MCQ records open the result page by article id; every other type opens the generic
+            // form by record id.
+            if (title.Type.Equals(FormType.MCQ.ToString()))
+            {
+                NavigationParameters pm = new NavigationParameters();
+                pm.Add("a_id", title.ArticleId);
+                try
+                {
+                    await _navigationService.NavigateAsync("McqResultPage", pm);
+
+                }
+                catch (Exception ex)
+                {
+                    // A navigation failure on the MCQ path is swallowed, so nothing is shown to
+                    // the user.
+                    var error = ex.Message;
+
+                }
+            }
+            else
+            {
+                NavigationParameters p = new NavigationParameters();
+                p.Add("key_form_id", title.Id);
+                await _navigationService.NavigateAsync("GenericFormPage", p);
+            }
+        }
+
+        async Task HandleExpandableProfileItemTap(Models.Structure.NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
+        {
+            await PopulateCategoryItems(category);
+        }
+
+        /// <summary>
+        /// Toggles a category between expanded and collapsed. Expanding loads its records from the
+        /// repository, and collapsing clears them.
+        /// </summary>
+        async Task PopulateCategoryItems(Models.Structure.NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
+        {
+            try
+            {
+                if (category != null)
+                {
+                    // The flag is flipped before loading, so a failure in GetChildItems leaves the
+                    // category marked selected but with no items in it.
+                    category.Key.Selected = !category.Key.Selected;
+
+                    var updateCollection = new Models.Structure.NewGrouping<LearningItemGroup, ExpandableProfileItem>(category.Key, new List<ExpandableProfileItem>());
+
+                    if (category.Key.Selected)
+                    {
+                        // Expanding a category that is already holding items would add duplicates.
+                        // Only the Selected toggle keeps expand and collapse paired.
+                        var childItems = await GetChildItems(category.Key.Category.Id);
+
+                        foreach (var item in childItems)
+                        {
+                            category.Add(item);
+                            updateCollection.Add(item);
+                        }
+                    }
+                    else
+                    {
+                        category.Clear();
+                    }
+
+                    updateCollection = null;
+                }
+
+            }
+            catch (Exception e)
+            {
+                _contentRepository.LogError("crash", e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Each child item's Type is set to the category id, which OpenRespectiveForm later
+        /// compares with the FormType name.
+        /// </summary>
+        async Task<List<ExpandableProfileItem>> GetChildItems(string id)
+        {
+            List<UserContent> filteredLearningContent = await _contentRepository.GetUserContentOfType(id, User.Id);
+
+            List<ExpandableProfileItem> learningItems = new List<ExpandableProfileItem>();
+
+            foreach (var item in filteredLearningContent)
+            {
+                _contentRepository.LogError("userContentTimeStamp", item.UpdateDate);
+
+                learningItems.Add(new ExpandableProfileItem()
+                {
+                    Id = item.Id,
+                    ArticleId = item.ArticleId,
+                    Type = id,
+                    Title = item.Name,
+                    Date = DateTime.Parse(item.UpdateDate)
+                });
+            }
+
+            return learningItems;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,559 @@
+using BRINOFEN.Base.Events;
+using BRINOFEN.Base.Models.Analytic;
+using BRINOFEN.Base.Models.Auxiliary.Scanner;
+using BRINOFEN.Base.Models.Content.LR;
+using BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Models.Profile;
+using BRINOFEN.Base.Services.Interfaces;
+using BRINOFEN.Base.SQLite.Storage;
+using BRINOFEN.Base.Tools;
+using BRINOFEN.Base.ViewModels.MasterDetailRoot;
+using BRINOFEN.Base.Views.Common;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Navigation;
+using Prism.Plugin.Popups;
+using Prism.Services;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Xamarin.Forms;
+using BRINOFEN.Base.Models.New.Content.Learning;
+using BRINOFEN.Base.Models.Structure;
+using System.Linq;
+using BRINOFEN.Base.Models.Content.Learning;
+
+namespace BRINOFEN.Base.ViewModels.Auxiliary.User
+{
+	public partial class ProfilePageViewModel : ViewModels.MasterDetailRoot.BaseViewModel
+    {
+        /// <summary>
+        /// Keeps this repository instance, used for loading section entries; the current user is
+        /// read through the static MXRepo.Repository instead.
+        /// </summary>
+        private readonly Repository _contentRepository;
+        private readonly IPageDialogService _dialogService;
+        
+        public const string PAGE_NAME = "ProfilePage";
+
+        public const string KEY_SHOULD_UPDATE_USER = "key_update_user";
+        public const string KEY_SHOULD_UPDATE_SECTIONS = "key_update_sections";
+        private const string COMPONENT_EXPORT = "export";
+        private const string COMPONENT_NEW_RECORD = "newrecord";
+
+        private AppUser _user;
+        private bool _hideForSubscribers;
+
+        private Dictionary<FormType, string> TypeToNamesMap;
+
+        /// <summary>
+        /// Loads the user first, then sets up commands, then builds the sections, so sections and
+        /// commands exist before the page binds.
+        /// </summary>
+        public ProfilePageViewModel(
+            INavigationService navigationService,
+            IPageDialogService dialogService,
+            Repository contentRepository) : base(navigationService)
+        {
+            _contentRepository = contentRepository;
+            _dialogService = dialogService;
+
+            // Also run again from OnNavigatedTo when the caller passes KEY_SHOULD_UPDATE_USER as
+            // true.
+            InitUserInfo();
+            InitCommands();
+            // Also run again from OnNavigatedTo when the caller passes KEY_SHOULD_UPDATE_SECTIONS
+            // as true.
+            InitSections();
+        }
+
+        #region public properties
+        public AppUser User
+        {
+            get => _user;
+            set => SetProperty(ref _user, value);
+        }
+
+        public bool HideForSubscribers
+        {
+            get => _hideForSubscribers;
+            set => SetProperty(ref _hideForSubscribers, value);
+        }
+
+        private ItemsChangeObservableCollection<NewGrouping<LearningItemGroup, ExpandableProfileItem>> _categories;
+        public ItemsChangeObservableCollection<NewGrouping<LearningItemGroup, ExpandableProfileItem>> Categories
+        {
+            get => _categories;
+            set => SetProperty(ref _categories, value);
+        }
+
+        private ExpandableProfileItem _selectedMenuItem;
+        /// <summary>
+        /// Only one item is marked Selected at a time: the old item is cleared before the swap and
+        /// the new one is set after it.
+        /// </summary>
+        public ExpandableProfileItem SelectedMenuItem
+        {
+            get => _selectedMenuItem;
+            set
+            {
+                // Runs before SetProperty so the old item is still in the field when it is
+                // cleared.
+                if (_selectedMenuItem != null)
+                    _selectedMenuItem.Selected = false;
+                SetProperty(ref _selectedMenuItem, value);
+
+                if (_selectedMenuItem != null)
+                    _selectedMenuItem.Selected = true;
+            }
+        }
+
+        private ProfileSection _sectionPlanned;
+        public ProfileSection SectionPlanned
+        {
+            get => _sectionPlanned;
+            set => SetProperty(ref _sectionPlanned, value);
+        }
+
+        private ProfileSection _sectionUnplanned;
+        public ProfileSection SectionUnplanned
+        {
+            get => _sectionUnplanned;
+            set
+            {
+                SetProperty(ref _sectionUnplanned, value);
+            }
+        }
+
+        private ProfileSection _sectionMcqModules;
+        public ProfileSection SectionMcqModules
+        {
+            get => _sectionMcqModules;
+            set => SetProperty(ref _sectionMcqModules, value);
+        }
+
+        private ProfileSection _sectionPeerDiscussion;
+        public ProfileSection SectionPeerDiscussion
+        {
+            get => _sectionPeerDiscussion;
+            set => SetProperty(ref _sectionPeerDiscussion, value);
+        }
+
+        private ProfileSection _sectionReflectiveAccount;
+        public ProfileSection SectionReflectiveAccount
+        {
+            get => _sectionReflectiveAccount;
+            set => SetProperty(ref _sectionReflectiveAccount, value);
+        }
+
+        private ProfileSection _sectionNotes;
+        public ProfileSection SectionNotes
+        {
+            get => _sectionNotes;
+            set => SetProperty(ref _sectionNotes, value);
+        }
+
+        private ProfileSectionTest _dummyDataTestObj;
+        public ProfileSectionTest DummyDataTestObj
+        {
+            get => _dummyDataTestObj;
+            set => SetProperty(ref _dummyDataTestObj, value);
+        }
+
+        public DelegateCommand EditProfile { get; set;}
+        public DelegateCommand ClosePage { get; set;}
+        public DelegateCommand ExportSummary { get; set; }
+        public DelegateCommand<string> OpenComponentInfo { get; set;}
+        public DelegateCommand SimpleExpandClicked { get; set;}
+        public DelegateCommand AddNewRecord { get; set;}
+
+        #endregion
+
+        /// <summary>
+        /// Each refresh key has to be present and boxed as a bool set to true. A non-bool value
+        /// makes the cast throw.
+        /// </summary>
+        public override void OnNavigatedTo(INavigationParameters parameters)
+        {
+            base.OnNavigatedTo(parameters);
+
+            if (parameters.ContainsKey(KEY_SHOULD_UPDATE_USER) && (bool)parameters[KEY_SHOULD_UPDATE_USER])
+            {
+                InitUserInfo();
+            }
+
+            if (parameters.ContainsKey(KEY_SHOULD_UPDATE_SECTIONS) && (bool)parameters[KEY_SHOULD_UPDATE_SECTIONS])
+            {
+                InitSections();
+            }
+           
+        }
+
+
+
+        #region helpers
+
+        /// <summary>
+        /// HideForSubscribers compares LoginType without regard to case, so "Subscriber" and
+        /// "SUBSCRIBER" both count. A null user or LoginType gives false.
+        /// </summary>
+        private void InitUserInfo()
+        {            
+            User = BRINOFEN.Base.MXRepo.Repository.GetCurrentUser();
+            // Evaluated before the null fallback below, so a missing user counts as a
+            // non-subscriber and not as an empty AppUser.
+            HideForSubscribers = User?.LoginType?.ToLower() == "subscriber" ? true : false;
+            // Swaps a missing user for an empty AppUser so bindings and commands never dereference
+            // null.
+            if (User == null)
+                User = new AppUser();
+         
+        }
+
+        private void InitCommands()
+        {
+            OpenComponentInfo = new DelegateCommand<string>(DoShowComponentInfo);
+            ExportSummary = new DelegateCommand(DoExportSummary);
+            ClosePage = new DelegateCommand(DoClosePageAsync);
+            AddNewRecord = new DelegateCommand(DoOpenRecordOptionsAsync);
+            EditProfile = new DelegateCommand(DoOpenEditProfileAsync);
+            // ExpandClicked and ItemClicked are declared outside this file, in another part of
+            // this partial class.
+            ExpandClicked = new DelegateCommand<NewGrouping<LearningItemGroup, ExpandableProfileItem>>(DoExpandClicked);
+            ItemClicked = new DelegateCommand<ExpandableProfileItem>(DoItemClicked);
+        }
+
+        /// <summary>
+        /// The map is rebuilt on every call. InitSectionOfType looks titles up in it, so it has to
+        /// be filled before the sections are built.
+        /// </summary>
+        private void InitSections()
+        {
+            TypeToNamesMap = new Dictionary<FormType, string> {
+                { FormType.PlannedLearning, "Planned Learning"},
+                { FormType.UnplannedLearning,"Unplanned Learning"},
+                { FormType.MCQ,"MCQ Modules"},
+                { FormType.PeerDiscussion, "Peer Discussion"},
+                { FormType.ReflectiveAccount, "Reflective Account"},
+                { FormType.NotesBookmarks, "My saved bookmarks and notes"}
+            };
+
+            // Each call below replaces Categories, so once this method finishes Categories holds
+            // only the NotesBookmarks group.
+            SectionPlanned = InitSectionOfType(FormType.PlannedLearning);
+            SectionUnplanned = InitSectionOfType(FormType.UnplannedLearning);
+            SectionMcqModules = InitSectionOfType(FormType.MCQ);
+            SectionPeerDiscussion = InitSectionOfType(FormType.PeerDiscussion);
+            SectionReflectiveAccount = InitSectionOfType(FormType.ReflectiveAccount);
+            SectionNotes = InitSectionOfType(FormType.NotesBookmarks);
+        }
+
+        /// <summary>
+        /// Builds a section holding one empty group for formType. The group Id is the enum name,
+        /// for example "PlannedLearning", which is the string that PopulateCategoryItems and
+        /// GetChildItems switch on.
+        /// </summary>
+        private ProfileSection InitSectionOfType(FormType formType)
+        {
+
+            ProfileSection section = new ProfileSection();
+            // Assigns the shared Categories property as a side effect, so the most recent call
+            // decides what Categories shows.
+            Categories = new ItemsChangeObservableCollection<NewGrouping<LearningItemGroup, ExpandableProfileItem>>
+            {
+                new NewGrouping<LearningItemGroup, ExpandableProfileItem>(
+                    new LearningItemGroup {
+                        Category = new LearningItem{
+                            Id = formType.ToString(),
+                            Title = TypeToNamesMap[formType]},
+                        Selected = false
+                    },
+                    new List<ExpandableProfileItem>()) };
+
+            // Copies the groups into the section so the section keeps a reference to the same
+            // group object as Categories.
+            section.Categories.Clear();
+            foreach (var category in Categories)
+            {
+                section.Categories.Add(category);
+            }
+
+            return section;
+        }
+
+        #endregion
+
+        #region commands
+
+        /// <summary>
+        /// The group is marked Selected before loading and again after it. The await can run into
+        /// another handler in between, so the flag is set a second time once the items are in.
+        /// </summary>
+        private async void DoExpandClicked(NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
+        {
+            category.Key.Selected = true;
+            await PopulateCategoryItems(category);
+            category.Key.Selected = true;
+        }
+
+        private async void DoItemClicked(ExpandableProfileItem title)
+        {
+            await _navigationService.NavigateAsync(BRINOFEN.Base.ViewModels.HouseAssistance.SearchResultPageViewModel.PAGE_NAME, new NavigationParameters
+            {
+                { BRINOFEN.Base.Constants.AppConstant.KEY_SEARCH_RESULT, title.Id}
+            });
+        }
+
+        /// <summary>
+        /// Looks the group up by Id in Categories, not by reference. Because Categories ends up
+        /// holding only the last section built, any other Id gives null and Clear throws.
+        /// </summary>
+        private async Task PopulateCategoryItems(NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
+        {            
+            var profileCategory = Categories
+                .FirstOrDefault(c => c.Key.Category.Id == category.Key.Category.Id);            
+            // Clears before loading so a repeated expand replaces the children instead of adding
+            // duplicates.
+            profileCategory.Clear();
+            // The case labels have to match FormType names exactly. An Id with no case leaves the
+            // group empty.
+            switch(category.Key.Category.Id)
+            {
+                case "PlannedLearning":
+                    var pl= await GetChildItems(category.Key.Category.Id);
+                    foreach (var item in pl)
+                    {
+                        profileCategory.Add(item);
+                    }
+                    break;
+
+                case "UnplannedLearning":
+                    var ul = await GetChildItems(category.Key.Category.Id);
+                    foreach (var item in ul)
+                    {
+                        profileCategory.Add(item);
+                    }
+                    break;                
+
+                case "MCQ":
+                    var mcq = await GetChildItems(category.Key.Category.Id);
+                    foreach (var link in mcq)
+                    {
+                        profileCategory.Add(link);
+                    }
+                    break;
+
+                case "PeerDiscussion":
+                    var pd = await GetChildItems(category.Key.Category.Id);
+                    foreach (var link in pd)
+                    {
+                        profileCategory.Add(link);
+                    }
+                    break;
+
+                case "ReflectiveAccount":
+                    var ra = await GetChildItems(category.Key.Category.Id);
+                    foreach (var link in ra)
+                    {
+                        profileCategory.Add(link);
+                    }
+                    break;
+
+                case "NotesBookmarks":
+                    var nb = await GetChildItems(category.Key.Category.Id);
+                    // This second Clear has no effect, because the group was already cleared
+                    // above. GetChildItems has no NotesBookmarks case, so this group always stays
+                    // empty.
+                    profileCategory.Clear();
+                    foreach (var link in nb)
+                    {
+                        profileCategory.Add(link);
+                    }
+                    break;
+            }  
+        }
+
+        /// <summary>
+        /// Returns an empty list for any id without a case. Every user-content entry is
+        /// deserialized from its JSON and tagged with its GroupFormId before being turned into a
+        /// list item.
+        /// </summary>
+        private async Task<List<ExpandableProfileItem>> GetChildItems(string id)
+        {
+            List<ExpandableProfileItem> childs = new List<ExpandableProfileItem>();
+            switch(id)
+           {
+               case "PlannedLearning":
+                   List<UserContent> plannedLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.PlannedLearning);
+                   for (int i = 0; i < plannedLearning.Count; i++)
+                   {
+                       PlannedLearningContentItem t = JsonTransformer.Deserialize<PlannedLearningContentItem>(plannedLearning[i].Content);
+                       t.GroupFormId = plannedLearning[i].GroupFormId;
+                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromPlannedLearning(t);
+                       childs.Add(expandable);
+                   }
+                   return childs;
+
+                case "UnplannedLearning":
+                   List<UserContent> unplannedLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.UnplannedLearning);
+                   foreach (var item in unplannedLearning)
+                   {
+                       UnplannedLearningContentItem t = JsonTransformer.Deserialize<UnplannedLearningContentItem>(item.Content);
+                       t.GroupFormId = item.GroupFormId;
+                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromUnplannedLearning(t);
+                       childs.Add(expandable);
+                   }
+                   return childs;
+
+               case "MCQ":
+                   List<MCQLearningItem> mcq = await _contentRepository.GetMCQLearningItemsAsync();
+                   // Declared outside the loop, so an item whose lookup finds nothing keeps the
+                   // previous item's articleId, or 0 if no earlier item set one.
+                   int articleId = 0;
+                   foreach (var item in mcq)
+                   {
+                        // Only completed modules are listed. Extra modules are looked up through a
+                        // different query and content subtype.
+                        if (item.IsCommpleted)
+                        {
+                           if (!item.IsExtraModule)
+                           {
+                               // Wraps the id in quotes so the filter compares it as a JSON string
+                               // value, for example 42 becomes "42".
+                               string jsonString = string.Format("\"{0}\"", item.Id);
+                               var query = await _contentRepository.GetArticleByJsonKeyValueAndContentTypeIdAsync("{ \"id\":" + jsonString + " } }", (int)Enums.ContentSubtype.MCQLearningItem).ConfigureAwait(true);
+                               if (query != null && query.Count > 0)
+                               {
+                                   ArticleEx articleJsonModel = query[0];
+                                   var mCQLearningData = JsonTransformer.Deserialize<MCQLearningData>(articleJsonModel.Json);
+                                   // If Data.Id does not parse, TryParse writes 0 into articleId.
+                                   int.TryParse(mCQLearningData.Data.Id, out articleId);
+                               }
+                           }
+                           else
+                           {
+                                string jsonString = string.Format("\"{0}\"", item.Id);
+                                var query = await _contentRepository.GetExtraModuleByJsonKeyValueAndContentTypeIdAsync("{ \"id\":" + jsonString + " } }", (int)Enums.ContentSubtype.MCQLearningItemExtraModule).ConfigureAwait(true);
+                               if (query != null && query.Count > 0)
+                               {
+                                   ArticleEx articleJsonModel = query[0];
+                                   var mCQLearningData = JsonTransformer.Deserialize<MCQLearningData>(articleJsonModel.Json);
+                                   int.TryParse(mCQLearningData.Data.Id, out articleId);
+                               }
+                           }
+                           ExpandableProfileItem expandable = new ExpandableProfileItem
+                           {
+                               Id = articleId.ToString(),
+                               Title = item.LearningTitle,
+                               Order = (int)item.Id
+                           };
+                           childs.Add(expandable);
+                        }
+                   }
+                   return childs;
+
+               case "PeerDiscussion":
+                   List<UserContent> peerLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.PeerDiscussion);
+                   foreach (var item in peerLearning)
+                   {
+                       PeerDiscussionContentItem t = JsonTransformer.Deserialize<PeerDiscussionContentItem>(item.Content);
+                       t.GroupFormId = item.GroupFormId;
+                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromPeerDiscussion(t);
+                       childs.Add(expandable);
+
+                   }
+                   return childs;
+
+               case "ReflectiveAccount":
+                   List<UserContent> refLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.ReflectiveAccount);
+                   foreach (var item in refLearning)
+                   {
+                       ReflectiveAccountContentItem t = JsonTransformer.Deserialize<ReflectiveAccountContentItem>(item.Content);
+                       t.GroupFormId = item.GroupFormId;
+                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromReflectiveAccount(t);
+                       childs.Add(expandable);
+
+                   }
+                   return childs;
+           }          
+                return childs;
+
+        }
+        /// <summary>
+        /// Any key other than the two known ones opens the info popup with an empty title and
+        /// message. A null obj throws.
+        /// </summary>
+        private void DoShowComponentInfo(string obj)
+        {
+            string message = string.Empty;
+            string title = string.Empty;
+
+            if (obj.Equals(COMPONENT_EXPORT))
+            {
+                title = "Export Summary";
+                message = "Send your CPD records by email. We recommend you send your records to your email account on a regular basis.";
+            }
+            else if (obj.Equals(COMPONENT_NEW_RECORD))
+            {
+                title = "Add new record";
+                message = "Add a new record which is not linked to an article.";
+            }
+
+            //open popup
+            var navigationParams = new NavigationParameters();
+            navigationParams.Add("key_message", message);
+            navigationParams.Add("key_title", title);
+            // Not awaited, so a failed navigation is not seen here.
+            _navigationService.NavigateAsync("GenericInfoPage", navigationParams);
+        }
+
+        /// <summary>
+        /// Only members for whom IsValmemex() holds reach the export page. Other users get no
+        /// response. NumAccruedPoints.Value throws if it holds no value.
+        /// </summary>
+        private async void DoExportSummary()
+        {
+            if (_dialogService == null)
+                return;
+
+            if (User.IsValmemex())
+            {
+                await _navigationService.NavigateAsync(ExportSummaryPageViewModel.PAGE_NAME, new NavigationParameters
+                {
+                    { "UserOvelallPoints", User.NumAccruedPoints.Value}
+                });
+            }
+           
+        }
+
+        private async void DoClosePageAsync()
+        {
+            await _navigationService.GoBackAsync();
+        }
+
+        private async void DoOpenRecordOptionsAsync()
+        {
+            await _navigationService.NavigateAsync(BRINOFEN.Base.ViewModels.Auxiliary.User.MyRecordSelectionPageViewModel.PAGE_NAME);
+        }
+
+        private async void DoOpenEditProfileAsync()
+        {
+            await _navigationService.NavigateAsync(ViewModels.Auxiliary.User.EditUserDetailsPageViewModel.PAGE_NAME);
+        }
+
+        /// <summary>
+        /// Does the same navigation as DoItemClicked.
+        /// </summary>
+        private async void OpenRespectiveForm(ExpandableProfileItem title)
+        {
+            await _navigationService.NavigateAsync(ViewModels.HouseAssistance.SearchResultPageViewModel.PAGE_NAME, new NavigationParameters
+            {
+                { BRINOFEN.Base.Constants.AppConstant.KEY_SEARCH_RESULT, title.Id}
+            });
+        }
+        #endregion
+
+
+    }
+}

@@ -1,0 +1,252 @@
+using System;
+using BRINOFEN.Base.Common;
+using BRINOFEN.Base.Events;
+using BRINOFEN.Base.Messages;
+using BRINOFEN.Base.Models.Analytic;
+using BRINOFEN.Base.Models.Auth;
+using BRINOFEN.Base.Models.MasterDetailRoot;
+using BRINOFEN.Base.Services.Interfaces;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Navigation;
+using Prism.Services;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using System.Threading.Tasks;
+
+namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
+{
+    public abstract partial class BaseLoginPageViewModel : BaseViewModel
+    {
+        internal readonly Repository _contentRepository;
+        internal readonly IEventAggregator _eventAggregator;
+        private readonly IAnalytics _analytics;
+        private readonly INetworkService _networkService;
+        private readonly IPageDialogService _dialogService;
+        internal readonly IErrorLog _errorLog;
+        private bool _canLogin;
+
+        /// <summary>
+        /// Called only on the paths that continue to content: ignored IPRs, or status 200.
+        /// </summary>
+        public abstract void SaveNewUserData(AuthResponse authResponse, UserStatusResponse userStatus);
+
+        public DelegateCommand<string> SelectLoginType { get; set; }
+
+        public DelegateCommand Login { get; set; }
+
+        public DelegateCommand ClosePage { get; set; }
+
+        public bool CanLogin
+        {
+            get => _canLogin;
+            set => SetProperty(ref _canLogin, value);
+        }
+
+        string _credentialOne;
+        public string CredentialOne
+        {
+            get => _credentialOne;
+            set => SetProperty(ref _credentialOne, value);
+        }
+
+        string _credentialTwo;
+        public string CredentialTwo
+        {
+            get => _credentialTwo;
+            set => SetProperty(ref _credentialTwo, value);
+        }
+
+        string _firstLoginFieldName;
+        public string FirstLoginFieldName
+        {
+            get => _firstLoginFieldName;
+            set => SetProperty(ref _firstLoginFieldName, value);
+        }
+
+        string _secondLoginFieldName;
+        public string SecondLoginFieldName
+        {
+            get => _secondLoginFieldName;
+            set => SetProperty(ref _secondLoginFieldName, value);
+        }
+
+        public BaseLoginPageViewModel(INavigationService navigationService, Repository contentRepository, IEventAggregator eventAggregator, IAnalytics analytics, INetworkService networkService, IPageDialogService dialogService, IErrorLog errorLog) : base(navigationService)
+        {
+            _contentRepository = contentRepository;
+            _eventAggregator = eventAggregator;
+            _analytics = analytics;
+            _networkService = networkService;
+            _errorLog = errorLog;
+            _dialogService = dialogService;
+
+            Login = new DelegateCommand(DoLogin);
+            ClosePage = new DelegateCommand(DoClosePage);
+
+            CanLogin = true;
+        }
+
+        /// <summary>
+        /// A "contactSupport" parameter opens an email as soon as the page appears.
+        /// </summary>
+        public override void OnNavigatedTo(INavigationParameters parameters)
+        {
+            if (parameters != null)
+            {
+                if (parameters.ContainsKey("contactSupport"))
+                {
+                    DoSendEmail((string)parameters["contactSupport"]);
+                }
+            }
+        }
+
+        /// <summary>
+        /// On iOS the "mailto:" prefix is stripped and the address goes to IEmailService. On other
+        /// platforms the whole value is opened as a URI, so it must be a complete mailto: URI
+        /// there.
+        /// </summary>
+        void DoSendEmail(string email)
+        {
+            if (Xamarin.Forms.Device.RuntimePlatform == "iOS")
+            {
+                Xamarin.Forms.DependencyService.Get<IEmailService>().SendEmail(string.Empty, string.Empty, new[] { email.Replace("mailto:", "") });
+
+            }
+            else
+            {
+                Device.OpenUri(new Uri(email));
+            }
+        }
+
+        /// <summary>
+        /// Going back also resets the carousel to position 0.
+        /// </summary>
+        internal virtual void DoClosePage()
+        {
+            _navigationService.GoBackAsync();
+            _eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(0);
+        }
+
+        async void ShowNetworkError(string title, string message)
+        {
+            await _dialogService.DisplayAlertAsync(
+                        title,
+                        message,
+                        LocalizedTextHelper.GetLocalizedValueFromResourceText(LocalizedTextKeys.OkBtn));
+        }
+
+        /// <summary>
+        /// Any response without a non-empty Access token counts as a failure and shows the generic
+        /// alert.
+        /// </summary>
+        internal async void DoLogin()
+        {
+            // The spinner closes when this using block ends. OnSuccess is not awaited, so its
+            // status call and navigation continue after the spinner is gone.
+            using (UserDialogHelper.Instance.Loading(LocalizedTextHelper.GetLocalizedValueFromResourceText(LocalizedTextKeys.LoginPageSpinnerText)))
+            {
+                AuthResponse authResponse = await DoLoginAsync().ConfigureAwait(true);
+
+                if (authResponse != null && !string.IsNullOrEmpty(authResponse.Access))
+                {
+                    OnSuccess(authResponse);
+                }
+                else
+                {
+                    OnError(string.Empty);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The branch order matters. IgnordIprs true wins over any status code, then 200, 403, 402
+        /// and 401 are checked. Anything else, including a null status, deletes the local encrypted
+        /// subscription data.
+        /// </summary>
+        async void OnSuccess(AuthResponse authResponse)
+        {
+            UserStatusResponse userStatus = await _contentRepository.GetUserStatus(authResponse?.Access).ConfigureAwait(true);
+            
+            if (userStatus is { IgnordIprs: true })
+            {
+                await _contentRepository.UpdateSubscriptionStatusIgnoreIprs().ConfigureAwait(true);
+
+                SaveNewUserData(authResponse, userStatus);
+
+                PushEvent(true);
+                await UserNavigationService.GoToContentAsync().ConfigureAwait(true);
+            }
+            else if (userStatus is { StatusCode: 200 })
+            {
+                SaveNewUserData(authResponse, userStatus);
+
+                PushEvent(true);
+                await UserNavigationService.GoToContentAsync().ConfigureAwait(true);
+            }
+            else if (userStatus is { StatusCode: 403 })
+            {
+                // On 403 the user is not saved. Subscription status is updated and the
+                // institutional prompt is shown.
+                await _contentRepository.UpdateSubscriptionStatusIgnoreIprs().ConfigureAwait(true);
+                PushEvent(false);
+                await UserNavigationService.GoToSubscriptionPromptAsync("Sorry, this feature is available to institution subscribers only.  Please provide login credentials for an institutional profile.").ConfigureAwait(true);
+            }
+            else if (userStatus is { StatusCode: 402 })
+            {
+                // On 402, users whose metadata has IsAo get the contact-support prompt and no
+                // status update. All others get the update and the subscription prompt.
+                PushEvent(false);
+                AuthResponse user = await _contentRepository.GetCurrentUser();
+
+                if (user.Metadata != null && user.Metadata.IsAo)
+                {
+                    await UserNavigationService.GoToContactSupportPromptAsync(
+                        "Indivdual subscription",
+                        string.Empty,
+                        new InitialFreeContentLoadMessage() { HasLogin = false }).ConfigureAwait(true);
+                }
+                else
+                {
+                    await _contentRepository.UpdateSubscriptionStatusIgnoreIprs().ConfigureAwait(true);
+                    await UserNavigationService.GoToSubscriptionPromptAsync(
+                        string.Empty,
+                        new InitialFreeContentLoadMessage() { HasLogin = false }).ConfigureAwait(true);
+                }
+            }
+            else if (userStatus is { StatusCode: 401 })
+            {
+                // On 401 the alert is shown but the local subscription data is kept, unlike the
+                // final branch.
+                OnError(userStatus.Error);
+                PushEvent(false);
+            }
+            else
+            {
+                await _contentRepository.DeleteLocalEncryptedUserSubscriptionData().ConfigureAwait(true);
+                OnError(userStatus?.Error);
+                PushEvent(false); //need to push user status failure event to analytics
+            }
+
+        }
+
+        async void OnError(string error)
+        {
+            await _dialogService.DisplayAlertAsync(LocalizedTextHelper.GetLocalizedValueFromResourceText(LocalizedTextKeys.LoginPageAlert), LocalizedTextHelper.GetLocalizedValueFromResourceText(LocalizedTextKeys.DecryptionAlertText), LocalizedTextHelper.GetLocalizedValueFromResourceText(LocalizedTextKeys.OkBtn));
+        }
+
+        /// <summary>
+        /// Every outcome uses the key "login"; only Value tells success from failure.
+        /// </summary>
+        public void PushEvent(bool isSuccessful)
+        {
+            var myEvent = new AnalyticsEvent()
+            {
+                Key = "login",
+                Value = isSuccessful ? "successful_login" : "unsuccessful_login",
+                UserInfoKey = "user_authentication_id",
+                UserInfoValue = _contentRepository.GetCurrentUserId(),
+            };
+            _analytics.PushLoginEvent(myEvent);
+        }
+    }
+}

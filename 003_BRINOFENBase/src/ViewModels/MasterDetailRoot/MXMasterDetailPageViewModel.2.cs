@@ -1,0 +1,59 @@
+using System;
+using BRINOFEN.Base.Models.Bundles;
+using BRINOFEN.Base.Repository;
+using BRINOFEN.Base.Services;
+using BRINOFEN.Base.ViewModels.Bundles;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Mvvm;
+using Prism.Navigation;
+using Xamarin.Forms;
+
+using BRINOFEN.Base.Models.Media;
+using BRINOFEN.Base.Models.Profile;
+using System.Threading.Tasks;
+
+namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
+{
+    public class MXMasterDetailPageViewModel : BaseViewModel
+	{
+        async Task ContentNodeNavigation(MenuItemTappedMessage message)
+        {
+            // Values are joined into a query string without escaping, so an '&' or '=' in a title
+            // would split the parameters.
+            NavigationParameters navigateHeadless =
+                new NavigationParameters("nodeId=" + message.NodeId +
+                                         "&nodeTitle=" + message.NodeTitle +
+                                         "&nodeGroupName=" + message.NodeGroupName);
+
+            await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", navigateHeadless);
+        }
+
+        async Task ContentNodeNavigationWithPosition(MenuItemTappedMessage message)
+        {
+            // Sends positionNodeId in place of nodeGroupName.
+            NavigationParameters navigateHeadless =
+                new NavigationParameters("nodeId=" + message.NodeId +
+                                         "&nodeTitle=" + message.NodeTitle +
+                                         "&positionNodeId=" + message.NodeIdForPosition);
+
+            await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", navigateHeadless);
+        }
+
+        async Task Logout(bool isFreeContent)
+        {
+            var user = MXRepo.Repository.GetCurrentUser();
+
+            // Redirects only when there is no user or the user is not authorized, and never for
+            // free content.
+            if ((user is null || !user.IsAuthorized) && !isFreeContent)
+            {
+                // The resource flag picks the login page that also offers in-app purchase.
+                if ((bool) Application.Current.Resources["SupportInAppPurchases"])
+                    await _navigationService.NavigateAsync("LoginWithInAppPurchasePage");
+                else
+                    await _navigationService.NavigateAsync("LoginPage");
+            }
+        }
+    }
+}
