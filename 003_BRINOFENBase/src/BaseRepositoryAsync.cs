@@ -2,11 +2,36 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using SQLite;
+using Xamarin.Forms;
 
 namespace BRINOFEN.Base
 {
     public partial class BaseRepositoryAsync
     {
+        readonly SQLiteAsyncConnection conn = DependencyService.Get<ISQLiteAsyncService>().GetConnectionAsync();
+
+        public Task<List<T>> GetQueryAsync<T>(string query)
+            where T : BRINOFEN.Base.Models.IContentNode, new()
+        {
+            return GetFromQueryAsync<T>(query);
+        }
+
+        public Task<bool> ExecuteScalarCommand(string command)
+        {
+            return ExecuteQueryAsync(command);
+        }
+
+        public Task<int> DeleteValueAsync<T>(T item)
+        {
+            return DeleteItemAsync(item);
+        }
+
+        public Task<int> GenericDeleteAsync<T>(string id) where T : new()
+        {
+            var table = conn.GetConnection().GetMapping<T>().TableName;
+            return conn.ExecuteAsync("DELETE FROM [" + table + "] WHERE Id = ?", id);
+        }
+
         /// <summary>
         /// Any query failure is swallowed and yields null rather than an empty list, so callers
         /// must check for null.

@@ -8,7 +8,6 @@ using BRINOFEN.Base.Models.Logging;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
 using BRINOFEN.Base.Services;
-using BRINOFEN.Base.Services.Cache;
 using PCLStorage;
 using Prism.Navigation;
 using Rebex;
@@ -17,12 +16,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PR = BRINOFEN.Properties.Resources;
 using System.Text.RegularExpressions;
-using BRINOFEN.Base.Services.Network;
 using Newtonsoft.Json;
 using Xamarin.Forms;
-using BRINOFEN.Base.Services.Security;
 using Image = BRINOFEN.Base.Models.Structure.Image;
 
 namespace BRINOFEN.Base
@@ -34,11 +30,6 @@ namespace BRINOFEN.Base
         #endregion
 
         #region Command
-
-        public async Task<bool> ExecuteSQLCommandAsync(string command)
-        {
-            return await baseRepoAsync.ExecuteScalarCommand(command);
-        }
 
         /// <summary>
         /// Doubles every single quote so the value stays inside the quoted SQL literal it is placed
@@ -194,14 +185,6 @@ namespace BRINOFEN.Base
             return structures;
         }
 
-        public async Task<List<Folder>> GetFoldersAsync(List<string> nodeIds)
-        {
-            // Ids are lowercased before matching, so this finds only folders whose stored Id is
-            // lowercase.
-            var query = "SELECT * FROM Folder WHERE Id IN ( " + string.Join(",", nodeIds.Select(n => ("'" + SqlEscape(n.ToLower()) + "'"))) + " )";
-            return await baseRepoAsync.GetQueryAsync<Folder>(query);
-        }
-
         public async Task<string> GetHomeNodeForNodeIdAsync(string id)
         {
             const string query = @"SELECT f.Id FROM Folder f
@@ -214,23 +197,6 @@ namespace BRINOFEN.Base
                 return structureItem.FirstOrDefault().Id;
             }
             return string.Empty;
-        }
-
-        public async Task<Folder> GetParentMasterFolderForNodeIdAsync(string carouselNodeId)
-        {
-            var query = $@"SELECT * FROM Folder f
-                        WHERE Id = (SELECT s.ParentId FROM Structure s
-                        WHERE s.NodeId = '{SqlEscape(carouselNodeId)}')";
-
-            var structureItem = await baseRepoAsync.GetQueryAsync<Folder>(query);
-            if (structureItem.FirstOrDefault() == null)
-                return null;
-
-            // Walks up the Structure tree one parent at a time until it reaches a folder flagged
-            // IsMasterFolder. It returns null as soon as a node has no parent folder row, so the
-            // walk ends at the top of the tree.
-            return structureItem.FirstOrDefault().IsMasterFolder ? structureItem.FirstOrDefault() : await GetParentMasterFolderForNodeIdAsync(structureItem.FirstOrDefault().Id);
-
         }
 
         public async Task<ContentPublishingType> GetIssueContentPublishingTypeAsync(string issueId)
@@ -332,11 +298,6 @@ namespace BRINOFEN.Base
 
         #region Write
 
-        public async Task<int> DeleteImageAsync(Image image)
-        {
-            return await baseRepoAsync.DeleteValueAsync(image);
-        }
-
         #endregion
 
         #region Read
@@ -366,20 +327,6 @@ namespace BRINOFEN.Base
         #endregion
 
         #region Read
-
-        public async Task<string> GetRootNodeIdAsync()
-        {
-            var query =
-                string.Format("SELECT Value FROM Settings WHERE Key = 'RootNodeId'");
-
-            var settings = await baseRepoAsync.GetQueryAsync<Settings>(query);
-
-            // Returns an empty string when the setting is absent.
-            if (settings == null || settings.Count == 0)
-                return string.Empty;
-
-            return settings.FirstOrDefault().Value;
-        }
 
         public async Task<List<string>> GetUserCategoryIdsAvailableAsync()
         {

@@ -15,12 +15,12 @@ using BRINOFEN.Base.ViewModels;
 using Prism.Plugin.Popups;
 using SQLite;
 using Prism.Navigation;
-using static BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Models.Enums;
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Models.Profile;
 namespace BRINOFEN.Base
 {
-    public class Repository
+    public partial class Repository
     {
         private BaseRepositoryAsync baseRepoAsync;
         private BaseRepository baseRepo;
@@ -1812,12 +1812,6 @@ namespace BRINOFEN.Base
             }
 
             return result.FirstOrDefault();
-        }
-
-        public async Task<Models.Profile.AppUser> GetCurrentUserAsync()
-        {
-            // Runs synchronously; the Task is already complete on return.
-            return GetCurrentUser();
         }
 
         public async Task<Models.Profile.AppUser> GetIsAuthorizedCurrentUserAsync()

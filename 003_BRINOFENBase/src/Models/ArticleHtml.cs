@@ -18,7 +18,6 @@ using BRINOFEN.Base.Models.Content;
 using BRINOFEN.Base.Services.Interfaces;
 
 using Rg.Plugins.Popup.Popups;
-using MXRepo;
 
 namespace BRINOFEN.Base.Models
 {
@@ -270,7 +269,7 @@ namespace BRINOFEN.Base.Models
             Repository contentRepo = new Repository();
             try
             {
-                Account acc = contentRepo.GetCurrentUser();
+                Profile.AppUser acc = contentRepo.GetCurrentUser();
                 return acc.UserToken;
             }
             catch (Exception)

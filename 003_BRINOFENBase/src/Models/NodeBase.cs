@@ -3,7 +3,6 @@ using System.Globalization;
 
 using Xamarin.Forms;
 
-using BRINOFEN.Base.Catalogs;
 using BRINOFEN.Base.Models.Content;
 
 namespace BRINOFEN.Base.Models

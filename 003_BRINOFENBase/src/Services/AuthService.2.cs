@@ -1,14 +1,9 @@
 using System;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Extensions;
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Services.Logging;
-using BRINOFEN.Base.Utilities.ConstantsAndStatics;
 using Newtonsoft.Json;
-using OMega.Utilities.Base.ServiceInterfaces;
-using OMega.Utilities.Base.Services;
 using Prism.Services;
 using Xamarin.Forms;
 

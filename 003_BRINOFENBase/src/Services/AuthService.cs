@@ -14,7 +14,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.Services
 {
-    public class AuthService : IAuthService
+    public partial class AuthService : IAuthService
     {
         private readonly Repository _contentRepository;
         private readonly IEventAggregator _eventAggregator;
@@ -86,46 +86,7 @@ namespace BRINOFEN.Base.Services
 
         public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
         {
-            return true;
-        }
-
-        public async Task<bool> IsUserAuthenticatedToViewContent(string nodeId)
-        {
-            try
-            {
-                // Pull the permission list
-                var storedPermissions = await _contentRepository.GetUserPermissionsFromDb();
-                if (storedPermissions != null && storedPermissions.Count > 0)
-                {
-                    var permissionName = GetPermissionListPublicationNameForId(nodeId);
-                    if (!string.IsNullOrWhiteSpace(permissionName))
-                    {
-                        // Find any entries in the permissions list for the passed id
-                        var permissionList = from l in storedPermissions where l.Contains($"{permissionName}") select l;
-                        if (permissionList.Any())
-                            return true;
-
-                        // There are no matching permissions, so this user has not finished all the requirements for this publication yet
-                        return false;
-                    }
-                }
-
-                return false;
-            }
-            catch (Exception e)
-            {
-                await _errorLog.LogError(e);
-                return false;
-            }
-        }
-
-        public Task<bool> IsUserAuthorizedToViewContent(string nodeId)
-        {
-                return Task.Factory.StartNew(() =>
-                {
-                    return true;
-                });
-
+            return await CheckAuthenticationBeforeNavigation(nodeId);
         }
 
         private string GetPermissionListPublicationNameForId(string publicationId)

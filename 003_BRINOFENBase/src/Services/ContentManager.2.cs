@@ -15,7 +15,7 @@ namespace BRINOFEN.Base.Services
 {
     public partial class ContentManager : IContentManager
     {
-        public async Task DownloadAndHandleInitialContentAsync(string contentType)
+        public async Task DownloadInitialDataPack(ContentPublishingType contentType)
         {
             try
             {
@@ -24,7 +24,7 @@ namespace BRINOFEN.Base.Services
                 var initialContentUrl = getInitialContentUrl + (string)Application.Current.Resources["RootParentId"];
 
                 var downloadResult =
-                    await httpService.ManagedDownloadFilePost(initialContentUrl, contentType, _dbVersion);
+                    await httpService.DownloadFilePost(initialContentUrl, (int)contentType, _dbVersion, null, downloadsFolder, dataPackZipName);
 
                 if (!downloadResult.Contains("Error:"))
                 {
@@ -34,7 +34,7 @@ namespace BRINOFEN.Base.Services
             catch { }
         }
         
-        public async Task<bool> DownloadIssueContent(string folderId)
+        public async Task<bool> GetContent(string folderId)
         {
             if (_contentRepository.GetFolderIsDownloaded(folderId))
                 return false;
@@ -55,7 +55,7 @@ namespace BRINOFEN.Base.Services
 
             var url = getIssueContentUrl + folderId;
             
-            var response = await httpService.DownloadFilePost(url, ContentPublishingType.IssueBased, _dbVersion);
+            var response = await httpService.DownloadFilePost(url, (int)ContentPublishingType.IssueBased, _dbVersion, null, downloadsFolder, dataPackZipName);
 
             _eventAggregator.GetEvent<CurrentDownloadProgressEvent>().Publish(0.7);
             
@@ -76,7 +76,7 @@ namespace BRINOFEN.Base.Services
             return result;
         }
 
-        public async Task<bool> CheckForUpdatesAsync(bool checkForNewContetWhenDone)
+        public async Task<bool> UpdateContent(bool checkForNewContetWhenDone = false)
         {
             if (!NetworkService.CheckNetworkStatus())
             {
@@ -92,7 +92,7 @@ namespace BRINOFEN.Base.Services
                 if (timeStampDictionary != null)
                 {
                     var httpService = new HttpService(_errorLog, _contentRepository);
-                    var dataPackResult = await httpService.DownloadFilePost(updateContentUrl, ContentPublishingType.None, _dbVersion, timeStampDictionary);
+                    var dataPackResult = await httpService.DownloadFilePost(updateContentUrl, (int)ContentPublishingType.None, _dbVersion, timeStampDictionary, downloadsFolder, dataPackZipName);
 
                     if (!dataPackResult.Contains("Error:"))
                     {
@@ -133,7 +133,7 @@ namespace BRINOFEN.Base.Services
 
                 var httpService = new HttpService(_errorLog, _contentRepository);
 
-                var dataPackResult = await httpService.DownloadFilePost(url, contentPublishingType, _dbVersion, currentDateTimeStamp);
+                var dataPackResult = await httpService.DownloadFilePost(url, (int)contentPublishingType, _dbVersion, currentDateTimeStamp, downloadsFolder, dataPackZipName);
 
                 if (!dataPackResult.Contains("Error:"))
                 {
@@ -252,7 +252,7 @@ namespace BRINOFEN.Base.Services
 
             try
             {
-                await Task.Run(async () => { await imageHandler.ExtractUpdateImagesInLocalFolder(updateSandboxPath); });
+                await Task.Run(async () => { await imageHandler.AutoUpdateImages(updateSandboxPath); });
 
                 return true;
             }
@@ -368,7 +368,7 @@ namespace BRINOFEN.Base.Services
         }
 
 
-        public async Task<bool> DeleteIssueContent(string folderId)
+        public async Task<bool> DeleteMasterFolder(string folderId)
         {
             try
             {

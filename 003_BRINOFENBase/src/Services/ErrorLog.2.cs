@@ -40,7 +40,7 @@ namespace BRINOFEN.Base.Services
                         }
                         else
                         {
-                            contentRepository.LogLocalError(exceptionMessage, stackTrace, appId);
+                            _contentRepository.LogLocalError(exceptionMessage, stackTrace, appId);
                             return "Not OK";
                         }
                     }
@@ -48,7 +48,7 @@ namespace BRINOFEN.Base.Services
             }
             catch (Exception)
             {
-                contentRepository.LogLocalError(exceptionMessage, stackTrace, appId);
+                _contentRepository.LogLocalError(exceptionMessage, stackTrace, appId);
                 return "Not OK";
             }
         }

@@ -18,8 +18,25 @@ namespace BRINOFEN.Base.Services
     /// Keeps errors in the ErrorLog table, which the version 9 migration creates, and packages them
     /// into a zip on request.
     /// </summary>
-    public class ErrorLog : IErrorLog
+    public partial class ErrorLog : IErrorLog
     {
+        private readonly Repository _contentRepository;
+
+        public ErrorLog(Repository contentRepository)
+        {
+            _contentRepository = contentRepository;
+        }
+
+        public Task LogError(Exception exception)
+        {
+            return PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
+        }
+
+        public Task LogMessage(string message)
+        {
+            return PostErrorMessage(_contentRepository, message, string.Empty);
+        }
+
         private readonly string logsFolder = "LogStore";
         private readonly string logTextFile = "LogFile.txt";
         private readonly string zipFile = "LogFile.zip";

@@ -6,6 +6,41 @@ namespace BRINOFEN.Base.Services
 {
     public partial class ImageHandler
     {
+        public const string IMAGES_DIRECTORY = "Images";
+
+        readonly string _folder;
+
+        public ImageHandler() : this(IMAGES_DIRECTORY) { }
+
+        public ImageHandler(string folder)
+        {
+            _folder = folder;
+        }
+
+        string ImagesLocalPath => DependencyService.Get<IFileAccessService>().GetLocalFilePath(IMAGES_DIRECTORY);
+
+        public static Task<bool> DeleteImage(string fileName)
+        {
+            return FileManager.DeleteFile(IMAGES_DIRECTORY, fileName);
+        }
+
+        public async Task<bool> FolderIsEmptyOrDoesntExist()
+        {
+            var path = await FileManager.GetLocalFilePath(_folder, string.Empty);
+            return !System.IO.Directory.Exists(path) || System.IO.Directory.GetFileSystemEntries(path).Length == 0;
+        }
+
+        public async Task<string> CreateFolderIfItDoesNotExist()
+        {
+            return await FileManager.CreateDirectory(_folder);
+        }
+
+        public async Task<string> WriteDebugLog(string fileName, string content)
+        {
+            await FileManager.WriteTextFile(_folder, fileName, content);
+            return await FileManager.GetLocalFilePath(_folder, fileName);
+        }
+
         /// <summary>
         /// Copies the archive into local image storage, unpacks it there, then deletes the archive.
         /// Returns true only if all three steps report success.

@@ -9,7 +9,6 @@ using BRINOFEN.Base.Services;
 using Newtonsoft.Json;
 using BRINOFEN.Base.ViewModels.Auxiliary.MediaPlayer;
 using PCLStorage;
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Manager;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 

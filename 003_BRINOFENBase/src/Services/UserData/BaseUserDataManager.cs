@@ -1,9 +1,7 @@
 using BRINOFEN.Base.Helpers;
-using BRINOFEN.Base.Logger;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.User;
-using BRINOFEN.Base.Resx;
 using Newtonsoft.Json;
 using PCLStorage;
 using System;

@@ -6,10 +6,8 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Services;
 
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.ContentPage;
-using BRINOFEN.Base.Models.MasterDetailRoot;
 using BRINOFEN.Base.Services.Http;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;

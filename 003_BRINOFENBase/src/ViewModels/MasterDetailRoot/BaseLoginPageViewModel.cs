@@ -1,10 +1,8 @@
 using System;
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Auth;
-using BRINOFEN.Base.Models.MasterDetailRoot;
 using BRINOFEN.Base.Services.Interfaces;
 using Prism.Commands;
 using Prism.Events;

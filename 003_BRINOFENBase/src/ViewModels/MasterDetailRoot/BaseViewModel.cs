@@ -9,7 +9,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
     /// Shared base: it holds the Prism navigation service and a NavigateCommand that takes a page
     /// name. The navigation hooks are empty, so subclasses override only what they need.
     /// </summary>
-    public class BaseViewModel : BindableBase, INavigationAware, INavigatedAware, INavigatingAware
+    public partial class BaseViewModel : BindableBase, INavigationAware, INavigatedAware, INavigatingAware
     {
         protected readonly INavigationService _navigationService;
 

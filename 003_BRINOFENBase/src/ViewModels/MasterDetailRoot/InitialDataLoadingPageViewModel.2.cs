@@ -15,9 +15,9 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
     /// Decides on startup whether to download initial content packs, show the onboarding wizard, or
     /// go straight to the home carousel.
     /// </summary>
-    public class InitialDataLoadingPageViewModel : BaseViewModel
+    public partial class InitialDataLoadingPageViewModel : BaseViewModel
     {
-        public override async Task OnNavigatedTo(INavigationParameters parameters)
+        public override async void OnNavigatedTo(INavigationParameters parameters)
         {
             try
             {

@@ -9,10 +9,7 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using System.Net.Http;
-using BRINOFEN.Base.Models.MasterDetailRoot;
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Services;
-using BRINOFEN.Base.Controls;
 using BRINOFEN.Base.Models.StartupWizard;
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Services.Interfaces;
@@ -141,31 +138,9 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         #endregion
 
         #region Overrides
-        /// <summary>
-        /// The subscription check starts every time the page is shown and is not awaited.
-        /// </summary>
-        public override async void OnNavigatedTo(INavigationParameters parameters)
-        {
-            CheckSubscriptionAndUpdateUserStatus();
-        }
         #endregion
 
         #region Navigation
-        /// <summary>
-        /// The "seen" flag is saved before navigating. Content then opens at the HotContentMenuId
-        /// menu.
-        /// </summary>
-        async void DoGoToRoot()
-        {
-            using (UserDialogHelper.Instance.Loading())
-            {
-                await _contentRepository.SaveUserHasSeenInitialDataLoadingPage(true).ConfigureAwait(true);
-
-                string newArticleContent_MenuId = (string)Xamarin.Forms.Application.Current.Resources["HotContentMenuId"];
-
-                await UserNavigationService.GoToContentAsync(newArticleContent_MenuId);
-            }
-        }
         #endregion
 
         #region Actions
@@ -212,42 +187,6 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             }
 
             return contentTypes;
-        }
-
-        /// <summary>
-        /// The IAG token is set on the shared HTTP wrapper before the status call. If there is no
-        /// current user, null is passed.
-        /// </summary>
-        async void CheckSubscriptionAndUpdateUserStatus()
-        {
-            using NetworkService networkService = new NetworkService();
-
-            BRINOFEN.Base.Services.Http.HttpClientStaticWrapper.SetIagToken((await _contentRepository.GetCurrentUser())?.IagToken);
-
-            UserStatusResponse userResponse = await _contentRepository.GetUserStatus().ConfigureAwait(true);
-
-            // 403 resets content status with the institutional message, and 402 leaves everything
-            // as it is. Any other non-200 resets with the server error. A null response also sets
-            // the decryption-issue preference before resetting. 200 changes nothing.
-            if (userResponse is { StatusCode: 403 })
-            {
-                ResetContentStatus("Sorry, this feature is available to institution subscribers only.  Please provide login credentials for an institutional profile.");
-            }
-            else if (userResponse is { StatusCode: 402 })
-            {
-            }
-            else if (userResponse != null && userResponse.StatusCode != 200)
-            {
-                _errorLog.LogMessage("Resetting user status due to user API failing");
-                ResetContentStatus(userResponse.Error);
-            }
-            else if (userResponse == null)
-            {
-                _errorLog.LogMessage("Resetting user status due to user API failing. UserStatusResponse from WS was null");
-                string debugErrorMessage = "UserStatusResponse from WS was null";
-                Xamarin.Essentials.Preferences.Set(Constants.LocalEncryptedReportedDecryptionIssue, true);
-                ResetContentStatus(debugErrorMessage);
-            }
         }
 
         /// <summary>

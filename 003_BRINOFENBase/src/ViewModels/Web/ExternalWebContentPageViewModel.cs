@@ -1,4 +1,3 @@
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;

@@ -1,7 +1,6 @@
 using ErrorLogger.Interface;
 using BRINOFEN.Base.Enums.Auth;
 using BRINOFEN.Base.Events.Profile;
-using BRINOFEN.Base.Extensions;
 using BRINOFEN.Base.Helpers;
 using BRINOFEN.Base.Manager;
 using BRINOFEN.Base.Models.Content;

@@ -1,12 +1,7 @@
-using BRINOFEN.Base.Extensions;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Services.Logging;
-using BRINOFEN.Base.Utilities.ConstantsAndStatics;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
-using OMega.Utilities.Base.Logging;
-using OMega.Utilities.Base.ServiceInterfaces;
 using Plugin.InAppBilling;
 using Prism.Commands;
 using Prism.Events;

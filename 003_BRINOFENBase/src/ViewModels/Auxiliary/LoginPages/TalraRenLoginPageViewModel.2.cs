@@ -3,7 +3,6 @@ using BRINOFEN.Base.Behaviours;
 using BRINOFEN.Base.Enums.Auth;
 using BRINOFEN.Base.Enums.Content;
 using BRINOFEN.Base.Events.Profile;
-using BRINOFEN.Base.Extensions;
 using BRINOFEN.Base.Helpers;
 using BRINOFEN.Base.Manager;
 using BRINOFEN.Base.Models.Content;

@@ -21,7 +21,6 @@ using BRINOFEN.Base.Models.Auxiliary;
 using BRINOFEN.Base.Models.Content.LR;
 using BRINOFEN.Base.Models.Views.Common;
 using BRINOFEN.Base.Models.Profile;
-using BRINOFEN.Base.Extensions;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using FFImageLoading.Forms;
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Content.XML;
 using BRINOFEN.Base.Models.Structure;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BRINOFEN.Base.Common;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Content.XML;
 using BRINOFEN.Base.Models.Profile;

@@ -1,0 +1,30 @@
+// Stand-in for Prism.Core: the event aggregator. One instance per app (registered as a
+// singleton); GetEvent<T>() hands out one shared event object per event type.
+using System;
+using System.Collections.Generic;
+
+namespace Prism.Events
+{
+    public interface IEventAggregator
+    {
+        TEventType GetEvent<TEventType>() where TEventType : EventBase, new();
+    }
+
+    public class EventAggregator : IEventAggregator
+    {
+        readonly Dictionary<Type, EventBase> _events = new Dictionary<Type, EventBase>();
+
+        public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
+        {
+            lock (_events)
+            {
+                if (!_events.TryGetValue(typeof(TEventType), out var existing))
+                {
+                    existing = new TEventType();
+                    _events[typeof(TEventType)] = existing;
+                }
+                return (TEventType)existing;
+            }
+        }
+    }
+}
