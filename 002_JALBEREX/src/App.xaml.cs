@@ -10,7 +10,6 @@ using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.Infrastructure;
 using Prism.Events;
-using BRINOFEN.Base.Enums;
 using BRINOFEN.Base.Events;
 using Xamarin.Forms;
 using BRINOFEN.Base.Services.UserData;
@@ -85,7 +84,7 @@ namespace JALBEREX
                 {
                     // The sync is started without waiting for it, so its failures after it begins
                     // running may not reach this catch.
-                    UserDataManager.SyncUserData();
+                    UserDataManager.CheckAndSyncUserData();
                 }
                 catch (Exception ex)
                 {
@@ -300,7 +299,7 @@ namespace JALBEREX
             //Services / Repository / Managers            
             containerRegistry.Register<Repository, Repository>(); // We need to register repo before registering with MX.Base.App since it registers again based on repo instance
             containerRegistry.RegisterSingleton<BRINOFEN.Base.App>();
-            containerRegistry.Register<IErrorLog, ErrorLogService>();
+            containerRegistry.Register<IErrorLog, ErrorLog>();
             containerRegistry.Register<IAnalytics, AnalyticsService>();
             containerRegistry.Register<IGraphSyncService, GraphService>();
         }

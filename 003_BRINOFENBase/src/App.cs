@@ -1,10 +1,10 @@
 namespace BRINOFEN.Base
 {
     /// <summary>
-    /// The base library's application-wide registration, kept by the app's container as a
-    /// singleton.
+    /// The base library's view of the running application: App.Current is the app the phone
+    /// started. The app's container registers it as a singleton; nothing resolves it.
     /// </summary>
-    public class App
+    public class App : Xamarin.Forms.Application
     {
     }
 }

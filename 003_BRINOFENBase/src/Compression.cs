@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Rebex.Zip;
 
 namespace BRINOFEN.Base
@@ -17,6 +19,24 @@ namespace BRINOFEN.Base
             {
                 ZipArchive.ExtractAll(FileManager.GetLocalFilePath(folder, zipName).Result,
                     FileManager.CreateDirectory(targetFolder).Result);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Packs every other file of folder into targetFolder/zipName.
+        /// </summary>
+        public static bool Zip(string folder, string targetFolder, string zipName)
+        {
+            try
+            {
+                var zipPath = Path.Combine(FileManager.CreateDirectory(targetFolder).Result, zipName);
+                var files = Directory.GetFiles(FileManager.CreateDirectory(folder).Result).Where(f => f != zipPath);
+                ZipArchive.AddFiles(zipPath, files);
                 return true;
             }
             catch (Exception)

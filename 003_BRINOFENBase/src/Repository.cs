@@ -32,6 +32,11 @@ namespace BRINOFEN.Base
         }
 
         /// <summary>
+        /// The app's id, as the servers know it.
+        /// </summary>
+        public string AppId => (string)Application.Current.Resources["RootParentId"];
+
+        /// <summary>
         /// Escapes single quotes so a value can be placed inside a SQL string literal
         /// </summary>
         /// <param name="value"></param>

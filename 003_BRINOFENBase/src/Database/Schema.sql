@@ -155,3 +155,6 @@ CREATE TABLE MCQTest (
 );
 
 INSERT INTO Settings ([Key], [Value]) VALUES ('DataBaseVersion', '2');
+
+-- The content server that ContentManager asks until a content pack names its own.
+INSERT INTO Settings ([Key], [Value]) VALUES ('CDNUrl', 'http://127.0.0.1:5080');

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Xamarin.Forms;
 
 namespace BRINOFEN.Base.Infrastructure
 {
@@ -8,9 +9,10 @@ namespace BRINOFEN.Base.Infrastructure
     public static class MXConstants
     {
         /// <summary>
-        /// The node id that stands for the home page; compared in lower case.
+        /// The node id of the home page: the app's root folder, in lower case as folder ids are
+        /// stored.
         /// </summary>
-        public const string ROOT_NODE = "root";
+        public static string ROOT_NODE => ((string)Application.Current.Resources["RootParentId"]).ToLower();
 
         public const string USER_ACTION_OPEN_APP = "USER_ACTION_OPEN_APP";
         public const string RATE_APP_SUCCESS = "RATE_APP_SUCCESS";

@@ -70,7 +70,7 @@ namespace BRINOFEN.Base.Services
                 if (!string.IsNullOrWhiteSpace(id) && id != "anonymous")
                 {
                     var httpService = new HttpService(_errorLog, _contentRepository);
-                    var userStatusJson = await httpService.GetAuthHttpRequest(API_AUTH_USER_STATUS_URL + "user_id/" + id + "/token/" + userToken);
+                    var userStatusJson = await httpService.Get_Content(API_AUTH_USER_STATUS_URL + "user_id/" + id + "/token/" + userToken);
                     var userStatus = JsonConvert.DeserializeObject<UserStatusResponse>(userStatusJson);
                     if (userStatus != null)
                         return userStatus;

@@ -319,7 +319,7 @@ namespace BRINOFEN.Base.Services
             
                 var sqlCommands = JsonConvert.DeserializeObject<List<string>>(fileContnet);
                 
-                var success = _contentRepository.StandaloneBulkTransaction(sqlCommands);
+                _contentRepository.StandaloneBulkTransaction(sqlCommands);
             
                 return true;
             }

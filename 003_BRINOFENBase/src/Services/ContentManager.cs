@@ -7,6 +7,7 @@ using System.Reflection;
 using PCLStorage;
 using Xamarin.Forms;
 using BRINOFEN.Base.Models;
+using BRINOFEN.Base.Models.Structure;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.Models.Enums;
 using Prism.Services;

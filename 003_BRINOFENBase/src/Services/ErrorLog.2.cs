@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using ModernHttpClient;
-using BRINOFEN.Base.Helpers;
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Models.Logging;
 using BRINOFEN.Base.Models.User;

@@ -78,7 +78,7 @@ namespace BRINOFEN.Base.Services
 
             IFolder folder = await FileSystem.Current.LocalStorage.GetFolderAsync(logsFolder);
 
-            List<ErrorLogModel> localErrorLog = _contentRepository.FindObjects<ErrorLogModel>("SELECT * FROM ERRORLOG").ToList();
+            List<ErrorLogModel> localErrorLog = await _contentRepository.GetErrorLogsAsync();
 
             // Even when no user id is found, a non-empty log returns the zip path without building
             // a zip.

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Models.User;
+using BRINOFEN.Base.Services.Interfaces;
 using Newtonsoft.Json;
 
 namespace BRINOFEN.Base.Services
@@ -15,6 +16,15 @@ namespace BRINOFEN.Base.Services
     /// </summary>
     public partial class HttpService
     {
+        private readonly IErrorLog _errorLog;
+        private readonly Repository _contentRepository;
+
+        public HttpService(IErrorLog errorLog, Repository contentRepository)
+        {
+            _errorLog = errorLog;
+            _contentRepository = contentRepository;
+        }
+
         #region DownloadFilePost
 
         /// <summary>

@@ -7,7 +7,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.Services
 {
-    public class InAppPurchaseService
+    public partial class InAppPurchaseService
     {
         public async Task<bool> HasInAppPurchase()
         {

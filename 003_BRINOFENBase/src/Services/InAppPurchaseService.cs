@@ -5,7 +5,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.Services
 {
-    public class InAppPurchaseService
+    public partial class InAppPurchaseService
     {
         public InAppPurchaseService()
         {
@@ -24,14 +24,5 @@ namespace BRINOFEN.Base.Services
             return purchaseItem != null && (purchaseItem.AutoRenewing ?? false);
         }
 
-        public async Task<bool> MakePurchase()
-        {
-            var handler = DependencyService.Get<IInAppBillingHandler>();
-            var productId = (string)Application.Current.Resources["InAppPurchaseProductId"];
-
-            var isPurchased = await handler.BuyProductAsync(productId);
-
-            return isPurchased;
-        }
     }
 }

@@ -6,7 +6,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.Services
 {
-    public class SharingService
+    public partial class SharingService
     {
         public async Task<bool> Share(string title, string url)
         {

@@ -1,4 +1,4 @@
-using BRINOFEN.Base.Helpers;
+using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.User;
@@ -14,6 +14,28 @@ namespace BRINOFEN.Base.Services.UserData
 {
     public partial class BaseUserDataManager
     {
+        private readonly Repository _contentRepository;
+        private readonly Prism.Events.IEventAggregator _eventAggregator;
+        private readonly IErrorLog _errorLog;
+
+        private readonly string _compareUserContentVersionsUrl = (string)Application.Current.Resources["CompareUserContentVersionsUrl"];
+        private readonly string _getUserContentFromServer = (string)Application.Current.Resources["GetUserContentUrl"];
+        private readonly string _pushUserContentToServer = (string)Application.Current.Resources["PushUserContentUrl"];
+        private readonly string _exportSummaryUrl = (string)Application.Current.Resources["ExportSummaryUrl"];
+
+        public BaseUserDataManager(Repository contentRepository)
+        {
+            _contentRepository = contentRepository;
+            _errorLog = new ErrorLog(contentRepository);
+        }
+
+        public BaseUserDataManager(Repository contentRepository, Prism.Events.IEventAggregator eventAggregator, IErrorLog errorLog)
+        {
+            _contentRepository = contentRepository;
+            _eventAggregator = eventAggregator;
+            _errorLog = errorLog;
+        }
+
 #region Sync User Data
 
 #region Check User Data State
