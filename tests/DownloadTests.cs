@@ -1,0 +1,35 @@
+using System.IO;
+using System.Threading.Tasks;
+using BRINOFEN.Base;
+using BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Services;
+using Prism.Events;
+using StandIn.Server;
+using Xunit;
+
+namespace JALBEREX.Tests
+{
+    [Collection("app")]
+    public class DownloadTests
+    {
+        static readonly string ContentDir = Path.Combine(System.AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+
+        [Fact]
+        public async Task FirstRunDownloadFillsTheDatabaseFromTheServersPack()
+        {
+            AppData.NewFolder();
+            await using var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
+            var repository = new Repository();
+            new MigrationManager(repository).ExecuteMigrationScripts();
+            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
+            var errorLog = new ErrorLog(repository);
+            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, errorLog);
+
+            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+
+            Assert.False(string.IsNullOrWhiteSpace(repository.GetRootNodeId()));
+            // The stand-in server holds three issues, none downloaded yet.
+            Assert.Equal(3, repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1 AND IsDownloaded = 0").Count);
+        }
+    }
+}
