@@ -20,17 +20,7 @@ namespace Xamarin.Forms
         public static bool IsInitialized { get; private set; }
 
         /// <summary>The app's data folder: env JALBEREX_DATA_DIR, else LocalApplicationData/JALBEREX. Created on use.</summary>
-        public static string DataDirectory
-        {
-            get
-            {
-                var dir = Environment.GetEnvironmentVariable("JALBEREX_DATA_DIR");
-                if (string.IsNullOrEmpty(dir))
-                    dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "JALBEREX");
-                Directory.CreateDirectory(dir);
-                return dir;
-            }
-        }
+        public static string DataDirectory => PCLStorage.AppDataFolder.Path;
 
         public static void Init(Android.Content.Context activity, Bundle bundle)
         {
