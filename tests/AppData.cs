@@ -22,6 +22,7 @@ namespace JALBEREX.Tests
                 var app = new Application();
                 app.Resources.MergedDictionaries.Add(new JALBEREX.ResourceDictionaries.AppSettings());
                 app.Resources.MergedDictionaries.Add(new JALBEREX.ResourceDictionaries.AuthenticationSettings());
+                app.Resources.MergedDictionaries.Add(new JALBEREX.ResourceDictionaries.Colors());
                 Application.Current = app;
             }
             return dir;

@@ -45,6 +45,8 @@ namespace JALBEREX
             try
             {
                 InitializeComponent();
+                // The issue widgets count their automatic download attempts here (three a start).
+                Application.Current.Properties["DownloadAttemptsCount"] = 0;
                 await NavigationService.NavigateAsync("InitialDataLoadingPage");
             }
             catch (Exception ex)
@@ -295,6 +297,32 @@ namespace JALBEREX
             //Pages
             containerRegistry.RegisterForNavigation<NavigationPage>();
             containerRegistry.RegisterForNavigation<InitialDataLoadingPage>();
+            containerRegistry.RegisterForNavigation<SearchPage>();
+            containerRegistry.RegisterForNavigation<SearchResultDisplayPage>();
+            containerRegistry.RegisterForNavigation<SettingsPage>();
+            containerRegistry.RegisterForNavigation<HelpPage>();
+            containerRegistry.RegisterForNavigation<RateAppPopupPage>();
+            containerRegistry.RegisterForNavigation<MXMasterDetailPage>();
+            containerRegistry.RegisterForNavigation<BaseNavigationPage>();
+            containerRegistry.RegisterForNavigation<MasterCarousel>();
+            containerRegistry.RegisterForNavigation<LoginWithInAppPurchasePage>();
+            containerRegistry.RegisterForNavigation<GenericInfoPage>();
+            containerRegistry.RegisterForNavigation<LoginErrorPage>();
+            containerRegistry.RegisterForNavigation<NoConnectionPage>();
+            containerRegistry.RegisterForNavigation<ManageLocalDownloads>();
+            containerRegistry.RegisterForNavigation<GenericFormPage>();
+            containerRegistry.RegisterForNavigation<SelectListPage>();
+            containerRegistry.RegisterForNavigation<TextEditorPage>();
+            containerRegistry.RegisterForNavigation<EmailEditorPage>();
+            // This app's profile page (notes and bookmarks) is JALBEREX's own view model.
+            containerRegistry.RegisterForNavigation<ProfilePage, BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages.JalberexProfilePageViewModel>("ProfilePage");
+            containerRegistry.RegisterForNavigation<ViewReferencePopupPage>();
+            containerRegistry.RegisterForNavigation<GalleryPage>();
+            containerRegistry.RegisterForNavigation<ExternalWebContentPage>();
+            containerRegistry.RegisterForNavigation<VideoPlayerPage>();
+            containerRegistry.RegisterForNavigation<BaseMediaPlayerHomePage>();
+            containerRegistry.RegisterForNavigation<BaseMediaPlayerPage>();
+            containerRegistry.RegisterForNavigation<AudioPlayerPage>();
             
             //Services / Repository / Managers            
             containerRegistry.Register<Repository, Repository>(); // We need to register repo before registering with MX.Base.App since it registers again based on repo instance

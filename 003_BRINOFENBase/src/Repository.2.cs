@@ -457,5 +457,56 @@ namespace BRINOFEN.Base
 
         #endregion
 
+    
+
+        #region Links from an article
+
+        static SQLite.SQLiteAsyncConnection LinkConnection => DependencyService.Get<ISQLiteAsyncService>().GetConnectionAsync();
+
+        /// <summary>
+        /// A ContentReference row by its Id, as plain text and HTML; null when there is none.
+        /// </summary>
+        public async Task<Models.ContentPage.Reference> GetReferenceById(string referenceId)
+        {
+            var rows = await LinkConnection.QueryAsync<Models.Content.ContentReference>(
+                "SELECT Id, ReferenceId, Text FROM ContentReference WHERE Id = ?", referenceId);
+            var row = rows.FirstOrDefault();
+            if (row == null)
+                return null;
+            return new Models.ContentPage.Reference
+            {
+                PlainTextResource = row.Text,
+                HtmlResource = "<p>" + System.Net.WebUtility.HtmlEncode(row.Text) + "</p>"
+            };
+        }
+
+        /// <summary>
+        /// Remembers the article (and image) a page asked to go to, in the Settings table, for
+        /// UserNavigationService.GoToArticleAsync.
+        /// </summary>
+        public async Task SaveTappedArticleIdAndTappedImageUri(string articleId, string imageUri)
+        {
+            var db = LinkConnection;
+            await db.ExecuteAsync("DELETE FROM Settings WHERE [Key] IN ('TappedArticleId', 'TappedImageUri')");
+            await db.ExecuteAsync("INSERT INTO Settings ([Key], [Value]) VALUES ('TappedArticleId', ?)", articleId);
+            await db.ExecuteAsync("INSERT INTO Settings ([Key], [Value]) VALUES ('TappedImageUri', ?)", imageUri);
+        }
+
+        public async Task<string> GetTappedArticleIdAsync()
+        {
+            var values = await LinkConnection.QueryScalarsAsync<string>("SELECT [Value] FROM Settings WHERE [Key] = 'TappedArticleId'");
+            return values.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Records a citation link tapped in a reference (an empty value for an in-text citation).
+        /// </summary>
+        public async Task SaveTappedLinkCitationsInTappedLinkTable(string link)
+        {
+            await LinkConnection.ExecuteAsync("INSERT INTO TappedLink (Link, TappedDate) VALUES (?, ?)",
+                link ?? string.Empty, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+        }
+
+        #endregion
     }
 }

@@ -126,7 +126,10 @@ namespace Android
 
         public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStore();
 
-        public void OpenUriAction(Uri uri) => Console.WriteLine("[phone] open in browser: " + uri);
+        // Android hands a mailto: address to the e-mail app and anything else to the browser.
+        public void OpenUriAction(Uri uri) => Console.WriteLine(uri.Scheme == "mailto"
+            ? "[email] composer opened: to=" + Uri.UnescapeDataString(uri.OriginalString.Substring("mailto:".Length))
+            : "[phone] open in browser: " + uri);
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {

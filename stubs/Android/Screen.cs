@@ -337,8 +337,11 @@ namespace Android
                 cv.Position = to;
                 if (!Equals(cv.CurrentItem, items[to])) cv.CurrentItem = items[to];
             }
-            Swipes.Add((SwipeDirection.Left, () => Go(at + 1)));
-            Swipes.Add((SwipeDirection.Right, () => Go(at - 1)));
+            if (cv.IsSwipeEnabled)
+            {
+                Swipes.Add((SwipeDirection.Left, () => Go(at + 1)));
+                Swipes.Add((SwipeDirection.Right, () => Go(at - 1)));
+            }
             Line($"carousel {at + 1}/{items.Count} (swipe left/right)");
             Element(Realize(cv, items[at], Cache(cv)));
         }

@@ -24,6 +24,7 @@ public sealed class PackBuilder
         ["Structure.Group"] = 7,
         ["Folder.ContentPublishingType"] = 8,
         ["Folder.Deleted"] = 10,
+        ["FormQuestion.Options"] = 6,
     };
 
     readonly string _baseUrl;
@@ -60,6 +61,9 @@ public sealed class PackBuilder
             ["CDNUrl"] = _baseUrl,
             ["RootNodeId"] = root.Id
         };
+        // A setting may name the server's own address as {BASE_URL} (the platforms' web pages).
+        foreach (var key in settings.Keys.ToList())
+            settings[key] = settings[key].Replace("{BASE_URL}", _baseUrl);
         foreach (var (key, value) in settings)
         {
             _sql.Add("DELETE FROM Settings WHERE [Key] = " + Literal(key));
@@ -80,6 +84,8 @@ public sealed class PackBuilder
             ("DataQuery", container.DataQuery));
         Upsert("WidgetLayout", ("Id", root.WidgetLayoutId), ("ParentId", null),
             ("WidgetId", container.Id), ("ContentNodeIds", null));
+
+        AddForms(content.Forms);
 
         foreach (var issue in issues)
         {
@@ -116,7 +122,7 @@ public sealed class PackBuilder
 
             Upsert("ArticleHtml",
                 ("Id", article.Id), ("Name", article.Name), ("Summary", article.Summary),
-                ("Content", article.Html), ("PlainTextContent", PlainText(article.Html)),
+                ("Content", WithSearchTermMarker(article.Html)), ("PlainTextContent", PlainText(article.Html)),
                 ("ImageId", article.Images.FirstOrDefault()?.Id), ("WebLink", null),
                 ("PublishedDate", article.PublishedDate), ("UpdatedDate", article.UpdatedDate));
 
@@ -129,6 +135,20 @@ public sealed class PackBuilder
                     ("Id", article.Id + "-ref-" + reference.Number), ("ArticleId", article.Id),
                     ("ReferenceId", "[" + reference.Number + "]"), ("Text", reference.Text));
         }
+    }
+
+    /// <summary>
+    /// The Form rows (Questions as the JSON list [{"Id":"1"},...] the app reads) and the
+    /// FormQuestion rows.
+    /// </summary>
+    void AddForms(FormsContent forms)
+    {
+        foreach (var form in forms.Forms)
+            Upsert("Form", ("Id", form.Id), ("FormType", form.FormType), ("Name", form.Name),
+                ("Questions", JsonSerializer.Serialize(form.Questions.Select(id => new Dictionary<string, string> { ["Id"] = id }))));
+        foreach (var question in forms.Questions)
+            Upsert("FormQuestion", ("Id", question.Id), ("InputType", question.InputType),
+                ("QuestionText", question.QuestionText), ("Options", question.Options?.GetRawText()));
     }
 
     public byte[] BuildZip()
@@ -146,13 +166,40 @@ public sealed class PackBuilder
         return ms.ToArray();
     }
 
-    void IssueFolder(IssueContent issue, bool isDownloaded) =>
+    void IssueFolder(IssueContent issue, bool isDownloaded)
+    {
         Upsert("Folder",
             ("Id", issue.Id), ("Name", issue.Name), ("Summary", issue.Summary), ("ImageId", issue.Cover.Id),
-            ("WidgetLayoutId", null), ("ChildNodeIds", Json(issue.Articles.Select(a => a.Id))),
+            ("WidgetLayoutId", issue.WidgetLayout?.Id), ("ChildNodeIds", Json(issue.Articles.Select(a => a.Id))),
             ("IsMasterFolder", true), ("IsDownloaded", isDownloaded),
             ("PublishedDate", issue.PublishedDate), ("UpdatedDate", issue.EffectiveUpdatedDate),
             ("ContentPublishingType", "IssueBased"), ("Group", null), ("Deleted", false));
+        if (issue.WidgetLayout != null)
+            IssueLayout(issue, issue.WidgetLayout);
+    }
+
+    /// <summary>An issue's home page: the layout row naming its container, then one row a widget.</summary>
+    void IssueLayout(IssueContent issue, LayoutContent layout)
+    {
+        // In a DataQuery the id sits inside an SQL string literal.
+        string InQuery(string? sql) => sql?.Replace("{ISSUE_ID}", issue.Id.Replace("'", "''"))!;
+        string InSettings(string? json) => json?.Replace("{ISSUE_ID}", issue.Id)!;
+
+        var container = layout.ContainerWidget;
+        Upsert("Widget", ("Id", container.Id), ("Name", container.Name),
+            ("StyleProperties", container.StyleProperties?.GetRawText()), ("ClassName", container.ClassName),
+            ("DataQuery", container.DataQuery));
+        Upsert("WidgetLayout", ("Id", layout.Id), ("ParentId", null), ("WidgetId", container.Id), ("ContentNodeIds", null));
+
+        foreach (var widget in layout.Widgets)
+        {
+            Upsert("Widget", ("Id", widget.Id), ("Name", widget.Name),
+                ("StyleProperties", InSettings(widget.StyleProperties?.GetRawText())), ("ClassName", widget.ClassName),
+                ("DataQuery", InQuery(widget.DataQuery)));
+            Upsert("WidgetLayout", ("Id", layout.Id + "-" + widget.Id), ("ParentId", layout.Id),
+                ("WidgetId", widget.Id), ("ContentNodeIds", Json([issue.Id])));
+        }
+    }
 
     void AddImage(ImageContent image, string parentId)
     {
@@ -202,6 +249,35 @@ public sealed class PackBuilder
     };
 
     static string Json(IEnumerable<string> values) => JsonSerializer.Serialize(values.ToList());
+
+    /// <summary>
+    /// The publisher's article template marks a search term: the app (ArticleHtml.LoadSelf) puts the
+    /// term in place of SEARCH_TERM_PLACEHOLDER, and this script wraps each match in the body in a
+    /// &lt;mark&gt; element.
+    /// </summary>
+    const string SearchTermMarker =
+        "<script>var q = 'SEARCH_TERM_PLACEHOLDER'.toLowerCase();" +
+        "addEventListener('DOMContentLoaded', () => {" +
+        " var w = document.createTreeWalker(document.body, NodeFilter.SHOW_TEXT), all = [], t;" +
+        " while ((t = w.nextNode())) all.push(t);" +
+        " all.forEach(t => {" +
+        "  var s = t.nodeValue, i = s.toLowerCase().indexOf(q), at = 0, f = document.createDocumentFragment();" +
+        "  if (i < 0) { return; }" +
+        "  for (; i >= 0; i = s.toLowerCase().indexOf(q, at)) {" +
+        "   f.append(s.substring(at, i));" +
+        "   var m = document.createElement('mark'); m.textContent = s.substr(i, q.length); f.append(m);" +
+        "   at = i + q.length;" +
+        "  }" +
+        "  f.append(s.substring(at));" +
+        "  t.replaceWith(f);" +
+        " });" +
+        "});</script>";
+
+    static string WithSearchTermMarker(string html)
+    {
+        int head = html.IndexOf("</head>", StringComparison.OrdinalIgnoreCase);
+        return head < 0 ? html : html.Insert(head, SearchTermMarker);
+    }
 
     static string PlainText(string html)
     {

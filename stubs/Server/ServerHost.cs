@@ -1,5 +1,7 @@
-// Stand-in for the content publisher's server: builds and starts the web host, and maps the
-// content pack routes the app posts to (ContentManager / HttpService.DownloadFilePost).
+// Stand-in for the content publisher's servers: builds and starts the web host, and maps the
+// content pack routes the app posts to (ContentManager / HttpService.DownloadFilePost), the
+// sign-in service (AuthRoutes), user-data sync, export and error log (UserDataRoutes) and the
+// podcast playlists (PodcastRoutes).
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -12,12 +14,17 @@ public static class ServerHost
 
     /// <summary>
     /// Starts the server on <paramref name="url"/> (port 0 picks a free port) serving the content
-    /// files in <paramref name="contentDir"/>. Dispose the result to stop it. Only the command-line
-    /// program passes <paramref name="stopOnCtrlC"/>; started inside another program (a test) the
-    /// server leaves that program's signals alone.
+    /// files in <paramref name="contentDir"/> (with users.json and podcasts.json) and keeping what
+    /// it receives (users' synced content, exports, error log) in <paramref name="dataDir"/>, by
+    /// default a new folder under the system temp folder. Dispose the result to stop it. Only the
+    /// command-line program passes <paramref name="stopOnCtrlC"/>; started inside another program
+    /// (a test) the server leaves that program's signals alone.
     /// </summary>
-    public static async Task<RunningServer> StartAsync(string url, string contentDir, bool stopOnCtrlC = false)
+    public static async Task<RunningServer> StartAsync(string url, string contentDir, bool stopOnCtrlC = false, string? dataDir = null)
     {
+        dataDir = Path.GetFullPath(dataDir ?? Path.Combine(Path.GetTempPath(), "JALBEREX.StandInServer", Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(dataDir);
+
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
         {
             ContentRootPath = AppContext.BaseDirectory
@@ -28,13 +35,17 @@ public static class ServerHost
             builder.Services.AddSingleton<IHostLifetime, InProcessLifetime>();
 
         var app = builder.Build();
-        MapContentRoutes(app, Path.GetFullPath(contentDir));
+        contentDir = Path.GetFullPath(contentDir);
+        MapContentRoutes(app, contentDir);
+        AuthRoutes.Map(app, contentDir);
+        UserDataRoutes.Map(app, dataDir);
+        PodcastRoutes.Map(app, contentDir);
 
         await app.StartAsync();
 
         var address = app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? url;
-        return new RunningServer(app, address.TrimEnd('/'));
+        return new RunningServer(app, address.TrimEnd('/'), dataDir);
     }
 
     static void MapContentRoutes(WebApplication app, string contentDir)
@@ -168,14 +179,18 @@ public sealed class RunningServer : IAsyncDisposable, IDisposable
 {
     readonly WebApplication _app;
 
-    internal RunningServer(WebApplication app, string url)
+    internal RunningServer(WebApplication app, string url, string dataDir)
     {
         _app = app;
         Url = url;
+        DataDir = dataDir;
     }
 
     /// <summary>The address it listens on, e.g. http://127.0.0.1:5080 (no trailing slash).</summary>
     public string Url { get; }
+
+    /// <summary>The folder where it keeps what it receives: userdata/, exports.json, errorlog.json.</summary>
+    public string DataDir { get; }
 
     /// <summary>Completes when the server is told to stop (Ctrl+C or SIGTERM for the program).</summary>
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();

@@ -26,7 +26,8 @@ namespace JALBEREX.Views
 
     #region WizardSlideView
 	/// <summary>
-	/// One wizard slide: shows the view its item (a NodeBase) loads.
+	/// One carousel page (a wizard slide, or a page of MasterCarousel): shows the view its item
+	/// (a NodeBase) loads.
 	/// </summary>
 	public class WizardSlideView : ContentView
 	{

@@ -81,6 +81,13 @@ CREATE TABLE ContentReferences (
     Text TEXT
 );
 
+-- Citation links tapped in a reference popup (Repository.SaveTappedLinkCitationsInTappedLinkTable).
+CREATE TABLE TappedLink (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Link TEXT,
+    TappedDate TEXT
+);
+
 CREATE TABLE Widget (
     Id TEXT PRIMARY KEY,
     Name TEXT,

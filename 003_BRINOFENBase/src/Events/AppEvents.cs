@@ -13,5 +13,20 @@ namespace BRINOFEN.Base.Events
     public class LoadExternalWebContentEvent : PubSubEvent<string> { }
     internal class LoadReferenceEvent : PubSubEvent<LoadReferenceMessage> { }
     internal class OpenImageGalleryEvent : PubSubEvent<ImageGalleryArticleAndSelectedImageIdsMessage> { }
+    public class ImageGallerySwipedEvent : PubSubEvent<int> { }
     public class SetCarouselPositionByIndexEvent : PubSubEvent<int> { }
+    public class UnsubscribeEvents : PubSubEvent { }
+    public class MenuItemTappedEvent : PubSubEvent<ItemTappedMessage> { }
+    public class ContentMenuNavigationEvent : PubSubEvent<ContentNavigationMessage> { }
+    public class CarouselContentNavigationEvent : PubSubEvent<ContentNavigationMessage> { }
+    public class ToggleMasterIsPresentedEvent : PubSubEvent<bool> { }
+    public class SyncSelectedMenuItemToCarouselPosEvent : PubSubEvent<string> { }
+    public class GoToRootEvent : PubSubEvent<string> { }
+    public class GoToNodeInIssueEvent : PubSubEvent<string> { }
+    public class UpdateRootTemplateAfterDownloadFromMenu : PubSubEvent { }
+    public class ContentFolderTappedEvent : PubSubEvent<ContentNavigationMessage> { }
+    public class ShouldGestureBeEnabledInsideCarousel : PubSubEvent { }
+    public class ToggleIsGestureEnabledEvent : PubSubEvent<CarouselPositionMessage> { }
+    public class ContentMenuNavigationAndPositionEvent : PubSubEvent<ContentNavigationAndPositionMessage> { }
+    public class AuthenticationRequiredEvent : PubSubEvent<bool> { }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Constants;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models;
-using BRINOFEN.Base.UI.Services;
 using Prism.Events;
 using Xamarin.Forms;
 using Prism.Navigation;
@@ -12,7 +10,6 @@ using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Services;
-using BRINOFEN.Base.Services.Document;
 
 
 namespace BRINOFEN.Base.Models
@@ -23,7 +20,7 @@ namespace BRINOFEN.Base.Models
         /// Handles a tap on a folder: for a folder not yet on the device it counts the attempt,
         /// requires sign-in, downloads, then opens the folder either way.
         /// </summary>
-        private async Task ContentTabbedCommand(TapGestureRecognizer imgTapGestureRecognizer, ContentFolder contentFolder, VisualElement downloadingMessage)
+        private async Task ContentTabbedCommand(TapGestureRecognizer imgTapGestureRecognizer, Folder contentFolder, VisualElement downloadingMessage)
         {
             // Unhooked for the whole download so repeated taps cannot start a second download of
             // the same folder.
@@ -77,7 +74,7 @@ namespace BRINOFEN.Base.Models
         /// Returns true for a signed-in user or free content; otherwise goes to the login page, or
         /// the purchase login page when the resource flag is set, and returns false.
         /// </summary>
-        public async Task<bool> HandleUserAuthorizationAsync(int nodeId, bool isFreeContent = false)
+        public async Task<bool> HandleUserAuthorizationAsync(string nodeId, bool isFreeContent = false)
         {
             bool result = true;
             var user = _contentRepository.GetCurrentUser();
@@ -98,7 +95,7 @@ namespace BRINOFEN.Base.Models
             return result;
         }
 
-        public async Task<bool> DownloadContentAsync(int nodeId)
+        public async Task<bool> DownloadContentAsync(string nodeId)
         {
             bool result = true;
 

@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 
 namespace BRINOFEN.Base.Models
 {
-    public class AccordionFolderContent: WidgetBase,IAuthorizableContent
+    public partial class AccordionFolderContent: WidgetBase,IAuthorizableContent
     {
         private IEventAggregator _eventAggregator;
         UISettings _uiSettings;
@@ -129,31 +129,7 @@ namespace BRINOFEN.Base.Models
                         {
                             try
                             {
-                                // A retry is attempted only when the folder is flagged as not
-                                // connected, failed or in conflict, and the repository confirms
-                                // the not-connected flag for this node.
-                                if (contentFolder.IsNotConnected || contentFolder.Error || contentFolder.HasConflict)
-                                {
-                                    if (_contentRepository.IsNotConnectedSet(contentFolder.NodeId))
-                                    {
-                                            downloadingMessage.IsVisible = true;
-                                            // Moves the bar to 20% before any real progress
-                                            // arrives, so the retry shows movement at once; later
-                                            // progress events animate from there.
-                                            ProgressBar.ProgressTo(0.2, 2000, Easing.Linear);
-                                            // Resets the shared attempt counter before each retry,
-                                            // so the three-attempt limit checked when the view
-                                            // loads starts over from here.
-                                            Application.Current.Properties["DownloadAttemptsCount"] = 0;
-                                        // Waits for the retry subscriber's result before hiding
-                                        // the message, so the "Downloading..." label stays visible
-                                        // for the whole retry.
-                                        var result = await _eventAggregator.GetEvent<RetryContentDownload>().Publish(contentFolder.NodeId);
-                                        downloadingMessage.IsVisible = false;
-                                    }
-                                }
-                                // Runs for every tap, whether or not a retry was published.
-                                var response = await CheckNetworkAvailability(true);
+                                await ContentTabbedCommand(imgTapGestureRecognizer, contentFolder, downloadingMessage);
                             }
                             catch (Exception ex)
                             {
@@ -221,7 +197,7 @@ namespace BRINOFEN.Base.Models
 
                         var subTitle = new Label
                         {
-                            Text = contentFolder.Subtitle,
+                            Text = contentFolder.Summary,
                             HorizontalTextAlignment = Xamarin.Forms.TextAlignment.Start,
                             Style = (Xamarin.Forms.Style)Application.Current.Resources["AccordionParentSubTitleStyle"]
                         };
@@ -301,7 +277,7 @@ namespace BRINOFEN.Base.Models
                                     contentHollder.Children.Add(itemHeader);
 
                                     var itemCollection = new StackLayout { VerticalOptions = LayoutOptions.StartAndExpand, Spacing = 0 };
-                                    var childItems = new System.Collections.Generic.List<BRINOFEN.Base.Structure>();
+                                    var childItems = new System.Collections.Generic.List<BRINOFEN.Base.Models.Structure.Structure>();
 
                                     //get the pages for display
                                     if ((bool)Application.Current.Resources["SupportFlatPlan"])
@@ -577,11 +553,6 @@ namespace BRINOFEN.Base.Models
 
 
         async Task<bool> HandleAuthenticationRequiredEvent(bool isFreeContent)
-        {
-            return true;
-        }
-
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
         {
             return true;
         }

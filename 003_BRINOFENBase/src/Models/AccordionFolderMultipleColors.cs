@@ -7,7 +7,6 @@ using BRINOFEN.Base.Services;
 using Prism.Events;
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Services;
-using BRINOFEN.Base.Views;
 using Xamarin.Forms.Xaml;
 
 using Plugin.Share;
@@ -130,7 +129,7 @@ namespace BRINOFEN.Base.Models
                         rootStackLayout.Children.Add(innerItem);
                         rootStackLayout.Children.Add(arrow);
 
-                        List<Structure> childItems = new List<Structure>();
+                        List<Structure.Structure> childItems = new List<Structure.Structure>();
 
                         // With SupportFlatPlan the repository order is kept; otherwise children
                         // are sorted newest first by published time.

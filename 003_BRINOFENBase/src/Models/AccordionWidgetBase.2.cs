@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Events;
-using BRINOFEN.Base.IRepository;
 using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Models.Structure;
 using BRINOFEN.Base.Services;

@@ -24,7 +24,7 @@ namespace BRINOFEN.Base.Models
     /// and, once the issue is downloaded, a title block and a collapsible menu of folders and
     /// articles.
     /// </summary>
-    public class AccordionWidgetBase : WidgetBase, IAuthorizableContent
+    public partial class AccordionWidgetBase : WidgetBase, IAuthorizableContent
     {
         #region Fields
         protected IEventAggregator _eventAggregator;
@@ -37,13 +37,13 @@ namespace BRINOFEN.Base.Models
         protected Label downloadingMessage;
 
         protected string lastNodeId = string.Empty;
-        protected List<BRINOFEN.Base.Structure> contentNodes;
+        protected List<BRINOFEN.Base.Models.Structure.Structure> contentNodes;
         protected Folder contentFolder;
         protected WidgetSettings widgetSettings;
         protected bool isLastGroup = false;
         protected double lastItemHeightiPhoneCompensate;
 
-        private EventHandler ImageTappedHandler;
+        private TapGestureRecognizer imgTapGestureRecognizer;
 
         #endregion
 
@@ -151,23 +151,6 @@ namespace BRINOFEN.Base.Models
             _eventAggregator.GetEvent<CurrentDownloadProgressEvent>().Unsubscribe(progressBarSubscriptionToken);
         }
 
-        /// <summary>
-        /// Handles the user authorization procces. Signals Paywall Modal will display in iOS
-        /// </summary>
-        /// <returns>The user authorization async.</returns>
-        /// <param name="nodeId">Node identifier.</param>
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            bool isUserLoggedIn = true;
-
-            if (!isUserLoggedIn)
-            {
-                await _navigationService.NavigateAsync("PaywallPopupModal");
-            }
-
-            return isUserLoggedIn;
-        }
-
         protected Repository _contentRepository;
 
         /// <summary>
@@ -176,7 +159,7 @@ namespace BRINOFEN.Base.Models
         /// <returns><c>true</c>, if widget properties was tryed to load, <c>false</c> otherwise.</returns>
         bool TryLoadWidgetProperties()
         {
-            Widget widget = _contentRepository.GetWidgetById(Id);
+            var widget = _contentRepository.GetWidgetById(Id);
 
             if (widget == null)
             {
@@ -331,53 +314,7 @@ namespace BRINOFEN.Base.Models
             // -------------------------------------------------------------;
             // ImageTap Gesture                                            -;
             // -------------------------------------------------------------;
-            TapGestureRecognizer imgTapGestureRecognizer = new TapGestureRecognizer();
-
-            // When there is no internet connection, the tap does nothing and shows no message. If
-            // the issue is not downloaded, the tap starts the download. If it is downloaded, the
-            // tap opens the details page.
-            ImageTappedHandler += async (sender, e) =>
-            {
-                try
-                {
-                    if (NetworkCheck.IsInternet())
-                    {
-                        if (!contentFolder.IsDownloaded)
-                        {
-                            int downloadAttemptsCount = (int)Application.Current.Properties["DownloadAttemptsCount"];
-                            // This repeats the limit from TriggerIssueDownload, because a tap on
-                            // the cover reaches this point without going through that check.
-                            if (downloadAttemptsCount >= 3)
-                            {
-                                downloadingMessage.IsVisible = true;
-                                downloadingMessage.Text = "There was a problem downloading this issue. Please try again later.";
-                                return;
-                            }
-                            downloadingMessage.Text = string.Empty;
-                            // Subscribes again because UpdateDownloadProgress unsubscribes itself
-                            // when progress reaches 1. Without this, a second download would not
-                            // move the bar.
-                            _eventAggregator.GetEvent<CurrentDownloadProgressEvent>().Subscribe(UpdateDownloadProgress);
-                            // Publishes the folder as the download request. The download itself
-                            // and any update to the attempt counter happen in the subscriber.
-                            _eventAggregator.GetEvent<ContentDownloadEvent>().Publish(contentFolder);
-                        }
-                        else
-                        {
-                            await _navigationService.NavigateAsync($"DefaultDetailsPage?parentNodeId={contentFolder.Id}&contentTitle={contentFolder.Name}");
-                        }
-                    }
-                }
-                catch (Exception ex)
-                {
-                    // The null check matters because this catch reports the error through the
-                    // label, and a failure here must not throw again.
-                    if (downloadingMessage != null)
-                    {
-                        downloadingMessage.Text = $"Error loading Folder from repository. {ex.Message}";
-                    }
-                }
-            };
+            imgTapGestureRecognizer = new TapGestureRecognizer();
 
             imgTapGestureRecognizer.Tapped += this.ImageTappedHandler;
             image.GestureRecognizers.Add(imgTapGestureRecognizer);
@@ -457,7 +394,7 @@ namespace BRINOFEN.Base.Models
 
             var parentSubTitle = new Label
             {
-                Text = contentFolder.Subtitle,
+                Text = contentFolder.Summary,
                 Style = (Style)Application.Current.Resources["AccordionParentSubTitleStyle"],
                 HorizontalTextAlignment = TextAlignment.Start
             };
@@ -477,7 +414,7 @@ namespace BRINOFEN.Base.Models
             // The names are filled in before the loop below, because it filters and labels on
             // NodeName.
             contentNodes = _contentRepository.GetChildrenNodeIdAndTableName(ParentNodeId);
-            foreach (BRINOFEN.Base.Structure node in contentNodes)
+            foreach (BRINOFEN.Base.Models.Structure.Structure node in contentNodes)
             {
                 // Gets as well the NodeName to build the template with it.
                 node.NodeName = _contentRepository.GetNodeNameByIdAndTableName(node.NodeId, node.TableName);
@@ -494,7 +431,7 @@ namespace BRINOFEN.Base.Models
             bool lastGroupAdded = false;
 
             #region Build Child Layout
-            foreach (BRINOFEN.Base.Structure node in contentNodes)
+            foreach (BRINOFEN.Base.Models.Structure.Structure node in contentNodes)
             {
                 keepCount++;
 
@@ -572,7 +509,7 @@ namespace BRINOFEN.Base.Models
 
                     contentMenu.Children.Add(groupContainer);
 
-                    List<BRINOFEN.Base.Structure> childContentItems = new List<BRINOFEN.Base.Structure>();
+                    List<BRINOFEN.Base.Models.Structure.Structure> childContentItems = new List<BRINOFEN.Base.Models.Structure.Structure>();
                     // With a flat plan, children keep the repository order. Otherwise they are
                     // sorted newest first by published date.
                     if ((bool)Application.Current.Resources["SupportFlatPlan"])
@@ -585,7 +522,7 @@ namespace BRINOFEN.Base.Models
                     }
                     int contCount = 0;
                     bool didSetBottomBorderMark = false;
-                    foreach (BRINOFEN.Base.Structure child in childContentItems)
+                    foreach (BRINOFEN.Base.Models.Structure.Structure child in childContentItems)
                     {
                         contCount++;
 

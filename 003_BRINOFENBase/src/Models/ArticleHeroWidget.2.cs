@@ -1,11 +1,7 @@
 using System.Threading.Tasks;
 using BRINOFEN.Base.Events;
-using BRINOFEN.Base.Events.EventArgModels;
-using BRINOFEN.Base.Interfaces;
-using BRINOFEN.Base.Repositories;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Services.LMS;
 #if __IOS__
 using Plugin.StoreReview;
 #endif

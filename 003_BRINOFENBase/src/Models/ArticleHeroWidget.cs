@@ -19,7 +19,7 @@ namespace BRINOFEN.Base.Models
     /// Builds the hero tile for one featured article. It is rebuilt in full on each LoadSelf call,
     /// and it keeps no reference to the views it returns.
     /// </summary>
-    internal class ArticleHeroWidget : WidgetBase, IAuthorizableContent
+    internal partial class ArticleHeroWidget : WidgetBase, IAuthorizableContent
     {
         private IEventAggregator _eventAggregator;
         private Repository _contentRepository;
@@ -27,7 +27,8 @@ namespace BRINOFEN.Base.Models
         private INavigationService _navigationService;
         private readonly IPageDialogService _dialogService;
         private readonly IErrorLog _errorLog;
-        private EventHandler ImageTappedHandler;
+        private ArticleHtml article;
+        private TapGestureRecognizer tapGestureRecognizer;
 
         public ArticleHeroWidget(IEventAggregator eventAggregator, Repository contentRepository, StringsManager stringsManager,
             INavigationService navigationService, IPageDialogService dialogService, IErrorLog errorLog)
@@ -61,7 +62,7 @@ namespace BRINOFEN.Base.Models
             var heroWidgetStyle = JsonConvert.DeserializeObject<HeroFullWidthSettings>(widget.StyleProperties);
             // The stored query carries a [NODE_ID] placeholder. It is replaced with the parent
             // node id wrapped in single quotes, so node "42" becomes '42'.
-            var article = _contentRepository.GetArticleHtmlByQuery(widget.DataQuery.Replace("[NODE_ID]", "'" + ParentNodeId + "'"));
+            article = _contentRepository.GetArticleHtmlByQuery(widget.DataQuery.Replace("[NODE_ID]", "'" + ParentNodeId + "'"));
 
             if (article == null)
                 return heroLayout;
@@ -112,13 +113,7 @@ namespace BRINOFEN.Base.Models
             };
             var titleLabel = new ConstrainedLabel();
             var subtitleLabel = new ConstrainedLabel();
-            var tapGestureRecognizer = new TapGestureRecognizer();
-            // The handler captures this article. Because it uses +=, each LoadSelf call adds
-            // another handler to the same field.
-            ImageTappedHandler += async (sender, e) =>
-            {
-                DoTemplateItemTapped(article.Id, article.Name);
-            };
+            tapGestureRecognizer = new TapGestureRecognizer();
 
             // This is the same early exit as above, so a widget with unusable style settings shows
             // as an empty view.
@@ -268,10 +263,6 @@ namespace BRINOFEN.Base.Models
             return heroItemFrame;
         }
 
-        private async void DoTemplateItemTapped(string id, string title)
-        {
-        }
-
         /// <summary>
         /// Events with an empty section name are skipped. Each event is tagged with the current
         /// user id from the repository.
@@ -298,12 +289,5 @@ namespace BRINOFEN.Base.Models
         {
         }
 
-        /// <summary>
-        /// Every node is allowed, whatever nodeId is passed in.
-        /// </summary>
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            return true;
-        }
     }
 }

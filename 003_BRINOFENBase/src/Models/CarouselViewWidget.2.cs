@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using BRINOFEN.Base.CustomRenderers;
+using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Models.Templates;
@@ -18,8 +19,10 @@ namespace BRINOFEN.Base.Models
     /// Carousel widget that checks the user may open the chosen node before opening it in the
     /// master carousel, or publishes a menu tap when not at the top level.
     /// </summary>
-    public class CarouselViewWidget : WidgetBase, IAuthorizableContent
+    public partial class CarouselViewWidget : WidgetBase, IAuthorizableContent
     {
+        // The carousel lists articles at the top of a home page, so it stays at level 0.
+        int current_level;
 
         void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {

@@ -10,7 +10,6 @@ namespace BRINOFEN.Base.Models
     using BRINOFEN.Base.CustomRenderers;
     using BRINOFEN.Base.Infrastructure;
     using BRINOFEN.Base.Models.Templates;
-    using BRINOFEN.Base.RestServices.UtilityModels;
     using BRINOFEN.Base.Services;
     using BRINOFEN.Base.Services.Interfaces;
     using Newtonsoft.Json;
@@ -27,7 +26,7 @@ namespace BRINOFEN.Base.Models
     /// strip on phones or a three-column grid on other idioms. Tapping an item checks access, then
     /// opens the article or shows why it can't.
     /// </summary>
-    public class CarouselViewWidget : WidgetBase, IAuthorizableContent
+    public partial class CarouselViewWidget : WidgetBase, IAuthorizableContent
     {
         #region Fields
 
@@ -210,62 +209,8 @@ namespace BRINOFEN.Base.Models
                 // article.
                 EventHandler itemTappedHandler = async (object sender, EventArgs e) =>
                 {
-                    View parentPage = GetParent();
-                    var requiredUserAuthorizationResult = await RequiresUserAuthentication(carouselItem.Id);
-                    // FreeContent and Success both open the article, by navigating to the view's
-                    // ViewName. UserCancelled falls through every branch and shows nothing. Any
-                    // other result gets the generic locked-content alert.
-                    if (requiredUserAuthorizationResult == UserLockedContentError.FreeContent)
-                    {
-                        var fullContentViewTemplate = new ViewArticleFromWidget(
-                            _eventAggregator,
-                            carouselItem.Id,
-                            0,
-                            _contentRepository,
-                            _navigationService,
-                            _dialogService,
-                            _stringsManager,
-                            _errorLog);
-                        await _navigationService.NavigateAsync(fullContentViewTemplate.ViewName);
-                    }
-                    else
-                    {
-                        if (requiredUserAuthorizationResult == UserLockedContentError.Success)
-                        {
-
-                            var fullContentViewTemplate = new ViewArticleFromWidget(
-                                _eventAggregator,
-                                carouselItem.Id,
-                                0,
-                                _contentRepository,
-                                _navigationService,
-                                _dialogService,
-                                _stringsManager,
-                                _errorLog);
-                            await _navigationService.NavigateAsync(fullContentViewTemplate.ViewName);
-                        }
-                        else if (requiredUserAuthorizationResult == UserLockedContentError.NetworkUnavailable)
-                        {
-                            await _dialogService.DisplayAlertAsync(
-                                _stringsManager.GetString("LockedContentTitle"),
-                                _stringsManager.GetString("NoInternetMessage"),
-                                _stringsManager.GetString("AlertOkButtonText"));
-                        }
-                        else if (requiredUserAuthorizationResult == UserLockedContentError.AuthFailure)
-                        {
-                            await _dialogService.DisplayAlertAsync(
-                                _stringsManager.GetString("LockedContentTitle"),
-                                string.Format(_stringsManager.GetString("AuthorizationFailureContentLocked"), carouselItem.Title),
-                                _stringsManager.GetString("AlertOkButtonText"));
-                        }
-                        else if (requiredUserAuthorizationResult != UserLockedContentError.UserCancelled)
-                        {
-                            await _dialogService.DisplayAlertAsync(
-                                _stringsManager.GetString("LockedContentTitle"),
-                                string.Format(_stringsManager.GetString("LockedContentMessage"), carouselItem.Title),
-                                _stringsManager.GetString("AlertOkButtonText"));
-                        }
-                    }
+                    if (await HandleUserAuthorizationAsync(carouselItem.Id))
+                        await _navigationService.NavigateAsync($"/MXMasterDetailPage/BaseNavigationPage/MasterCarousel?goToarticleId={carouselItem.Id}");
                 };
                 this.ItemTappedHandler += itemTappedHandler;
 
@@ -363,67 +308,7 @@ namespace BRINOFEN.Base.Models
                 itemCellLayout.Children.Add(descriptionLabel);
 
                 var tapGingerRecognizer = new TapGestureRecognizer();
-                EventHandler itemTappedHandler = async (object sender, EventArgs e) =>
-                {
-                    View parentPage = GetParent();
-                    // The article id comes from the carousel's SelectedItem cast to
-                    // TemplateWidgetNode, not from the tapped cell's binding context.
-                    var requiredUserAuthorizationResult = await RequiresUserAuthentication(((TemplateWidgetNode)carouselView.SelectedItem).Id);
-                    if (requiredUserAuthorizationResult == UserLockedContentError.FreeContent)
-                    {
-                        var fullContentViewTemplate = new ViewArticleFromWidget(
-                            _eventAggregator,
-                            ((TemplateWidgetNode)carouselView.SelectedItem).Id,
-                            0,
-                            _contentRepository,
-                            _navigationService,
-                            _dialogService,
-                            _stringsManager,
-                            _errorLog);
-                        // Unlike the grid, this path does not navigate. It publishes the created
-                        // content through NavigationViewContentChangedEvent for a subscriber to
-                        // display.
-                        _eventAggregator.GetEvent<NavigationViewContentChangedEvent>().Publish(fullContentViewTemplate.CreateContent());
-                    }
-                    else
-                    {
-                        if (requiredUserAuthorizationResult == UserLockedContentError.Success)
-                        {
-
-                            var fullContentViewTemplate = new ViewArticleFromWidget(
-                                _eventAggregator,
-                                ((TemplateWidgetNode)carouselView.SelectedItem).Id,
-                                0,
-                                _contentRepository,
-                                _navigationService,
-                                _dialogService,
-                                _stringsManager,
-                                _errorLog);
-                            _eventAggregator.GetEvent<NavigationViewContentChangedEvent>().Publish(fullContentViewTemplate.CreateContent());
-                        }
-                        else if (requiredUserAuthorizationResult == UserLockedContentError.NetworkUnavailable)
-                        {
-                            await _dialogService.DisplayAlertAsync(
-                                _stringsManager.GetString("LockedContentTitle"),
-                                _stringsManager.GetString("NoInternetMessage"),
-                                _stringsManager.GetString("AlertOkButtonText"));
-                        }
-                        else if (requiredUserAuthorizationResult == UserLockedContentError.AuthFailure)
-                        {
-                            await _dialogService.DisplayAlertAsync(
-                                _stringsManager.GetString("LockedContentTitle"),
-                                string.Format(_stringsManager.GetString("AuthorizationFailureContentLocked"), ((TemplateWidgetNode)carouselView.SelectedItem).Title),
-                                _stringsManager.GetString("AlertOkButtonText"));
-                        }
-                        else if (requiredUserAuthorizationResult != UserLockedContentError.UserCancelled)
-                        {
-                            await _dialogService.DisplayAlertAsync(
-                                _stringsManager.GetString("LockedContentTitle"),
-                                string.Format(_stringsManager.GetString("LockedContentMessage"), ((TemplateWidgetNode)carouselView.SelectedItem).Title),
-                                _stringsManager.GetString("AlertOkButtonText"));
-                        }
-                    }
-                };
+                EventHandler itemTappedHandler = (object sender, EventArgs e) => OnCarouselViewTapped(carouselView, e);
                 this.ItemTappedHandler += itemTappedHandler;
                 tapGingerRecognizer.Tapped += itemTappedHandler;
 
@@ -449,19 +334,6 @@ namespace BRINOFEN.Base.Models
         }
 
         #region Authorization Methods
-
-        /// <summary>
-        /// Returns a <see cref="Task"/> containing a <see cref="bool"/> value in the <see cref="Task.Result"/> property indicating whether or not
-        /// the device has (or was able to get) authorization to interact with the selected article, which has the ID passed in
-        /// as <see cref="nodeId"/>.
-        /// </summary>
-        /// <param name="nodeId">
-        /// The ID of the node to which the user has requested to be authorized for access.
-        /// </param>
-        public Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            return new TaskCompletionSource<bool>().Task;
-        }
 
         #endregion // Authorization Methods
 

@@ -18,7 +18,7 @@ namespace BRINOFEN.Base.Models
 	/// List widget that checks the user may open the selected node, then publishes content
 	/// navigation events chosen by platform, cell type and resources.
 	/// </summary>
-	internal class CollectionViewWidget : WidgetBase, IAuthorizableContent
+	internal partial class CollectionViewWidget : WidgetBase, IAuthorizableContent
 	{
 		async void OnSelectionChanged(object sender, SelectedItemChangedEventArgs e)
 		{

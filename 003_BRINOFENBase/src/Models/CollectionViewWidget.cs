@@ -3,9 +3,9 @@ namespace BRINOFEN.Base.Models
     #region Using Directives
 
     using BRINOFEN.Base.CustomRenderers;
+    using CollectionView = BRINOFEN.Base.CustomRenderers.CollectionView;
     using BRINOFEN.Base.Infrastructure;
     using BRINOFEN.Base.Models.Templates;
-    using BRINOFEN.Base.RestServices.UtilityModels;
     using BRINOFEN.Base.Services;
     using BRINOFEN.Base.Services.Interfaces;
     using Newtonsoft.Json;
@@ -66,7 +66,7 @@ namespace BRINOFEN.Base.Models
     /// the widget's name contains "Folder". Tapping an entry runs the same authorization check as
     /// the carousel.
     /// </summary>
-    internal class CollectionViewWidget : WidgetBase, IAuthorizableContent
+    internal partial class CollectionViewWidget : WidgetBase, IAuthorizableContent
     {
         #region Constants
 
@@ -167,7 +167,7 @@ namespace BRINOFEN.Base.Models
                     {
                         Id = collectionItem.Id,
                         Name = collectionItem.Name,
-                        Summary = collectionItem.Subtitle,
+                        Summary = collectionItem.Summary,
                         ImageId = imageString,
                         PublishedDate = collectionItem.PublishedDate,
                         IsDownloaded = collectionItem.IsDownloaded,
@@ -263,7 +263,7 @@ namespace BRINOFEN.Base.Models
             }
 
             // The handler is attached before Items is set.
-            collectionView.ItemSelected += DoCollectioTemplateItemTapped;
+            collectionView.ItemSelected += OnSelectionChanged;
             if (templateItems != null)
             {
                 collectionView.Items = templateItems;
@@ -352,14 +352,6 @@ namespace BRINOFEN.Base.Models
         }
 
         #region Tapped Events
-        // Collection item tapped
-        private async void DoCollectioTemplateItemTapped(object sender, SelectedItemChangedEventArgs e)
-        {
-            // SelectedItem is cast with "as", so a selection that isn't a TemplateWidgetNode, or a
-            // cleared selection, fails with a null dereference inside this async void handler.
-            var requiresUserAuthenticationResult = await RequiresUserAuthentication((e.SelectedItem as TemplateWidgetNode).Id);
-            await HandleUserAuthorizationAsHelper(requiresUserAuthenticationResult, sender, e);
-        }
 
         private async Task<bool> HandleAuthenticationRequiredEvent(bool isFreeContent)
         {
@@ -369,18 +361,6 @@ namespace BRINOFEN.Base.Models
 
         #region Authorization Methods
 
-        /// <summary>
-        /// Returns a <see cref="Task"/> containing a <see cref="bool"/> value in the <see cref="Task.Result"/> property indicating whether or not
-        /// the device has (or was able to get) authorization to interact with the selected article, which has the ID passed in
-        /// as <see cref="nodeId"/>.
-        /// </summary>
-        /// <param name="nodeId">
-        /// The ID of the node to which the user has requested to be authorized for access.
-        /// </param>
-        public Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            return new TaskCompletionSource<bool>().Task;
-        }
         #endregion // Authorization Methods
 
         public override void Cleanup()

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Messages;
-using BRINOFEN.Base.Models.Kenticomix;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
 using BRINOFEN.Base.Models.Templates;
@@ -23,7 +22,7 @@ namespace BRINOFEN.Base.Models
     /// Control buttons that open the profile page for "cpd" or an external web page built from a
     /// platform setting, after an authorization check.
     /// </summary>
-    internal class ControlsWidget : WidgetBase, IAuthorizableContent
+    internal partial class ControlsWidget : WidgetBase, IAuthorizableContent
     {
         /// <summary>
         /// NavigationAction - from its XML template

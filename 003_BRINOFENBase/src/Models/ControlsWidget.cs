@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Views;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -14,7 +13,7 @@ namespace BRINOFEN.Base.Models
     /// Widget that builds a single row of equal-width shortcut cells; tapping a cell navigates to
     /// the page named by that cell's resource parameter.
     /// </summary>
-    class ControlsWidget : WidgetBase, BRINOFEN.Base.Services.Interfaces.IAuthorizableContent
+    partial class ControlsWidget : WidgetBase, BRINOFEN.Base.Services.Interfaces.IAuthorizableContent
     {
         IEventAggregator _eventAggregator;
         Repository _contentRepository;
@@ -37,7 +36,7 @@ namespace BRINOFEN.Base.Models
             _navigationService = navigationService;
             _dialogService = dialogService;
             _errorLog = errorLog;
-            ChildItemSelected = new DelegateCommand<string>(DoChildItemSelected);
+            ChildItemSelected = new DelegateCommand<string>(OnTappedWithEvent);
         }
 
         public DelegateCommand<string> ChildItemSelected 
@@ -111,23 +110,6 @@ namespace BRINOFEN.Base.Models
             }
 
             return mainGrid;
-        }
-
-        /// <summary>
-        /// async void because it is the target of a command; an exception from NavigateAsync is not
-        /// caught here.
-        /// </summary>
-        private async void DoChildItemSelected(string redirectUrl)
-        {
-            await _navigationService.NavigateAsync(redirectUrl);
-        }
-
-        /// <summary>
-        /// Always grants access for any node id.
-        /// </summary>
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            return true;
         }
 
         public override void Cleanup()

@@ -9,7 +9,7 @@ using BRINOFEN.Base.Services.Interfaces;
 
 namespace BRINOFEN.Base.Models
 {
-    public class CustomGridWidget : WidgetBase, IAuthorizableContent
+    public partial class CustomGridWidget : WidgetBase, IAuthorizableContent
     {
         /// <summary>
         /// Async void, so exceptions from authorization or the parent lookup are not observed by

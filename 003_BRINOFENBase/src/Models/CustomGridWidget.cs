@@ -39,7 +39,7 @@ namespace BRINOFEN.Base.Models
     /// Tiled menu of folders under a logo, a rule and the name of the latest root folder; tapping a
     /// tile runs the access check for that folder.
     /// </summary>
-    public class CustomGridWidget: WidgetBase, IAuthorizableContent
+    public partial class CustomGridWidget: WidgetBase, IAuthorizableContent
     {
 		private readonly IEventAggregator _eventAggregator;
 		private readonly Repository _contentRepository;
@@ -66,7 +66,7 @@ namespace BRINOFEN.Base.Models
 			// Resolved here rather than injected; LoadSelf divides its ScreenWidth by the column
 			// count to size the grid.
 			_deviceInfo = DependencyService.Get<IDeviceInfo>();
-			ChildItemSelected = new DelegateCommand<string>(DoChildItemSelected);
+			ChildItemSelected = new DelegateCommand<string>(NodeClicked);
 		}
         public CustomGriWidgetSettings WidgetSettings{get;set;}
         public DelegateCommand<string> ChildItemSelected { get;  set; }
@@ -252,32 +252,9 @@ namespace BRINOFEN.Base.Models
 			return scroll;
         }
 
-		/// <summary>
-		/// async void: an exception thrown here is not caught by the caller. The result of
-		/// CheckResponseForAbandonment is not used.
-		/// </summary>
-		private async void DoChildItemSelected(string nodeId)
-		{
-            var isAuthorized = CheckResponseForAbandonment(await HandleUserAuthorizationAsync(nodeId));
-			return;
-		}
-
 		private CustomGriWidgetSettings InstantiateSettings(string styleProperties){
 			return JsonConvert.DeserializeObject<CustomGriWidgetSettings>(styleProperties);
 		}
-
-        /// <summary>
-        /// Access candidates are looked up for the tapped node and a fixed Id together; the shared
-        /// helper then decides, shows a dialog or navigates.
-        /// </summary>
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-			var contentAccessCandidates = await _contentRepository.GetContentAccessCandidatesByNodeId(
-                new List<string> { nodeId, "BC47E8A8-E29E-4D2B-9E02-878DCB25753E" });
-			return SharedAuthorizableContentMethods.HandleUserAuthorization(contentAccessCandidates, nodeId,
-																			_contentRepository, _dialogService, _eventAggregator, _navigationService, _stringsManager);
-
-        }
 
         public override void Cleanup()
 		{

@@ -4,6 +4,8 @@ namespace BRINOFEN.Base.Models
 {
     public partial class DeletableFolder : Folder, INotifyPropertyChanged
     {
+        private bool _showProgress;
+
         public bool ShowProgress
         {
             get { return _showProgress; }

@@ -1,7 +1,6 @@
 using System;
-using BRINOFEN.Base.IRepository;
+using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Messages;
-using BRINOFEN.Base.Util;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
@@ -10,7 +9,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.Models
 {
-    internal class GridViewWidget : WidgetBase, IAuthorizableContent
+    internal partial class GridViewWidget : WidgetBase, IAuthorizableContent
     {
         /// <summary>
         /// Async void, so exceptions from authorization or the repository are not observed by any

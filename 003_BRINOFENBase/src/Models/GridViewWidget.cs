@@ -20,7 +20,7 @@ namespace BRINOFEN.Base.Models
     /// Grid of articles under the widget's parent node; each item carries a coloured bar chosen by
     /// keywords in its title.
     /// </summary>
-    class GridViewWidget : WidgetBase, IAuthorizableContent
+    partial class GridViewWidget : WidgetBase, IAuthorizableContent
     {
         private IEventAggregator _eventAggregator;
         private Repository _contentRepository;
@@ -44,7 +44,7 @@ namespace BRINOFEN.Base.Models
             _navigationService = navigationService;
             _dialogService = dialogService;
             _errorLog = errorLog;
-            ChildItemSelected = new DelegateCommand<string>(DoChildItemSelected);
+            ChildItemSelected = new DelegateCommand<string>(NodeClicked);
         }
 
         public override View LoadSelf()
@@ -156,12 +156,6 @@ namespace BRINOFEN.Base.Models
             };
         }
 
-        private async void DoChildItemSelected(string nodeId)
-        {
-            var isAuthorized = CheckResponseForAbandonment(await HandleUserAuthorizationAsync(nodeId));
-            return;
-        }
-
         /// <summary>
         /// First match wins in order green, amber, red, case-insensitively, so "Green to Red" gets
         /// 1. A null name throws.
@@ -195,15 +189,6 @@ namespace BRINOFEN.Base.Models
             var message = new Messages.ContentNavigationMessage { NodeId = id, NodeTitle = title };
             _eventAggregator.GetEvent<Events.ContentMenuNavigationEvent>().Publish(message);
             _eventAggregator.GetEvent<Events.CarouselContentNavigationEvent>().Publish(message);
-        }
-
-		public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            var contentAccessCandidates = await _contentRepository.GetContentAccessCandidatesByNodeId(
-                new List<string> { nodeId, "BC47E8A8-E29E-4D2B-9E02-878DCB25753E"});
-            return SharedAuthorizableContentMethods.HandleUserAuthorization(contentAccessCandidates, nodeId, 
-                                                                            _contentRepository, _dialogService, _eventAggregator, _navigationService, _stringsManager);
-
         }
 
         public override void Cleanup()

@@ -9,7 +9,6 @@ using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Models.Enums;
 using BRINOFEN.Base.Models.Structure;
-using BRINOFEN.Base.Models.Structure.NonCollectionModels;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
 using Newtonsoft.Json;
@@ -251,7 +250,7 @@ namespace BRINOFEN.Base.Models
 			folderTitleLabel.Text = (bool)Application.Current.Resources["CapitalizeHeroItemTitle"] ? folder.Name.ToUpper() : folder.Name;
 			folderTitleLabel.TextColor = Color.FromHex(dataProperties.FolderTitleColor);
 
-			folderSummaryLabel.Text = folder.Subtitle;
+			folderSummaryLabel.Text = folder.Summary;
 
 			// Runs before the next block, which overwrites the same labels when its flag is set.
 			// Any failure, including a missing first article, leaves the summary empty.

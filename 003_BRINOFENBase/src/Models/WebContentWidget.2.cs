@@ -8,7 +8,7 @@ using BRINOFEN.Base.Services.Interfaces;
 
 namespace BRINOFEN.Base.Models
 {
-    internal class WebContentWidget : WidgetBase
+    internal partial class WebContentWidget : WidgetBase
     {
         /// <summary>
         /// Returns a configured URL for the three known parent ids, null when the setting is

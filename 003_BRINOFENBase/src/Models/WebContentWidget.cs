@@ -7,9 +7,7 @@ using Prism.Services;
 
 using Xamarin.Forms;
 
-using BRINOFEN.Base.Helpers;
 using BRINOFEN.Base.Services;
-using BRINOFEN.Base.Pages;
 using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Services.Interfaces;
 
@@ -17,7 +15,7 @@ using Rg.Plugins.Popup.Services;
 
 namespace BRINOFEN.Base.Models
 {
-    class WebContentWidget : WidgetBase
+    partial class WebContentWidget : WidgetBase
     {
         IEventAggregator _eventAggregator;
         Repository _contentRepository;
@@ -40,7 +38,7 @@ namespace BRINOFEN.Base.Models
             _dialogService = dialogService;
             _errorLog = errorLog;
 
-            LoadWebContent = new DelegateCommand(DoLoadWebContent);
+            LoadWebContent = new DelegateCommand(ShowWebContent);
         }
 
         public DelegateCommand LoadWebContent { get; set; }
@@ -112,38 +110,6 @@ namespace BRINOFEN.Base.Models
             background.Children.Add(platformMainText);
 
             return background;
-        }
-
-        async void DoLoadWebContent()
-        {
-            try
-            {
-                bool IsUserAuthenticated = await HandleUserAuthorizationAsync("2");
-
-                if (IsUserAuthenticated)
-                {
-                    await Xamarin.Forms.DependencyService.Get<IBrowserService>().OpenUrl(Url);
-                }
-                else
-                {
-                    bool result = await _dialogService.DisplayAlertAsync("Authentication Error", "You are not athenticated. Would you like to logout?", "OK", "Cancel");
-
-                    if (result)
-                    {
-                        Settings.IsUserAuthenticated = false;
-                        await _navigationService.NavigateAsync("/" + nameof(BaseMasterDetailPage) + "/" + nameof(BaseNavigationContainer) + "/" + nameof(AppLoadingPage));
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Debug.WriteLine("DoLoadWebContent exception: " + ex.Message);
-            }
-        }
-
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            return true;
         }
 
         public override void Cleanup()

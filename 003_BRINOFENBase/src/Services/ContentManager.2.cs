@@ -400,7 +400,7 @@ namespace BRINOFEN.Base.Services
 
                 var updateFolderIsDownloadedSqlCommand = "UPDATE Folder SET IsDownloaded = " + 0 + " WHERE Id = '" + EscapeSqlValue(folderId) + "'";
                 
-                _contentRepository.ExecuteSQLCommandAsync(updateFolderIsDownloadedSqlCommand);
+                await _contentRepository.ExecuteSQLCommandAsync(updateFolderIsDownloadedSqlCommand);
                 
                 allChildNodes = null;
 

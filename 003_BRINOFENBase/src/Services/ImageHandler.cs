@@ -19,6 +19,20 @@ namespace BRINOFEN.Base.Services
 
         string ImagesLocalPath => DependencyService.Get<IFileAccessService>().GetLocalFilePath(IMAGES_DIRECTORY);
 
+        /// <summary>
+        /// The local file of a stored image (an Image row's Location, a file in the images folder
+        /// that the content packs fill), or null when there is no location. Images are stored at one
+        /// size, so <paramref name="size"/> (0 from the callers: the stored size) picks no other file.
+        /// </summary>
+        public static string GetImageLocation(string location, int size = 0)
+        {
+            if (string.IsNullOrWhiteSpace(location))
+                return null;
+
+            var folder = DependencyService.Get<IFileAccessService>().GetLocalFilePath(IMAGES_DIRECTORY);
+            return System.IO.Path.Combine(folder, location);
+        }
+
         public static Task<bool> DeleteImage(string fileName)
         {
             return FileManager.DeleteFile(IMAGES_DIRECTORY, fileName);

@@ -54,6 +54,33 @@ namespace BRINOFEN.Base.Services
             return false;
         }
 
+        /// <summary>
+        /// The store's price for the product, e.g. "£4.99"; empty when the store does not list it.
+        /// </summary>
+        public async Task<string> GetProductPriceString(string productId)
+        {
+            var billing = CrossInAppBilling.Current;
+
+            try
+            {
+                if (!await billing.ConnectAsync(ItemType.Subscription))
+                {
+                    return string.Empty;
+                }
+
+                var products = await billing.GetProductInfoAsync(ItemType.Subscription, productId);
+                return products?.FirstOrDefault(p => p.ProductId == productId)?.LocalizedPrice ?? string.Empty;
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+            finally
+            {
+                await billing.DisconnectAsync();
+            }
+        }
+
         // Purchase an item
         public async Task<bool> MakePurchase()
         {

@@ -9,7 +9,6 @@ namespace BRINOFEN.Base.ViewModels
 	using Prism.Navigation;
 	using Prism.Services;
 
-	using BRINOFEN.Base.Helpers;
 	using BRINOFEN.Base.Models.Util;
 	using BRINOFEN.Base.Services;
 	using BRINOFEN.Base.Services.Interfaces;
@@ -34,8 +33,8 @@ namespace BRINOFEN.Base.ViewModels
 			List<PlaylistInfo> lstPlaylistsFromApi = new List<PlaylistInfo>();
 			try
 			{
-				string apiUrl = "https://api.soundcloud.com/users/000000/playlists?client_id=YOUR_CLIENT_ID&representation=compact";
-				string res = await httpService.GenericGetJsonRequest(apiUrl, "");
+				string apiUrl = (string)Application.Current.Resources["PodcastApiUrl"] + "/users/2277179/playlists";
+				string res = await httpService.Get_Content(apiUrl, "");
 				// A "null" body deserializes to null, and the foreach then throws, which is caught
 				// below.
 				List<PlaylistInfo> deserializedResponse = JsonConvert.DeserializeObject<List<PlaylistInfo>>(res);

@@ -1,7 +1,6 @@
 using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Models.Util;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Services.Services;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Commands;
 using Prism.Navigation;
@@ -32,6 +31,7 @@ namespace BRINOFEN.Base.ViewModels
             ClosePage = new DelegateCommand(DoClosePage);
         }
 
+        ObservableCollection<MediaPlayerItem> mediaPlayerItems;
         public ObservableCollection<MediaPlayerItem> MediaPlayerItems
         {
             get { return mediaPlayerItems; }
@@ -53,17 +53,6 @@ namespace BRINOFEN.Base.ViewModels
             // would split into extra parameters.
             NavigationParameters navigationParameters = new NavigationParameters($"id={playlist.Id}&title={playlist.Title}&imageUrl={playlist.ImageUrl}");
             _navigationService.NavigateAsync("BaseMediaPlayerPage", navigationParameters);
-        }
-
-        private async Task<ObservableCollection<MediaPlayerItem>> GetPlaylists()
-        {
-            var url = "https://api.soundcloud.com/users/2277179/playlists?client_id=YOUR_SOUNDCLOUD_CLIENT_ID";
-            HttpService httpService = new HttpService(_errorLog);
-
-            mediaPlayerItems = await httpService.GetSoundCloudPlaylists(url);
-
-            return mediaPlayerItems;
-
         }
 
         private void DoClosePage()

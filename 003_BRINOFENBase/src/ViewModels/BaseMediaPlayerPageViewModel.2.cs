@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Models.NavigationParameters;
+using Prism.Navigation;
 using BRINOFEN.Base.Models.Structure;
 using Xamarin.Forms;
 using BRINOFEN.Base.Models.Util;
@@ -9,7 +9,6 @@ using BRINOFEN.Base.Services;
 using Newtonsoft.Json;
 using BRINOFEN.Base.ViewModels.Auxiliary.MediaPlayer;
 using PCLStorage;
-using BRINOFEN.Base.Manager;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 
 namespace BRINOFEN.Base.ViewModels
@@ -47,7 +46,7 @@ namespace BRINOFEN.Base.ViewModels
                 Title = (string)parameters["title"];
                 CoverArtwork = (string)parameters["imageUrl"];
                 var id = (string)parameters["id"];
-                var url = $"https://api.soundcloud.com/playlists/{id}/tracks?client_id=YOUR_SOUNDCLOUD_CLIENT_ID";
+                var url = (string)Application.Current.Resources["PodcastApiUrl"] + $"/playlists/{id}/tracks";
                 // Unlike the default load, this call is not wrapped in a try block, so an
                 // exception thrown outside GetPlaylists reaches the caller.
                 MediaPlayerItems.AddRange(await this.GetPlaylists(url, 20));
@@ -69,7 +68,7 @@ namespace BRINOFEN.Base.ViewModels
             var id = (string)Xamarin.Forms.Application.Current.Resources["PodcastPlaylistId"];
             // linked_partitioning=1 requests a paged response whose next_href is stored in
             // NextPlaylistHref for loading further tracks.
-            var url = $"https://api.soundcloud.com/playlists/{id}/tracks?client_id=YOUR_SOUNDCLOUD_CLIENT_ID&limit=20&linked_partitioning=1";
+            var url = (string)Application.Current.Resources["PodcastApiUrl"] + $"/playlists/{id}/tracks?limit=20&linked_partitioning=1";
             try
             {
                 // Items are appended, so calling this twice adds the same tracks again.
@@ -93,7 +92,7 @@ namespace BRINOFEN.Base.ViewModels
             var httpService = new HttpService(_errorLog, _contentRepository);
             try
             {
-                var playlistResult = await httpService.GenericGetJsonRequest(url, string.Empty);
+                var playlistResult = await httpService.Get_Content(url, string.Empty);
                 var playlistCollections = JsonConvert.DeserializeObject<PlaylistCollections>(playlistResult);
 
                 // An empty string, never null, marks that no further page exists.

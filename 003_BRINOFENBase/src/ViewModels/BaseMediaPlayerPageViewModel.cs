@@ -5,7 +5,6 @@ using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Structure;
 using BRINOFEN.Base.Models.Util;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Services.Services;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Commands;
 using Prism.Navigation;
@@ -33,6 +32,7 @@ namespace BRINOFEN.Base.ViewModels
 
         public DelegateCommand UpdateConnectionState { get; set; }
 
+        ObservableCollectionFast<MediaPlayerItem> mediaPlayerItems;
         public ObservableCollectionFast<MediaPlayerItem> MediaPlayerItems
         {
             get { return mediaPlayerItems; }
@@ -120,42 +120,17 @@ namespace BRINOFEN.Base.ViewModels
         {
             try
             {
-                await LoadPlaylistItems();
+                await InitializeSoundCloudMediaPlayer(parameters as NavigationParameters);
             }
             catch (Exception ex)
             {
-                _errorLog.TrackError(ex);
-            }
-        }
-
-        private async Task LoadPlaylistItems()
-        {
-            string id;
-            // Phones read the playlist chosen on the home page from ApplicationState and start its
-            // first track. Tablets load the shared track list and play the id stored in the app
-            // properties.
-            if (Device.Idiom != TargetIdiom.Tablet)
-            {
-                var parameters = ApplicationState.Instance.Parameters;
-                id = parameters.GetValue<string>("id");
-                Title = parameters.GetValue<string>("title");
-                CoverArtwork = parameters.GetValue<string>("imageUrl");
-                MediaPlayerItems = await GetPlaylists(string.Format(MXConstants.SOUNDCLOUD_PLAYLIST_BY_ID, id)); 
-                // The fetched playlist must not be empty, because First() throws on an empty
-                // sequence.
-                Play(MediaPlayerItems.First().Id);
-            }
-            else
-            {
-                id = (string)Application.Current.Properties["PodcastIdToBePlayed"];
-                MediaPlayerItems = await GetPlaylists(MXConstants.SOUNDCLOUD_PLAYLIST_TRACKS); 
-                Play(id);
+                _errorLog.LogError(ex);
             }
         }
 
         public void Play(string id)
         {
-            string url = $"https://api.soundcloud.com/tracks/{id}/stream?client_id=YOUR_SOUNDCLOUD_CLIENT_ID"; //Assemble your url
+            string url = (string)Application.Current.Resources["PodcastApiUrl"] + $"/tracks/{id}/stream"; //Assemble your url
 
             // At most one item is marked current: every flag is cleared before the match is set.
             foreach (var item in this.MediaPlayerItems)
@@ -173,15 +148,6 @@ namespace BRINOFEN.Base.ViewModels
             // Every call logs a podcast event named after the track title, including restarts
             // after reconnecting.
             LogCustomEvent(Title);
-        }
-
-        public async Task<ObservableCollectionFast<MediaPlayerItem>> GetPlaylists(string url, int itemsToLoad = 20)
-        {
-            ObservableCollectionFast<MediaPlayerItem> result;
-            // A new HttpService is created for each fetch.
-            HttpService httpService = new HttpService(_errorLog);
-            result = await httpService.GetSoundCloudPlaylist(url);
-            return result;
         }
 
         private void DoClosePage()

@@ -9,7 +9,7 @@ using Prism.Services;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class EmailEditorPageViewModel : BaseViewModel
+    public partial class EmailEditorPageViewModel : BaseViewModel
     {
         #region Fields
         private IPageDialogService _dialogService;
@@ -136,7 +136,7 @@ namespace BRINOFEN.Base.ViewModels
 
         public async void DoSaveText(string selectedItem)
         {
-            _navigationService.GoBackAsync(new NavigationParameters { { "editorText", EditorText }});
+            await NavigateBack();
         }
 
         private void DoClosePage()

@@ -13,7 +13,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class GalleryPageViewModel : BaseViewModel
+    public partial class GalleryPageViewModel : BaseViewModel
     {
         #region Fields
 
@@ -179,9 +179,12 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
-        private async Task<ObservableCollection<NodeBase>> GetArticleImagesAsync(string articleId)
+        /// <summary>
+        /// The gallery has closed: the article's image links may open it again.
+        /// </summary>
+        public override void OnNavigatedFrom(INavigationParameters parameters)
         {
-            return await _contentRepository.GetContentImagesAsync(articleId);
+            Application.Current.Properties["IsImageGalerryOpen"] = false;
         }
 
         public void HandlePositionChanged(int position)

@@ -9,20 +9,21 @@ using Rg.Plugins.Popup.Services;
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Models.Content;
 using BRINOFEN.Base.Models.Content.Learning;
-using BRINOFEN.Base.Helpers;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.UserData;
+using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.CustomRenderers;
 
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
+using Prism.Services;
 using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class GenericFormPageViewModel : ViewModels.MasterDetailRoot.BaseViewModel
+    public partial class GenericFormPageViewModel : ViewModels.MasterDetailRoot.BaseViewModel
     {
         #region private variables
         string _userContentId;
@@ -146,8 +147,9 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
-        public GenericFormPageViewModel(INavigationService navigationService, IContentRepository contentRepository, IUserNoteService userNoteService, IInteractiveItemService interactiveItemService, IContentDataService contentDataService, IUserPropsService userPropsService, IGenericServicesManager genericServicesManager, IEventAggregator eventAggregator, ILogManager logger, IAppInfo appInfo, IDeviceInfoService deviceInfoService, ISampleSearchData sampleSearchFeatures, IPopupNavigation popupNavigationService, IDialogService dialogService) : base(navigationService, contentRepository, userNoteService, interactiveItemService, contentDataService, userPropsService, genericServicesManager, eventAggregator, logger, appInfo, deviceInfoService, sampleSearchFeatures, popupNavigationService, dialogService)
+        public GenericFormPageViewModel(INavigationService navigationService, Repository contentRepository, IEventAggregator eventAggregator, IErrorLog errorLog, IPageDialogService dialogService, IAnalytics analytics) : base(navigationService, contentRepository, eventAggregator, errorLog, dialogService)
         {
+            _analytics = analytics;
 
             SaveCommand = DelegateCommand.FromAsyncHandler(SaveButtonClicked);
             GoToArticleCommand = DelegateCommand.FromAsyncHandler(GoToArticle);
@@ -324,7 +326,7 @@ namespace BRINOFEN.Base.ViewModels
                 // checks the RootParentId resource.
                 if (_contentRepository.GetRootNodeId() == "2958B82C-F178-4975-924A-D7E4572DF252")
                 {
-                    var userDataManager = new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog);
+                    var userDataManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
                     userDataManager.MarkDeletedUserContent(UserContent.Id);
                     userDataManager.UpploadUserContentToServer();
                 }
@@ -441,7 +443,7 @@ namespace BRINOFEN.Base.ViewModels
 
             if ((string)Application.Current.Resources["RootParentId"] == "2958B82C-F178-4975-924A-D7E4572DF252")
             {
-                var userDataManager = new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog);
+                var userDataManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
                 userDataManager.SaveUserContent(UserContent);
             }
             else

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using BRINOFEN.Base.ContentRepository;
-using BRINOFEN.Base.Models.DataStrorageModels;
-using BRINOFEN.Base.Models.RootObjectModels;
-using BRINOFEN.Base.Models.UserModels;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Plugin.InAppBilling;
@@ -18,7 +14,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class HelpPageViewModel : BaseViewModel
+    public partial class HelpPageViewModel : BaseViewModel
     {
         async Task LaunchMediaPlayerHomePage()
         {
@@ -27,7 +23,7 @@ namespace BRINOFEN.Base.ViewModels
 
         async Task LaunchVideoPage()
         {
-            var item = "https://api.soundcloud.com/tracks/606942543/stream?client_id=YOUR_SOUNDCLOUD_CLIENT_ID";
+            var item = (string)Application.Current.Resources["PodcastApiUrl"] + "/tracks/606942543/stream";
             // The stream URL is passed unencoded after "videoLink="; its own '?' and '='
             // characters may be split as further query parameters.
             var navParam = new NavigationParameters("videoLink=" + item);

@@ -15,12 +15,11 @@ using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Models.Structure;
 using Newtonsoft.Json;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
-using BRINOFEN.Base.Views;
 using Prism.Common;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class HelpPageViewModel : BaseViewModel
+    public partial class HelpPageViewModel : BaseViewModel
     {
         public const string PAGE_NAME = "HelpPage";
         private string HELP_DB_KEY = "";
@@ -62,42 +61,18 @@ namespace BRINOFEN.Base.ViewModels
             _dialogService = dialogService;
             _errorLog = errorLog;
 
-            OnPurchaseClicked = new DelegateCommand(DoPurchaseClicked);
-            OnSupportClicked = new DelegateCommand(DoSupportClicked);
-            OnShowOnboardingClicked = new DelegateCommand(DoShowOnboarding);
-            OnRateApp = new DelegateCommand(DoRateApp);
-            OnOpenPlayer = new DelegateCommand(DoOpenPlayer);
-            OpenMediaPlayerHome = new DelegateCommand(DoOpenMediaPlayerHome);
+            OnPurchaseClicked = new DelegateCommand(async () => await PerformInAppPurchase());
+            OnSupportClicked = new DelegateCommand(async () => await SendSupportEmail());
+            OnShowOnboardingClicked = new DelegateCommand(async () => await LaunchIntroScreensPage());
+            OnRateApp = new DelegateCommand(async () => await ShareApp());
+            OnOpenPlayer = new DelegateCommand(async () => await LaunchMediaPlayerHomePage());
+            OpenMediaPlayerHome = new DelegateCommand(async () => await LaunchMediaPlayerHomePage());
             ClosePage = new DelegateCommand(DoClosePage);
 
             HasInAppPurchases = (bool)Application.Current.Resources["SupportInAppPurchases"];
             PushEvent();
         }
 
-        private async void DoOpenMediaPlayerHome()
-        {
-            await _navigationService.NavigateAsync(nameof(MediaPlayerPage));
-        }
-
-
-        private async void DoRateApp()
-        {
-            try
-            {
-                IBaseStoreService storeService = DependencyService.Get<IBaseStoreService>();
-                await storeService.RateThisApp();
-            }
-            catch (Exception e)
-            {
-                var ex = new Exception("HelpPageViewModel " + e.Message);
-                _errorLog.SendError(ex, 120079);
-            }
-        }
-
-        private async void DoOpenPlayer()
-        {
-            await _navigationService.NavigateAsync(nameof(MediaPlayerPage));
-        }
         public override void OnNavigatingTo(INavigationParameters parameters)
         {
             if (parameters != null && parameters.ContainsKey("helpPageType"))
@@ -127,86 +102,6 @@ namespace BRINOFEN.Base.ViewModels
 
             var helpItems = JsonConvert.DeserializeObject<List<HelpItem>>(helpItemsJsonSetting.Value);
             this.HelpItems = helpItems;
-        }
-
-        public async void DoPurchaseClicked()
-        {
-            try
-            {
-                GlobalT.IS_PURCHASE_PROCESS = true;
-                await MakePurchase();
-                GlobalT.IS_PURCHASE_PROCESS = false;
-            }
-            catch(Exception e) 
-            {
-                var ex = new Exception("HelpPageViewModel " + e.Message);
-                _errorLog.SendError(ex, 1200710);
-            }
-        }
-        private async Task<bool> MakePurchase()
-        {
-            GlobalT.IS_PURCHASE_PROCESS = true;
-            try
-            {
-                var purchase = await _inAppPurchaseService.MakePurchase();
-                if (!purchase)
-                {
-                    await _dialogService.DisplayAlertAsync("Purchase Error", "Unable to complete purchase." +
-                              "\nPlease try again later or restore purchases through the settings menu.", "Ok");
-                }
-                else
-                {
-                    //user purchased successfully let them on. 
-
-                    //update the local database. 
-                    _contentRepository.UpdateUserInAppPurchase(purchase);
-                    _eventAggregator.GetEvent<ShowServicesEvent>().Publish(true);
-                    _eventAggregator.GetEvent<PurchaseCompletedEvent>().Publish(true);
-
-                    //close the help page
-                    await _navigationService.GoBackAsync();
-
-                }
-
-                GlobalT.IS_PURCHASE_PROCESS = false;
-                return purchase;
-            }
-            catch (Exception e)
-            {
-                var ex = new Exception("HelpPageViewModel " + e.Message);
-                _errorLog.SendError(ex, 1200723);
-                GlobalT.IS_PURCHASE_PROCESS = false;
-                throw ex;
-            }
-        }
-        private async void DoShowOnboarding()
-        {
-            await _navigationService.NavigateAsync(nameof(OnboardingPage));
-        }
-
-        private async void DoSupportClicked()
-        {
-            try
-            {
-                string emailAddress = (string)Application.Current.Resources["ContactUsEmail"];
-                string appName = (string)Application.Current.Resources["appName"];
-                var action = await _dialogService.DisplayActionSheetAsync("Select service", "Cancel", null,
-                    "Email " + appName + " Support");
-
-                if (action.Equals("Email " + appName + " Support"))
-                {
-                    IBaseStoreService storeService = DependencyService.Get<IBaseStoreService>();
-                    string supportEmailFooter = BuildSupportEmailFooter();
-                    storeService.OpenEmail(new List<string>() { emailAddress },
-                        appName + " Support",
-                        supportEmailFooter);
-                }
-            }
-            catch (Exception e)
-            {
-                var ex = new Exception("HelpPageViewModel " + e.Message);
-                _errorLog.SendError(ex, 1200724);
-            }
         }
 
         private string BuildSupportEmailFooter()

@@ -130,22 +130,6 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
-        private void RestoreUserPurchaseAndLogin()
-        {
-            // send to saving the new user in DB
-            var dataReturnedNewUserAuthorization = new AuthResponse
-            {
-                UserId = "subscription-user-" + Guid.NewGuid(),
-                LastAuth = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"),
-                Name = "Google Play User",
-                // Matching enum state success
-                Status = 1
-
-            };
-
-            DoSaveUserDataAfterSubscriptionSuccess(dataReturnedNewUserAuthorization);
-        }
-
         private async void DoSaveUserDataAfterSubscriptionSuccess(AuthResponse result)
         {
             SaveNewUserData(result);
@@ -203,7 +187,9 @@ namespace BRINOFEN.Base.ViewModels
                 IsAuthorized = result.Status == 1,
                 IsCurrentUser = true,
                 LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
-                LoginType = result.LoginType
+                LoginType = result.LoginType,
+                // App.CheckUserStatus sends it with the id when it asks for the user's status.
+                UserToken = result.UserToken
             };
 
             _contentRepository.SaveUserInfo(user);

@@ -1,4 +1,3 @@
-using BRINOFEN.Base.Constants;
 using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Auth;
@@ -15,7 +14,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class LoginWithInAppPurchasePageViewModel : BaseViewModel
+    public partial class LoginWithInAppPurchasePageViewModel : BaseViewModel
     {
         #region Fields
         public readonly Repository _contentRepository;
@@ -48,7 +47,7 @@ namespace BRINOFEN.Base.ViewModels
             _currentPublicationMemberTypeName = (string)Application.Current.Resources["currentPublicationMemberTypeName"];
             LoginColor = (Color)Application.Current.Resources["baseAppColor"];
 
-            Login = new DelegateCommand(DoLogin);
+            Login = new DelegateCommand(() => DoLogin(true));
             PurchaseSubscription = new DelegateCommand(DoPurchaseSubscription);
             RestoreSubscription = new DelegateCommand(DoRestoreSubscription);
             OnSupportClicked = new DelegateCommand<string>(DoSupportClicked);
@@ -163,6 +162,15 @@ namespace BRINOFEN.Base.ViewModels
         #endregion
 
         #region Methods
+        /// <summary>
+        /// Leaving the page clears the "IsLoginPageOpen" flag that the content checks set before
+        /// opening it, so the next protected tap can open it again.
+        /// </summary>
+        public override void OnNavigatedFrom(INavigationParameters parameters)
+        {
+            Application.Current.Properties["IsLoginPageOpen"] = false;
+        }
+
         private void DoClosePage()
         {
             _navigationService.GoBackAsync();
@@ -171,44 +179,14 @@ namespace BRINOFEN.Base.ViewModels
 
         private async void CheckPurchase()
         {
-            if (_inAppPurchaseService.HasConnectivity())
+            if (NetworkService.CheckNetworkStatus())
             {
-                string priceString = await _inAppPurchaseService.GetProductPriceString(InAppPurchaseConstants.PURCHASE_ID);
+                string priceString = await _inAppPurchaseService.GetProductPriceString((string)Application.Current.Resources["InAppPurchaseProductId"]);
             }
             else
             {
                 await _dialogService.DisplayAlertAsync("No Connection", "This purchase cannot be processed because you do not appear to have an internet connection.", "OK");
             }
-        }
-
-        private async void DoLogin()
-        {
-            LoginIsEnabled = false;
-            LoginButtonText = CommonStrings.WAIT_MESSAGE;
-
-            await Task.Delay(1000);
-
-            if (_inAppPurchaseService.HasConnectivity())
-            {
-                var purchased = await _inAppPurchaseService.PurchaseSubscription(InAppPurchaseConstants.PURCHASE_ID);
-
-                if (purchased)
-                {
-                    RestoreUserPurchaseAndLogin();
-                }
-                else
-                {
-                    await _dialogService.DisplayAlertAsync("Purchase Error", "There was a problem with your purchase. Please ensure that you have signed into" +
-                        " your store account and have accepted all terms and conditions required to make a purchase.", "OK");
-                }
-            }
-            else
-            {
-                await _dialogService.DisplayAlertAsync("No Connection", "This login cannot be processed because you do not appear to have an internet connection.", "OK");
-            }
-
-            LoginIsEnabled = true;
-            LoginButtonText = "LOGIN";
         }
 
         private async void DoSupportClicked(string url)
@@ -224,9 +202,9 @@ namespace BRINOFEN.Base.ViewModels
 
         private async void DoPurchaseSubscription()
         {
-            if (_inAppPurchaseService.HasConnectivity())
+            if (NetworkService.CheckNetworkStatus())
             {
-                await _inAppPurchaseService.PurchaseSubscription(InAppPurchaseConstants.PURCHASE_ID);
+                await MakeMonthlyInAppPurchase();
             }
             else
             {
@@ -236,9 +214,9 @@ namespace BRINOFEN.Base.ViewModels
 
         private async void DoRestoreSubscription()
         {
-            if (_inAppPurchaseService.HasConnectivity())
+            if (NetworkService.CheckNetworkStatus())
             {
-                var purchased = await _inAppPurchaseService.CheckPurchase();
+                var purchased = await _inAppPurchaseService.HasInAppPurchase();
 
                 if (purchased)
                 {
@@ -262,7 +240,7 @@ namespace BRINOFEN.Base.ViewModels
                 UserId = "inapp-purchase-user-id",
                 LoginType = "InAppPurchse",
                 Name = "InApp Purchase Name",
-                Status = (int)MemberStatus.Active
+                Status = 1
             };
 
             PushTypeEvent(authResponse.LoginType);
@@ -271,43 +249,9 @@ namespace BRINOFEN.Base.ViewModels
 
         private async void OnSuccess(AuthResponse result)
         {
-            PushEvent(true);
-
-            if (result != null && result.Success)
-            {
-                _eventAggregator.GetEvent<Events.SetCarouselPositionByIndexEvent>().Publish(0);
-
-                if (result.Status == (int)MemberStatus.ActionRequired)
-                {
-                    var service = new AcsLoginService();
-                    var authenticated = service.EnsureAuthentication(_eventAggregator, _navigationService, result.FirstName, result.LastName, result.Email);
-                }
-
-                if (string.IsNullOrEmpty(result.Name))
-                {
-                    result.Name = Constants.CommonStrings.FIRST_LAST_NAME_STRING;
-                }
-
-                Settings.IsUserLoggedIn = true;
-
-                await _dialogService.DisplayAlertAsync(Constants.CommonStrings.SUCCESS_STRING, "You have successfully logged in to this application with your " + result.Name.ToUpper() + " account.", "OK");
-
-                RefreshContent();
-                _eventAggregator.GetEvent<Events.UserLoginSuccessEvent>().Publish(true);
-
-                if (result.Status == (int)MemberStatus.NewUser)
-                {
-                    SaveNewUserData(result);
-                }
-                else
-                {
-                    await _navigationService.GoBackAsync();
-                }
-            }
-            else
-            {
-                OnError(result.ErrorMessage);
-            }
+            // The answer is judged and saved by SaveNewUserData: bad credentials, no active
+            // subscription (with the support contact), or the current AppUser saved and back.
+            SaveNewUserData(result);
         }
 
         private void OnError(string error)
@@ -320,32 +264,6 @@ namespace BRINOFEN.Base.ViewModels
                 { "key_title", "" }
             };
             _navigationService.NavigateAsync("GenericInfoPage", parameters);
-        }
-
-        private async void SaveNewUserData(AuthResponse result)
-        {
-            var saveSuccess = await _contentRepository.SaveNewUserData(result.Email, result.FirstName, result.LastName, result.UserId);
-
-            if (saveSuccess)
-            {
-                PushEvent(true);
-                PushUserProperty(result.UserId, result.LoginType);
-
-                Settings.CurrentUserEmail = result.Email;
-
-                await _navigationService.GoBackAsync();
-
-                var successMessage = "You have successfully logged in with";
-                var serviceName = result.Name != null
-                    ? " your " + result.Name.ToUpper() + " account."
-                    : "";
-
-                await _dialogService.DisplayAlertAsync("Success", successMessage + serviceName, "OK");
-            }
-            else
-            {
-                OnError("");
-            }
         }
 
         private string BuildSupportEmailFooter()

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Constants;
+using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Commands;
@@ -18,6 +18,7 @@ namespace BRINOFEN.Base.ViewModels
         private readonly Repository _contentRepository;
         private readonly IEventAggregator _eventAggregator;
         private readonly IPageDialogService _dialogService;
+        private ObservableCollection<DeletableFolder> _downloadedItems;
         #endregion
 
         #region Constructors
@@ -53,27 +54,7 @@ namespace BRINOFEN.Base.ViewModels
         #region Methods
         public override async void OnNavigatingTo(INavigationParameters parameters)
         {
-            DownloadedItems = await GetDownloadedMasterFolders();
-        }
-
-        private async Task<ObservableCollection<DeletableFolder>> GetDownloadedMasterFolders()
-        {
-            var downloadedItems = new ObservableCollection<DeletableFolder>();
-            var masterFolders = await _contentRepository.GetDownloadedMasterFolders();
-
-            foreach (var masterFolder in masterFolders.OrderBy(f => f.PublishedDateTime))
-            {
-                var downloadItem = new DeletableFolder()
-                {
-                    Id = masterFolder.Id,
-                    Title = masterFolder.Title,
-                    CoverImageSource = masterFolder.CoverImageSource
-                };
-
-                downloadedItems.Add(downloadItem);
-            }
-
-            return downloadedItems;
+            await SetFolders();
         }
 
         private async void DoDeleteSelectedItem(string folderId)
@@ -82,27 +63,13 @@ namespace BRINOFEN.Base.ViewModels
 
             if (answer)
             {
-                var masterFolders = await _contentRepository.GetDownloadedMasterFolders();
-                var item = DownloadedItems.FirstOrDefault(f => f.Id == folderId);
-                var masterFolderId = masterFolders.FirstOrDefault(f => f.Title == item?.Title)?.Id;
+                // The confirmed delete goes through the written delete path (DeleteFolders), which
+                // removes the rows and image files and refreshes the menu and home.
+                await DeleteFolders(folderId);
 
-                var folder = _contentRepository.GetFolderById(masterFolderId);
-
-                _contentRepository.DeleteFolderRecursive(folder);
-
-                var documentsPath = PlatformInfo.GetDocumentsFolderPath();
-                var folderPath = Path.Combine(documentsPath, masterFolderId);
-                if (Directory.Exists(folderPath))
+                if (DownloadedItems.Count == 0)
                 {
-                    Directory.Delete(folderPath, true);
-
-                    var downloadItem = DownloadedItems.FirstOrDefault(f => f.Title == folder.Title);
-                    DownloadedItems.Remove(downloadItem);
-
-                    if (DownloadedItems.Count == 0)
-                    {
-                        _navigationService.GoBackAsync();
-                    }
+                    _navigationService.GoBackAsync();
                 }
             }
         }

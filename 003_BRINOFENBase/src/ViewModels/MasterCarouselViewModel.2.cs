@@ -1,14 +1,14 @@
 using BRINOFEN.Base.Models;
-using BRINOFEN.Base.Models.Article;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Models.Content;
 using BRINOFEN.Base.Models.Content.BackCovers;
+using BRINOFEN.Base.Models.Structure;
+using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Models.Enums;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.Infrastructure;
-using BRINOFEN.Base.Views.Layout.Form;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using BRINOFEN.Base.Events;
 using Prism.Commands;
@@ -31,8 +31,6 @@ namespace BRINOFEN.Base.ViewModels
     {
         #region [ ------ PRIVATE Fields ------ ]
 
-        const string KEY_GO_TO_ARTICLE_ID = "go_to_article_id";
-
         #endregion
 
         private async Task NavigateToWebPage(string url)
@@ -52,7 +50,7 @@ namespace BRINOFEN.Base.ViewModels
         /// This happens right after the construction of the ViewModel.
         /// </summary>
         /// <param name="parameters">Navigation parameters (e.g. the parameters provided by the previous page)</param>
-        public override async Task InitializeAsync(INavigationParameters parameters)
+        public async Task InitializeAsync(INavigationParameters parameters)
         {
             try
             {
@@ -71,7 +69,7 @@ namespace BRINOFEN.Base.ViewModels
                         if (!string.IsNullOrEmpty(parentMasterFolder))
                         {
                             GetUserContent(tileId);
-                            LoadCarousel(parentMasterFolder, tileId);
+                            await RebuildCarousel(parentMasterFolder, false, tileId);
                             // The title uses the name of the folder above the master folder, and
                             // only when that name is not blank.
                             var articleCurrentMasterParentFolder = _contentRepository.GetParentFolderNameForNodeId(parentMasterFolder);
@@ -84,7 +82,7 @@ namespace BRINOFEN.Base.ViewModels
                     }
                     if (parameters.ContainsKey("nodeId") && parameters.ContainsKey("positionNodeId"))
                     {
-                        LoadCarousel((String)parameters["nodeId"], (String)parameters["positionNodeId"]);
+                        await RebuildCarousel((String)parameters["nodeId"], false, (String)parameters["positionNodeId"]);
                     }
                     if (parameters.ContainsKey("nodeId"))
                     {
@@ -92,11 +90,11 @@ namespace BRINOFEN.Base.ViewModels
                         // position.
                         if (String.IsNullOrWhiteSpace((String)parameters["nodeId"]) && parameters.ContainsKey("nodeGroupName") && parameters.ContainsKey("nodeGroupName"))
                         {
-                            LoadCarousel((String)parameters["nodeGroupName"], string.Empty, true);                                
+                            await RebuildCarousel((String)parameters["nodeGroupName"], true, string.Empty);                                
                         }
                         else
                         {
-                            LoadCarousel((String)parameters["nodeId"]);
+                            await RebuildCarousel((String)parameters["nodeId"], false, string.Empty);
                         }
 
                     }
@@ -235,11 +233,6 @@ namespace BRINOFEN.Base.ViewModels
 
 
 
-        private string GetMasterParentFolder(string articleId)
-        {
-            return _contentRepository.GetMasterParentFolderForNodeId(articleId);
-        }
-
         private async Task LoadCarousel(String nodeId, ObservableCollection<NodeBase> carouselItems)
         {
             List<Structure> childrenNodes = await GetChildNodesWithIdAndTypeAsync(nodeId);
@@ -345,11 +338,11 @@ namespace BRINOFEN.Base.ViewModels
 
                     if (parent != null)
                     {
-                        LoadCarousel(parent.Id, node.Id);
+                        await RebuildCarousel(parent.Id, false, node.Id);
                     }
                     else
                     {
-                        LoadCarousel(MXConstants.ROOT_NODE);
+                        await RebuildCarousel(MXConstants.ROOT_NODE, false, string.Empty);
                     }
                 }
             }
@@ -359,7 +352,7 @@ namespace BRINOFEN.Base.ViewModels
         {
             // Going home reloads from the root node and publishes a reset with false to return the
             // side menu to its top level.
-            LoadCarousel(MXConstants.ROOT_NODE);
+            await RebuildCarousel(MXConstants.ROOT_NODE, false, string.Empty);
 
             //Reset the sidemenu to top level
             _eventAggregator.GetEvent<MenuResetEvent>().Publish(false);
@@ -404,7 +397,7 @@ namespace BRINOFEN.Base.ViewModels
         {
             await _navigationService.NavigateAsync("ResponsePopupPage");
         }
-        private async Task OnSignalImageTapped(SignalImageMessage message) // Gallery Page
+        private async Task OnSignalImageTapped(ImageGalleryArticleAndSelectedImageIdsMessage message) // Gallery Page
         {
             if (Application.Current.Properties.ContainsKey("IsSearchResultDisplayPageOpen") && (bool)Application.Current.Properties["IsSearchResultDisplayPageOpen"])
             {
@@ -414,7 +407,7 @@ namespace BRINOFEN.Base.ViewModels
             await _navigationService.NavigateAsync("GalleryPage", parameters);
         }
 
-        private async Task ViewReference(ReferenceMessage referenceMessage)
+        private async Task ViewReference(LoadReferenceMessage referenceMessage)
         {
             var parameters = new NavigationParameters($"articleId={referenceMessage.ArticleId}&referenceId={referenceMessage.ReferenceId}");
             await _navigationService.NavigateAsync("ViewReferencePopupPage", parameters, useModalNavigation: true, animated: true);

@@ -63,6 +63,36 @@ namespace BRINOFEN.Base.ViewModels
             this.SubscribeEvents();
         }
 
+        private readonly Repository _contentRepository;
+        private readonly IEventAggregator _eventAggregator;
+        private readonly IPageDialogService _dialogService;
+        private readonly StringsManager _stringsManager;
+        private readonly ContentManager _contentManager;
+        private readonly IAnalytics _analytics;
+        private readonly IErrorLog _errorLog;
+
+        private string _prevParentId;
+        private Color _publicationColor;
+        private string _selectedCategory;
+        private string _categoryIcon;
+        private ObservableCollection<Models.Structure.Grouping<ViewModels.Menu.SelectCategoryViewModel, ExpandableMenuItem>> _categories;
+        private ExpandableMenuItem _selectedMenuItem;
+        private bool _canGoBack;
+        private string _folderTitle;
+        private string _currentPublicationTitle;
+        private double _downloadProgress;
+        private MenuMode _menuMode;
+
+        /// <summary>
+        /// Icon shown on an expanded section (resource "MenuIconExpandedName").
+        /// </summary>
+        public string ArrowUpLocation { get; set; }
+
+        /// <summary>
+        /// Icon shown on a collapsed section (resource "MenuIconNotExpandedName").
+        /// </summary>
+        public string DownArrowLocation { get; set; }
+
         public string RootNodeId { get; set; }
 
         public bool GroupRootLevelItems { get; set; }
@@ -455,7 +485,12 @@ namespace BRINOFEN.Base.ViewModels
 
             foreach (var child in nodes)
             {
-                List<Structure> structureNode = await this._contentRepository.GetChildStructureNodesWithNameAsync(child.NodeId, child.TableName);
+                // The row describes the child node itself (its name, date, master-folder and
+                // downloaded flags), read through the repository's per-node lookups.
+                var node = this._contentRepository.GetNodeNameAndPublishedDateByIdAndTableName(child.NodeId, child.TableName);
+                node.NodeIsMasterFolder = child.TableName == "Folder" && this._contentRepository.GetNodeIsMasterFolderByIdAndTableName(child.NodeId, child.TableName);
+                node.IsDownloaded = this._contentRepository.GetFolderIsDownloaded(child.NodeId);
+                List<Structure> structureNode = node.NodeName == null ? null : new List<Structure> { node };
 
                 if (structureNode != null && structureNode.Count > 0)
                 {

@@ -16,7 +16,7 @@ namespace BRINOFEN.Base.ViewModels
     /// View model for searching locally stored articles; every search first passes the user
     /// authorization check.
     /// </summary>
-    public class SearchPageViewModel : BaseViewModel, IAuthorizableContent
+    public partial class SearchPageViewModel : BaseViewModel, IAuthorizableContent
     {
         public async Task SearchAsync(string searchTerm)
         {

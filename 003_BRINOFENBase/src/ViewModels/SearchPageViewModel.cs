@@ -1,11 +1,9 @@
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Models.Analytic;
-using BRINOFEN.Base.Models.Comment;
 using BRINOFEN.Base.Models.Util;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Views;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -15,15 +13,13 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
-using BRINOFEN.Base.Views.MasterDetailRoot;
-using BRINOFEN.Base.Views.Pages.Shared;
 using BRINOFEN.Base.Models.Structure;
 using Xamarin.Forms;
 using BRINOFEN.Base.Models.Profile;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public class SearchPageViewModel : BaseViewModel, IAuthorizableContent
+    public partial class SearchPageViewModel : BaseViewModel, IAuthorizableContent
     {    
         public const string PAGE_NAME = "SearchPage";
         private readonly IEventAggregator _eventAggregator;
@@ -92,7 +88,7 @@ namespace BRINOFEN.Base.ViewModels
             ClosePage = new DelegateCommand(DoClosePage);
             Search = new DelegateCommand<string>(DoSearch);
 
-            ItemClicked = new DelegateCommand<SearchResultItem>(DoItemClicked);
+            ItemClicked = new DelegateCommand<SearchResultItem>(async resultItem => await DisplayResultAsync(resultItem));
             Title = "Search";
         }
 
@@ -100,48 +96,13 @@ namespace BRINOFEN.Base.ViewModels
         {
             try
             {
-                await DoSearchAsync(searchTerm);
+                await SearchAsync(searchTerm);
             }
             catch (Exception e)
             {
                 var ex = new Exception("SearchPageViewModel " + e.Message);
-                _errorLog.SendError(ex, 1200838);
+                _errorLog.LogError(ex);
             }
-        }
-
-        public async Task DoSearchAsync(string searchTerm)
-        {
-            SearchQuery = searchTerm;
-            if (SearchQuery == "")
-            {
-                return;
-            }
-
-            IsSearched = false;
-            var results = await _contentRepository.GetAndSearchContentForQuery(SearchQuery);
-
-            //bug where ipad updating property causes all capitalized strings 
-            //to change to title case. 
-            foreach (var result in results)
-            {
-                if (Device.Idiom == TargetIdiom.Tablet)
-                {
-                    result.Name = result.Name.ToLower();
-                }
-
-                result.Name = result.Name.Trim();
-
-
-                result.Description = result.Description.ToLower().Trim().Replace(".<p>Contains:", ". Contains: ").
-                        Replace("<p>Contains:", "Contains: ").
-                        Replace("<p>", "").Replace("</p>", "");
-            }
-
-            SearchResults = new ObservableCollection<SearchResultItem>(results);
-
-            SearchResultSummary = "Search returned " + SearchResults.Count + " results";
-            PushEvent();
-
         }
 
         private void DoClosePage()
@@ -149,34 +110,6 @@ namespace BRINOFEN.Base.ViewModels
             //Need to clear text here
             Application.Current.Properties["SearchTerm"] = string.Empty;
             _navigationService.GoBackAsync();
-        }
-
-        private async void DoItemClicked(SearchResultItem resultItem)
-        {
-            try
-            {
-                ArticleHtml result =
-                                        _contentRepository.GetHtmlForArticleHeader(resultItem.Id);
-                if (result != null)
-                {
-                    ArticlePage article = new ArticlePage(result.Name, result.Id, result.ExternalId, result.Parent, resultItem.Description); ;
-                    GlobalT.CURR_ID = result.Id;
-                    await _navigationService.NavigateAsync(nameof(ArticlePage), article.ToNavigationParams());
-                }
-                else
-                {
-                    GlobalT.CURRENT_SEARCH_RESULTS = SearchResults;
-
-                    await _navigationService.NavigateAsync(nameof(FolderListPage),
-                        new NavigationParameters { { MasterDetailRootVMConst.SEARCH_RESULT_SELECTION, resultItem } });
-                }
-            }
-            catch (Exception e)
-            {
-                var ex = new Exception("SearchPageViewModel " + e.Message);
-                _errorLog.SendError(ex, 12008341);
-                await _dialogService.DisplayAlertAsync("Open failed", "Sorry, but that item can not be found. Please contact support with information about the item.", "Ok");
-            }
         }
 
         private void PushEvent()
@@ -190,154 +123,6 @@ namespace BRINOFEN.Base.ViewModels
             };
 
             _analytics.PushSearchEvent(userAction);
-        }
-
-
-
-        public async Task<bool> HandleUserAuthorizationAsync(string nodeId)
-        {
-            bool hasAccess = false;
-            bool isAuth = await _contentRepository.CheckAuthStatus();
-            if (isAuth)
-            {
-                ArticleHtml result = _contentRepository.GetHtmlForArticleHeader(int.Parse(nodeId));
-                if (result != null)
-                {
-                    int userGroup = _contentRepository.GetSubscribedGroup();
-                    if (result.RestrictedAccess == 1)
-                    {
-                        int requiredGroup = result.SubscriptionId;
-                        if (requiredGroup == userAuthLvls.SUBS_FREE_ACCESS)
-                        {
-                            hasAccess = true;
-                        }
-                        else
-                        {
-                            if (userGroup == userAuthLvls.SUBS_BASIC)
-                            {
-                                if (requiredGroup == userAuthLvls.SUBS_BASIC || requiredGroup == userAuthLvls.SUBS_BASIC_TIER2)
-                                {
-                                    hasAccess = true;
-                                }
-                                else
-                                {
-                                    hasAccess = false;
-                                }
-                            }
-                            else if (userGroup == userAuthLvls.SUBS_BASIC_TIER2)
-                            {
-                                
-                                    hasAccess = false;
-                                
-                            }
-                            else if (userGroup == userAuthLvls.SUBS_PREMIUM)
-                            {
-                                if (requiredGroup == userAuthLvls.SUBS_BASIC || requiredGroup == userAuthLvls.SUBS_BASIC_TIER2
-                                    || requiredGroup == userAuthLvls.SUBS_PREMIUM)
-                                {
-                                    hasAccess = true;
-                                }
-                                else if (requiredGroup == userAuthLvls.SUBS_SMSF_ADD_ON)
-                                {
-                                    if (_contentRepository.GetCurrentUserSuperGroup() == "SMSF")
-                                    {
-                                        hasAccess = true;
-                                    }
-                                    else
-                                    {
-                                        hasAccess = false;
-                                    }
-                                }
-                                else if (requiredGroup == userAuthLvls.SUBS_FINANCIAL_PLANNER)
-                                {
-                                    if (_contentRepository.GetCurrentUserSuperGroup() == "FinancialPlanner")
-                                    {
-                                        hasAccess = true;
-                                    }
-                                    else
-                                    {
-                                        hasAccess = false;
-                                    }
-                                }
-                            }
-                            else if (userGroup == userAuthLvls.SUBS_PREMIUM_INDIVIDUAL)
-                            {
-                                if (requiredGroup == userAuthLvls.SUBS_BASIC || requiredGroup == userAuthLvls.SUBS_BASIC_TIER2
-                                    || requiredGroup == userAuthLvls.SUBS_PREMIUM_INDIVIDUAL)
-                                {
-                                    hasAccess = true;
-                                }
-                                else if (requiredGroup == userAuthLvls.SUBS_SMSF_ADD_ON)
-                                {
-                                    if (_contentRepository.GetCurrentUserSuperGroup() == "SMSF")
-                                    {
-                                        hasAccess = true;
-                                    }
-                                    else
-                                    {
-                                        hasAccess = false;
-                                    }
-                                }
-                                else if (requiredGroup == userAuthLvls.SUBS_FINANCIAL_PLANNER)
-                                {
-                                    if (_contentRepository.GetCurrentUserSuperGroup() == "FinancialPlanner")
-                                    {
-                                        hasAccess = true;
-                                    }
-                                    else
-                                    {
-                                        hasAccess = false;
-                                    }
-                                }
-                            }
-                            else if (userGroup == userAuthLvls.SUBS_READONLY_TOKEN)
-                            {
-                                if (requiredGroup == userAuthLvls.SUBS_BASIC || requiredGroup == userAuthLvls.SUBS_BASIC_TIER2
-                                    || requiredGroup == userAuthLvls.SUBS_PREMIUM)
-                                {
-                                    hasAccess = true;
-                                }
-                                else if (requiredGroup == userAuthLvls.SUBS_SMSF_ADD_ON)
-                                {
-                                    if (_contentRepository.GetCurrentUserSuperGroup() == "SMSF")
-                                    {
-                                        hasAccess = true;
-                                    }
-                                    else
-                                    {
-                                        hasAccess = false;
-                                    }
-                                }
-                                else if (requiredGroup == userAuthLvls.SUBS_FINANCIAL_PLANNER)
-                                {
-                                    if (_contentRepository.GetCurrentUserSuperGroup() == "FinancialPlanner")
-                                    {
-                                        hasAccess = true;
-                                    }
-                                    else
-                                    {
-                                        hasAccess = false;
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                hasAccess = false;
-                            }
-                        }
-                    }
-                    else
-                    {
-                        hasAccess = true;
-                    }
-                }
-            }
-            else
-            {
-                hasAccess = false;
-            }
-
-            return hasAccess;
         }
     }
 }

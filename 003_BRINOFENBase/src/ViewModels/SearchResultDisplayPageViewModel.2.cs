@@ -17,12 +17,8 @@ namespace BRINOFEN.Base.ViewModels
 	using BRINOFEN.Base.Services;
 	using BRINOFEN.Base.Services.Interfaces;
 	using BRINOFEN.Base.Models;
-	using BRINOFEN.Base.Models.ContentModels;
-	using BRINOFEN.Base.Models.ContentModels.Auxiliary;
-	using BRINOFEN.Base.Models.ParserObjects;
-	using BRINOFEN.Base.Helpers;
+	using BRINOFEN.Base.Messages;
 
-	using BRINOFEN.Base.ViewModels.Auxiliary.Navigation;
 
 	public partial class SearchResultDisplayPageViewModel : BindableBase, INavigationAware, INavigatedAware, INavigatingAware
 	{
@@ -31,6 +27,8 @@ namespace BRINOFEN.Base.ViewModels
 			// The stored search term is cleared before navigating so it does not carry over into
 			// later searches.
 			Application.Current.Properties["SearchTerm"] = string.Empty;
+			// The page closes with the new stack, so its open flag goes too (the carousel's links work again).
+			Application.Current.Properties["IsSearchResultDisplayPageOpen"] = false;
 			// The leading slash resets the navigation stack to the master-detail root, so this
 			// page is not left behind on the back stack.
 			await _navigationService.NavigateAsync(string.Concat("/MXMasterDetailPage/BaseNavigationPage/MasterCarousel?goToarticleId=", ArticleId));
@@ -59,7 +57,7 @@ namespace BRINOFEN.Base.ViewModels
 			}
 		}
 
-		private async Task OpenGallery(GalleryDisplayMessage message)
+		private async Task OpenGallery(ImageGalleryArticleAndSelectedImageIdsMessage message)
 		{
 			var navParams = new NavigationParameters(string.Concat("articleId=", message.ArticleId, "&imageId=", message.SelectedImageId));
 

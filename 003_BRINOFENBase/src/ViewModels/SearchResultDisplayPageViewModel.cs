@@ -10,12 +10,9 @@ using Prism.Navigation;
 
 using BRINOFEN.Base.Models;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Services.Services;
-using BRINOFEN.Base.Views;
 using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Messages;
-using BRINOFEN.Base.Util;
 using Prism.Services;
 
 namespace BRINOFEN.Base.ViewModels
@@ -25,7 +22,7 @@ namespace BRINOFEN.Base.ViewModels
     /// from BindableBase rather than BaseViewModel, so it holds its own navigation service and
     /// implements INavigationAware itself.
     /// </summary>
-    public class SearchResultDisplayPageViewModel : BindableBase, INavigationAware
+    public partial class SearchResultDisplayPageViewModel : BindableBase, INavigationAware
     {
         private readonly IPageDialogService _dialogService;
         private IEventAggregator _eventAggregator;
@@ -52,7 +49,7 @@ namespace BRINOFEN.Base.ViewModels
 
             ContentView = new ObservableCollection<View>();
             ClosePage = new DelegateCommand(DoClosePage);
-            GoToArticle = new DelegateCommand(DoGoToArticle);
+            GoToArticle = new DelegateCommand(async () => await ContentFound());
 
             // The resource says whether the button sits at the top, so the bottom button shows
             // only when it does not. The key must exist and hold a bool, or the cast throws.
@@ -90,16 +87,6 @@ namespace BRINOFEN.Base.ViewModels
             _navigationService.GoBackAsync();
         }
 
-        private async void DoGoToArticle()
-        {
-            NavigationParameters navParameters = new NavigationParameters();
-            // The search result id doubles as the article id, and PDF download is switched off for
-            // this route.
-            navParameters.Add("innerId", ArticleId);
-            navParameters.Add("isDownloadPDF", false);
-            await _navigationService.NavigateAsync("ArticleContentPage", navParameters);
-        }
-
         private void LoadExternalWebContent(string externalContentUrl)
         {
             // The URL travels as a query string, so it must not contain unescaped & or =
@@ -111,8 +98,8 @@ namespace BRINOFEN.Base.ViewModels
         private async void OpenVideoPlayer(string videoLink)
         {
             var navParameters = new NavigationParameters();
-            navParameters.Add("youTubeVideoId", videoLink);
-            await _navigationService.NavigateAsync("YoutubeVideoPage", navParameters);
+            navParameters.Add("videoLink", videoLink);
+            await _navigationService.NavigateAsync("VideoPlayerPage", navParameters);
         }
 
         private async void OpenExternalContentInNativeBrowser(string url)
@@ -122,16 +109,6 @@ namespace BRINOFEN.Base.ViewModels
             await Device.InvokeOnMainThreadAsync(async () => {
                 await Xamarin.Essentials.Launcher.OpenAsync(new System.Uri(url));
             });
-        }
-
-        private async void OpenImageGallery(ImageGalleryArticleAndSelectedImageIdsMessage message)
-        {
-            NavigationParameters navParameters = new NavigationParameters();
-            navParameters.Add("nodeId", ArticleId);
-            navParameters.Add("articleContent", message.ArticleContent);
-            navParameters.Add("selectedImageId", message.ImageId);
-
-            await _navigationService.NavigateAsync("ImageGalleryPage", navParameters);
         }
 
         public void OnNavigatedFrom(INavigationParameters parameters)
@@ -152,6 +129,8 @@ namespace BRINOFEN.Base.ViewModels
             {
                 var searchResultId = (string) parameter["searchResultId"];
                 ArticleId = searchResultId;
+                // While the page is open the carousel below leaves the article's link events to it.
+                Application.Current.Properties["IsSearchResultDisplayPageOpen"] = true;
                 // ArticleHtml receives the same aggregator that the subscriptions above listen on.
                 ArticleHtml articleHtml = new ArticleHtml(searchResultId, _eventAggregator, _fileService);
                 ContentView.Add(articleHtml.LoadSelf());

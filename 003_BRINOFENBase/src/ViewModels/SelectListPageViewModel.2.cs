@@ -6,7 +6,7 @@ namespace BRINOFEN.Base.ViewModels
 	using Prism.Events;
 	using Prism.Navigation;
 	using Prism.Services;
-	using BRINOFEN.Base.Helpers;
+	using BRINOFEN.Base.Models.Util;
 	using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 
 	public partial class SelectListPageViewModel : BaseViewModel

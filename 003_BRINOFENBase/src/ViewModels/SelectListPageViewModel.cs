@@ -3,7 +3,6 @@ using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Util;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
-using BRINOFEN.Base.Views;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Navigation;
@@ -20,7 +19,7 @@ namespace BRINOFEN.Base.ViewModels
     /// View model for a single-choice pick list. Items come either from the stored options of a
     /// form question or from a JSON list supplied by the caller.
     /// </summary>
-    public class SelectListPageViewModel : BaseViewModel
+    public partial class SelectListPageViewModel : BaseViewModel
     {
         private IPageDialogService _dialogService;
         private Repository _contentRepository;
@@ -97,15 +96,11 @@ namespace BRINOFEN.Base.ViewModels
         }
         
         /// <summary>
-        /// Stores the chosen item's id against the question, then returns its display text to the
-        /// previous page under "title".
+        /// Returns the chosen item to the previous page (see SaveAndReturn for the keys).
         /// </summary>
         public async void DoItemSelected(SelectListItem selectedItem)
         {
-            _contentRepository.InsertSelectListFormQuestionValueByQuestionId(selectedItem.Id, SelectListQuestionId);
-            var parameters = new NavigationParameters();
-            parameters.Add("title", selectedItem.Text);
-            await _navigationService.GoBackAsync(parameters);
+            await SaveAndReturn(selectedItem);
         }
 
         private void DoClosePage()

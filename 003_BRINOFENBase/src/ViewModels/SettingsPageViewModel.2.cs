@@ -1,10 +1,8 @@
-using BRINOFEN.Base.Data.Repositories;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Navigation;
 using System;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Data.Repositories;
 using Prism.AppModel;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
@@ -101,7 +99,7 @@ namespace BRINOFEN.Base.ViewModels
             AppContentIsUpdated = appContentIsUpdated; 
         }
 
-        async Task Logout()
+        async Task DoLogout()
         {
             // With no current user there is nothing to save, and the page just closes.
             var user = _contentRepository.GetCurrentUser();
@@ -126,13 +124,13 @@ namespace BRINOFEN.Base.ViewModels
         }
 
 
-        async Task OnLoginValidated(LoginValidation result)
+        async Task OnLoginValidated(Models.Auth.AuthResponse result)
         {
             SaveNewUserData(result);
         }
 
 
-        async void SaveNewUserData(LoginValidation result)
+        async void SaveNewUserData(Models.Auth.AuthResponse result)
         {
             // A null or empty UserId means validation failed. An info page explains this and can
             // show primary or secondary actions set in app resources.

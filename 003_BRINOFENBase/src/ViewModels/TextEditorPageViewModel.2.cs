@@ -6,7 +6,6 @@ namespace BRINOFEN.Base.ViewModels
 	using Prism.Events;
 	using Prism.Navigation;
 	using Prism.Services;
-	using BRINOFEN.Base.Helpers;
 	using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 
 	public partial class TextEditorPageViewModel : BaseViewModel

@@ -14,7 +14,7 @@ namespace BRINOFEN.Base.ViewModels
     /// View model for editing a free-text form answer. The cleaned text is stored against the
     /// question id, and then the page closes.
     /// </summary>
-    public class TextEditorPageViewModel : BaseViewModel
+    public partial class TextEditorPageViewModel : BaseViewModel
     {
         private IPageDialogService _dialogService;
         private Repository _contentRepository;
@@ -83,6 +83,7 @@ namespace BRINOFEN.Base.ViewModels
                 TestQuestionId = (string)parameters["id"];
                 Title = _contentRepository.GetFormQuestionTextById(TestQuestionId);
                 PlainText = (string)parameters["text"];
+                EditorText = PlainText;
                 // "textLimit" is optional; without it EditorTextLimit stays 0. It must be passed
                 // as a boxed int, because the unboxing cast throws for any other type.
                 if (parameters.ContainsKey("textLimit"))
@@ -108,10 +109,9 @@ namespace BRINOFEN.Base.ViewModels
             // because Regex.Replace throws on null input.
             PlainText = Regex.Replace(EditorText, MXConstants.REGEX_TO_REMOVE_HTML_NOT_SELF_CLOSED, String.Empty).TrimStart().TrimEnd();
 
-            // The answer is persisted before going back. No parameters are passed back, so the
-            // previous page has to read the answer from the repository.
-            _contentRepository.InsertTextFormQuestionValueByQuestionId(PlainText, TestQuestionId);
-            await _navigationService.GoBackAsync();
+            // SaveAndReturn checks the limit and hands the text back to the form with its
+            // question id.
+            await SaveAndReturn();
         }
 
         private void DoClosePage()

@@ -1,6 +1,7 @@
 // Stand-in for Prism.Core: DelegateCommand and DelegateCommand<T>, commands built from a
-// method. The app only builds them from an action, so they can always execute.
+// method (or, as Prism 6 did, from an async handler). The app only builds them from an action, so they can always execute.
 using System;
+using System.Threading.Tasks;
 using System.Windows.Input;
 
 namespace Prism.Commands
@@ -12,6 +13,13 @@ namespace Prism.Commands
         public DelegateCommand(Action executeMethod)
         {
             _execute = executeMethod ?? throw new ArgumentNullException(nameof(executeMethod));
+        }
+
+        /// <summary>Prism 6's command from an async handler: Execute starts the handler.</summary>
+        public static DelegateCommand FromAsyncHandler(Func<Task> executeMethod)
+        {
+            if (executeMethod == null) throw new ArgumentNullException(nameof(executeMethod));
+            return new DelegateCommand(async () => await executeMethod());
         }
 
         // No caller ever changes whether a command can run, so the event is never raised.

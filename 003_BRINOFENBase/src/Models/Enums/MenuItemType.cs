@@ -24,6 +24,10 @@ namespace BRINOFEN.Base.Models.Enums
         /// <summary>
         /// The template proxy
         /// </summary>
-        TemplateProxy
+        TemplateProxy,
+        /// <summary>
+        /// A publication under the multiple publications parent
+        /// </summary>
+        Publication
     }
 }

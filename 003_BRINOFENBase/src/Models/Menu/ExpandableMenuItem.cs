@@ -8,6 +8,17 @@ namespace BRINOFEN.Base.Models.Menu
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
+        private bool _isMasterFolder;
+        private bool _isFolder;
+        private bool _isTemplateProxy;
+        private bool _selected;
+        private bool _isDownloaded;
+        private bool _isDownloading;
+        private bool _showDownloadButton;
+        private bool _showDownloadedState;
+        private bool _showQueuedIcon;
+        private bool _showProgressBar;
+
         public string Id { get; set; }
         public string Title { get; set; }
         public string PublishedDate { get; set; }

@@ -12,6 +12,7 @@ namespace BRINOFEN.Base.Models.Util
         /// Raises a change notification on every assignment, even with an unchanged value, so bound
         /// queue rows refresh each time.
         /// </summary>
+        bool _isCurrent;
         public bool IsCurrent
         {
             get

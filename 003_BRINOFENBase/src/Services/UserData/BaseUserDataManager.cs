@@ -40,34 +40,41 @@ namespace BRINOFEN.Base.Services.UserData
 
 #region Check User Data State
         /// <summary>
-        /// async void, so callers cannot await it and exceptions escape to the synchronisation
-        /// context; the fetch or upload it starts is also not awaited.
+        /// async void, so callers cannot await it; a failure anywhere in the sync, the fetch or
+        /// upload it awaits included, is logged through the error log and the next call tries again.
         /// </summary>
         public async void CheckAndSyncUserData()
         {
-            // While a data migration flag is set and true, no sync runs, so local records are not
-            // read or replaced mid-migration.
-            if (Application.Current.Properties.ContainsKey("IsDataMigrationInProgress") && (bool)Application.Current.Properties["IsDataMigrationInProgress"])
+            try
             {
-                return;
+                // While a data migration flag is set and true, no sync runs, so local records are not
+                // read or replaced mid-migration.
+                if (Application.Current.Properties.ContainsKey("IsDataMigrationInProgress") && (bool)Application.Current.Properties["IsDataMigrationInProgress"])
+                {
+                    return;
+                }
+
+                LocalUserDataState localUserDataState = await CheckLocalUserDataState();
+
+                if (localUserDataState == LocalUserDataState.UserNotLoggedIn ||
+                    localUserDataState == LocalUserDataState.UpToDate)
+                {
+                    return;
+                }
+
+                if (localUserDataState == LocalUserDataState.Older)
+                {
+                    await GetUserContentFromServer(false);
+                }
+
+                else if (localUserDataState == LocalUserDataState.Newer)
+                {
+                    await UpploadUserContentToServer();
+                }
             }
-
-            LocalUserDataState localUserDataState = await CheckLocalUserDataState();
-
-            if (localUserDataState == LocalUserDataState.UserNotLoggedIn ||
-                localUserDataState == LocalUserDataState.UpToDate)
+            catch (Exception ex)
             {
-                return;
-            }
-
-            if (localUserDataState == LocalUserDataState.Older)
-            {
-                GetUserContentFromServer(false);
-            }
-
-            else if (localUserDataState == LocalUserDataState.Newer)
-            {
-                UpploadUserContentToServer();
+                await _errorLog.LogError(ex);
             }
         }
 
@@ -123,7 +130,7 @@ namespace BRINOFEN.Base.Services.UserData
         /// isForced is not read in this method; the fetch runs the same way whatever value is
         /// passed.
         /// </summary>
-        private async void GetUserContentFromServer(bool isForced)
+        private async Task GetUserContentFromServer(bool isForced)
         {
             if (!NetworkService.CheckNetworkStatus())
             {
@@ -217,7 +224,7 @@ namespace BRINOFEN.Base.Services.UserData
         /// Returns an error text when offline; otherwise the server's reply string is passed back
         /// unchanged.
         /// </summary>
-        private async Task<string> UpploadUserContentToServer()
+        public async Task<string> UpploadUserContentToServer()
         {
             if (!NetworkService.CheckNetworkStatus())
             {

@@ -14,7 +14,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary
 {
-    public class RateAppPopupPageViewModel : BaseViewModel
+    public partial class RateAppPopupPageViewModel : BaseViewModel
     {
         public async Task OnDeclined()
         {

@@ -10,10 +10,10 @@ using Xamarin.Forms;
 namespace BRINOFEN.Base.ViewModels.Auxiliary
 {
     /// <summary>
-    /// Popup that sends the user to the store review page or closes itself; it keeps no state of
-    /// its own beyond the injected services.
+    /// Popup that sends the user to the store review page or closes itself (OnYes / OnDeclined record
+    /// either answer); it keeps no state of its own beyond the injected services.
     /// </summary>
-    public class RateAppPopupPageViewModel : BaseViewModel, INavigationAware
+    public partial class RateAppPopupPageViewModel : BaseViewModel, INavigationAware
     {
         private readonly Repository _contentRepository;
         private readonly IEventAggregator _eventAggregator;
@@ -33,20 +33,8 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary
             _eventAggregator = eventAggregator;
             _dialogService = dialogService;
 
-            OnRateApp = new DelegateCommand(DoRateApp);
-            ClosePage = new DelegateCommand(DoClosePage);
-        }
-
-        private async void DoClosePage()
-        {
-            await _navigationService.GoBackAsync();
-        }
-
-        private async void DoRateApp()
-        {
-             // The "bundleId" resource must exist in the application resources, otherwise the
-             // indexer throws before the store page opens.
-             CrossStoreReview.Current.OpenStoreReviewPage(Xamarin.Forms.Application.Current.Resources["bundleId"].ToString());
+            OnRateApp = new DelegateCommand(async () => await OnYes());
+            ClosePage = new DelegateCommand(async () => await OnDeclined());
         }
     }
 }

@@ -14,9 +14,9 @@ using System.Threading.Tasks;
 
 namespace BRINOFEN.Base.ViewModels.Content
 {
-    public class ViewReferencePopupPageViewModel : BaseViewModel
+    public partial class ViewReferencePopupPageViewModel : BaseViewModel
     {
-        public  override async Task OnNavigatedTo(INavigationParameters parameters)
+        public override async void OnNavigatedTo(INavigationParameters parameters)
         {
             var path = _navigationService.GetNavigationUriPath();
 
@@ -45,10 +45,12 @@ namespace BRINOFEN.Base.ViewModels.Content
             }
         }
 
-        public async Task GoToArticle()
+        /// <summary>
+        /// The popup has closed: the article's reference links may open it again.
+        /// </summary>
+        public override void OnNavigatedFrom(INavigationParameters parameters)
         {
-            await _navigationService.NavigateAsync(
-                "/MXMasterDetailPage/BaseNavigationPage/MasterCarousel?goToarticleId=" + ArticleId);
+            Application.Current.Properties["IsReferencePoppOpen"] = false;
         }
 
         public async Task CopyTextToClipboard()

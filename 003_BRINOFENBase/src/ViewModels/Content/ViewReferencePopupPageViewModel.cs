@@ -8,7 +8,6 @@ using Prism.Services;
 
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.ContentPage;
-using BRINOFEN.Base.Services.Http;
 using BRINOFEN.Base.Services.Interfaces;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Xamarin.Essentials;
@@ -19,7 +18,7 @@ namespace BRINOFEN.Base.ViewModels.Content
     /// <summary>
     /// Popup showing one reference as HTML, with copy, close and go-to-article actions.
     /// </summary>
-    public class ViewReferencePopupPageViewModel : BaseViewModel, INavigationAware, INavigatedAware, INavigatingAware
+    public partial class ViewReferencePopupPageViewModel : BaseViewModel, INavigationAware, INavigatedAware, INavigatingAware
     {
         private readonly Repository _contentRepository;
         private readonly IEventAggregator _eventAggregator;

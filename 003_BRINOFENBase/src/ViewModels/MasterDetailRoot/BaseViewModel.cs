@@ -1,6 +1,9 @@
+using BRINOFEN.Base.Services.Interfaces;
 using Prism.Commands;
+using Prism.Events;
 using Prism.Mvvm;
 using Prism.Navigation;
+using Prism.Services;
 using System;
 
 namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
@@ -12,6 +15,25 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
     public partial class BaseViewModel : BindableBase, INavigationAware, INavigatedAware, INavigatingAware
     {
         protected readonly INavigationService _navigationService;
+
+        // Navigation parameter keys shared by the pages that open an article's notes, forms and
+        // CPD options.
+        // The spellings are those the profile and CPD pages send as text ("key_form_type",
+        // "key_form_id"); the form page reads the redirect flag under its own name.
+        public const string KEY_ARTICLE_ID = "key_article_id";
+        public const string KEY_IS_FROM_ARTICLE = "key_is_from_article";
+        public const string KEY_IS_REDIRECTED_FROM_ARTICLE = KEY_IS_FROM_ARTICLE;
+        public const string KEY_FORM_TYPE = "key_form_type";
+        public const string KEY_FORM_ID = "key_form_id";
+
+        // Services of the pages built on the repository (forms, CPD); null for the others.
+        protected readonly Repository _contentRepository;
+        protected readonly IEventAggregator _eventAggregator;
+        protected readonly IErrorLog _errorLog;
+        protected readonly IPageDialogService _dialogService;
+
+        /// <summary>The article a form, test or CPD page belongs to; empty when none.</summary>
+        public string ArticleId { get; set; }
 
         public DelegateCommand<string> NavigateCommand { get; set; }
 
@@ -29,6 +51,19 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             NavigateCommand = new DelegateCommand<string>(Navigate);
             // Title starts empty, not null.
             Title = string.Empty;
+        }
+
+        public BaseViewModel(Repository contentRepository, INavigationService navigationService) : this(navigationService)
+        {
+            _contentRepository = contentRepository;
+        }
+
+        public BaseViewModel(INavigationService navigationService, Repository contentRepository, IEventAggregator eventAggregator, IErrorLog errorLog, IPageDialogService dialogService) : this(navigationService)
+        {
+            _contentRepository = contentRepository;
+            _eventAggregator = eventAggregator;
+            _errorLog = errorLog;
+            _dialogService = dialogService;
         }
 
         /// <summary>

@@ -1,23 +1,20 @@
 using System;
-using BRINOFEN.Base.Models.Bundles;
-using BRINOFEN.Base.Repository;
+using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Services;
-using BRINOFEN.Base.ViewModels.Bundles;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Navigation;
 using Xamarin.Forms;
 
-using BRINOFEN.Base.Models.Media;
 using BRINOFEN.Base.Models.Profile;
 using System.Threading.Tasks;
 
 namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
 {
-    public class MXMasterDetailPageViewModel : BaseViewModel
+    public partial class MXMasterDetailPageViewModel : BaseViewModel
 	{
-        async Task ContentNodeNavigation(MenuItemTappedMessage message)
+        async Task ContentNodeNavigation(ContentNavigationMessage message)
         {
             // Values are joined into a query string without escaping, so an '&' or '=' in a title
             // would split the parameters.
@@ -29,7 +26,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", navigateHeadless);
         }
 
-        async Task ContentNodeNavigationWithPosition(MenuItemTappedMessage message)
+        async Task ContentNodeNavigationWithPosition(ContentNavigationAndPositionMessage message)
         {
             // Sends positionNodeId in place of nodeGroupName.
             NavigationParameters navigateHeadless =

@@ -1,11 +1,9 @@
 using BRINOFEN.Base.Events;
-using BRINOFEN.Base.Events.MenuNavigation;
 using BRINOFEN.Base.Messages;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Models.Enums;
 using BRINOFEN.Base.Models.Interfaces;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.ViewModels.Auth;
 using Prism.Events;
 using Prism.Navigation;
 using System.Threading.Tasks;
@@ -55,62 +53,11 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
 
         void SubscribeEvents()
         {
-            _eventAggregator.GetEvent<ContentMenuNavigationEvent>().Subscribe(HandleContentNavigation);
-            _eventAggregator.GetEvent<ContentMenuNavigationAndPositionEvent>().Subscribe(HandleContentNavigation);
+            _eventAggregator.GetEvent<ContentMenuNavigationEvent>().Subscribe(message => ContentNodeNavigation(message));
+            _eventAggregator.GetEvent<ContentMenuNavigationAndPositionEvent>().Subscribe(message => ContentNodeNavigationWithPosition(message));
             _eventAggregator.GetEvent<ToggleIsGestureEnabledEvent>().Subscribe(HandleToggleIsGestureEnabled);
             _eventAggregator.GetEvent<ToggleMasterIsPresentedEvent>().Subscribe(HandleToggleMasterIsPresentedEvent);
             _eventAggregator.GetEvent<AuthenticationRequiredEvent>().Subscribe(HandleAuthenticationRequiredEvent);
-        }
-
-        async void HandleContentNavigation(ContentNavigationMessage message)
-        {
-            // Only the first message is handled. After _burgerTapCount is incremented, messages
-            // are ignored until it is set back to 0.
-            if (_burgerTapCount == 0)
-            {
-                _burgerTapCount++;
-                // A one-item tree is enough to tell whether content is stored. An empty tree
-                // routes to the free content page with no carousel article.
-                Node rootNode = _contentRepository.GetContentTreeByItemsCountNonAsync(1);
-
-                string pageName = string.Empty;
-                string carouselArticleId = string.Empty;
-                
-                if (Node.IsNullOrEmpty(rootNode))
-                {
-                    pageName = GetFreeForMeContentPageNameEnumByParentId((string)Xamarin.Forms.Application.Current.Resources["RootParentId"]);
-                }
-                else
-                {
-                    pageName = GetContentPageNameEnumByParentId((string)Xamarin.Forms.Application.Current.Resources["RootParentId"]);
-                    // The carousel article id is resolved from the path only when content exists.
-                    carouselArticleId = await GetArticleIdFromPath().ConfigureAwait(true);
-                }
-
-                await UserNavigationService.NavigateToCarouselAsync(pageName, message.ControlIndex, carouselArticleId).ConfigureAwait(true);
-            }
-        }
-
-        /// <summary>
-        /// This uses the same one-shot guard as the other overload. FromPath picks between a
-        /// carousel position and the next menu level.
-        /// </summary>
-        async void HandleContentNavigation(ContentNavigationAndPositionMessage message)
-        {
-            if (_burgerTapCount == 0)
-            {
-                _burgerTapCount++;
-                if (!message.FromPath)
-                {
-                    await UserNavigationService.NavigateToCarouselAsync(
-                        GetContentPageNameEnumByParentId((string)Xamarin.Forms.Application.Current.Resources["RootParentId"]),
-                        message.CarouselPosition, string.Empty).ConfigureAwait(true);
-                }
-                else
-                {
-                  await UserNavigationService.NavigateToNextLevel(message.MenuId).ConfigureAwait(true);
-                }
-            }
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using BRINOFEN.Base.Models.Badge;
 using BRINOFEN.Base.Models.Menu;
 using System.ComponentModel;
 

@@ -1,4 +1,3 @@
-using BRINOFEN.Base.IOC;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Events;
@@ -8,7 +7,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Web
 {
-    public class ExternalWebContentPageViewModel : BaseViewModel
+    public partial class ExternalWebContentPageViewModel : BaseViewModel
     {
         /// <summary>
         /// Show the requested QuickRead and its category`s carousel

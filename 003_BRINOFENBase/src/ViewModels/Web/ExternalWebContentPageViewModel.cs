@@ -13,7 +13,7 @@ namespace BRINOFEN.Base.ViewModels.Web
     /// View model for the in-app browser page. It builds the URL from the "url" navigation
     /// parameter and drives the progress overlay with its rotating loader message.
     /// </summary>
-    public class ExternalWebContentPageViewModel : BaseViewModel
+    public partial class ExternalWebContentPageViewModel : BaseViewModel
     {
         public const string PAGE_NAME = "ExternalWebContentPage";
         private readonly Repository contentRepository;
@@ -166,6 +166,14 @@ namespace BRINOFEN.Base.ViewModels.Web
             {
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The page has closed: the article's web links may open it again.
+        /// </summary>
+        public override void OnNavigatedFrom(INavigationParameters parameters)
+        {
+            Xamarin.Forms.Application.Current.Properties["IsExternalWebPageDisplayed"] = false;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ using Prism.Navigation;
 
 namespace BRINOFEN.Base.Models.Content.BackCovers
 {
-    public class BackCover : NodeBase
+    public partial class BackCover : NodeBase
     {
         public async Task NavigateHome()
         {

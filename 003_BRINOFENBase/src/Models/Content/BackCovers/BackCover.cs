@@ -1,7 +1,6 @@
 using FFImageLoading.Forms;
 using BRINOFEN.Base.CustomRenderers;
 using BRINOFEN.Base.Messages;
-using BRINOFEN.Base.Models.Carousel;
 using BRINOFEN.Base.Models.Interfaces;
 using Prism.Events;
 using Prism.Navigation;
@@ -17,7 +16,7 @@ namespace BRINOFEN.Base.Models.Content.BackCovers
     /// Last page of an issue. It shows the previous issue's cover with a button to it, or an
     /// end-of-publication title, plus a home button in both cases.
     /// </summary>
-    public class BackCover : NodeBase
+    public partial class BackCover : NodeBase
     {
         public string PreviousIssueId { get; set; }
         public string PreviousIssueName { get; set; }

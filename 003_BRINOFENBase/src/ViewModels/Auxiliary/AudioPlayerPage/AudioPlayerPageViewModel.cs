@@ -4,7 +4,6 @@ using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Forms;
 using BRINOFEN.Base.Models.Interfaces;
-using BRINOFEN.Base.DataContracts;
 using FormsVideoLibrary;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.AudioPlayerPage

@@ -1,5 +1,4 @@
 using System;
-using BRINOFEN.Base.Repositories.Interfaces.Current;
 using Prism.Navigation;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.User
@@ -10,14 +9,13 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
     /// </summary>
     public class LoginErrorPageViewModel : MasterDetailRoot.BaseViewModel
     {
-        public LoginErrorPageViewModel(IContentRepository contentRepository, INavigationService navigationService)
-            : base(contentRepository, navigationService)
+        public LoginErrorPageViewModel(Repository contentRepository, INavigationService navigationService)
+            : base(navigationService)
         {
         }
 
-        public override void OnPopImpl()
+        public void OnPopImpl()
         {
-            base.OnPopImpl();
         }
 
         public async void GoToLogin()

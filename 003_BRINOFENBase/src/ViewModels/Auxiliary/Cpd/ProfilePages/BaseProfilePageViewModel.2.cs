@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using BRINOFEN.Base.Models.Content.Learning;
-using BRINOFEN.Base.Models.Managers;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
 using Prism.Navigation;
@@ -18,7 +17,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
     /// Shared logic for profile pages: expanding categories, filtering items by CPD year, and
     /// navigating to review, forms and results.
     /// </summary>
-    public abstract class BaseProfilePageViewModel : BaseViewModel
+    public abstract partial class BaseProfilePageViewModel : BaseViewModel
     {
         public async Task OnCategorySelected(NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
         {
@@ -63,7 +62,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         {
            
               
-                var items =await _contentRepository.GetUserContentOfType(id, User.Id);
+                var items =await _contentRepository.GetUserFormRecordsAsync(id, User.Id);
                 var childItems = new List<ExpandableProfileItem>();
                 foreach (var item in items)
                 {

@@ -16,7 +16,7 @@ using Prism.Navigation;
 namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 {
 
-	public abstract class BaseProfilePageViewModel : BaseViewModel
+	public abstract partial class BaseProfilePageViewModel : BaseViewModel
 
     {
         public Dictionary<FormType, string> TypeToNamesMap;
@@ -269,94 +269,8 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 
 		void DoItemClicked(ExpandableProfileItem title)
 		{
-			OpenRespectiveForm(title);
+			OnGenericSelected(title);
         }
-
-		async Task PopulateCategoryItems(NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
-		{
-			category.Clear();
-
-			var list = await GetChildItems(category.Key.Category?.ParentId);
-
-			if (list != null)
-			{
-				var formType = category.Key.Category.Id.ToFormTypeEnum();
-
-                List<LearningQuestionAnswer> formAnswers = _contentRepository.GetUsersFormAnswer(formType);
-
-				foreach (var item in list)
-				{
-                    switch (formType){
-                    case FormType.PLAN:
-                        var foundAnswerPlanned = formAnswers.FirstOrDefault(x => x.Id == "14");
-                        item.AnswerSelected = foundAnswerPlanned?.AnswerSelected;
-                        item.AnswerSelectedId = foundAnswerPlanned?.AnswerSelectedId;
-                        break;
-                    case FormType.DIS:
-                        var foundAnswerMCQModules = formAnswers.FirstOrDefault(x => x.Id == "54");
-                        item.AnswerSelected = foundAnswerMCQModules?.AnswerSelected;
-                        item.AnswerSelectedId = foundAnswerMCQModules?.AnswerSelectedId;
-                        break;
-                    case FormType.UNP:
-                        var foundAnswerUnplanned = formAnswers.FirstOrDefault(x => x.Id == "14");
-                        item.AnswerSelected = foundAnswerUnplanned?.AnswerSelected;
-                        item.AnswerSelectedId = foundAnswerUnplanned?.AnswerSelectedId;
-                        break;
-                    case FormType.PEER:
-                        var foundAnswerPeer = formAnswers.FirstOrDefault(x => x.Id == "68");
-                        item.AnswerSelected = foundAnswerPeer?.AnswerSelected;
-                        item.AnswerSelectedId = foundAnswerPeer?.AnswerSelectedId;
-                        break;
-                    case FormType.REF:
-                        var foundAnswerReflective = formAnswers.FirstOrDefault(x => x.Id == "66");
-                        item.AnswerSelected = foundAnswerReflective?.AnswerSelected;
-                        item.AnswerSelectedId = foundAnswerReflective?.AnswerSelectedId;
-                        break;
-                    }
-					category.Add(item);
-				}
-			}
-		}
-
-        public async Task<List<ExpandableProfileItem>> GetChildItems(string id)
-		{
-            var childItems = new List<ExpandableProfileItem>();
-
-			var learningPathItems = _contentRepository.GetLearningPathItemsWithParentId(id);
-			var formItems = _contentRepository.GetFormItemsWithParentId(id);
-
-			if (learningPathItems.Count > 0)
-			{
-				learningPathItems.ForEach(x =>
-				{
-					var expandableItem = new ExpandableProfileItem
-					{
-						Title = x.Title,
-						ParentId = x.ParentId,
-                        Category = x
-					};
-
-					childItems.Add(expandableItem);
-				});
-			}
-
-			if(formItems.Count > 0)
-			{
-				formItems.ForEach(x =>
-				{
-					var expandableItem = new ExpandableProfileItem
-					{
-						Title = x.Title,
-						ParentId = x.ParentId,
-                        Category = x
-					};
-
-					childItems.Add(expandableItem);
-				});
-			}
-
-			return childItems;
-		}
 
         public virtual void DoShowComponentInfo (string obj)
 		{
@@ -395,73 +309,13 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
             _navigationService.NavigateAsync("CpdRecordSelectPage");
 		}
 
-		void OpenFormForType(FormType formType)
-		{
-            EditFormFormDataSource dataSource = new EditFormFormDataSource
-            {
-                FormType = formType
-            };
-
-			NavigationParameters parameters = new NavigationParameters();
-			parameters.Add("key_data", dataSource);
-            parameters.Add("key_form_type", formType);
-			_navigationService.NavigateAsync("FormEditPage", parameters);
-		}
-
         void DoOpenEditProfileAsync()
         {
             NavigationParameters parameters = new NavigationParameters();
             parameters.Add("key_user", User);
-            _navigationService.NavigateAsync(CpdEditProfilePage.PAGE_NAME, parameters);
+            _navigationService.NavigateAsync("EditProfilePage", parameters);
         }
 
-        private void OpenRespectiveForm(ExpandableProfileItem title)
-        {
-            if (title != null)
-            {
-                switch (title.Category.TargetType)
-                {
-                    case LearningPathTargetType.FORM:
-                        if (!string.IsNullOrWhiteSpace(title.Category.Id))
-                        {
-                            var dataSource = new EditFormFormDataSource();
-
-                            var learningPathItemId = title.Category.Id;
-                            var formType = title.ParentId.ToFormTypeEnum();
-
-                            dataSource.ItemId = learningPathItemId;
-                            dataSource.FormType = formType;
-
-                            NavigationParameters parameters = new NavigationParameters();
-
-                            parameters.Add("key_data", dataSource);
-
-                            parameters.Add("key_form_type", formType);
-                            _navigationService.NavigateAsync(FormEditPage.PAGE_NAME, parameters);
-                        }
-                        break;
-                    case LearningPathTargetType.URL:
-                        NavigationParameters naviParameters = new NavigationParameters();
-                        /*
-                         * If the the Expand Content is from "MCQ Modules"
-                         * then in the "MODULES TO COMPLETE" menu parameters value should be "PLAN"
-                         * the corresponding bool value should be true
-                         */
-                        if (title.ParentId != null && title.ParentId == LearningConstants.MCQ_LEARNING_PATH_ID)
-                        {
-                            naviParameters.Add("key_backpage_PLAN", true);
-                        }
-                        else
-                        {
-                            naviParameters.Add("key_backpage_PLAN", false);
-                        }
-
-                        naviParameters.Add("key_selected", title.Category); 
-                        _navigationService.NavigateAsync(ContentDetailPage.PAGE_NAME, naviParameters);
-                        break;
-                }
-            }
-        }
     }
 
 }

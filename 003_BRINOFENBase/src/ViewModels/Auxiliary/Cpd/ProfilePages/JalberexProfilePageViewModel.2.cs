@@ -3,21 +3,23 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Models.Content.Learning;
+using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Util;
-using BRINOFEN.Base.Repositories.Interfaces.Current;
 using Prism.Navigation;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 {
     public partial class JalberexProfilePageViewModel : BaseProfilePageViewModel
     {
+        ProfileSection _sectionFormal;
+
         /// <summary>
         /// Builds the current user's NotesBookmarks list, newest first, and sets NoBookmarks when
         /// the list is empty.
         /// </summary>
         public async void LoadSavedBookmarks()
         {
-            var uContents = await _contentRepository.GetUserContentOfType("NotesBookmarks", User.Id);
+            var uContents = await _contentRepository.GetUserFormRecordsAsync("NotesBookmarks", User.Id);
 
             var userDataItems = new ObservableCollection<UserDataItem>();
             foreach (UserContent content in uContents)
@@ -61,7 +63,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         {
             var parameters = new NavigationParameters();
 
-            parameters.Add(" key_article_id", articleId);
+            parameters.Add(KEY_ARTICLE_ID, articleId);
 
             parameters.Add("key_form_type", FormType.NotesBookmarks);
 

@@ -1,0 +1,25 @@
+using BRINOFEN.Base.Models.Util;
+using BRINOFEN.Base.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace JALBEREX.Views
+{
+    /// <summary>
+    /// A podcast playlist's tracks with the player.
+    /// </summary>
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class BaseMediaPlayerPage : ContentPage
+    {
+        public BaseMediaPlayerPage()
+        {
+            InitializeComponent();
+        }
+
+        void OnTrackTapped(object sender, ItemTappedEventArgs e)
+        {
+            if (e.Item is MediaPlayerItem track)
+                (BindingContext as BaseMediaPlayerPageViewModel)?.Play(track.Id);
+        }
+    }
+}

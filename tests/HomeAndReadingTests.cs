@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using BRINOFEN.Base;
+using BRINOFEN.Base.Events;
+using BRINOFEN.Base.Messages;
+using BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Services;
+using Prism.Events;
+using Prism.Unity;
+using StandIn.Server;
+using Xunit;
+
+namespace JALBEREX.Tests
+{
+    /// <summary>
+    /// The home screen (MXMasterDetailPage/BaseNavigationPage/MasterCarousel) and reading an issue in
+    /// the carousel, on the phone stand-in with the stand-in server in-process.
+    /// </summary>
+    [Collection("app")]
+    public class HomeAndReadingTests
+    {
+        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+
+        static bool PortIsFree(int port)
+        {
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Waits for the home screen. The issue widget asks an unsigned reader to sign in when it
+        /// starts the newest issue's download; the sign-in page is closed with back.
+        /// </summary>
+        static string WaitForHome(Android.Phone phone)
+        {
+            var screen = phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
+            if (screen.Contains("== Login =="))
+            {
+                phone.Run("back");
+                screen = phone.WaitForScreen(s => s.Contains("2024-01-cover.png"), Wait);
+            }
+            return screen;
+        }
+
+        [Fact]
+        public async Task FirstStartEndsOnTheHomeScreenListingTheServersIssues()
+        {
+            // A first start reads the server address from the app's settings (127.0.0.1:5080), as no
+            // settings row can be set before it.
+            if (!PortIsFree(5080))
+            {
+                Console.WriteLine("SKIPPED FirstStartEndsOnTheHomeScreenListingTheServersIssues: 127.0.0.1:5080 is in use, so the in-process stand-in server cannot take the address the app's settings name.");
+                return;
+            }
+
+            AppData.NewFolder();
+            await using var server = await ServerHost.StartAsync(ServerHost.DefaultUrl, ContentDir);
+
+            var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
+            phone.WaitForScreen(s => s.Contains("wizardpage1"), Wait);
+            for (int slide = 0; slide < 4; slide++)
+                phone.Run("tap 1");
+
+            var home = WaitForHome(phone);
+            Assert.Contains("The JALBEREX", home);
+            Assert.Contains("(menu)", home);
+            Assert.Contains("2024-03-cover.png", home);
+            Assert.Contains("2024-02-cover.png", home);
+        }
+
+        [Fact]
+        public async Task AnIssueOpensInTheCarouselAndASwipeShowsTheNextArticle()
+        {
+            AppData.NewFolder();
+            await using var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
+            var repository = new Repository();
+            new MigrationManager(repository).ExecuteMigrationScripts();
+            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
+            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
+            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            // Every issue is downloaded first, so the home page's issue widgets start no download.
+            var issues = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1");
+            foreach (var issue in issues)
+                await contentManager.GetContent(issue.Id);
+            var march = issues.Single(f => f.Name == "March 2024");
+            // Issues are paid content: the reader is a signed-in subscriber.
+            repository.SaveUserInfo(new BRINOFEN.Base.Models.Profile.AppUser
+            {
+                Id = "4b1d7c2e-9a51-4f0e-8c3d-2f6a1e9b7c01",
+                IsCurrentUser = true,
+                IsAuthorized = true,
+                LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff")
+            });
+
+            // A start with data goes straight home.
+            var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
+            WaitForHome(phone);
+
+            // The issue opens as the home page's issue widget and the menu open it.
+            phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<IEventAggregator>()
+                .GetEvent<ContentMenuNavigationEvent>()
+                .Publish(new ContentNavigationMessage { NodeId = march.Id, NodeTitle = march.Name }));
+
+            var first = phone.WaitForScreen(s => s.Contains("carousel 1/3"), Wait);
+            Assert.Contains("== March 2024 ==", first);
+            Assert.Contains("Foot checks in diabetes", first);
+            Assert.Contains("(Share)", first);
+            Assert.Contains("(Notes)", first);
+
+            var next = phone.Run("swipe left");
+            Assert.Contains("carousel 2/3", next);
+            Assert.Contains("Recognising diabetic ketoacidosis", next);
+            Assert.Contains("== March 2024 ==", next);
+        }
+    }
+}
