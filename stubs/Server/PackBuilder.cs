@@ -129,6 +129,13 @@ public sealed class PackBuilder
             foreach (var image in article.Images)
                 AddImage(image, article.Id);
 
+            if (article.Mcq is { } mcq)
+                Upsert("MCQTest", ("Id", mcq.Id), ("ArticleId", article.Id), ("UserId", null),
+                    ("Questions", JsonSerializer.Serialize(mcq.Questions.Select(q => new Dictionary<string, object>
+                        { ["Id"] = q.Id, ["MCQId"] = mcq.Id, ["QuestionText"] = q.Text, ["Answer"] = q.Answer }))),
+                    ("DateAvailable", article.PublishedDate), ("ScoreNeeded", mcq.ScoreNeeded),
+                    ("IsPassed", false), ("CountTaken", 0));
+
             _sql.Add("DELETE FROM ContentReference WHERE ArticleId = " + Literal(article.Id));
             foreach (var reference in article.References)
                 Upsert("ContentReference",

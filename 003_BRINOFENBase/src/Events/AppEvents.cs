@@ -29,4 +29,7 @@ namespace BRINOFEN.Base.Events
     public class ToggleIsGestureEnabledEvent : PubSubEvent<CarouselPositionMessage> { }
     public class ContentMenuNavigationAndPositionEvent : PubSubEvent<ContentNavigationAndPositionMessage> { }
     public class AuthenticationRequiredEvent : PubSubEvent<bool> { }
+    public class CPDYearChangedMessage : PubSubEvent { }
+    public class ShowToast : PubSubEvent<string> { }
+    public class SpinnerMessageEvent : PubSubEvent<string> { }
 }

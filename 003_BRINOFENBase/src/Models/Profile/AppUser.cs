@@ -46,5 +46,20 @@ namespace BRINOFEN.Base.Models.Profile
                     : DateTime.MinValue;
             }
         }
+
+        /// <summary>The CPD year as a number (0 when none is set); setting it sets CPDYear and ActiveCPDYear.</summary>
+        [Ignore]
+        public int CPDPlanYear
+        {
+            get => int.TryParse(CPDYear, out var year) ? year : 0;
+            set => CPDYear = ActiveCPDYear = value.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The points of the user's records in the CPD year, once a profile page has added them up.</summary>
+        [Ignore]
+        public float? NumAccruedPoints { get; set; }
+
+        /// <summary>A member of VALMEMEX, the professional body: the user has its membership number.</summary>
+        public bool IsValmemex() => !string.IsNullOrWhiteSpace(ValmemexMembershipId);
     }
 }

@@ -45,5 +45,13 @@ namespace BRINOFEN.Base.Models.Content.Learning
         /// The informal
         /// </summary>
         Informal,
+        /// <summary>
+        /// The CPD record forms that the CPD options page opens
+        /// </summary>
+        Reflections,
+        AppliedKnowledgeOrCriticalAppraisal,
+        EducationActivity,
+        TrainingOutsideOfWork,
+        TrainingInWork,
     }
 }

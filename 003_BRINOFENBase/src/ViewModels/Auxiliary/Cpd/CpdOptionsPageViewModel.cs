@@ -1,13 +1,13 @@
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Navigation;
-using BRINOFEN.Base.Repositories.Interfaces.Current;
+using Prism.Plugin.Popups;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd
 {
     public class CpdOptionsPageViewModel : BaseViewModel
     {
-        public CpdOptionsPageViewModel(IContentRepository contentRepository, INavigationService navigationService)
+        public CpdOptionsPageViewModel(Repository contentRepository, INavigationService navigationService)
             : base(contentRepository, navigationService)
         {
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Repositories.Interfaces.Current;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Navigation;
 
@@ -8,12 +7,12 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd
 {
     public partial class McqPageViewModel : BaseViewModel
     {
-        public McqPageViewModel(IContentRepository contentRepository, INavigationService navigationService)
+        public McqPageViewModel(Repository contentRepository, INavigationService navigationService)
             : base(contentRepository, navigationService)
         {
         }
 
-        public override async Task OnNavigatingToAsyncImpl(INavigationParameters parameters)
+        public async Task OnNavigatingToAsyncImpl(INavigationParameters parameters)
         {
             GetMethodsAsync(parameters);
 

@@ -1,4 +1,3 @@
-using BRINOFEN.Base.Repositories.Interfaces.Current;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Navigation;
 
@@ -6,10 +5,6 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd
 {
     public partial class McqResultPageViewModel : BaseViewModel
     {
-        public McqResultPageViewModel(IContentRepository contentRepository, INavigationService navigationService)
-           : base(contentRepository, navigationService)
-        {
-        }
 
         public async void GoBack()
         {

@@ -4,7 +4,6 @@ using Prism.Plugin.Popups;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Models.Content.XML;
 using System;
 using Xamarin.Forms;
 using Xamarin.Essentials;
@@ -16,7 +15,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd
     /// Shows the stored result of one article's MCQ: title, pass state, score as an integer and as
     /// a fraction.
     /// </summary>
-    public class McqResultPageViewModel : BaseViewModel
+    public partial class McqResultPageViewModel : BaseViewModel
     {
         public const string KEY_ARTICLE_ID = "a_id";
 		public const string KEY_IS_FROM_MCQ = "IsFromMcq";
@@ -64,15 +63,6 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd
 			await _navigationService.GoBackAsync();
         }
 
-		private async void ReturnToArticle()
-		{
-			// Clears the stack first so the article opens as a fresh page above the root instead
-			// of on top of the quiz pages.
-			await _navigationService.GoBackToRootAsync();
-            await Common.ServiceLocator.Instance.NavigationService.NavigateAsync(XMLContentViewModel.PAGE_NAME, 
-                                                    new NavigationParameters { { XMLContentViewModel.KEY_ARTICLE_ID, ArticleId } });
-        }
-				
         public override void OnNavigatedTo(INavigationParameters parameters)
         {
             base.OnNavigatedTo(parameters);

@@ -1,10 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Entities.General;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
-using BRINOFEN.Base.Services.Device;
-using BRINOFEN.Base.Services.ErrorLog;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,4 +1,4 @@
-using BRINOFEN.Base.Messages;
+using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.User;
@@ -106,7 +106,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                 {
                     // The user id comes from the education record here, unlike GetCurrentUserId
                     // used for the analytics event.
-                    string currentUserId = _contentRepository.GetCurrentUserEducation().Id;
+                    string currentUserId = _contentRepository.GetCurrentUserId();
 
                     var userFilesTimeStamps = _contentRepository.GetUserContentForUserId(currentUserId);
 
@@ -120,7 +120,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                     // are marked as changed after the plan year moves.
                     foreach (UserContent userFileTimeStamp in userFilesTimeStamps)
                     {
-                        _contentRepository.UpdateUserContentTimeStamp(userFileTimeStamp.RefId);
+                        _contentRepository.UpdateUserContentTimeStamp(userFileTimeStamp.UserId);
                     }
 
 

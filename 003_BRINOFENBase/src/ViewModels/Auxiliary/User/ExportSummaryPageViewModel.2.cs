@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.User;
-using BRINOFEN.Base.Services.ContentManagement;
 using BRINOFEN.Base.Services.UserData;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Newtonsoft.Json;

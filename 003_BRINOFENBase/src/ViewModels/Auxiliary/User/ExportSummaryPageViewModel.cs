@@ -2,9 +2,7 @@ using BRINOFEN.Base.Constants;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.SQLite.Storage;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
-using BRINOFEN.Base.Views.Common;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -13,13 +11,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Tools;
 using BRINOFEN.Base.Models.Content.Learning;
 using Newtonsoft.Json;
 using BRINOFEN.Base.Models.Enums;
-using BRINOFEN.Base.Models.Auxiliary;
-using BRINOFEN.Base.Models.Content.LR;
-using BRINOFEN.Base.Models.Views.Common;
 using BRINOFEN.Base.Models.Profile;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.User

@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Entities.General;
-using BRINOFEN.Base.Models.Appearance;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.User;
-using BRINOFEN.Base.Services.Device;
-using BRINOFEN.Base.Services.ErrorLog;
 using BRINOFEN.Base.Services.UserData;
-using BRINOFEN.Base.ViewModels.Assets;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Newtonsoft.Json;
 using Prism.Events;

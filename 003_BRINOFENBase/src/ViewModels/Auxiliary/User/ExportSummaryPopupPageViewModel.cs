@@ -1,4 +1,4 @@
-using BRINOFEN.Base.Messages;
+using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Services.Interfaces;
@@ -22,7 +22,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
     /// Two-step export popup: the first press sends the summary of the current plan year through
     /// the repository, the second composes an email on the device.
     /// </summary>
-    public class ExportSummaryPopupPageViewModel : BaseViewModel
+    public partial class ExportSummaryPopupPageViewModel : BaseViewModel
     {
         private readonly Repository _contentRepository;
         private readonly IEventAggregator _eventAggregator;
@@ -115,7 +115,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                 }
 
                 var userId = _contentRepository.GetCurrentUserId();
-                int currentYear = _contentRepository.GetCurrentUser().UserEducation.CPDPlanYear;
+                int currentYear = _contentRepository.GetCurrentUser().CPDPlanYear;
                 var userContents = GetUserContentForCurrentYear(userId, currentYear);
 
                 var emailsub = Application.Current.Resources["exportEmailTitle"].ToString();

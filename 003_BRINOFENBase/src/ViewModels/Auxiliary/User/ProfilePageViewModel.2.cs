@@ -2,17 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using BRINOFEN.Base.Entities.General;
 using BRINOFEN.Base.Models.Content.Learning;
-using BRINOFEN.Base.Models.Content.Lists;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
-using BRINOFEN.Base.Services.Device;
-using BRINOFEN.Base.Services.ErrorLog;
 using BRINOFEN.Base.Services.UserData;
-using BRINOFEN.Base.ViewModels.Auxiliary.ContinuingProfessionalDevelopment;
-using BRINOFEN.Base.ViewModels.Auxiliary.Form;
-using BRINOFEN.Base.ViewModels.Auxiliary.Learning;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Newtonsoft.Json;
 using Prism.Events;
@@ -48,7 +41,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         /// A record that is listed but missing from the repository is treated as still updating.
         /// The user is told to retry and the sections are rebuilt.
         /// </summary>
-        private async Task TappedRecord(GroupedLearningItem title)
+        private async Task TappedRecord(ExpandableProfileItem title)
         {
             if (_contentRepository.GetUserContentForId(title.Id) == null)
             {
@@ -65,7 +58,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         /// Declared async void, so the caller cannot await it. An exception thrown on the
         /// generic-form path is never observed by TappedRecord.
         /// </summary>
-        private async void OpenRespectiveForm(GroupedLearningItem title)
+        private async void OpenRespectiveForm(ExpandableProfileItem title)
         {
             // MCQ records open the result page by article id; every other type opens the generic
             // form by record id.
@@ -100,55 +93,12 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         }
 
         /// <summary>
-        /// Toggles a category between expanded and collapsed. Expanding loads its records from the
-        /// repository, and collapsing clears them.
-        /// </summary>
-        async Task PopulateCategoryItems(Models.Structure.NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
-        {
-            try
-            {
-                if (category != null)
-                {
-                    // The flag is flipped before loading, so a failure in GetChildItems leaves the
-                    // category marked selected but with no items in it.
-                    category.Key.Selected = !category.Key.Selected;
-
-                    var updateCollection = new Models.Structure.NewGrouping<LearningItemGroup, ExpandableProfileItem>(category.Key, new List<ExpandableProfileItem>());
-
-                    if (category.Key.Selected)
-                    {
-                        // Expanding a category that is already holding items would add duplicates.
-                        // Only the Selected toggle keeps expand and collapse paired.
-                        var childItems = await GetChildItems(category.Key.Category.Id);
-
-                        foreach (var item in childItems)
-                        {
-                            category.Add(item);
-                            updateCollection.Add(item);
-                        }
-                    }
-                    else
-                    {
-                        category.Clear();
-                    }
-
-                    updateCollection = null;
-                }
-
-            }
-            catch (Exception e)
-            {
-                _contentRepository.LogError("crash", e.Message);
-            }
-        }
-
-        /// <summary>
         /// Each child item's Type is set to the category id, which OpenRespectiveForm later
         /// compares with the FormType name.
         /// </summary>
         async Task<List<ExpandableProfileItem>> GetChildItems(string id)
         {
-            List<UserContent> filteredLearningContent = await _contentRepository.GetUserContentOfType(id, User.Id);
+            List<UserContent> filteredLearningContent = await _contentRepository.GetUserFormRecordsAsync(id, User.Id);
 
             List<ExpandableProfileItem> learningItems = new List<ExpandableProfileItem>();
 

@@ -1,14 +1,9 @@
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models.Analytic;
-using BRINOFEN.Base.Models.Auxiliary.Scanner;
-using BRINOFEN.Base.Models.Content.LR;
 using BRINOFEN.Base.Models.Enums;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.SQLite.Storage;
-using BRINOFEN.Base.Tools;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
-using BRINOFEN.Base.Views.Common;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -19,7 +14,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
-using BRINOFEN.Base.Models.New.Content.Learning;
 using BRINOFEN.Base.Models.Structure;
 using System.Linq;
 using BRINOFEN.Base.Models.Content.Learning;
@@ -35,7 +29,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         private readonly Repository _contentRepository;
         private readonly IPageDialogService _dialogService;
         
-        public const string PAGE_NAME = "ProfilePage";
+        public const string PAGE_NAME = "UserProfilePage";
 
         public const string KEY_SHOULD_UPDATE_USER = "key_update_user";
         public const string KEY_SHOULD_UPDATE_SECTIONS = "key_update_sections";
@@ -299,20 +293,18 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
         private async void DoItemClicked(ExpandableProfileItem title)
         {
-            await _navigationService.NavigateAsync(BRINOFEN.Base.ViewModels.HouseAssistance.SearchResultPageViewModel.PAGE_NAME, new NavigationParameters
-            {
-                { BRINOFEN.Base.Constants.AppConstant.KEY_SEARCH_RESULT, title.Id}
-            });
+            // A record opens in its form, an MCQ in its result.
+            await TappedRecord(title);
         }
 
         /// <summary>
         /// Looks the group up by Id in Categories, not by reference. Because Categories ends up
-        /// holding only the last section built, any other Id gives null and Clear throws.
+        /// holding only the last section built, any other Id finds the tapped group itself.
         /// </summary>
         private async Task PopulateCategoryItems(NewGrouping<LearningItemGroup, ExpandableProfileItem> category)
         {            
             var profileCategory = Categories
-                .FirstOrDefault(c => c.Key.Category.Id == category.Key.Category.Id);            
+                .FirstOrDefault(c => c.Key.Category.Id == category.Key.Category.Id) ?? category;            
             // Clears before loading so a repeated expand replaces the children instead of adding
             // duplicates.
             profileCategory.Clear();
@@ -363,8 +355,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                 case "NotesBookmarks":
                     var nb = await GetChildItems(category.Key.Category.Id);
                     // This second Clear has no effect, because the group was already cleared
-                    // above. GetChildItems has no NotesBookmarks case, so this group always stays
-                    // empty.
+                    // above.
                     profileCategory.Clear();
                     foreach (var link in nb)
                     {
@@ -374,112 +365,6 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             }  
         }
 
-        /// <summary>
-        /// Returns an empty list for any id without a case. Every user-content entry is
-        /// deserialized from its JSON and tagged with its GroupFormId before being turned into a
-        /// list item.
-        /// </summary>
-        private async Task<List<ExpandableProfileItem>> GetChildItems(string id)
-        {
-            List<ExpandableProfileItem> childs = new List<ExpandableProfileItem>();
-            switch(id)
-           {
-               case "PlannedLearning":
-                   List<UserContent> plannedLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.PlannedLearning);
-                   for (int i = 0; i < plannedLearning.Count; i++)
-                   {
-                       PlannedLearningContentItem t = JsonTransformer.Deserialize<PlannedLearningContentItem>(plannedLearning[i].Content);
-                       t.GroupFormId = plannedLearning[i].GroupFormId;
-                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromPlannedLearning(t);
-                       childs.Add(expandable);
-                   }
-                   return childs;
-
-                case "UnplannedLearning":
-                   List<UserContent> unplannedLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.UnplannedLearning);
-                   foreach (var item in unplannedLearning)
-                   {
-                       UnplannedLearningContentItem t = JsonTransformer.Deserialize<UnplannedLearningContentItem>(item.Content);
-                       t.GroupFormId = item.GroupFormId;
-                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromUnplannedLearning(t);
-                       childs.Add(expandable);
-                   }
-                   return childs;
-
-               case "MCQ":
-                   List<MCQLearningItem> mcq = await _contentRepository.GetMCQLearningItemsAsync();
-                   // Declared outside the loop, so an item whose lookup finds nothing keeps the
-                   // previous item's articleId, or 0 if no earlier item set one.
-                   int articleId = 0;
-                   foreach (var item in mcq)
-                   {
-                        // Only completed modules are listed. Extra modules are looked up through a
-                        // different query and content subtype.
-                        if (item.IsCommpleted)
-                        {
-                           if (!item.IsExtraModule)
-                           {
-                               // Wraps the id in quotes so the filter compares it as a JSON string
-                               // value, for example 42 becomes "42".
-                               string jsonString = string.Format("\"{0}\"", item.Id);
-                               var query = await _contentRepository.GetArticleByJsonKeyValueAndContentTypeIdAsync("{ \"id\":" + jsonString + " } }", (int)Enums.ContentSubtype.MCQLearningItem).ConfigureAwait(true);
-                               if (query != null && query.Count > 0)
-                               {
-                                   ArticleEx articleJsonModel = query[0];
-                                   var mCQLearningData = JsonTransformer.Deserialize<MCQLearningData>(articleJsonModel.Json);
-                                   // If Data.Id does not parse, TryParse writes 0 into articleId.
-                                   int.TryParse(mCQLearningData.Data.Id, out articleId);
-                               }
-                           }
-                           else
-                           {
-                                string jsonString = string.Format("\"{0}\"", item.Id);
-                                var query = await _contentRepository.GetExtraModuleByJsonKeyValueAndContentTypeIdAsync("{ \"id\":" + jsonString + " } }", (int)Enums.ContentSubtype.MCQLearningItemExtraModule).ConfigureAwait(true);
-                               if (query != null && query.Count > 0)
-                               {
-                                   ArticleEx articleJsonModel = query[0];
-                                   var mCQLearningData = JsonTransformer.Deserialize<MCQLearningData>(articleJsonModel.Json);
-                                   int.TryParse(mCQLearningData.Data.Id, out articleId);
-                               }
-                           }
-                           ExpandableProfileItem expandable = new ExpandableProfileItem
-                           {
-                               Id = articleId.ToString(),
-                               Title = item.LearningTitle,
-                               Order = (int)item.Id
-                           };
-                           childs.Add(expandable);
-                        }
-                   }
-                   return childs;
-
-               case "PeerDiscussion":
-                   List<UserContent> peerLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.PeerDiscussion);
-                   foreach (var item in peerLearning)
-                   {
-                       PeerDiscussionContentItem t = JsonTransformer.Deserialize<PeerDiscussionContentItem>(item.Content);
-                       t.GroupFormId = item.GroupFormId;
-                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromPeerDiscussion(t);
-                       childs.Add(expandable);
-
-                   }
-                   return childs;
-
-               case "ReflectiveAccount":
-                   List<UserContent> refLearning = await _contentRepository.GetUserContentFilteredBySectionTypeAsync(FormType.ReflectiveAccount);
-                   foreach (var item in refLearning)
-                   {
-                       ReflectiveAccountContentItem t = JsonTransformer.Deserialize<ReflectiveAccountContentItem>(item.Content);
-                       t.GroupFormId = item.GroupFormId;
-                       ExpandableProfileItem expandable = ObjectHelpers.ExpandableProfileItemFromReflectiveAccount(t);
-                       childs.Add(expandable);
-
-                   }
-                   return childs;
-           }          
-                return childs;
-
-        }
         /// <summary>
         /// Any key other than the two known ones opens the info popup with an empty title and
         /// message. A null obj throws.
@@ -534,24 +419,14 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
         private async void DoOpenRecordOptionsAsync()
         {
-            await _navigationService.NavigateAsync(BRINOFEN.Base.ViewModels.Auxiliary.User.MyRecordSelectionPageViewModel.PAGE_NAME);
+            await _navigationService.NavigateAsync("CpdOptionsPage");
         }
 
         private async void DoOpenEditProfileAsync()
         {
-            await _navigationService.NavigateAsync(ViewModels.Auxiliary.User.EditUserDetailsPageViewModel.PAGE_NAME);
+            await _navigationService.NavigateAsync(EditProfilePageViewModel.PAGE_NAME);
         }
 
-        /// <summary>
-        /// Does the same navigation as DoItemClicked.
-        /// </summary>
-        private async void OpenRespectiveForm(ExpandableProfileItem title)
-        {
-            await _navigationService.NavigateAsync(ViewModels.HouseAssistance.SearchResultPageViewModel.PAGE_NAME, new NavigationParameters
-            {
-                { BRINOFEN.Base.Constants.AppConstant.KEY_SEARCH_RESULT, title.Id}
-            });
-        }
         #endregion
 
 
