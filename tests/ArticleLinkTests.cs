@@ -83,7 +83,7 @@ namespace JALBEREX.Tests
             return phone.WaitForScreen(s => s.Contains("carousel 1/3") && s.Contains(Article) && !s.Contains("(back)"), Wait);
         }
 
-        [Fact(Skip = "issue 7 unfinished: a carousel view model that is no longer shown keeps its link subscriptions, so one tap opens the reference popup twice")]
+        [Fact]
         public async Task AReferenceLinkOpensThePopupWithTheReferenceTwice()
         {
             var (phone, server) = await OpenArticle();

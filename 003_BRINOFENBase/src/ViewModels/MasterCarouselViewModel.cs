@@ -32,7 +32,7 @@ using Prism.Plugin.Popups;
 
 namespace BRINOFEN.Base.ViewModels
 {
-    public partial class MasterCarouselViewModel : BaseViewModel, IAuthorizableContent
+    public partial class MasterCarouselViewModel : BaseViewModel, IAuthorizableContent, IDestructible
     {
 
         public const string KEY_GO_TO_ARTICLE_ID = "goToarticleId";
@@ -215,6 +215,15 @@ namespace BRINOFEN.Base.ViewModels
             loadExternalPageSubscriptionToken = _eventAggregator.GetEvent<LoadExternalWebContentEvent>().Subscribe(LoadExternalWebContent);
             openImageGalleryEventToken = _eventAggregator.GetEvent<OpenImageGalleryEvent>().Subscribe(message => OnSignalImageTapped(message));
             displayRateThisAppPageEventToken = _eventAggregator.GetEvent<DisplayRateThisAppPageEvent>().Subscribe(() => SendFeedback());
+        }
+
+        /// <summary>
+        /// The carousel page has left for good (another page took its place): its link and menu
+        /// subscriptions go with it.
+        /// </summary>
+        public void Destroy()
+        {
+            UnsubscribeEvents();
         }
 
         public void UnsubscribeEvents()

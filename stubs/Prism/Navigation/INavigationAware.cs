@@ -17,4 +17,11 @@ namespace Prism.Navigation
     public interface INavigationAware : INavigatingAware, INavigatedAware
     {
     }
+
+    // Destroy runs on a page (and its view model) that leaves for good: its Detail or MainPage is
+    // replaced, or it is popped.
+    public interface IDestructible
+    {
+        void Destroy();
+    }
 }

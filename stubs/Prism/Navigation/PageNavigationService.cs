@@ -184,7 +184,9 @@ namespace Prism.Navigation
                     await RemovePopupQuietly(popup, false);
                 while (PageUtilities.ModalStack.Count > 0)
                     await PopModalQuietly(false);
+                var replaced = Application.Current.MainPage;
                 Application.Current.MainPage = root;
+                PageUtilities.Destroy(replaced);
                 from = PageUtilities.TopOf(root);
             }
             else
@@ -419,6 +421,7 @@ namespace Prism.Navigation
                 try
                 {
                     await navigationPage.PopAsync(animated);
+                    PageUtilities.Destroy(leaving);
                 }
                 finally
                 {

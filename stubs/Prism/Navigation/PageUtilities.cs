@@ -31,7 +31,9 @@ namespace Prism.Navigation
         public static void SetDetail(Page page, Page detail)
         {
             var flyout = (FlyoutPage)page;
+            var replaced = flyout.Detail;
             flyout.Detail = detail;
+            Destroy(replaced);
             flyout.IsPresented = false;
         }
 
@@ -124,6 +126,21 @@ namespace Prism.Navigation
         {
             foreach (var target in Targets(page).ToList())
                 (target as INavigatedAware)?.OnNavigatedTo(parameters);
+        }
+
+        // Destroy on the page, the pages it holds, and their view models.
+        public static void Destroy(Page page)
+        {
+            if (page is NavigationPage navigationPage)
+                foreach (var child in navigationPage.Navigation.NavigationStack.ToList())
+                    Destroy(child);
+            if (page is FlyoutPage flyout)
+            {
+                Destroy(flyout.Flyout);
+                Destroy(flyout.Detail);
+            }
+            foreach (var target in Targets(page).ToList())
+                (target as IDestructible)?.Destroy();
         }
 
         public static void OnNavigatedFrom(Page page, INavigationParameters parameters)

@@ -125,12 +125,12 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             if (isValmemexApp)
             {
                 var exportManager = new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog);
-                result = await exportManager.ExportUserContent(json);
+                result = await exportManager.SendUserActivity(json);
             }
             else
             {
                 var exportManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
-                result = await exportManager.ExportUserContent(json);
+                result = await exportManager.SendUserActivity(json);
             }
 
             IsLoading = false;

@@ -112,11 +112,11 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             // VALMEMEXUserDataManager; any other value goes through BaseUserDataManager.
             if ((string)Application.Current.Resources["RootParentId"] == "YOUR-ROOT-PARENT-ID")
             {
-                result = await new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog).ExportUserContent(summary);
+                result = await new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog).SendUserActivity(summary);
             }
             else
             {
-                result = await new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog).ExportUserContent(summary);
+                result = await new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog).SendUserActivity(summary);
             }
 
             IsLoading = false;

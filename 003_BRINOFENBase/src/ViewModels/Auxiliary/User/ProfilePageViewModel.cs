@@ -404,7 +404,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
             if (User.IsValmemex())
             {
-                await _navigationService.NavigateAsync(ExportSummaryPageViewModel.PAGE_NAME, new NavigationParameters
+                await _navigationService.NavigateAsync("ExportSummaryPage", new NavigationParameters
                 {
                     { "UserOvelallPoints", User.NumAccruedPoints.Value}
                 });

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using BRINOFEN.Base.Models.Content.Learning;
+using BRINOFEN.Base.Models.Profile;
+using BRINOFEN.Base.Models.Structure;
+using Newtonsoft.Json;
+using Prism.Commands;
+using Prism.Navigation;
+
+namespace BRINOFEN.Base.ViewModels.Auxiliary.User
+{
+    /// <summary>
+    /// The commands of a section's header (expand) and of its rows (open), and the points of the
+    /// user's records in the CPD year.
+    /// </summary>
+    public partial class ProfilePageViewModel
+    {
+        public DelegateCommand<NewGrouping<LearningItemGroup, ExpandableProfileItem>> ExpandClicked { get; set; }
+        public DelegateCommand<ExpandableProfileItem> ItemClicked { get; set; }
+
+        public DelegateCommand ChangeCpdYear => new DelegateCommand(async () => await _navigationService.NavigateAsync(ChangeCPDYearPageViewModel.PAGE_NAME));
+
+        float _cpdYearPoints;
+        /// <summary>The points of the CPD year: the "Points" answers (Id "0") of the records dated (answer "14") in that year.</summary>
+        public float CpdYearPoints
+        {
+            get => _cpdYearPoints;
+            set => SetProperty(ref _cpdYearPoints, value);
+        }
+
+        public override void OnNavigatingTo(INavigationParameters parameters)
+        {
+            // Back from changing the CPD year or editing the profile: the user is read again.
+            if (parameters.ContainsKey("key_cpd_year_changed") || (parameters.ContainsKey(KEY_SHOULD_UPDATE_USER) && (bool)parameters[KEY_SHOULD_UPDATE_USER]))
+                InitUserInfo();
+            CountCpdYearPoints();
+        }
+
+        /// <summary>With CPD year 2024, records dated 2024-03-01 worth 2 and 2024-05-01 worth 1.5 give 3.5.</summary>
+        public void CountCpdYearPoints()
+        {
+            float points = 0;
+            if (User?.Id != null)
+            {
+                foreach (var record in _contentRepository.GetUserContentForUserId(User.Id).Where(r => !r.Deleted && !string.IsNullOrWhiteSpace(r.Content)))
+                {
+                    List<LearningQuestionAnswer> answers;
+                    try { answers = JsonConvert.DeserializeObject<List<LearningQuestionAnswer>>(record.Content); }
+                    catch (JsonException) { continue; } // an MCQ result is not a list of answers
+                    var date = answers?.FirstOrDefault(a => a.Id == "14")?.Answer;
+                    var value = answers?.FirstOrDefault(a => a.Id == "0")?.Answer;
+                    if (DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var taken) && taken.Year == User.CPDPlanYear
+                        && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var recordPoints))
+                        points += recordPoints;
+                }
+                User.NumAccruedPoints = points;
+            }
+            CpdYearPoints = points;
+        }
+
+        /// <summary>Opens a record of a section: its form, or the result of its test.</summary>
+        public Task OpenRecord(ExpandableProfileItem item) => TappedRecord(item);
+    }
+}
