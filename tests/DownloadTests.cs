@@ -31,5 +31,28 @@ namespace JALBEREX.Tests
             // The stand-in server holds three issues, none downloaded yet.
             Assert.Equal(3, repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1 AND IsDownloaded = 0").Count);
         }
+
+        [Fact]
+        public async Task AnUpdatePackWhoseSqlFailsPutsTheIssuesStructureBack()
+        {
+            AppData.NewFolder();
+            await using var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
+            var repository = new Repository();
+            new MigrationManager(repository).ExecuteMigrationScripts();
+            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
+            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
+            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var issue = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1 AND IsDownloaded = 0")[0];
+            await contentManager.GetContent(issue.Id);
+            var before = (await repository.GetChildStructureNodesAsync(issue.Id)).Count;
+
+            // An update of that issue whose SQL fails half way.
+            await FileManager.WriteTextFile("DownloadsSandbox", "issuesToUpdate.json", $"[\"{issue.Id}\"]");
+            await FileManager.WriteTextFile("DownloadsSandbox", "sync.json", "[\"DELETE FROM ArticleHtml WHERE 1 = 0\", \"INSERT INTO NoSuchTable VALUES (1)\"]");
+            await contentManager.HandleRetrievedData(false, true, "", true);
+
+            Assert.True(before > 0);
+            Assert.Equal(before, (await repository.GetChildStructureNodesAsync(issue.Id)).Count);
+        }
     }
 }
