@@ -261,6 +261,14 @@ namespace BRINOFEN.Base.ViewModels
             Application.Current.Properties["IsOpenPageInExternalBrowserOpen"] = false;
         }
 
+        public override void OnNavigatedTo(INavigationParameters parameters)
+        {
+            // Back from a form (GenericFormPage and the MCQ pages send goToarticleId): the article
+            // shown reads its notes/content indicators again.
+            if (parameters.ContainsKey(KEY_GO_TO_ARTICLE_ID))
+                HandlePositionChanged(Position);
+        }
+
         public async override void OnNavigatingTo(INavigationParameters parameters)
         {
             var values = parameters.Values;
