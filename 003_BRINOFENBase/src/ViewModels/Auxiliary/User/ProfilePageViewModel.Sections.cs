@@ -7,7 +7,12 @@ using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
 using Newtonsoft.Json;
+using BRINOFEN.Base.Events;
 using Prism.Commands;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Unity;
+using Xamarin.Forms;
 using Prism.Navigation;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.User
@@ -31,11 +36,17 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             set => SetProperty(ref _cpdYearPoints, value);
         }
 
+        SubscriptionToken _cpdYearChanged;
+
         public override void OnNavigatingTo(INavigationParameters parameters)
         {
-            // Back from changing the CPD year or editing the profile: the user is read again.
-            if (parameters.ContainsKey("key_cpd_year_changed") || (parameters.ContainsKey(KEY_SHOULD_UPDATE_USER) && (bool)parameters[KEY_SHOULD_UPDATE_USER]))
-                InitUserInfo();
+            // A change of CPD year (ChangeCPDYearPage) reads the user again, with the points of the new year.
+            if (_cpdYearChanged == null && Application.Current is PrismApplication app)
+                _cpdYearChanged = app.Container.Resolve<IEventAggregator>().GetEvent<CPDYearChangedMessage>().Subscribe(() =>
+                {
+                    InitUserInfo();
+                    CountCpdYearPoints();
+                });
             CountCpdYearPoints();
         }
 

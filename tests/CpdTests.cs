@@ -1,0 +1,189 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using BRINOFEN.Base;
+using BRINOFEN.Base.Models.Content.Learning;
+using BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Models.Profile;
+using BRINOFEN.Base.Services;
+using BRINOFEN.Base.ViewModels.MasterDetailRoot;
+using Newtonsoft.Json;
+using Prism.Events;
+using StandIn.Server;
+using Xunit;
+
+namespace JALBEREX.Tests
+{
+    /// <summary>
+    /// CPD on the phone stand-in with the stand-in server in-process: the article's MCQ test, a CPD
+    /// record from the options popup, the user's CPD profile with the year's points, the change of
+    /// CPD year and the profile details.
+    /// </summary>
+    [Collection("app")]
+    public class CpdTests
+    {
+        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+        const string UserId = "7c0e5b1a-3d2f-4e8a-9b6c-1a2b3c4d5e6f";
+        // "Inhaler technique: a practical review", January 2024, and its test (stubs/Server/Content).
+        const string ArticleId = "48ff84e9-66bb-4a16-878d-4e9890d5b79b";
+        static readonly string Year = DateTime.UtcNow.Year.ToString();
+
+        /// <summary>A signed-in user with a CPD year, January 2024 downloaded, the app started.</summary>
+        static async Task<(Android.Phone Phone, Repository Repository, IAsyncDisposable Server)> StartAsync()
+        {
+            AppData.NewFolder();
+            var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
+            var repository = new Repository();
+            new MigrationManager(repository).ExecuteMigrationScripts();
+            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
+            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
+            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var january = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "January 2024");
+            await contentManager.GetContent(january.Id);
+            repository.SaveUserInfo(new AppUser
+            {
+                Id = UserId,
+                Name = "Alex Reader",
+                IsCurrentUser = true,
+                IsAuthorized = true,
+                CPDYear = Year,
+                ActiveCPDYear = Year,
+                LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff")
+            });
+
+            var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
+            var home = phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
+            if (home.Contains("== Login =="))
+                phone.Run("back");
+            phone.WaitForScreen(s => s.Contains("2024-01-cover.png"), Wait);
+            // The app opens the latest issue by itself after start: the tests begin once it is done.
+            phone.WaitQuiet(TimeSpan.FromSeconds(6), Wait);
+            return (phone, repository, server);
+        }
+
+        static string N(string screen, string text)
+        {
+            var line = screen.Split('\n').FirstOrDefault(l => l.Contains(text) && Regex.IsMatch(l, @"\[\d+\]"))
+                ?? throw new Xunit.Sdk.XunitException("no numbered \"" + text + "\" on the screen:\n" + screen);
+            return Regex.Match(line, @"\[(\d+)\]").Groups[1].Value;
+        }
+
+        static string Tap(Android.Phone phone, string text, Func<string, bool> then)
+        {
+            phone.Run("tap " + N(phone.Screen(), text));
+            return phone.WaitForScreen(then, Wait);
+        }
+
+        static BaseViewModel Top(Android.Phone phone)
+        {
+            Xamarin.Forms.Page page = ((Xamarin.Forms.Application)phone.App).MainPage;
+            while (page is Xamarin.Forms.FlyoutPage || page is Xamarin.Forms.NavigationPage)
+                page = page is Xamarin.Forms.FlyoutPage f ? f.Detail : ((Xamarin.Forms.NavigationPage)page).CurrentPage;
+            return (BaseViewModel)page.BindingContext;
+        }
+
+        static string OpenProfile(Android.Phone phone)
+        {
+            phone.Invoke(() => Top(phone).Navigate("UserProfilePage"));
+            return phone.WaitForScreen(s => s.Contains("== My CPD ==") && s.Contains("Points this CPD year"), Wait);
+        }
+
+        [Fact]
+        public async Task AnsweredTestShowsItsScoreAndSavesTheResult()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+
+            phone.Invoke(() => Top(phone).Navigate("McqPage?a_id=" + ArticleId));
+            var test = phone.WaitForScreen(s => s.Contains("Score needed to pass: 60%") && s.Contains("(Submit answers)"), Wait);
+            // Statements 1 and 3 are true, 2 is false: "True" to all three is two right answers of three.
+            var trueButtons = test.Split('\n').Where(l => l.Contains("(True)")).Select(l => Regex.Match(l, @"\[(\d+)\]").Groups[1].Value).ToArray();
+            Assert.Equal(3, trueButtons.Length);
+            foreach (var button in trueButtons)
+                phone.Run("tap " + button);
+            var result = Tap(phone, "(Submit answers)", s => s.Contains("Your score:"));
+
+            Assert.Contains("Your score: 66%", result);
+            Assert.Contains("Passed", result);
+            var saved = repository.GetUserContentOfTypeForArticleId(ArticleId, FormType.MCQ);
+            var mcq = JsonConvert.DeserializeObject<McqResult>(saved.Content);
+            Assert.Equal(66, mcq.TestScore);
+            Assert.True(mcq.TestIsPassed);
+        }
+
+        [Fact]
+        public async Task ARecordAddedFromTheCpdOptionsIsSaved()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+
+            phone.Invoke(() => Top(phone).Navigate("CpdOptionsPage"));
+            var form = Tap(phone, "(Reflection)", s => s.Contains("== Reflection =="));
+            phone.Run("type " + N(form, "entry:") + " Sepsis case review");
+            Tap(phone, "(Save)", s => !s.Contains("== Reflection =="));
+
+            var record = repository.GetUserContentForUserId(UserId).Single(c => c.ContentType == "Reflections");
+            Assert.Equal("Sepsis case review", record.Name);
+        }
+
+        [Fact]
+        public async Task TheProfileShowsTheYearsPointsAndOpensASectionsRecord()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+            void Record(string id, string name, string date, string points) => repository.SaveUserContent(new UserContent
+            {
+                Id = id, UserId = UserId, ContentType = "PlannedLearning", Name = name,
+                UpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
+                Content = JsonConvert.SerializeObject(new[]
+                {
+                    new LearningQuestionAnswer { Id = "1", Answer = name },
+                    new LearningQuestionAnswer { Id = "14", Answer = date },
+                    new LearningQuestionAnswer { Id = "0", Answer = points }
+                })
+            });
+            Record("r1", "Asthma course", Year + "-03-01", "2");
+            Record("r2", "Sepsis webinar", Year + "-05-01", "1.5");
+            Record("r3", "Old course", "2001-05-01", "4");
+
+            var profile = OpenProfile(phone);
+            Assert.Contains("Points this CPD year: 3.5", profile);
+
+            var section = Tap(phone, "(Planned Learning)", s => s.Contains("Asthma course"));
+            Tap(phone, "Asthma course", s => s.Contains("== Planned learning ==") && s.Contains("entry: \"Asthma course\""));
+        }
+
+        [Fact]
+        public async Task AChangedCpdYearIsSavedAndShownOnTheProfile()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+            var next = (DateTime.UtcNow.Year + 1).ToString();
+
+            var profile = OpenProfile(phone);
+            var change = Tap(phone, "(Change CPD year)", s => s.Contains("== Change CPD year =="));
+            phone.Run("type " + N(change, "entry:") + " " + next);
+            Tap(phone, "(Change CPD year)", s => s.Contains("You are about to change your CPD year"));
+            Tap(phone, "(Change CPD year)", s => s.Contains("== My CPD ==") && s.Contains("CPD year: " + next));
+
+            Assert.Equal(next, repository.GetUserForUserId(UserId).CPDYear);
+        }
+
+        [Fact]
+        public async Task EditedProfileDetailsAreSavedAndShownOnTheProfile()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+
+            OpenProfile(phone);
+            var edit = Tap(phone, "(Edit profile)", s => s.Contains("== Edit profile =="));
+            phone.Run("type " + N(edit, "entry: \"Alex Reader\"") + " Alex Q. Reader");
+            Tap(phone, "(Save)", s => s.Contains("== My CPD ==") && s.Contains("Alex Q. Reader"));
+
+            Assert.Equal("Alex Q. Reader", repository.GetUserForUserId(UserId).Name);
+        }
+    }
+}
