@@ -133,9 +133,9 @@ namespace JALBEREX.Tests
             StartApp();
             OpenSignInPage();
 
-            var screen = phone.RunAndWait(s => s.Contains("(popup)"), Wait, "tap 4");
+            var screen = phone.RunAndWait(s => s.Contains("Alert: Purchase Error"), Wait, "tap 4");
 
-            Assert.Contains("We could not reach the server to check your account.", screen);
+            Assert.Contains("There was a problem with your purchase.", screen);
             Assert.Null(CurrentUser());
         }
 

@@ -200,11 +200,41 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
+        private async void DoLogin()
+        {
+            LoginIsEnabled = false;
+            LoginButtonText = "LOGGING IN...";
+
+            await Task.Delay(1000);
+
+            if (NetworkService.CheckNetworkStatus())
+            {
+                var purchased = await _inAppPurchaseService.MakePurchase();
+
+                if (purchased)
+                {
+                    RestoreUserPurchaseAndLogin();
+                }
+                else
+                {
+                    await _dialogService.DisplayAlertAsync("Purchase Error", "There was a problem with your purchase. Please ensure that you have signed into" +
+                        " your store account and have accepted all terms and conditions required to make a purchase.", "OK");
+                }
+            }
+            else
+            {
+                await _dialogService.DisplayAlertAsync("No Connection", "This login cannot be processed because you do not appear to have an internet connection.", "OK");
+            }
+
+            LoginIsEnabled = true;
+            LoginButtonText = "LOGIN";
+        }
+
         private async void DoPurchaseSubscription()
         {
             if (NetworkService.CheckNetworkStatus())
             {
-                await MakeMonthlyInAppPurchase();
+                DoLogin();
             }
             else
             {
