@@ -19,7 +19,7 @@ namespace JALBEREX.Tests
     /// <summary>
     /// CPD on the phone stand-in with the stand-in server in-process: the article's MCQ test, a CPD
     /// record from the options popup, the user's CPD profile with the year's points, the change of
-    /// CPD year and the profile details.
+    /// CPD year, the profile details and the export of the year's records.
     /// </summary>
     [Collection("app")]
     public class CpdTests
@@ -184,6 +184,43 @@ namespace JALBEREX.Tests
             Tap(phone, "(Save)", s => s.Contains("== My CPD ==") && s.Contains("Alex Q. Reader"));
 
             Assert.Equal("Alex Q. Reader", repository.GetUserForUserId(UserId).Name);
+        }
+
+        [Fact]
+        public async Task TheYearsRecordsExportedReachTheServer()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+            var url = ((RunningServer)server).Url + "/services/UserDataEndpoint/ExportSummary";
+            phone.Invoke(() => Xamarin.Forms.Application.Current.Resources["ExportSummaryUrl"] = url);
+            var user = repository.GetUserForUserId(UserId);
+            user.UserEmail = "alex@example.org";
+            repository.SaveUserInfo(user);
+            void Record(string id, string name, string date) => repository.SaveUserContent(new UserContent
+            {
+                Id = id, UserId = UserId, ContentType = "PlannedLearning", Name = name,
+                UpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
+                Content = JsonConvert.SerializeObject(new[] { new LearningQuestionAnswer { Id = "14", Answer = date } })
+            });
+            Record("r1", "Asthma course", Year + "-03-01");
+            Record("r2", "Old course", "2001-05-01");
+
+            phone.Invoke(() => Top(phone).Navigate("ProfilePage"));
+            phone.WaitForScreen(s => s.Contains("== My profile =="), Wait);
+            var export = Tap(phone, "(Export summary)", s => s.Contains("== Export summary =="));
+            Assert.Contains("alex@example.org", export);
+            phone.Run("tap " + N(export, "(Export)"));
+            // Below the minimum points the app warns first, then sends all the same.
+            var screen = phone.WaitForScreen(s => s.Contains("Not enough CPD points") || s.Contains("Thanks for exporting"), Wait);
+            if (screen.Contains("Not enough CPD points"))
+                phone.Run("tap 1");
+            phone.WaitForScreen(s => s.Contains("Thanks for exporting your CPD"), Wait);
+
+            using var http = new System.Net.Http.HttpClient();
+            var received = Newtonsoft.Json.Linq.JArray.Parse(await http.GetStringAsync(url));
+            var sent = (Newtonsoft.Json.Linq.JObject)Assert.Single(received)["Export"];
+            Assert.Equal("alex@example.org", (string)sent["email"]);
+            Assert.Equal(new[] { "Asthma course" }, sent["UserContent"].Select(c => (string)c["Name"]).ToArray());
         }
     }
 }

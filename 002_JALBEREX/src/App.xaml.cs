@@ -323,13 +323,15 @@ namespace JALBEREX
             containerRegistry.RegisterForNavigation<BaseMediaPlayerHomePage>();
             containerRegistry.RegisterForNavigation<BaseMediaPlayerPage>();
             containerRegistry.RegisterForNavigation<AudioPlayerPage>();
-            // CPD (issue 12): options, MCQ test and result, the user's CPD profile, CPD year, profile details.
+            // CPD (issue 12): options, MCQ test and result, the user's CPD profile, CPD year, profile details, export summary.
             containerRegistry.RegisterForNavigation<CpdOptionsPage>();
             containerRegistry.RegisterForNavigation<McqPage>();
             containerRegistry.RegisterForNavigation<McqResultPage>();
             containerRegistry.RegisterForNavigation<UserProfilePage, BRINOFEN.Base.ViewModels.Auxiliary.User.ProfilePageViewModel>("UserProfilePage");
             containerRegistry.RegisterForNavigation<ChangeCPDYearPage>();
             containerRegistry.RegisterForNavigation<EditProfilePage>();
+            containerRegistry.RegisterForNavigation<ExportSummaryPage>();
+            containerRegistry.RegisterForNavigation<ExportSummaryPopupPage>();
             
             //Services / Repository / Managers            
             containerRegistry.Register<Repository, Repository>(); // We need to register repo before registering with MX.Base.App since it registers again based on repo instance

@@ -118,13 +118,13 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             });
 
             var result = string.Empty;
-            // The root parent id picks which data manager sends the export; any other app uses the
-            // base manager.
+            // The root parent id picks the branch that sends the export; both send through the base
+            // manager's SendUserActivity.
             var isValmemexApp = ((string)Application.Current.Resources["RootParentId"] == "2958B82C-F178-4975-924A-D7E4572DF252");
            
             if (isValmemexApp)
             {
-                var exportManager = new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog);
+                var exportManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
                 result = await exportManager.SendUserActivity(json);
             }
             else

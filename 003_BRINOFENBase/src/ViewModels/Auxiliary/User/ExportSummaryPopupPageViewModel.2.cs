@@ -109,10 +109,10 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             string result = String.Empty;
 
             // When RootParentId still equals this literal, the export goes through
-            // VALMEMEXUserDataManager; any other value goes through BaseUserDataManager.
+            // the VALMEMEX branch, whose SendUserActivity is BaseUserDataManager's; any other value goes through BaseUserDataManager.
             if ((string)Application.Current.Resources["RootParentId"] == "YOUR-ROOT-PARENT-ID")
             {
-                result = await new VALMEMEXUserDataManager(_contentRepository, _eventAggregator, _errorLog).SendUserActivity(summary);
+                result = await new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog).SendUserActivity(summary);
             }
             else
             {

@@ -19,8 +19,8 @@ using Xamarin.Forms;
 namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 {
     /// <summary>
-    /// Two-step export popup: the first press sends the summary of the current plan year through
-    /// the repository, the second composes an email on the device.
+    /// Two-step export popup: step one takes the address and sends the records of the CPD year to
+    /// the export route, step two shows the outcome.
     /// </summary>
     public partial class ExportSummaryPopupPageViewModel : BaseViewModel
     {
@@ -29,7 +29,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         private readonly IAnalytics _analytics;
         private readonly INetworkService _networkService;
         private readonly IErrorLog _errorLog;
-        public const string PAGE_NAME = "ExportSummaryPage";
+        public const string PAGE_NAME = "ExportSummaryPopupPage";
 
         private string _secondStepTitle;
 
@@ -74,7 +74,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                                                IErrorLog errorLog) : base(navigationService)
         {
             Cancel = new DelegateCommand(DoCancel);
-            Submit = new DelegateCommand(DoSubmitExport);
+            Submit = new DelegateCommand(async () => await PerformExport());
             _contentRepository = contentRepository;
             _eventAggregator = eventAggregator;
             _analytics = analytics;
@@ -82,124 +82,6 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             _errorLog = errorLog;
 
             EmailAddress = _contentRepository.GetCurrentUserEmail();
-        }
-
-        private async void DoSubmitExport()
-        {
-            if (IsStepOneVisible == true)
-            {
-                IsStepOneVisible = false;
-                IsStepTwoVisible = true;
-                SecondStepTitle = Application.Current.Resources["exportPageTitle"].ToString();
-
-                IsLoading = true;
-
-                await Task.Delay(1000);
-
-                // The entered address is stored before the connectivity check, so it is kept even
-                // when the export is aborted offline.
-                SaveInputEmail();
-
-                if (!_networkService.IsConnected())
-                {
-                    // Offline: the popup closes and a toast is shown; nothing is sent and the
-                    // method returns early.
-                    Device.BeginInvokeOnMainThread(async () =>
-                    {
-                        await _navigationService.GoBackAsync();
-
-                        _eventAggregator.GetEvent<ShowToast>().Publish("You're offline");
-                    });
-
-                    return;
-                }
-
-                var userId = _contentRepository.GetCurrentUserId();
-                int currentYear = _contentRepository.GetCurrentUser().CPDPlanYear;
-                var userContents = GetUserContentForCurrentYear(userId, currentYear);
-
-                var emailsub = Application.Current.Resources["exportEmailTitle"].ToString();
-                var emailBody = Application.Current.Resources["exportEmailBody"].ToString();
-
-                // The spinner text shows the number of items found for the plan year, for example
-                // "Submitting 3 items...".
-                _eventAggregator.GetEvent<SpinnerMessageEvent>().Publish($"Submitting {userContents.Count} items...");
-                var result = await _contentRepository.SendArticleEmailForInputEmail(emailsub, emailBody, userContents);
-
-                // Item1 is the success flag and Item2 the message shown in the toast in either
-                // case.
-                if (result.Item1)
-                {
-                    await Task.Delay(2000);
-
-                    // On success two pages are popped: the first without animation, the second on
-                    // the main thread; the spinner text is cleared afterwards.
-                    await _navigationService.GoBackAsync(null, null, false);
-
-                    Device.BeginInvokeOnMainThread(async () =>
-                    {
-                        await _navigationService.GoBackAsync();
-                    });
-                    _eventAggregator.GetEvent<ShowToast>().Publish(result.Item2);
-
-                    _eventAggregator.GetEvent<SpinnerMessageEvent>().Publish("");
-                }
-                else
-                {
-
-                    _eventAggregator.GetEvent<ShowToast>().Publish(result.Item2);
-                    await _navigationService.GoBackAsync(null, null, false);
-
-                    // On failure the view returns to step one so the user can try again.
-                    IsLoading = false;
-                    IsStepOneVisible = true;
-                    IsStepTwoVisible = false;
-                    SecondStepTitle = Application.Current.Resources["exportPageTitle"].ToString();
-
-                    _eventAggregator.GetEvent<SpinnerMessageEvent>().Publish("");
-                }
-
-                IsLoading = false;
-
-
-            }
-            else
-            {
-                // Trim runs before validation, so an address of only spaces counts as empty.
-                EmailAddress = EmailAddress.Trim();
-
-                // This is only a loose check: any text containing both "@" and "." passes.
-                if (EmailAddress.Length == 0 || !(EmailAddress.Contains("@") && EmailAddress.Contains(".")))
-                {
-                    UserMessage = "Invalid email entered";
-
-                    // The analytics event is pushed for invalid input as well as for valid input.
-                    PushEvent();
-                }
-                else
-                {
-                    PushEvent();
-
-                    try
-                    {
-                        await Email.ComposeAsync(new EmailMessage
-                        {
-                            To = new List<string> { EmailAddress },
-                            Subject = Application.Current.Resources["exportEmailTitle"].ToString(),
-                            Body = Application.Current.Resources["exportEmailBody"].ToString()
-                        });
-
-                        await _navigationService.GoBackAsync();
-                    }
-                    catch (Exception ex)
-                    {
-                        // Failures from the platform email composer are shown to the user instead
-                        // of closing the page.
-                        UserMessage = ex.Message;
-                    }
-
-                }
-            }
         }
 
         /// <summary>

@@ -210,11 +210,11 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 		{
 			OpenComponentInfo = new DelegateCommand<string>(DoShowComponentInfo);
 
-			ExportSummary = new DelegateCommand(DoExportSummary);
+			ExportSummary = new DelegateCommand(async () => await SubmitForReviewAsync());
 
 			ClosePage = new DelegateCommand(DoClosePageAsync);
 
-			AddNewRecord = new DelegateCommand(DoOpenRecordOptionsAsync);
+			AddNewRecord = new DelegateCommand(async () => await CPDQuestionControlNevigateToExptest(null));
 
 			EditProfile = new DelegateCommand(DoOpenEditProfileAsync);
 
