@@ -162,6 +162,10 @@ namespace JALBEREX.Tests
             Assert.Equal("font-large", Application.Current.Properties["TextSize"]);
             Assert.Equal(new[] { false }, reloads);
             await Until(() => run.Repository.GetTextSizePreset() == "font-large", "the stored text size", run.Repository);
+
+            // A second change is the one the app reads back.
+            settings.ChangeTextSize.Execute("font-regular");
+            await Until(() => run.Repository.GetTextSizePreset() == "font-regular", "the changed text size", run.Repository);
         }
 
         [Fact]

@@ -1458,7 +1458,9 @@ namespace BRINOFEN.Base
                 return string.Empty;
             }
 
-            return res.FirstOrDefault().Value;
+            // Settings keeps every row it is given (several USER_ACTION_OPEN_APP rows must live
+            // side by side), so the preset in force is the one stored last.
+            return res.LastOrDefault().Value;
         }
 
         /// <summary>
@@ -1477,7 +1479,7 @@ namespace BRINOFEN.Base
                 // the call.
                 await Task.Delay(1000);
 
-                // INSERT OR REPLACE overwrites any earlier TextSize row with the same key.
+                // Settings has no unique key, so this adds a row; GetTextSizePreset reads the last.
                 string command = "INSERT OR REPLACE INTO Settings ([Key], [Value]) VALUES('TextSize', '" + EscapeSql(size) + "')";
 
                 await ExecuteSQLCommandAsync(command);
