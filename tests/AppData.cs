@@ -1,5 +1,11 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
+using BRINOFEN.Base;
+using BRINOFEN.Base.Models.Enums;
+using BRINOFEN.Base.Services;
+using Prism.Events;
+using StandIn.Server;
 using Xamarin.Forms;
 
 namespace JALBEREX.Tests
@@ -9,6 +15,25 @@ namespace JALBEREX.Tests
     /// </summary>
     public static class AppData
     {
+        /// <summary>The stand-in server's content files.</summary>
+        public static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+
+        /// <summary>
+        /// A new data folder after a first run against the stand-in server (started in-process on a
+        /// free port): migrated, pointed at the server, the initial pack applied.
+        /// </summary>
+        public static async Task<(RunningServer Server, Repository Repository, ContentManager ContentManager)> FirstRunContent()
+        {
+            NewFolder();
+            var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
+            var repository = new Repository();
+            new MigrationManager(repository).ExecuteMigrationScripts();
+            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
+            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
+            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            return (server, repository, contentManager);
+        }
+
         public static string NewFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), "jalberex-test-" + Guid.NewGuid().ToString("N"));

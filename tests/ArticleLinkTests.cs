@@ -25,7 +25,6 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class ArticleLinkTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
         const string Article = "Community-acquired pneumonia: severity scoring";
 
@@ -35,13 +34,7 @@ namespace JALBEREX.Tests
         /// </summary>
         static async Task<(Android.Phone Phone, IAsyncDisposable Server)> OpenArticle()
         {
-            AppData.NewFolder();
-            var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
-            var repository = new Repository();
-            new MigrationManager(repository).ExecuteMigrationScripts();
-            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
-            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
-            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
             var january = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "January 2024");
             await contentManager.GetContent(january.Id);
 

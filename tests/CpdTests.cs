@@ -24,7 +24,6 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class CpdTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
         const string UserId = "7c0e5b1a-3d2f-4e8a-9b6c-1a2b3c4d5e6f";
         // "Inhaler technique: a practical review", January 2024, and its test (stubs/Server/Content).
@@ -34,13 +33,7 @@ namespace JALBEREX.Tests
         /// <summary>A signed-in user with a CPD year, January 2024 downloaded, the app started.</summary>
         static async Task<(Android.Phone Phone, Repository Repository, IAsyncDisposable Server)> StartAsync()
         {
-            AppData.NewFolder();
-            var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
-            var repository = new Repository();
-            new MigrationManager(repository).ExecuteMigrationScripts();
-            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
-            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
-            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
             var january = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "January 2024");
             await contentManager.GetContent(january.Id);
             repository.SaveUserInfo(new AppUser

@@ -12,7 +12,7 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class DownloadTests
     {
-        static readonly string ContentDir = Path.Combine(System.AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly string ContentDir = AppData.ContentDir;
 
         [Fact]
         public async Task FirstRunDownloadFillsTheDatabaseFromTheServersPack()
@@ -35,13 +35,8 @@ namespace JALBEREX.Tests
         [Fact]
         public async Task AnUpdatePackWhoseSqlFailsPutsTheIssuesStructureBack()
         {
-            AppData.NewFolder();
-            await using var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
-            var repository = new Repository();
-            new MigrationManager(repository).ExecuteMigrationScripts();
-            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
-            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
-            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
+            await using var _ = server;
             var issue = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1 AND IsDownloaded = 0")[0];
             await contentManager.GetContent(issue.Id);
             var before = (await repository.GetChildStructureNodesAsync(issue.Id)).Count;

@@ -23,7 +23,7 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class HomeAndReadingTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly string ContentDir = AppData.ContentDir;
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
         static bool PortIsFree(int port)
@@ -85,13 +85,8 @@ namespace JALBEREX.Tests
         [Fact]
         public async Task AnIssueOpensInTheCarouselAndASwipeShowsTheNextArticle()
         {
-            AppData.NewFolder();
-            await using var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
-            var repository = new Repository();
-            new MigrationManager(repository).ExecuteMigrationScripts();
-            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
-            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
-            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
+            await using var _ = server;
             // Every issue is downloaded first, so the home page's issue widgets start no download.
             var issues = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1");
             foreach (var issue in issues)

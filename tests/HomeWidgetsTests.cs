@@ -24,7 +24,6 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class HomeWidgetsTests : IAsyncLifetime
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
         RunningServer server;
@@ -33,13 +32,7 @@ namespace JALBEREX.Tests
 
         public async Task InitializeAsync()
         {
-            AppData.NewFolder();
-            server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
-            repository = new Repository();
-            new MigrationManager(repository).ExecuteMigrationScripts();
-            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
-            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
-            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            (server, repository, var contentManager) = await AppData.FirstRunContent();
             foreach (var issue in Issues())
                 await contentManager.GetContent(issue.Id);
             repository.SaveUserInfo(new AppUser { Id = "reader", IsCurrentUser = true, IsAuthorized = true, PermissionList = "" });

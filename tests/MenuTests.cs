@@ -25,7 +25,7 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class MenuTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly string ContentDir = AppData.ContentDir;
 
         // The stand-in server's newest issue.
         const string March = "March 2024";

@@ -27,20 +27,13 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class NotesAndProfileTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
         const string UserId = "4b1d7c2e-9a51-4f0e-8c3d-2f6a1e9b7c01";
 
         /// <summary>A signed-in subscriber reading March 2024 in the carousel.</summary>
         static async Task<(Android.Phone Phone, Repository Repository, IAsyncDisposable Server)> OpenArticleAsync()
         {
-            AppData.NewFolder();
-            var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
-            var repository = new Repository();
-            new MigrationManager(repository).ExecuteMigrationScripts();
-            repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{server.Url}' WHERE [Key] = 'CDNUrl'");
-            var contentManager = new ContentManager(repository, new EventAggregator(), new AnalyticsService(), null, new ErrorLog(repository));
-            await contentManager.DownloadInitialDataPack(ContentPublishingType.IssueBasedTOC);
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
             // Every issue is downloaded first, so the home page's issue widgets start no download.
             var issues = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1");
             foreach (var issue in issues)

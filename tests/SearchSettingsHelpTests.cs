@@ -30,7 +30,7 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class SearchSettingsHelpTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly string ContentDir = AppData.ContentDir;
 
         // Two articles of the January 2024 issue hold this word.
         const string Word = "antibiotics";

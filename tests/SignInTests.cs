@@ -22,7 +22,7 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class SignInTests : IAsyncLifetime
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly string ContentDir = AppData.ContentDir;
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
         const string SubscriberId = "4b1d7c2e-9a51-4f0e-8c3d-2f6a1e9b7c01";

@@ -23,7 +23,7 @@ namespace JALBEREX.Tests
     [Collection("app")]
     public class UserDataSyncTests
     {
-        static readonly string ContentDir = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Server", "Content");
+        static readonly string ContentDir = AppData.ContentDir;
         const string UserId = "4b1d7c2e-9a51-4f0e-8c3d-2f6a1e9b7c01";
 
         // A note as the form page stores it: the answers as JSON text.
