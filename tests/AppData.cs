@@ -41,6 +41,9 @@ namespace JALBEREX.Tests
             Environment.SetEnvironmentVariable("JALBEREX_DATA_DIR", dir);
             System.Reflection.Assembly.Load("JALBEREX.Droid");
             Forms.Init(null, null);
+            // A new data folder is a new install: no state left by an earlier test's app (such as a
+            // download still retrying against a server that has stopped).
+            Application.Current?.Properties.Clear();
             if (Application.Current == null)
             {
                 // The app's own settings dictionaries, as App.xaml merges them.
