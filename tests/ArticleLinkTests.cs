@@ -18,7 +18,8 @@ using Xunit;
 namespace JALBEREX.Tests
 {
     /// <summary>
-    /// Links in an article (ArticleHtml's link handling → event → the carousel's handler → page),
+    /// Links in an article (ArticleHtml's link handling → event → the carousel's handler → page, and a
+    /// PDF's numbered links → the carousel's position),
     /// each kind tapped twice in a row on the phone stand-in, and the help page's podcast player;
     /// the stand-in server runs in-process.
     /// </summary>
@@ -32,11 +33,19 @@ namespace JALBEREX.Tests
         /// The January 2024 issue downloaded from the stand-in server and opened in the carousel on
         /// its first article (pneumonia, two figures and two references).
         /// </summary>
-        static async Task<(Android.Phone Phone, IAsyncDisposable Server)> OpenArticle()
+        static async Task<(Android.Phone Phone, IAsyncDisposable Server)> OpenArticle(bool withPdf = false)
         {
             var (server, repository, contentManager) = await AppData.FirstRunContent();
             var january = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "January 2024");
             await contentManager.GetContent(january.Id);
+            var pages = 3;
+            if (withPdf)
+            {
+                // A PDF article, the oldest and so the issue's last page.
+                repository.ExecuteSQLCommand("INSERT INTO ArticlePdf (Id, Name, PdfFileLocation, PublishedDate) VALUES ('guideline', 'Guideline', 'guideline.pdf', '2023-12-01 09:00:00.000')");
+                repository.ExecuteSQLCommand($"INSERT INTO Structure (Id, ParentId, NodeId, TableName, NodePublishedDate) VALUES ('guideline', '{january.Id}', 'guideline', 'ArticlePdf', '2023-12-01 09:00:00.000')");
+                pages = 4;
+            }
 
             var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
             var home = phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
@@ -46,7 +55,7 @@ namespace JALBEREX.Tests
             phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<IEventAggregator>()
                 .GetEvent<ContentMenuNavigationEvent>()
                 .Publish(new ContentNavigationMessage { NodeId = january.Id, NodeTitle = january.Name }));
-            phone.WaitForScreen(s => s.Contains("carousel 1/3") && s.Contains(Article), Wait);
+            phone.WaitForScreen(s => s.Contains($"carousel 1/{pages}") && s.Contains(Article), Wait);
             return (phone, server);
         }
 
@@ -138,6 +147,24 @@ namespace JALBEREX.Tests
             }
             TapLink(phone, "mailto:editor@jalberex.example");
             Assert.Contains(Article, phone.WaitQuiet(TimeSpan.FromMilliseconds(500), Wait));
+        }
+
+        [Fact]
+        public async Task ANumberedLinkInAPdfArticleMovesTheCarouselToThatPage()
+        {
+            var (phone, server) = await OpenArticle(withPdf: true);
+            await using var _ = server;
+            for (int page = 2; page <= 4; page++)
+                phone.Run("swipe left");
+            phone.WaitForScreen(s => s.Contains("carousel 4/4"), Wait);
+
+            phone.Invoke(() =>
+            {
+                var page = ((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).CurrentPage;
+                Descendants(page).OfType<MXCustomPdfWebView>().First().SendLinkClicked("guideline.pdf#page/2");
+            });
+
+            Assert.Contains("Inhaler technique", phone.WaitForScreen(s => s.Contains("carousel 2/4"), Wait));
         }
 
         [Fact]
