@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Rebex.Zip;
 
 namespace BRINOFEN.Base
@@ -19,6 +20,23 @@ namespace BRINOFEN.Base
             {
                 ZipArchive.ExtractAll(FileManager.GetLocalFilePath(folder, zipName).Result,
                     FileManager.CreateDirectory(targetFolder).Result);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Packs folder/fileName alone into targetFolder/zipName.
+        /// </summary>
+        public static async Task<bool> Compress(string folder, string fileName, string zipName, string targetFolder)
+        {
+            try
+            {
+                var zipPath = Path.Combine(await FileManager.CreateDirectory(targetFolder), zipName);
+                ZipArchive.AddFiles(zipPath, new[] { await FileManager.GetLocalFilePath(folder, fileName) });
                 return true;
             }
             catch (Exception)

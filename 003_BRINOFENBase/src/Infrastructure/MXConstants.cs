@@ -47,6 +47,11 @@ namespace BRINOFEN.Base.Infrastructure
 
         // Matches every HTML tag that does not close itself ("<p>", "</p>", not "<br/>"); the text
         // editor strips these from an answer before saving it.
+        /// <summary>
+        /// A featured article's image in the app's image folder; "[placeholder]" is the article id.
+        /// </summary>
+        public const string CAROUSEL_TOPIC_BY_URI = "Images/[placeholder].png";
+
         public const string REGEX_TO_REMOVE_HTML_NOT_SELF_CLOSED = @"<[^>]*(?<!/)>";
     }
 }

@@ -54,6 +54,8 @@ namespace BRINOFEN.Base.Models
         public string PublishedDate { get; set; }
         public DateTime PublishedDateTime { get => DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
         public bool MyProperty { get; set; }
+        /// <summary>Set when the article's publishing has ended; no stored article has it set.</summary>
+        public bool PublishEnd { get; set; }
         public bool IsFreeContent { get => true; set => _isFreeContent = true; }
         public EventHandler<Xamarin.Forms.WebNavigatingEventArgs> NavigationEvenHandler;
         public EventHandler<WebLinkClickedEventArgs> LinkClickedEvenHandler;

@@ -7,7 +7,7 @@ using BRINOFEN.Base.Models.Content;
 
 namespace BRINOFEN.Base.Models
 {
-    public abstract class NodeBase: IContentNode, IContent
+    public class NodeBase: IContentNode, IContent
     {
         public string Id { get; set; }
         public bool IsFreeContent { get => true; set => _isFreeContent = true; }
@@ -15,10 +15,19 @@ namespace BRINOFEN.Base.Models
         public DateTime PublishedDateTime { get => DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
         bool _isFreeContent = false;
 
-        protected NodeBase ()
+        public NodeBase ()
         {
         }
 
-        public abstract View LoadSelf();
+        // A featured-article slot of the carousel: its template, search index, texts and image.
+        public string _template { get; set; }
+        public string _searchIndex { get; set; }
+        public string ImageUriLocal { get; set; }
+        public string ImageUri { get; set; }
+        public string Title { get; set; }
+        public string Subtitle { get; set; }
+        public string Snippet { get; set; }
+
+        public virtual View LoadSelf() => new ContentView();
     }
 }

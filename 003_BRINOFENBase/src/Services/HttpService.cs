@@ -25,6 +25,10 @@ namespace BRINOFEN.Base.Services
             _contentRepository = contentRepository;
         }
 
+        public HttpService(IErrorLog errorLog) : this(errorLog, null)
+        {
+        }
+
         #region DownloadFilePost
 
         /// <summary>

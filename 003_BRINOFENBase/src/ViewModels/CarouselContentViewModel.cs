@@ -1,6 +1,7 @@
 using FFImageLoading.Forms;
 using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Models;
+using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Services;
 using Prism.Mvvm;
 using Prism.Navigation;
@@ -16,7 +17,7 @@ namespace BRINOFEN.Base.ViewModels
     /// Builds the featured-article carousel from resource keys. The order is FeatArt_1 to
     /// FeatArt_9, then FeatArt_Generic.
     /// </summary>
-    public class CarouselContentViewModel : BindableBase
+    public partial class CarouselContentViewModel : BindableBase
     {
         public CarouselContentViewModel()
         {

@@ -1,7 +1,6 @@
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Messages;
-using BRINOFEN.Base.Util;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Prism.Commands;
 using Prism.Events;

@@ -247,7 +247,7 @@ namespace BRINOFEN.Base.Services.UserData
         /// Builds the upload body from every local record of the current user plus the profile,
         /// with the local timestamp so the server can compare versions.
         /// </summary>
-        private async Task<UserContentDataRequestModel> GetUserContentData()
+        internal async Task<UserContentDataRequestModel> GetUserContentData()
         {
             AppUser user = await _contentRepository.GetCurrentUserAsync();
 
