@@ -18,5 +18,13 @@ namespace BRINOFEN.Base.Models.Structure
             OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
             OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
+
+        public ObservableCollectionFast()
+        {
+        }
+
+        public ObservableCollectionFast(IEnumerable<T> collection) : base(collection)
+        {
+        }
     }
 }

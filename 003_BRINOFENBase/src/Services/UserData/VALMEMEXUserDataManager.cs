@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BRINOFEN.Base.Events;
-using BRINOFEN.Base.Events.EventArgModels;
-using BRINOFEN.Base.Interfaces;
 using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.User;
-using BRINOFEN.Base.Services.LMS;
+using BRINOFEN.Base.Services.Interfaces;
 using Newtonsoft.Json;
 using Prism.Events;
 using Xamarin.Forms;
@@ -207,10 +205,10 @@ namespace BRINOFEN.Base.Services.UserData
                 {
                     Id = int.Parse(userContent.Id),
                     Deleted = userContent.Deleted,
-                    ArticleId = new Guid?(string.IsNullOrWhiteSpace(userContent.ArticleId)
+                    ArticleId = (string.IsNullOrWhiteSpace(userContent.ArticleId)
                                               ? Guid.Empty
                                               : Guid.Parse(userContent.ArticleId)),
-                    CpdGuid = new Guid?(string.IsNullOrWhiteSpace(userContent.CpdGuid)
+                    CpdGuid = (string.IsNullOrWhiteSpace(userContent.CpdGuid)
                                             ? Guid.Empty
                                             : Guid.Parse(userContent.CpdGuid)),
                     Content = userContent.Content,
@@ -232,6 +230,36 @@ namespace BRINOFEN.Base.Services.UserData
                 UserContent = listOfUserContent,
                 UserInfo = userInformation
             };
+        }
+
+        private readonly Repository _contentRepository;
+        private readonly IErrorLog _errorLog;
+        private readonly string _getUserContentFromServer = (string)Application.Current.Resources["GetUserContentUrl"];
+        private readonly string _pushUserContentToServer = (string)Application.Current.Resources["PushUserContentUrl"];
+
+        public VALMEMEXUserDataManager(Repository contentRepository, IEventAggregator eventAggregator, IErrorLog errorLog)
+            : base(contentRepository, eventAggregator, errorLog)
+        {
+            _contentRepository = contentRepository;
+            _errorLog = errorLog;
+        }
+
+        /// <summary>
+        /// Deletes every local record of the signed-in user, so the server's copy replaces them.
+        /// </summary>
+        void CleanupAllCurrentUserContent()
+        {
+            var currentUserId = _contentRepository.GetCurrentUserId();
+            if (currentUserId == null)
+            {
+                return;
+            }
+            _contentRepository.DeleteAllUserContent(_contentRepository.GetUserContentForUserId(currentUserId));
+        }
+
+        static bool IsNumericId(string id)
+        {
+            return int.TryParse(id, out _);
         }
     }
 }

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BRINOFEN.Base.Infrastructure;
 using BRINOFEN.Base.Models.Content.Learning;
-using BRINOFEN.Base.Models.Content.XML;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Models.Structure;
 using BRINOFEN.Base.Models.Util;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.Util;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Navigation;
@@ -20,7 +19,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 {
-    public class SyIProfilePageViewModel : BaseProfilePageViewModel
+    public partial class SyIProfilePageViewModel : BaseProfilePageViewModel
     {
         private readonly Repository _contentRepository;
         private readonly IErrorLog _errorLog;
