@@ -167,6 +167,11 @@ namespace JALBEREX.Tests
             // for an issue the code names none, so the page opens with no address.
             home = OpenFebruaryHome();
             TapAndWait(Target(home, @"^\[(\d+)\] \(Launch platform\)$"), s => s.Contains("== [ExternalWebContentPage] ==") && s.Contains("web: \n"));
+
+            // Signed out, the same button opens the sign-in page instead.
+            repository.ExecuteSQLCommand("DELETE FROM User");
+            home = OpenFebruaryHome();
+            TapAndWait(Target(home, @"^\[(\d+)\] \(Launch platform\)$"), s => s.Contains("== Login =="));
         }
 
         [Fact]

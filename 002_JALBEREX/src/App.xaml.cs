@@ -306,6 +306,8 @@ namespace JALBEREX
             containerRegistry.RegisterForNavigation<BaseNavigationPage>();
             containerRegistry.RegisterForNavigation<MasterCarousel>();
             containerRegistry.RegisterForNavigation<LoginWithInAppPurchasePage>();
+            // Widgets that send a reader to "LoginPage" get this app's sign-in page.
+            containerRegistry.RegisterForNavigation<LoginWithInAppPurchasePage, BRINOFEN.Base.ViewModels.LoginWithInAppPurchasePageViewModel>("LoginPage");
             containerRegistry.RegisterForNavigation<GenericInfoPage>();
             containerRegistry.RegisterForNavigation<LoginErrorPage>();
             containerRegistry.RegisterForNavigation<NoConnectionPage>();
