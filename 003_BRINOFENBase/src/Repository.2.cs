@@ -508,5 +508,133 @@ namespace BRINOFEN.Base
         }
 
         #endregion
+
+        #region Member and subscriber sign-in
+
+        /// <summary>
+        /// Signs a VALMEMEX member in with the membership number and surname and fetches the
+        /// member's status; the user is not stored here.
+        /// </summary>
+        public Task<Models.Response.LoginResponse> CheckMemberStatusAsync(string membershipNumber, string surname)
+        {
+            return SignInAsync(membershipNumber, surname, "member");
+        }
+
+        /// <summary>
+        /// Signs a subscriber in with e-mail and password and fetches the subscriber's status;
+        /// the user is not stored here.
+        /// </summary>
+        public Task<Models.Response.LoginResponse> LoginSubscriberAsync(string email, string password)
+        {
+            return SignInAsync(email, password, "subscriber");
+        }
+
+        async Task<Models.Response.LoginResponse> SignInAsync(string credentialOne, string credentialTwo, string loginType)
+        {
+            var httpService = new HttpService(new ErrorLog(this), this);
+            var authJson = JsonConvert.SerializeObject(new Models.Auth.AuthRequest
+            {
+                CredentialOne = credentialOne?.Trim(),
+                CredentialTwo = credentialTwo?.Trim(),
+                Version = GetCurrentDBVersion().ToString()
+            });
+            var auth = await httpService.AuthUser((string)Application.Current.Resources["AUTH_URL"], authJson);
+
+            // Status 1 is an active subscription; a reply without a user id means the details
+            // were not recognised.
+            if (auth == null || string.IsNullOrEmpty(auth.UserId) || auth.Status != 1)
+            {
+                return new Models.Response.LoginResponse
+                {
+                    Result = auth,
+                    ErrorMessage = !string.IsNullOrEmpty(auth?.ErrorMessage) ? auth.ErrorMessage
+                        : auth == null ? "Unable to communicate with the server."
+                        : string.IsNullOrEmpty(auth.UserId) ? "The details you entered could not be verified."
+                        : "There is no active subscription for this account."
+                };
+            }
+
+            auth.LoginType = loginType;
+
+            var statusJson = JsonConvert.SerializeObject(new Models.Auth.UserStatusRequest
+            {
+                UserId = auth.UserId,
+                UserToken = auth.UserToken,
+                Version = GetCurrentDBVersion()
+            });
+            var status = await httpService.CheckUserStatus((string)Application.Current.Resources["AUTH_USER_STATUS_URL"], statusJson);
+
+            // CheckUserStatus reports a failed request as a single marker permission.
+            if (status.Permissions != null &&
+                (status.Permissions.Contains("Invalid") || status.Permissions.Contains("ServerProblem") || status.Permissions.Contains("ErrorCheckingConnection")))
+            {
+                return new Models.Response.LoginResponse
+                {
+                    Result = auth,
+                    UserStatus = status,
+                    ErrorMessage = "Your account could not be confirmed, please try again later."
+                };
+            }
+
+            status.MemberUserId = string.IsNullOrEmpty(status.MemberUserId) ? auth.UserId : status.MemberUserId;
+            status.LoginType = string.IsNullOrEmpty(status.LoginType) ? loginType : status.LoginType;
+
+            return new Models.Response.LoginResponse { IsSuccess = true, Result = auth, UserStatus = status };
+        }
+
+        /// <summary>
+        /// Stores the signed-in user in the User table as the only current user.
+        /// </summary>
+        public void SaveNewUserData(Models.Auth.AuthResponse authResponse)
+        {
+            var user = GetUserForUserId(authResponse.UserId) ?? new AppUser { Id = authResponse.UserId };
+            user.Name = authResponse.Name;
+            user.UserEmail = authResponse.Email;
+            user.UserToken = authResponse.UserToken;
+            user.LoginType = authResponse.LoginType;
+            user.IsAuthorized = authResponse.Status == 1;
+            user.DidAuthenticate = true;
+            user.IsCurrentUser = true;
+            user.LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
+
+            using (var db = DependencyService.Get<ISQLiteService>().GetConnection())
+            {
+                db.Execute("UPDATE User SET IsCurrentUser = 0 WHERE Id <> ?", user.Id);
+                db.InsertOrReplace(user);
+            }
+        }
+
+        /// <summary>
+        /// Sets the current user's active CPD year to the year the account was created in.
+        /// </summary>
+        public void SaveActiveUserCPDCycleYear(DateTime? creationDate)
+        {
+            if (creationDate == null)
+                return;
+
+            using (var db = DependencyService.Get<ISQLiteService>().GetConnection())
+            {
+                db.Execute("UPDATE User SET ActiveCPDYear = ? WHERE IsCurrentUser = 1",
+                    creationDate.Value.Year.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+        }
+
+        /// <summary>
+        /// The completed articles a user saved, newest first; null when the data has no
+        /// SavedCompleteArticle table.
+        /// </summary>
+        public List<Models.Content.Albireo.SavedCompleteArticle> GetSavedCompleteArticlesForUserId(int userId, bool deleted)
+        {
+            using (var db = DependencyService.Get<ISQLiteService>().GetConnection())
+            {
+                if (db.GetTableInfo("SavedCompleteArticle").Count == 0)
+                    return null;
+
+                return db.Query<Models.Content.Albireo.SavedCompleteArticle>(
+                    "SELECT * FROM SavedCompleteArticle WHERE UserId = ? AND Deleted = ? ORDER BY SavedDate DESC", userId, deleted);
+            }
+        }
+
+        #endregion
     }
 }

@@ -32,4 +32,9 @@ namespace BRINOFEN.Base.Events
     public class CPDYearChangedMessage : PubSubEvent { }
     public class ShowToast : PubSubEvent<string> { }
     public class SpinnerMessageEvent : PubSubEvent<string> { }
+    public class UpdateUserInfoEvent : PubSubEvent { }
+    public class UpdateArticleBookmarksEvent : PubSubEvent<int> { }
+    public class ReloadPageEvent : PubSubEvent<int> { }
+    public class HideUnHideAccruedPointsEvent : PubSubEvent<int> { }
+    public class ViewAccruedPointsEvent : PubSubEvent { }
 }

@@ -11,5 +11,12 @@ namespace BRINOFEN.Base.Models.Auth
         public string UserId { get; set; }
         public string UserToken { get; set; }
         public string LoginType { get; set; }
+        public bool Success { get; set; }
+        public string ErrorMessage { get; set; }
+        public bool SubscriptionEnded { get; set; }
+        public bool CpdStartDateExists { get; set; }
+        public bool CpdEndDateExists { get; set; }
+        public bool DetailsNotProvided { get; set; }
+        public bool GoldMember { get; set; }
     }
 }

@@ -9,5 +9,8 @@ namespace BRINOFEN.Base.Models.Auth
     {
         public List<string> Permissions { get; set; }
         public List<string> Features { get; set; }
+        public string MemberUserId { get; set; }
+        public string LoginType { get; set; }
+        public System.DateTime? CreationDate { get; set; }
     }
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Models.Profile;
 using BRINOFEN.Base.Services;
-using BRINOFEN.Base.Settings;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Newtonsoft.Json;
 using Prism.Commands;

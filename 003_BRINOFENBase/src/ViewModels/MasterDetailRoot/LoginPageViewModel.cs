@@ -7,15 +7,10 @@ using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Models.Auth;
 using BRINOFEN.Base.Models.Content.Albireo;
-using BRINOFEN.Base.Models.ErrorModel;
 using BRINOFEN.Base.Models.Response;
 using BRINOFEN.Base.Services;
 using BRINOFEN.Base.Services.Interfaces;
-using BRINOFEN.Base.SQLite.Storage;
-using BRINOFEN.Base.SQLite.Storage.SQLiteCache;
 using BRINOFEN.Base.ViewModels.MyProfile;
-using BRINOFEN.Base.Views.MyProfile;
-using BRINOFEN.Base.Views.Subscriber;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -26,7 +21,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.MasterDetailRoot 
 {
-    public class LoginPageViewModel : BaseViewModel
+    public partial class LoginPageViewModel : BaseViewModel
     {
         public const string PAGE_NAME = "LoginPage";
         private static string LOGIN_TYPE_VALMEMEX = "valmemex";
@@ -145,7 +140,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         /// </summary>
         private async void DoLogin()
         {
-            if (!networkService.IsInternetAccess)
+            if (!networkService.IsConnected())
             {
                 ShowNetworkError(AppConstant.ALERT_TITLE_NO_CONNECTION, AppConstant.MESSAGE_INTERNET_ACCESS);
                 return;
@@ -204,7 +199,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             }
             catch (Exception e)
             {
-                _errorLog.Log($"Failed to login, reason: {e.Message}");
+                _errorLog.LogMessage($"Failed to login, reason: {e.Message}");
             }
             finally
             {
