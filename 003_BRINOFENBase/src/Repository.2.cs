@@ -508,5 +508,54 @@ namespace BRINOFEN.Base
         }
 
         #endregion
+
+        #region Sign-in status
+
+        /// <summary>
+        /// Asks the status server about the user that holds this access token.
+        /// </summary>
+        public async Task<Models.Auth.UserStatusResponse> GetUserStatus(string accessToken)
+        {
+            var request = JsonConvert.SerializeObject(new Models.Auth.UserStatusRequest { UserToken = accessToken, Version = GetCurrentDBVersion() });
+            var httpService = new HttpService(new ErrorLog(this), this);
+
+            return await httpService.CheckUserStatus((string)Xamarin.Forms.Application.Current.Resources["AUTH_USER_STATUS_URL"], request);
+        }
+
+        /// <summary>
+        /// Records that the subscription no longer relies on the institution's IP ranges.
+        /// </summary>
+        public async Task UpdateSubscriptionStatusIgnoreIprs()
+        {
+            await DeleteLocalEncryptedUserSubscriptionData();
+            await LinkConnection.ExecuteAsync("INSERT INTO Settings ([Key], [Value]) VALUES(?, ?)", MagicStrings.SUBSCRIPTION_STATUS, "IgnoreIprs");
+        }
+
+        public async Task DeleteLocalEncryptedUserSubscriptionData()
+        {
+            await LinkConnection.ExecuteAsync("DELETE FROM Settings WHERE [Key] = ?", MagicStrings.SUBSCRIPTION_STATUS);
+        }
+
+        /// <summary>
+        /// The latest Settings row for the key, or null.
+        /// </summary>
+        public async Task<Models.Structure.Settings> GetSettingsData(string key)
+        {
+            var rows = await LinkConnection.QueryAsync<Models.Structure.Settings>("SELECT * FROM Settings WHERE [Key] = ? ORDER BY Id DESC LIMIT 1", key);
+
+            return rows.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The sign-in response stored for the current user, or null.
+        /// </summary>
+        public async Task<Models.Auth.AuthResponse> GetCurrentUserAuthResponseAsync()
+        {
+            var settings = await GetSettingsData(MagicStrings.CURRENT_USER);
+
+            return settings?.Value == null ? null : JsonConvert.DeserializeObject<Models.Auth.AuthResponse>(settings.Value);
+        }
+
+        #endregion
     }
 }

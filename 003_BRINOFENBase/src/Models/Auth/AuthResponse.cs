@@ -11,5 +11,7 @@ namespace BRINOFEN.Base.Models.Auth
         public string UserId { get; set; }
         public string UserToken { get; set; }
         public string LoginType { get; set; }
+        public string Access { get; set; }
+        public UserMetadata Metadata { get; set; }
     }
 }

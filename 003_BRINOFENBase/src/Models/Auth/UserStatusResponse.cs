@@ -9,5 +9,9 @@ namespace BRINOFEN.Base.Models.Auth
     {
         public List<string> Permissions { get; set; }
         public List<string> Features { get; set; }
+        public bool IgnordIprs { get; set; }
+        public int? StatusCode { get; set; }
+        public string Error { get; set; }
+        public bool AllowedToProgress { get; set; }
     }
 }

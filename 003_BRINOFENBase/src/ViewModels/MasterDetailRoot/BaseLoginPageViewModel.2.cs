@@ -52,24 +52,6 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
 
 
 
-        async Task Login ()
-
-        {
-
-            // A null response means the attempt was stopped or did not succeed, so OnSuccess runs
-            // only for a non-null response.
-            var authResponse = await DoLoginAsync ();
-
-
-
-            if (authResponse != null) {
-
-                OnSuccess (authResponse);
-
-            }
-
-        }
-
 
 
         async Task<AuthResponse> DoLoginAsync ()

@@ -125,14 +125,6 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             _eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(0);
         }
 
-        async void ShowNetworkError(string title, string message)
-        {
-            await _dialogService.DisplayAlertAsync(
-                        title,
-                        message,
-                        LocalizedTextHelper.GetLocalizedValueFromResourceText(LocalizedTextKeys.OkBtn));
-        }
-
         /// <summary>
         /// Any response without a non-empty Access token counts as a failure and shows the generic
         /// alert.
@@ -194,7 +186,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
                 // On 402, users whose metadata has IsAo get the contact-support prompt and no
                 // status update. All others get the update and the subscription prompt.
                 PushEvent(false);
-                AuthResponse user = await _contentRepository.GetCurrentUser();
+                AuthResponse user = await _contentRepository.GetCurrentUserAuthResponseAsync();
 
                 if (user.Metadata != null && user.Metadata.IsAo)
                 {
