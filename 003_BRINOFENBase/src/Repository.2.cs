@@ -556,6 +556,88 @@ namespace BRINOFEN.Base
             return settings?.Value == null ? null : JsonConvert.DeserializeObject<Models.Auth.AuthResponse>(settings.Value);
         }
 
+        /// <summary>
+        /// Keeps one Settings row for the key: a string value as it is, any other as JSON.
+        /// </summary>
+        public async Task InsertOrUpdateSettingsData(string key, object value)
+        {
+            var text = value as string ?? JsonConvert.SerializeObject(value);
+
+            await LinkConnection.ExecuteAsync("DELETE FROM Settings WHERE [Key] = ?", key);
+            await LinkConnection.ExecuteAsync("INSERT INTO Settings ([Key], [Value]) VALUES(?, ?)", key, text);
+        }
+
+        /// <summary>
+        /// Stores the form answers given before signing in as the signed-in user's records; each
+        /// key is an article id and a form type, each value the answers as JSON.
+        /// </summary>
+        public async Task SeedUserFormsData(Dictionary<KeyValuePair<string, string>, string> formResponses)
+        {
+            if (formResponses == null || formResponses.Count == 0)
+            {
+                return;
+            }
+
+            var userId = (await GetCurrentUserAuthResponseAsync())?.UserId ?? GetCurrentUserId();
+
+            foreach (var response in formResponses)
+            {
+                SaveUserContent(new UserContent
+                {
+                    Id = Guid.NewGuid().ToString(),
+                    ArticleId = response.Key.Key,
+                    ContentType = response.Key.Value,
+                    Content = response.Value,
+                    UserId = userId,
+                    UpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff")
+                });
+            }
+        }
+
+        public void RemoveFormResponse()
+        {
+            baseRepo.ExecuteScalarCommand("DELETE FROM Settings WHERE [Key] = '" + MagicStrings.FORM_RESPONSE + "'");
+        }
+
+        /// <summary>
+        /// Writes the form responses this run holds in Application.Properties to Settings.
+        /// </summary>
+        public Task SeedResponsesToTheDb()
+        {
+            return SeedPropertyToSettings(MagicStrings.FORM_RESPONSE);
+        }
+
+        public void RemoveLearningPath()
+        {
+            baseRepo.ExecuteScalarCommand("DELETE FROM Settings WHERE [Key] = '" + MagicStrings.LEARNING_PATH + "'");
+        }
+
+        /// <summary>
+        /// Writes the learning path this run holds in Application.Properties to Settings.
+        /// </summary>
+        public Task SeedLearningPathToDb()
+        {
+            return SeedPropertyToSettings(MagicStrings.LEARNING_PATH);
+        }
+
+        async Task SeedPropertyToSettings(string key)
+        {
+            if (Xamarin.Forms.Application.Current.Properties.TryGetValue(key, out var value) && value != null)
+            {
+                await InsertOrUpdateSettingsData(key, value);
+            }
+        }
+
+        /// <summary>
+        /// Saves the user as the only current user.
+        /// </summary>
+        public async Task SaveCurrentUserAsync(AppUser user)
+        {
+            await LinkConnection.ExecuteAsync("UPDATE User SET IsCurrentUser = 0 WHERE Id <> ?", user.Id);
+            user.IsCurrentUser = true;
+            SaveUserInfo(user);
+        }
+
         #endregion
     }
 }

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using BRINOFEN.Base.Services.Interfaces;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -13,6 +14,11 @@ namespace JALBEREX.Droid
         public bool IsConnected()
         {
             return Connectivity.NetworkAccess == NetworkAccess.Internet;
+        }
+
+        public Task<bool> IsOnlineAsync()
+        {
+            return Task.FromResult(IsConnected());
         }
     }
 }

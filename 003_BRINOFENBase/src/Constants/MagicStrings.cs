@@ -7,5 +7,9 @@ namespace BRINOFEN.Base
     {
         public const string CURRENT_USER = "CurrentUser";
         public const string SUBSCRIPTION_STATUS = "SubscriptionStatus";
+        public const string FORM_RESPONSE = "FormResponse";
+        public const string LEARNING_PATH = "LearningPath";
+        public const string ERROR_LOG_UP_TO_DATE = "ErrorLogUpToDate";
+        public const string LOCATION_CHECK = "LocationCheck";
     }
 }

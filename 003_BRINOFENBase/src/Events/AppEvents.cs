@@ -32,4 +32,6 @@ namespace BRINOFEN.Base.Events
     public class CPDYearChangedMessage : PubSubEvent { }
     public class ShowToast : PubSubEvent<string> { }
     public class SpinnerMessageEvent : PubSubEvent<string> { }
+    public class LoginNotify : PubSubEvent { }
+    public class NotifyDataSeeding : PubSubEvent { }
 }

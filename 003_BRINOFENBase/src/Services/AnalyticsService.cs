@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using BRINOFEN.Base.Models.Analytic;
 using BRINOFEN.Base.Services.Interfaces;
 using Xamarin.Forms;
@@ -28,5 +31,36 @@ namespace BRINOFEN.Base.Services
         public void PushSearchEvent(AnalyticsEvent firebaseEvent) => Write("search", firebaseEvent);
 
         public void SetUserProperty(AnalyticsEvent firebaseEvent) => Write("user", firebaseEvent);
+
+        public void UpdateLoginId(bool signedOut)
+        {
+            Write("user", new AnalyticsEvent
+            {
+                Key = AnalyticsAttributesName.USER_AUTH_ID,
+                Value = signedOut ? string.Empty : new Repository().GetCurrentUserId()
+            });
+        }
+
+        public Dictionary<string, string> SystemProperties(string userId)
+        {
+            return new Dictionary<string, string>
+            {
+                { AnalyticsAttributesName.USER_AUTH_ID, userId ?? string.Empty },
+                { "platform", Device.RuntimePlatform },
+                { "time_utc", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") }
+            };
+        }
+
+        public Task TrackAnalyticEvent(string eventId, string eventName, Dictionary<string, string> properties, bool isScreenView)
+        {
+            Write(isScreenView ? "screen" : "event", new AnalyticsEvent
+            {
+                Key = eventId,
+                EventName = eventName,
+                EventParametersAndValues = properties?.ToList() ?? new List<KeyValuePair<string, string>>()
+            });
+
+            return Task.CompletedTask;
+        }
     }
 }

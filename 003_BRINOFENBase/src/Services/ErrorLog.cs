@@ -148,5 +148,21 @@ namespace BRINOFEN.Base.Services
 
             return content;
         }
+
+        /// <summary>
+        /// Drops the stored errors older than the log keeps.
+        /// </summary>
+        public void PerformStackCleanup()
+        {
+            _contentRepository.ClearOldLogs();
+        }
+
+        /// <summary>
+        /// Notes in Settings when the log was last brought up to date.
+        /// </summary>
+        public async void MarkUpToDate()
+        {
+            await _contentRepository.InsertOrUpdateSettingsData(MagicStrings.ERROR_LOG_UP_TO_DATE, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+        }
     }
 }

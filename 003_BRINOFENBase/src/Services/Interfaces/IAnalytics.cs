@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using BRINOFEN.Base.Models.Analytic;
 
 namespace BRINOFEN.Base.Services.Interfaces
@@ -42,5 +44,11 @@ namespace BRINOFEN.Base.Services.Interfaces
         /// </summary>
         /// <param name="firebaseEvent">The firebase event.</param>
         void SetUserProperty(AnalyticsEvent firebaseEvent);
+
+        void UpdateLoginId(bool signedOut);
+
+        Dictionary<string, string> SystemProperties(string userId);
+
+        Task TrackAnalyticEvent(string eventId, string eventName, Dictionary<string, string> properties, bool isScreenView);
     }
 }

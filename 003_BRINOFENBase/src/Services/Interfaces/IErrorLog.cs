@@ -15,5 +15,9 @@ namespace BRINOFEN.Base.Services.Interfaces
         Task LogError(Exception exception);
 
         Task LogMessage(string message);
+
+        void PerformStackCleanup();
+
+        void MarkUpToDate();
     }
 }

@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+
 namespace BRINOFEN.Base.Services.Interfaces
 {
     /// <summary>
@@ -10,5 +12,7 @@ namespace BRINOFEN.Base.Services.Interfaces
         /// </summary>
         /// <returns><c>true</c> if this instance is connected; otherwise, <c>false</c>.</returns>
         bool IsConnected();
+
+        Task<bool> IsOnlineAsync();
     }
 }

@@ -18,9 +18,9 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
     {
         internal readonly Repository _contentRepository;
         internal readonly IEventAggregator _eventAggregator;
-        private readonly IAnalytics _analytics;
-        private readonly INetworkService _networkService;
-        private readonly IPageDialogService _dialogService;
+        internal readonly IAnalytics _analytics;
+        internal readonly INetworkService _networkService;
+        internal readonly IPageDialogService _dialogService;
         internal readonly IErrorLog _errorLog;
         private bool _canLogin;
 
@@ -237,6 +237,90 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
                 UserInfoValue = _contentRepository.GetCurrentUserId(),
             };
             _analytics.PushLoginEvent(myEvent);
+        }
+
+        internal IErrorLog ErrorLog => _errorLog;
+
+        internal Prism.Ioc.IContainerRegistry _containerRegistry =>
+            ((Prism.Unity.PrismApplication)Application.Current).Container.Resolve<Prism.Ioc.IContainerRegistry>();
+
+        /// <summary>
+        /// Forgets the values the previous sign-in kept in Application.Properties.
+        /// </summary>
+        internal void DeleteUserSettings()
+        {
+            foreach (var key in new[] { MagicStrings.CURRENT_USER, "UserAccessToken", "hw_url_token_email", "publisherUrl" })
+            {
+                Application.Current.Properties.Remove(key);
+            }
+        }
+
+        /// <summary>
+        /// Makes the signed-in user the app's current user, with the token and login type the
+        /// server sent.
+        /// </summary>
+        internal async Task UpdateUserCredentials(AuthResponse authResponse)
+        {
+            var user = _contentRepository.GetUserForUserId(authResponse.UserId) ?? new Models.Profile.AppUser { Id = authResponse.UserId };
+
+            user.Name = authResponse.Name ?? user.Name;
+            user.UserEmail = authResponse.Email ?? user.UserEmail;
+            user.UserToken = authResponse.UserToken;
+            user.LoginType = authResponse.LoginType;
+            user.IsAuthorized = authResponse.Status == RegistrationStatus.Complete;
+            user.DidAuthenticate = true;
+            user.LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
+
+            await _contentRepository.SaveCurrentUserAsync(user);
+        }
+
+        /// <summary>
+        /// Keeps the permissions the status gave the current user, then opens the content.
+        /// </summary>
+        internal async void SendUserToDocumentListingPage(UserStatusResponse userStatus)
+        {
+            var user = _contentRepository.GetCurrentUser();
+            if (user != null && userStatus.Permissions != null)
+            {
+                user.PermissionList = string.Join("_", userStatus.Permissions);
+                _contentRepository.SaveUserInfo(user);
+            }
+
+            await UserNavigationService.GoToContentAsync();
+        }
+
+        /// <summary>
+        /// Sets the current user's location from the device's region when it has none, or when
+        /// the last check is 30 days old.
+        /// </summary>
+        internal async Task DoLocationFrequencyCheck()
+        {
+            var user = _contentRepository.GetCurrentUser();
+            if (user == null)
+            {
+                return;
+            }
+
+            var lastCheck = await _contentRepository.GetSettingsData(MagicStrings.LOCATION_CHECK);
+            if (!string.IsNullOrWhiteSpace(user.Location)
+                && DateTime.TryParse(lastCheck?.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var checkedAt)
+                && DateTime.UtcNow - checkedAt < TimeSpan.FromDays(30))
+            {
+                return;
+            }
+
+            user.Location = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;
+            _contentRepository.SaveUserInfo(user);
+            await _contentRepository.InsertOrUpdateSettingsData(MagicStrings.LOCATION_CHECK, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+
+        /// <summary>
+        /// Gives analytics the signed-in user's id and type as user properties.
+        /// </summary>
+        internal void PushUserProperty(string userId, string userType)
+        {
+            _analytics.SetUserProperty(new AnalyticsEvent { Key = "user_authentication_id", Value = userId });
+            _analytics.SetUserProperty(new AnalyticsEvent { Key = "user_type", Value = userType });
         }
     }
 }

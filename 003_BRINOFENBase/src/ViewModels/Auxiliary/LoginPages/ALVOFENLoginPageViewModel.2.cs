@@ -1,16 +1,6 @@
-using ErrorLogger.Interface;
 using BRINOFEN.Base.Enums.Auth;
-using BRINOFEN.Base.Enums.Content;
-using BRINOFEN.Base.Events.Profile;
-using BRINOFEN.Base.Helpers;
-using BRINOFEN.Base.Manager;
 using BRINOFEN.Base.Models.Content;
 using BRINOFEN.Base.Models.Profile;
-using BRINOFEN.Base.PopUps.LoginPage;
-using BRINOFEN.Base.Root.PopUps.Authenticate;
-using BRINOFEN.Base.Services.Repositories;
-using BRINOFEN.Base.Services.Web.Interface;
-using BRINOFEN.Base.ViewModels.Auxiliary.UserAccount;
 using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 using Plugin.InAppBilling;
 using Prism.Events;
@@ -24,9 +14,9 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class ALVOFENLoginPageViewModel : BaseLoginPageViewModel
+    public partial class ALVOFENLoginPageViewModel : BaseLoginPageViewModel
     {
-        private async Task SaveNewUserData(Models.Auth.AuthResponse authResponse, Models.Auth.UserStatusResponse userStatus)
+        private async Task OnLoginCompleted(Models.Auth.AuthResponse authResponse, Models.Auth.UserStatusResponse userStatus)
         {
             if (string.IsNullOrEmpty(authResponse.UserId))
             {

@@ -4,6 +4,7 @@ using BRINOFEN.Base.Models.Auth;
 using Prism.Navigation;
 using Prism.Events;
 using Xamarin.Forms;
+using BRINOFEN.Base.Events;
 using Prism.Services;
 using Newtonsoft.Json;
 using System;
@@ -12,7 +13,7 @@ using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class ALVOFENLoginPageViewModel : BaseLoginPageViewModel
+    public partial class ALVOFENLoginPageViewModel : BaseLoginPageViewModel
     {
         public ALVOFENLoginPageViewModel(INavigationService navigationService, Repository contentRepository, IEventAggregator eventAggregator, BRINOFEN.Base.Services.Interfaces.IAnalytics analytics, BRINOFEN.Base.Services.Interfaces.INetworkService networkService, IPageDialogService dialogService, BRINOFEN.Base.Services.Interfaces.IErrorLog errorLog) 
             : base(navigationService, contentRepository, eventAggregator, analytics, networkService, dialogService, errorLog)

@@ -18,7 +18,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
     /// Login page view model that saves any user with a non-empty id; unlike the subscription check
     /// in the other login page, an inactive status is stored as an unauthorized user.
     /// </summary>
-    public class GARRALINLoginPageViewModel : BaseLoginPageViewModel
+    public partial class GARRALINLoginPageViewModel : BaseLoginPageViewModel
     {
         private async void OnLoginCompleted(AuthResponse authResponse, UserStatusResponse userStatus)
         {

@@ -13,7 +13,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class GARRALINLoginPageViewModel : BaseLoginPageViewModel
+    public partial class GARRALINLoginPageViewModel : BaseLoginPageViewModel
     {
         public DelegateCommand<string> SendEmail { get; set; }
         public DelegateCommand<string> CallNumber { get; set; }

@@ -15,7 +15,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class SILoginPageViewModel : BaseLoginPageViewModel
+    public partial class SILoginPageViewModel : BaseLoginPageViewModel
     {
         private readonly IAnalytics _analytics;
 

@@ -18,7 +18,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
     /// Login page view model that, beyond the base flow, rejects accounts without an active
     /// subscription and seeds a CPD year for the stored user.
     /// </summary>
-    public class SYRALINLoginPageViewModel : BaseLoginPageViewModel
+    public partial class SYRALINLoginPageViewModel : BaseLoginPageViewModel
     {
         private async void OnLoginCompleted(AuthResponse authResponse, UserStatusResponse userStatus)
         {

@@ -12,7 +12,7 @@ using System.Net.Http;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class SYRALINLoginPageViewModel : BaseLoginPageViewModel
+    public partial class SYRALINLoginPageViewModel : BaseLoginPageViewModel
     {
         private bool _showProgress = true;
 

@@ -5,6 +5,7 @@ using BRINOFEN.Base.Models.Auth;
 using System.Collections.Generic;
 using Prism.Events;
 using Xamarin.Forms;
+using BRINOFEN.Base.Events;
 using System;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
@@ -15,7 +16,7 @@ using BRINOFEN.Base.ViewModels.MasterDetailRoot;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class TalraRenLoginPageViewModel : BaseLoginPageViewModel
+    public partial class TalraRenLoginPageViewModel : BaseLoginPageViewModel
     {
         private readonly IErrorLog _errorLog;
         private readonly IPageDialogService _dialogService;

@@ -14,7 +14,7 @@ using Xamarin.Forms;
 
 namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 {
-    public class VELVIVIKLoginPageViewModel : BaseLoginPageViewModel
+    public partial class VELVIVIKLoginPageViewModel : BaseLoginPageViewModel
     {
         private bool _showProgress = true;
 
