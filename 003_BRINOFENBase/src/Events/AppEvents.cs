@@ -37,4 +37,6 @@ namespace BRINOFEN.Base.Events
     public class ReloadPageEvent : PubSubEvent<int> { }
     public class HideUnHideAccruedPointsEvent : PubSubEvent<int> { }
     public class ViewAccruedPointsEvent : PubSubEvent { }
+    public class LoginNotify : PubSubEvent { }
+    public class NotifyDataSeeding : PubSubEvent { }
 }

@@ -18,5 +18,7 @@ namespace BRINOFEN.Base.Models.Auth
         public bool CpdEndDateExists { get; set; }
         public bool DetailsNotProvided { get; set; }
         public bool GoldMember { get; set; }
+        public string Access { get; set; }
+        public UserMetadata Metadata { get; set; }
     }
 }

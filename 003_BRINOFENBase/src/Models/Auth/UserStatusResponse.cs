@@ -12,5 +12,9 @@ namespace BRINOFEN.Base.Models.Auth
         public string MemberUserId { get; set; }
         public string LoginType { get; set; }
         public System.DateTime? CreationDate { get; set; }
+        public bool IgnordIprs { get; set; }
+        public int? StatusCode { get; set; }
+        public string Error { get; set; }
+        public bool AllowedToProgress { get; set; }
     }
 }
