@@ -80,6 +80,9 @@ namespace JALBEREX.Tests
             Assert.Contains("(menu)", home);
             Assert.Contains("2024-03-cover.png", home);
             Assert.Contains("2024-02-cover.png", home);
+            // The app's own work after start ends before the server stops, so no download is left retrying.
+            phone.WaitQuiet(TimeSpan.FromSeconds(6), Wait);
+            phone.Quit();
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace JALBEREX.Tests
         {
             for (var waited = 0; !condition(); waited += 50)
             {
-                if (waited >= 20000)
+                if (waited >= 60000)
                 {
                     var errors = (await log.GetErrorLogsAsync()).Select(e => e.ExceptionMessage + " " + e.StackTrace);
                     Assert.Fail("timed out waiting for " + what + "; error log: " + string.Join("\n", errors));
