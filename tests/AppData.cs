@@ -36,9 +36,12 @@ namespace JALBEREX.Tests
 
         public static string NewFolder()
         {
+            // An earlier test's app ends here, so none of its work reaches this test's folder.
+            Android.Phone.Current?.Quit();
             var dir = Path.Combine(Path.GetTempPath(), "jalberex-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("JALBEREX_DATA_DIR", dir);
+            PCLStorage.AppDataFolder.Pin(dir);
             System.Reflection.Assembly.Load("JALBEREX.Droid");
             Forms.Init(null, null);
             // A new data folder is a new install: no state left by an earlier test's app (such as a

@@ -325,7 +325,7 @@ namespace JALBEREX
             containerRegistry.RegisterForNavigation<BaseMediaPlayerHomePage>();
             containerRegistry.RegisterForNavigation<BaseMediaPlayerPage>();
             containerRegistry.RegisterForNavigation<AudioPlayerPage>();
-            // CPD (issue 12): options, MCQ test and result, the user's CPD profile, CPD year, profile details, export summary.
+            // The CPD pages: options, MCQ test and result, the user's CPD profile, CPD year, profile details, export summary.
             containerRegistry.RegisterForNavigation<CpdOptionsPage>();
             containerRegistry.RegisterForNavigation<McqPage>();
             containerRegistry.RegisterForNavigation<McqResultPage>();

@@ -157,7 +157,7 @@ namespace Android
         readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 
         protected override void EnableTimer() =>
-            timer ??= new System.Threading.Timer(_ => UiLoop.Main.Post(() => SendSignals(clock.ElapsedMilliseconds)), null, 16, 16);
+            timer ??= new System.Threading.Timer(_ => UiLoop.Main.Post(() => SendSignals(clock.ElapsedMilliseconds), true), null, 16, 16);
 
         protected override void DisableTimer() { timer?.Dispose(); timer = null; }
     }

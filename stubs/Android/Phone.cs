@@ -58,8 +58,12 @@ namespace Android
             var phone = new Phone();
             if (show != null) phone.ScreenChanged += show;
             Current = phone;
+            // What the app starts from here on belongs to this phone and keeps the data folder it has now.
+            UiLoop.Owner.Value = phone;
+            PCLStorage.AppDataFolder.Pin(PCLStorage.AppDataFolder.Path);
+            var context = ExecutionContext.Capture();
             phone.loop.Error = e => { phone.Errors.Add(e); Console.Error.WriteLine("[phone] unhandled exception on the UI thread: " + e); };
-            phone.loop.Idle = phone.OnIdle;
+            phone.loop.Idle = () => ExecutionContext.Run(context, _ => phone.OnIdle(), null);
             Dialogs.Open.Clear();
             activityType ??= FindLauncherActivity();
             phone.loop.Invoke(() =>
@@ -131,7 +135,8 @@ namespace Android
         public void Sleep() => loop.Invoke(() => { Activity.PerformPause(); Activity.PerformStop(); return 0; });
         public void Resume() => loop.Invoke(() => { Activity.PerformStart(); Activity.PerformResume(); return 0; });
 
-        /// <summary>The app is closed: it is sent to sleep and the phone is marked quit.</summary>
+        /// <summary>The app is closed: it is sent to sleep and the phone is marked quit, so the work it posts later
+        /// (timers, `await` continuations, downloads waiting on them) is dropped.</summary>
         public void Quit()
         {
             if (HasQuit) return;

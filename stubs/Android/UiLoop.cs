@@ -1,5 +1,7 @@
 // Stand-in for Android's main looper: the phone's single UI thread. Everything that touches Xamarin.Forms runs here;
 // Device.BeginInvokeOnMainThread, timers and `await` continuations (through its SynchronizationContext) post to it.
+// Work runs in the execution context it was posted from, so it keeps its app's phone (Owner) and data folder; work
+// that an app posts after its phone quit is dropped, as Android ends a closed app's process.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -10,6 +12,9 @@ namespace Android
     {
         static readonly Lazy<UiLoop> main = new Lazy<UiLoop>(() => new UiLoop());
         public static UiLoop Main => main.Value;
+
+        /// <summary>The phone whose app the calling code belongs to; flows with the work it starts.</summary>
+        public static readonly AsyncLocal<Phone> Owner = new AsyncLocal<Phone>();
 
         readonly Queue<Action> queue = new Queue<Action>();
         readonly Thread thread;
@@ -23,7 +28,7 @@ namespace Android
         UiLoop()
         {
             thread = new Thread(Run) { IsBackground = true, Name = "phone UI thread" };
-            thread.Start();
+            using (ExecutionContext.SuppressFlow()) thread.Start();
         }
 
         public bool IsUiThread => Thread.CurrentThread == thread;
@@ -32,9 +37,17 @@ namespace Android
         public override void Send(SendOrPostCallback d, object state) => Invoke(() => { d(state); return 0; });
         public override SynchronizationContext CreateCopy() => this;
 
-        public void Post(Action action)
+        /// <summary>Queues work of the calling app: dropped once its phone has quit, unless `keep` (the phone's own work).</summary>
+        public void Post(Action action, bool keep = false)
         {
-            lock (queue) { queue.Enqueue(action); Monitor.PulseAll(queue); }
+            var owner = Owner.Value;
+            var context = ExecutionContext.Capture();
+            Action item = () =>
+            {
+                if (!keep && owner != null && owner.HasQuit) return;
+                if (context == null) action(); else ExecutionContext.Run(context, _ => action(), null);
+            };
+            lock (queue) { queue.Enqueue(item); Monitor.PulseAll(queue); }
         }
 
         /// <summary>Runs the function on the UI thread and waits for its result (inline when already on it).</summary>
@@ -44,7 +57,7 @@ namespace Android
             T result = default;
             Exception error = null;
             using var done = new ManualResetEventSlim();
-            Post(() => { try { result = f(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+            Post(() => { try { result = f(); } catch (Exception e) { error = e; } finally { done.Set(); } }, true);
             done.Wait();
             if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
             return result;
