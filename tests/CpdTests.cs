@@ -19,7 +19,7 @@ namespace JALBEREX.Tests
     /// <summary>
     /// CPD on the phone stand-in with the stand-in server in-process: the article's MCQ test, a CPD
     /// record from the options popup, the user's CPD profile with the year's points, the change of
-    /// CPD year, the profile details and the export of the year's records.
+    /// CPD year, the profile details, and a record exported from the profile page of an issue's home.
     /// </summary>
     [Collection("app")]
     public class CpdTests
@@ -180,40 +180,59 @@ namespace JALBEREX.Tests
         }
 
         [Fact]
-        public async Task TheYearsRecordsExportedReachTheServer()
+        public async Task ARecordExportedFromTheIssuesProfilePageReachesTheServer()
         {
-            var (phone, repository, server) = await StartAsync();
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
             await using var _ = server;
-            var url = ((RunningServer)server).Url + "/services/UserDataEndpoint/ExportSummary";
-            phone.Invoke(() => Xamarin.Forms.Application.Current.Resources["ExportSummaryUrl"] = url);
-            var user = repository.GetUserForUserId(UserId);
-            user.UserEmail = "alex@example.org";
-            repository.SaveUserInfo(user);
-            void Record(string id, string name, string date) => repository.SaveUserContent(new UserContent
+            var february = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "February 2024");
+            await contentManager.GetContent(february.Id);
+            var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
+            var url = server.Url + "/services/UserDataEndpoint/ExportSummary";
+            phone.Invoke(() =>
             {
-                Id = id, UserId = UserId, ContentType = "PlannedLearning", Name = name,
-                UpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
-                Content = JsonConvert.SerializeObject(new[] { new LearningQuestionAnswer { Id = "14", Answer = date } })
+                var resources = Xamarin.Forms.Application.Current.Resources;
+                resources["AUTH_URL"] = server.Url + "/services/Authentication/UserData";
+                resources["AUTH_USER_STATUS_URL"] = server.Url + "/services/Authentication/PermissionList/";
+                resources["ExportSummaryUrl"] = url;
             });
-            Record("r1", "Asthma course", Year + "-03-01");
-            Record("r2", "Old course", "2001-05-01");
+            var app = (Prism.Unity.PrismApplication)phone.App;
 
-            phone.Invoke(() => Top(phone).Navigate("ProfilePage"));
-            phone.WaitForScreen(s => s.Contains("== My profile =="), Wait);
+            // Signed in on this app's sign-in page, which gives the user no CPD year.
+            phone.Invoke(() => app.Container.Resolve<AuthService>().HandleUserAuthorizationAsync(february.Id));
+            var login = phone.WaitForScreen(s => s.Contains("== Login =="), Wait);
+            phone.Run("type " + N(login, "(Email or user name)") + " subscriber@example.org");
+            phone.Run("type " + N(login, "(Password)") + " Subscriber-2024");
+            Tap(phone, "(LOGIN)", s => !s.Contains("== Login =="));
+            Assert.Null(repository.GetCurrentUser().CPDYear);
+
+            // February's home page opens this app's profile page from its "My CPD" cell.
+            phone.Invoke(() => app.Container.Resolve<IEventAggregator>().GetEvent<BRINOFEN.Base.Events.ContentMenuNavigationEvent>()
+                .Publish(new BRINOFEN.Base.Messages.ContentNavigationMessage { NodeId = february.Id, NodeTitle = february.Name }));
+            phone.WaitForScreen(s => s.Contains("== February 2024 ==") && s.Contains("My CPD"), Wait);
+            Tap(phone, "My CPD", s => s.Contains("== My profile =="));
+            var edit = Tap(phone, "(Edit profile)", s => s.Contains("== Edit profile =="));
+            var entries = Regex.Matches(edit, @"\[(\d+)\] entry:").Select(m => m.Groups[1].Value).ToArray();
+            phone.Run($"type {entries[0]} Alex Reader");
+            phone.Run($"type {entries[1]} alex@example.org");
+            Tap(phone, "(Save)", s => s.Contains("== My profile =="));
+            Tap(phone, "(Add CPD record)", s => s.Contains("(Reflection)"));
+            var form = Tap(phone, "(Reflection)", s => s.Contains("== Reflection =="));
+            phone.Run("type " + N(form, "entry:") + " Sepsis case review");
+            Tap(phone, "(Save)", s => s.Contains("== My profile =="));
+
             var export = Tap(phone, "(Export summary)", s => s.Contains("== Export summary =="));
             Assert.Contains("alex@example.org", export);
             phone.Run("tap " + N(export, "(Export)"));
             // Below the minimum points the app warns first, then sends all the same.
-            var screen = phone.WaitForScreen(s => s.Contains("Not enough CPD points") || s.Contains("Thanks for exporting"), Wait);
-            if (screen.Contains("Not enough CPD points"))
-                phone.Run("tap 1");
+            phone.WaitForScreen(s => s.Contains("Not enough CPD points"), Wait);
+            phone.Run("tap 1");
             phone.WaitForScreen(s => s.Contains("Thanks for exporting your CPD"), Wait);
 
             using var http = new System.Net.Http.HttpClient();
             var received = Newtonsoft.Json.Linq.JArray.Parse(await http.GetStringAsync(url));
             var sent = (Newtonsoft.Json.Linq.JObject)Assert.Single(received)["Export"];
             Assert.Equal("alex@example.org", (string)sent["email"]);
-            Assert.Equal(new[] { "Asthma course" }, sent["UserContent"].Select(c => (string)c["Name"]).ToArray());
+            Assert.Equal(new[] { "Sepsis case review" }, sent["UserContent"].Select(c => (string)c["Name"]).ToArray());
         }
     }
 }
