@@ -22,9 +22,15 @@ namespace JALBEREX.Tests
         /// A new data folder after a first run against the stand-in server (started in-process on a
         /// free port): migrated, pointed at the server, the initial pack applied.
         /// </summary>
-        public static async Task<(RunningServer Server, Repository Repository, ContentManager ContentManager)> FirstRunContent()
+        public static Task<(RunningServer Server, Repository Repository, ContentManager ContentManager)> FirstRunContent() =>
+            FirstRunContentIn(NewFolder());
+
+        /// <summary>
+        /// The rest of a first run; the folder is made by the caller's own code (not in an async
+        /// method), so the folder it pins stays pinned for the test's later work.
+        /// </summary>
+        static async Task<(RunningServer Server, Repository Repository, ContentManager ContentManager)> FirstRunContentIn(string dir)
         {
-            NewFolder();
             var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
             var repository = new Repository();
             new MigrationManager(repository).ExecuteMigrationScripts();

@@ -63,9 +63,10 @@ namespace JALBEREX.Tests
         }
 
         /// <summary>A first run: the server's initial pack lists the issues, none downloaded.</summary>
-        static async Task<App> FirstRun()
+        static Task<App> FirstRun() => FirstRunIn(AppData.NewFolder());
+
+        static async Task<App> FirstRunIn(string dataDir)
         {
-            var dataDir = AppData.NewFolder();
             var app = new App { DataDir = dataDir, Server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir), Repository = new Repository() };
             new MigrationManager(app.Repository).ExecuteMigrationScripts();
             app.Repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{app.Server.Url}' WHERE [Key] = 'CDNUrl'");

@@ -70,9 +70,10 @@ namespace JALBEREX.Tests
         }
 
         /// <summary>A first run against the stand-in server, with January 2024 downloaded and a reader signed in.</summary>
-        static async Task<Run> FirstRun()
+        static Task<Run> FirstRun() => FirstRunIn(AppData.NewFolder());
+
+        static async Task<Run> FirstRunIn(string dataDir)
         {
-            AppData.NewFolder();
             var run = new Run { Server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir), Repository = new Repository() };
             new MigrationManager(run.Repository).ExecuteMigrationScripts();
             run.Repository.ExecuteSQLCommand($"UPDATE Settings SET Value = '{run.Server.Url}' WHERE [Key] = 'CDNUrl'");
