@@ -167,7 +167,8 @@ namespace Android
                     if (ai.IsRunning) Line("(busy...)");
                     return;
                 case WebView wv:
-                    if (wv.Source is HtmlWebViewSource html) Line(HtmlText(html.Html));
+                    if (followed.TryGetValue(wv, out var to) && to.Item1 == wv.Source) Line("web: " + to.Item2);
+                    else if (wv.Source is HtmlWebViewSource html) Line(HtmlText(html.Html, wv));
                     else if (wv.Source is UrlWebViewSource url) Line("web: " + url.Url);
                     return;
                 case Image img:
@@ -216,14 +217,36 @@ namespace Android
             _ => s.ToString(),
         };
 
-        static string HtmlText(string html)
+        string HtmlText(string html, WebView wv)
         {
             if (string.IsNullOrEmpty(html)) return "";
             var s = Regex.Replace(html, @"<(script|style|head)[^>]*>.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            // Each link on a line of its own: its text, else its image's alt text, else its address.
+            s = Regex.Replace(s, @"<a\s[^>]*?href\s*=\s*(""[^""]*""|'[^']*')[^>]*>(.*?)</a>", m =>
+            {
+                var href = m.Groups[1].Value.Trim('"', '\'');
+                var text = Regex.Replace(m.Groups[2].Value, @"<[^>]*>|\s+", " ").Trim();
+                var alt = Regex.Match(m.Groups[2].Value, @"alt\s*=\s*""([^""]*)""");
+                return $"\n[{Number(() => Follow(wv, WebUtility.HtmlDecode(href)))}] link: {(text.Length > 0 ? text : alt.Success ? alt.Groups[1].Value : href)}\n";
+            }, RegexOptions.Singleline | RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"<(br|/p|/div|/h\d|/li|/tr|/title)[^>]*>", "\n", RegexOptions.IgnoreCase);
             s = WebUtility.HtmlDecode(Regex.Replace(s, "<[^>]*>", ""));
             var lines = s.Split('\n').Select(l => Regex.Replace(l, @"\s+", " ").Trim()).Where(l => l.Length > 0);
             return string.Join("\n", lines);
+        }
+
+        /// <summary>Web views that followed a tapped link: the source they showed and the address they show since.</summary>
+        static readonly ConditionalWeakTable<WebView, Tuple<WebViewSource, string>> followed = new ConditionalWeakTable<WebView, Tuple<WebViewSource, string>>();
+
+        /// <summary>A tapped link, as Android's web view has it: the app's web views (MXWebView, MXCustomPdfWebView)
+        /// report it through SendLinkClicked; any other raises Navigating and shows the address unless cancelled.</summary>
+        static void Follow(WebView wv, string href)
+        {
+            var report = wv.GetType().GetMethod("SendLinkClicked", new[] { typeof(string) });
+            if (report != null) { ((Action<string>)report.CreateDelegate(typeof(Action<string>), wv))(href); return; }
+            var args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = href }, href);
+            wv.SendNavigating(args);
+            if (!args.Cancel) followed.AddOrUpdate(wv, Tuple.Create(wv.Source, href));
         }
 
         void ListView(ListView lv)
