@@ -20,7 +20,7 @@ namespace JALBEREX.Tests
     /// <summary>
     /// Links in an article (ArticleHtml's link handling → event → the carousel's handler → page, and a
     /// PDF's numbered links → the carousel's position),
-    /// each kind tapped twice in a row on the phone stand-in, and the help page's podcast player;
+    /// each kind tapped twice in a row by its number on the phone stand-in's screen, and the help page's podcast player;
     /// the stand-in server runs in-process.
     /// </summary>
     [Collection("app")]
@@ -31,21 +31,14 @@ namespace JALBEREX.Tests
 
         /// <summary>
         /// The January 2024 issue downloaded from the stand-in server and opened in the carousel on
-        /// its first article (pneumonia, two figures and two references).
+        /// its first article (pneumonia: two figures, two references, a web page, a PDF, an e-mail
+        /// address and a video); its last page is a PDF article.
         /// </summary>
-        static async Task<(Android.Phone Phone, IAsyncDisposable Server)> OpenArticle(bool withPdf = false)
+        static async Task<(Android.Phone Phone, IAsyncDisposable Server)> OpenArticle()
         {
             var (server, repository, contentManager) = await AppData.FirstRunContent();
             var january = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "January 2024");
             await contentManager.GetContent(january.Id);
-            var pages = 3;
-            if (withPdf)
-            {
-                // A PDF article, the oldest and so the issue's last page.
-                repository.ExecuteSQLCommand("INSERT INTO ArticlePdf (Id, Name, PdfFileLocation, PublishedDate) VALUES ('guideline', 'Guideline', 'guideline.pdf', '2023-12-01 09:00:00.000')");
-                repository.ExecuteSQLCommand($"INSERT INTO Structure (Id, ParentId, NodeId, TableName, NodePublishedDate) VALUES ('guideline', '{january.Id}', 'guideline', 'ArticlePdf', '2023-12-01 09:00:00.000')");
-                pages = 4;
-            }
 
             var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
             var home = phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
@@ -55,20 +48,12 @@ namespace JALBEREX.Tests
             phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<IEventAggregator>()
                 .GetEvent<ContentMenuNavigationEvent>()
                 .Publish(new ContentNavigationMessage { NodeId = january.Id, NodeTitle = january.Name }));
-            phone.WaitForScreen(s => s.Contains($"carousel 1/{pages}") && s.Contains(Article), Wait);
+            phone.WaitForScreen(s => s.Contains("carousel 1/4") && s.Contains(Article), Wait);
             return (phone, server);
         }
 
-        /// <summary>A tap on a link in the article shown: the phone reports it through MXWebView.</summary>
-        static void TapLink(Android.Phone phone, string link)
-        {
-            phone.Invoke(() =>
-            {
-                var page = ((FlyoutPage)Application.Current.MainPage).Detail is NavigationPage nav ? nav.CurrentPage : null;
-                var webView = Descendants(page).OfType<MXWebView>().First();
-                webView.SendLinkClicked(link);
-            });
-        }
+        /// <summary>A tap on the numbered link with this text on the screen shown.</summary>
+        static string TapLink(Android.Phone phone, string text) => phone.Run("tap " + Number(phone.Screen(), "link: " + text));
 
         static System.Collections.Generic.IEnumerable<Element> Descendants(Element e)
         {
@@ -82,7 +67,7 @@ namespace JALBEREX.Tests
         static string BackToArticle(Android.Phone phone, string command = "back")
         {
             phone.Run(command);
-            return phone.WaitForScreen(s => s.Contains("carousel 1/3") && s.Contains(Article) && !s.Contains("(back)"), Wait);
+            return phone.WaitForScreen(s => s.Contains("carousel 1/4") && s.Contains(Article) && !s.Contains("(back)"), Wait);
         }
 
         [Fact]
@@ -90,20 +75,29 @@ namespace JALBEREX.Tests
         {
             var (phone, server) = await OpenArticle();
             await using var _ = server;
+            string OpenReference()
+            {
+                TapLink(phone, "[1]");
+                return phone.WaitForScreen(s => s.Contains("Reference ==") && s.Contains("1. Example B, et al. Defining community"), Wait);
+            }
             for (int time = 0; time < 2; time++)
             {
-                TapLink(phone, "localReference_1");
-                var popup = phone.WaitForScreen(s => s.Contains("Reference ==") && s.Contains("1. Example B, et al. Defining community"), Wait);
+                var popup = OpenReference();
                 if (time == 0)
                 {
                     var copied = phone.Run("tap " + Number(popup, "(COPY)"));
                     Assert.Contains("(COPIED)", copied);
                     Assert.StartsWith("1. Example B, et al. Defining community", await Xamarin.Essentials.Clipboard.GetTextAsync());
                     BackToArticle(phone, "tap " + Number(copied, "(Close)"));
+                    popup = OpenReference();
                 }
-                else
-                    BackToArticle(phone);
+                // The reference's own link: the popup closes and the web page opens.
+                TapLink(phone, "doi:10.0000/stl.58.5.377");
+                var web = phone.WaitForScreen(s => s.Contains("== https://doi.example.org/10.0000/stl.58.5.377 =="), Wait);
+                Assert.DoesNotContain("(popup)", web);
+                BackToArticle(phone);
             }
+            Assert.Empty(phone.Errors);
         }
 
         [Fact]
@@ -113,7 +107,7 @@ namespace JALBEREX.Tests
             await using var _ = server;
             for (int time = 0; time < 2; time++)
             {
-                TapLink(phone, "imageGalleryHref_a6bf5b9e-d937-4e68-9da1-6883a4a93403");
+                TapLink(phone, "Figure 1");
                 var gallery = phone.WaitForScreen(s => s.Contains("== 1 of 2 =="), Wait);
                 Assert.Contains("Figure 1. Community-acquired pneumonia: severity scoring", gallery);
                 var next = phone.Run("swipe left");
@@ -130,39 +124,52 @@ namespace JALBEREX.Tests
             await using var _ = server;
             for (int time = 0; time < 2; time++)
             {
-                TapLink(phone, "https://guidance.example.org/pneumonia");
+                TapLink(phone, "national guidance");
                 var web = phone.WaitForScreen(s => s.Contains("web: https://guidance.example.org/pneumonia"), Wait);
                 Assert.Contains("== https://guidance.example.org/pneumonia ==", web);
                 BackToArticle(phone);
             }
-            for (int time = 0; time < 2; time++)
+            // What the phone is asked to open is written to the console.
+            var console = new StringWriter();
+            var before = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(console));
+            int Asked(string line) => console.ToString().Split('\n').Count(l => l.Trim() == line);
+            try
             {
-                // A PDF goes to the browser after the app's notice (when the app has one).
-                TapLink(phone, "https://guidance.example.org/pneumonia.pdf");
-                var screen = phone.WaitQuiet(TimeSpan.FromMilliseconds(500), Wait);
-                if (screen.Contains("== Alert"))
-                    screen = phone.Run("tap 1");
-                Assert.Contains(Article, screen);
-                Assert.DoesNotContain("(back)", screen);
+                for (int time = 1; time <= 2; time++)
+                {
+                    // A PDF goes to the browser after the app's notice.
+                    TapLink(phone, "PDF");
+                    phone.WaitForScreen(s => s.Contains("This link opens in your browser.") || phone.Errors.Count > 0, Wait);
+                    Assert.Empty(phone.Errors);
+                    phone.Run("tap 1");
+                    phone.WaitForScreen(s => Asked("[phone] open in browser: https://guidance.example.org/pneumonia.pdf") == time, Wait);
+                    BackToArticle(phone, "");
+                    TapLink(phone, "editor@jalberex.example");
+                    phone.WaitForScreen(s => Asked("[email] composer opened: to=editor@jalberex.example") == time, Wait);
+                    BackToArticle(phone, "");
+                }
             }
-            TapLink(phone, "mailto:editor@jalberex.example");
-            Assert.Contains(Article, phone.WaitQuiet(TimeSpan.FromMilliseconds(500), Wait));
+            finally
+            {
+                Console.SetOut(before);
+            }
+            Assert.Empty(phone.Errors);
         }
 
         [Fact]
         public async Task ANumberedLinkInAPdfArticleMovesTheCarouselToThatPage()
         {
-            var (phone, server) = await OpenArticle(withPdf: true);
+            var (phone, server) = await OpenArticle();
             await using var _ = server;
             for (int page = 2; page <= 4; page++)
                 phone.Run("swipe left");
             phone.WaitForScreen(s => s.Contains("carousel 4/4"), Wait);
 
-            phone.Invoke(() =>
-            {
-                var page = ((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).CurrentPage;
-                Descendants(page).OfType<MXCustomPdfWebView>().First().SendLinkClicked("guideline.pdf#page/2");
-            });
+            var pdf = phone.Invoke(() => Descendants(((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).CurrentPage).OfType<MXCustomPdfWebView>().First());
+            // The issue pack's PDF, stored with the pack's images.
+            Assert.True(File.Exists(ImageHandler.GetImageLocation(pdf.Uri)), pdf.Uri);
+            phone.Invoke(() => pdf.SendLinkClicked(pdf.Uri + "#page/2"));
 
             Assert.Contains("Inhaler technique", phone.WaitForScreen(s => s.Contains("carousel 2/4"), Wait));
         }
@@ -174,8 +181,8 @@ namespace JALBEREX.Tests
             await using var _ = server;
             for (int time = 0; time < 2; time++)
             {
-                TapLink(phone, "videoLink_dQw4w9WgXcQ");
-                phone.WaitForScreen(s => s.Contains("playing: dQw4w9WgXcQ"), Wait);
+                TapLink(phone, "video");
+                phone.WaitForScreen(s => s.Contains("playing: curb65-explained"), Wait);
                 BackToArticle(phone);
             }
         }

@@ -1,7 +1,7 @@
 // Stand-in for the content publisher's server: builds one content pack, the zip the app unpacks in
 // ContentManager.HandleRetrievedData: sync.json (a JSON array of SQL statements), issuesToUpdate.json
 // (ids of the folders an update pack replaces), remimages.json (image files to delete),
-// newimages.json (image files in the pack) and the images/ folder.
+// newimages.json (image files in the pack) and the images/ folder (images and PDF articles' files).
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;
@@ -115,10 +115,18 @@ public sealed class PackBuilder
 
         foreach (var article in issue.Articles)
         {
-            Structure(article.Id, issue.Id, "ArticleHtml", article.PublishedDate);
+            Structure(article.Id, issue.Id, article.PdfFile != null ? "ArticlePdf" : "ArticleHtml", article.PublishedDate);
 
             if (changedSince != null && string.CompareOrdinal(article.UpdatedDate, changedSince) <= 0)
                 continue;
+
+            if (article.PdfFile != null)
+            {
+                Upsert("ArticlePdf", ("Id", article.Id), ("Name", article.Name), ("Summary", article.Summary),
+                    ("PdfFileLocation", article.PdfFile), ("PublishedDate", article.PublishedDate));
+                _images[article.PdfFile] = article.Pdf;
+                continue;
+            }
 
             Upsert("ArticleHtml",
                 ("Id", article.Id), ("Name", article.Name), ("Summary", article.Summary),
