@@ -164,7 +164,7 @@ namespace JALBEREX.Tests
             await using var _ = server;
             for (int page = 2; page <= 4; page++)
                 phone.Run("swipe left");
-            phone.WaitForScreen(s => s.Contains("carousel 4/4"), Wait);
+            phone.WaitForScreen(s => s.Contains("carousel 4/4") && s.Contains("pdf: "), Wait);
 
             var pdf = phone.Invoke(() => Descendants(((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).CurrentPage).OfType<MXCustomPdfWebView>().First());
             // The issue pack's PDF, stored with the pack's images.

@@ -170,6 +170,7 @@ namespace Android
                     if (followed.TryGetValue(wv, out var to) && to.Item1 == wv.Source) Line("web: " + to.Item2);
                     else if (wv.Source is HtmlWebViewSource html) Line(HtmlText(html.Html, wv));
                     else if (wv.Source is UrlWebViewSource url) Line("web: " + url.Url);
+                    else if (wv.GetType().GetProperty("Uri")?.GetValue(wv) is string document) Line("pdf: " + document);
                     return;
                 case Image img:
                     Line("image: " + Image(img.Source));
