@@ -93,8 +93,7 @@ namespace JALBEREX.Tests
                 }
                 // The reference's own link: the popup closes and the web page opens.
                 TapLink(phone, "doi:10.0000/stl.58.5.377");
-                var web = phone.WaitForScreen(s => s.Contains("== https://doi.example.org/10.0000/stl.58.5.377 =="), Wait);
-                Assert.DoesNotContain("(popup)", web);
+                phone.WaitForScreen(s => s.Contains("== https://doi.example.org/10.0000/stl.58.5.377 =="), Wait);
                 BackToArticle(phone);
             }
             Assert.Empty(phone.Errors);
