@@ -55,11 +55,11 @@ namespace BRINOFEN.Base.ViewModels
             // flat folder list.
             this.GroupRootLevelItems = (bool)Application.Current.Resources["GroupRootLevelItems"];
             this.CategoryIcon = this.DownArrowLocation;
-            // LoadRootMenuItems is async void and runs without being awaited, so Categories may be
-            // filled after the constructor has returned.
+            // InstantiateCommands starts Categories empty, so it runs first: LoadRootMenuItems may
+            // fill them before it returns, or, as it is async void and not awaited, afterwards.
+            this.InstantiateCommands();
             this.LoadRootMenuItems();
 
-            this.InstantiateCommands();
             this.SubscribeEvents();
         }
 
