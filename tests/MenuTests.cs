@@ -116,8 +116,8 @@ namespace JALBEREX.Tests
 
             // A downloaded issue opens in the menu with its articles as rows.
             menu.ChildItemSelected.Execute(all.First(i => i.Title == March));
-            await Until(() => menu.MenuMode == MenuMode.FolderContent && menu.CanGoBack, "the issue's contents", app.Repository);
-            Assert.Equal("MARCH 2024", menu.FolderTitle);
+            // Its title is set once its rows are in.
+            await Until(() => menu.MenuMode == MenuMode.FolderContent && menu.CanGoBack && menu.FolderTitle == "MARCH 2024", "the issue's contents", app.Repository);
             var article = menu.Categories.First(c => c.Key.Category.MenuItemType == MenuItemType.ArticleHtml);
 
             menu.ItemClicked.Execute(article);
@@ -205,9 +205,9 @@ namespace JALBEREX.Tests
             var page = new ManageLocalDownloadsViewModel(app.Shell, app.Repository, app.Events, app.Shell);
 
             page.OnNavigatingTo(new NavigationParameters());
-            await Until(() => page.DownloadedItems?.Count == 1, "the downloaded issue", app.Repository);
-            Assert.Equal("Manage Downloads", page.Title);
-            Assert.Equal(March, page.DownloadedItems[0].Name);
+            // The title is set once the list is in.
+            await Until(() => page.Title == "Manage Downloads", "the downloaded issue", app.Repository);
+            Assert.Equal(March, Assert.Single(page.DownloadedItems).Name);
 
             page.DeleteSelectedItem.Execute(issueId);
 

@@ -151,8 +151,8 @@ namespace JALBEREX.Tests
             await using var _ = server;
 
             phone.Invoke(() => Top(phone).Navigate("ProfilePage"));
-            var profile = phone.WaitForScreen(s => s.Contains("== My profile =="), Wait);
-            Assert.Contains("No bookmarks", profile);
+            // The page loads the user's notes after it shows.
+            var profile = phone.WaitForScreen(s => s.Contains("== My profile ==") && s.Contains("No bookmarks"), Wait);
             phone.Run("back");
 
             phone.WaitForScreen(s => s.Contains("carousel"), Wait);
