@@ -201,7 +201,7 @@ namespace JALBEREX.Tests
             // open it by itself once the app has started.
             phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
             if (!phone.WaitQuiet(TimeSpan.FromSeconds(6), Wait).Contains("== Login =="))
-                phone.Invoke(() => app.Container.Resolve<AuthService>().HandleUserAuthorizationAsync(february.Id));
+                phone.Invoke(() => Top(phone).Navigate("LoginWithInAppPurchasePage"));
             var login = phone.WaitForScreen(s => s.Contains("== Login =="), Wait);
             phone.Run("type " + N(login, "(Email or user name)") + " subscriber@example.org");
             phone.Run("type " + N(login, "(Password)") + " Subscriber-2024");
