@@ -197,11 +197,8 @@ namespace JALBEREX.Tests
             });
             var app = (Prism.Unity.PrismApplication)phone.App;
 
-            // Signed in on this app's sign-in page, which gives the user no CPD year. The home page may
-            // open it by itself once the app has started.
-            phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
-            if (!phone.WaitQuiet(TimeSpan.FromSeconds(6), Wait).Contains("== Login =="))
-                phone.Invoke(() => Top(phone).Navigate("LoginWithInAppPurchasePage"));
+            // Signed in on this app's sign-in page, which gives the user no CPD year: the home page's
+            // gate opens it once the app has started.
             var login = phone.WaitForScreen(s => s.Contains("== Login =="), Wait);
             phone.Run("type " + N(login, "(Email or user name)") + " subscriber@example.org");
             phone.Run("type " + N(login, "(Password)") + " Subscriber-2024");

@@ -269,7 +269,7 @@ namespace Prism.Navigation
             }
             else if (useModalNavigation == true)
             {
-                await PushModal(page, animated);
+                await PushModal(from, page, animated);
             }
             else if (PageUtilities.IsFlyout(from))
             {
@@ -290,7 +290,7 @@ namespace Prism.Navigation
                 if (navigationPage != null && !PageUtilities.IsContainer(page))
                     await Push(navigationPage, page, animated);
                 else
-                    await PushModal(page, animated);
+                    await PushModal(from, page, animated);
             }
 
             return (PageUtilities.TopOf(page), index);
@@ -375,9 +375,11 @@ namespace Prism.Navigation
             await navigationPage.PushAsync(page, animated);
         }
 
-        static async Task PushModal(Page page, bool animated)
+        // On the page navigated from, as Prism does: from a page not yet placed (its OnNavigatingTo
+        // during an absolute navigation), Xamarin.Forms holds the modal page until that page is placed.
+        static async Task PushModal(Page from, Page page, bool animated)
         {
-            await Application.Current.MainPage.Navigation.PushModalAsync(page, animated);
+            await from.Navigation.PushModalAsync(page, animated);
         }
 
         // ---- going back ----
