@@ -193,5 +193,34 @@ namespace JALBEREX.Tests
             var january = TapAndWait(Target(back, @"^\[(\d+)\] \(Open the previous issue\)$"), s => s.Contains("== January 2024 ==") && s.Contains("carousel 1/"));
             Assert.Contains("Community-acquired pneumonia", january);
         }
+
+        [Fact]
+        public void AnIssueGroupOfTheRootPageOpensToTheHeightOfItsRows()
+        {
+            // AccordionFolderMultipleColors (the root's home page): a tap on an issue's group opens its
+            // articles, each a row 60 high under a divider 1 high, and the list grows to hold them all.
+            var home = OpenFebruaryHome();
+            var root = TapAndWait(Target(home, @"^  \[(\d+)\] JANUARY 2024$"), s => s.Contains("== [MasterCarousel] ==") && s.Contains("JANUARY 2024 | image: accordion_group_collapsed.png"));
+            // Each issue on the page lists the issues as groups; the first January group is opened.
+            var group = Regex.Match(root, @"^\[(\d+)\] JANUARY 2024 \| image: accordion_group_collapsed.png$", RegexOptions.Multiline).Groups[1].Value;
+            TapAndWait(group, s => s.Contains("JANUARY 2024 | image: accordion_group_expanded.png") && s.Contains("Inhaler technique: a practical review"));
+
+            var rows = phone.Invoke(() => Descendants(((Xamarin.Forms.NavigationPage)((Xamarin.Forms.FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Detail).CurrentPage)
+                .OfType<Xamarin.Forms.Label>().Where(l => l.Text == "Inhaler technique: a practical review")
+                .Select(l => (Xamarin.Forms.StackLayout)l.Parent.Parent).Single(list => list.IsVisible));
+            var menu = phone.Invoke(() => (Xamarin.Forms.View)rows.Parent);
+            for (var end = DateTime.UtcNow + Wait; phone.Invoke(() => Xamarin.Forms.AnimationExtensions.AnimationIsRunning(menu, "SimpleAnimation")) && DateTime.UtcNow < end;)
+                Task.Delay(50).Wait();
+            Assert.Equal(phone.Invoke(() => rows.Children.Sum(row => row.HeightRequest)), phone.Invoke(() => rows.HeightRequest));
+        }
+
+        static System.Collections.Generic.IEnumerable<Xamarin.Forms.Element> Descendants(Xamarin.Forms.Element e)
+        {
+            if (e == null) yield break;
+            yield return e;
+            foreach (var child in e.LogicalChildren)
+                foreach (var d in Descendants(child))
+                    yield return d;
+        }
     }
 }

@@ -211,7 +211,7 @@ namespace BRINOFEN.Base.Models
                         {
                             // Collapse: animates the container height from the full size down to 0
                             // over 180 ms in 16 ms steps, then hides it. Example: 4 children on a
-                            // phone start from 4 × 50 = 200.
+                            // phone start from 4 × (60 + 1) = 244, each row with its divider.
                             if (itemsContainer.IsVisible)
                             {
                                 arrow.Source = MXConstants.AccordionCollapsedGroupIcon;
@@ -225,7 +225,7 @@ namespace BRINOFEN.Base.Models
                                 new Animation(x =>
                                 {
                                     itemsContainer.HeightRequest = x;
-                                }, (double)childItems.Count * (Device.Idiom == TargetIdiom.Tablet ? 100 : 50), 0)
+                                }, (double)childItems.Count * ((Device.Idiom == TargetIdiom.Tablet ? 100 : 60) + 1), 0)
                                 .Commit(contentMenu, "SimpleAnimation", 16, 180, Easing.Linear,
                                 (v, c) => { itemsContainer.IsVisible = false; }, () => false);
                             }
@@ -240,7 +240,7 @@ namespace BRINOFEN.Base.Models
                                 }
 
                                 // The compensation is reset before it is used, so the expanded
-                                // height is always children × 50 on a phone or × 100 on a tablet.
+                                // height is always children × 61 on a phone or × 101 on a tablet.
                                 lastItemHeightiPhoneCompensate = 0; 
                                 // Height is set to 0 before the container is shown so it grows
                                 // from nothing rather than appearing at full size.
@@ -252,7 +252,7 @@ namespace BRINOFEN.Base.Models
                                 new Animation(x =>
                                 {
                                     itemsContainer.HeightRequest = x;
-                                }, 0, lastItemHeightiPhoneCompensate + childItems.Count * (Device.Idiom == TargetIdiom.Tablet ? 100 : 50))
+                                }, 0, lastItemHeightiPhoneCompensate + childItems.Count * ((Device.Idiom == TargetIdiom.Tablet ? 100 : 60) + 1))
                                 .Commit(contentMenu, "SimpleAnimation", 16, 180, Easing.Linear,
                                 (v, c) => { itemsContainer.IsVisible = true; }, () => false);
                             }
