@@ -393,9 +393,6 @@ namespace BRINOFEN.Base.Models
                                         Color = (Color)Application.Current.Resources["accordionItemsLineSeparatorColor"],
                                         Style = (Xamarin.Forms.Style)Application.Current.Resources["AccordionOuterBoxLineSeparatorStyle"]
                                     };
-                                    // itemHeader was already added at the header step, so this
-                                    // adds the same view a second time.
-                                    contentHollder.Children.Add(itemHeader);
                                     contentHollder.Children.Add(outerCollectionLineSeparator);
 
                                     // Groups start collapsed; the header tap expands them.

@@ -682,8 +682,6 @@ namespace BRINOFEN.Base.Models
                         Style = (Style)Application.Current.Resources["AccordionOuterBoxLineSeparatorStyle"]
                     };
 
-                    contentMenu.Children.Add(groupContainer);
-
                     contentMenu.Children.Add(outerBoxLineSeparator);
 
 
