@@ -224,6 +224,7 @@ namespace BRINOFEN.Base.Models
 				// Publishing 0 reaches UpdateDownloadProgress on every subscribed instance and
 				// animates the bar back to empty for the next download.
 				_eventAggregator.GetEvent<CurrentDownloadProgressEvent>().Publish(0);
+				tapGestureRecognizer.Tapped += ImageTappedHandler;
 			};
 			tapGestureRecognizer.Tapped += ImageTappedHandler;
 
@@ -397,7 +398,7 @@ namespace BRINOFEN.Base.Models
 			if ((bool)Application.Current.Resources["HomeTemplateHeroItemShouldGoToArticle"])
 			{
 				var issueItem = GetFirstArticle(id);
-				var playMessage = new ContentNavigationAndPositionMessage { NodeId = id, NodeTitle = title, NodeIdForPosition = issueItem.Id };
+				var playMessage = new ContentNavigationAndPositionMessage { NodeId = id, NodeTitle = title, NodeIdForPosition = issueItem?.Id };
 
 				_eventAggregator.GetEvent<ContentMenuNavigationAndPositionEvent>().Publish(playMessage);
 				return;
