@@ -49,10 +49,10 @@ namespace BRINOFEN.Base.Models
         public string ImageId { get; set; }
         public string WebLink { get; set; }
         public string UpdatedDate { get; set; }
-        public DateTime UpdatedDateTime { get => DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
+        public DateTime UpdatedDateTime { get => string.IsNullOrWhiteSpace(UpdatedDate) ? new DateTime() : DateTime.ParseExact(UpdatedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
 
         public string PublishedDate { get; set; }
-        public DateTime PublishedDateTime { get => DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
+        public DateTime PublishedDateTime { get => string.IsNullOrWhiteSpace(PublishedDate) ? new DateTime() : DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
         public bool MyProperty { get; set; }
         /// <summary>Set when the article's publishing has ended; no stored article has it set.</summary>
         public bool PublishEnd { get; set; }
@@ -91,10 +91,7 @@ namespace BRINOFEN.Base.Models
             {
                 if (NavigationEvenHandler != null)
                 {
-                    NavigationEvenHandler -= (object sender, WebNavigatingEventArgs e) =>
-                    {
-                        OnNavigatingHandler(sender, e);
-                    };                    
+                    CleanupEvents();
                 }
 
                 NavigationEvenHandler += (object sender, WebNavigatingEventArgs e) =>

@@ -12,7 +12,7 @@ namespace BRINOFEN.Base.Models
         public string Id { get; set; }
         public bool IsFreeContent { get => true; set => _isFreeContent = true; }
         public string PublishedDate { get; set; }
-        public DateTime PublishedDateTime { get => DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
+        public DateTime PublishedDateTime { get => string.IsNullOrWhiteSpace(PublishedDate) ? new DateTime() : DateTime.ParseExact(PublishedDate, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture); }
         bool _isFreeContent = false;
 
         public NodeBase ()
