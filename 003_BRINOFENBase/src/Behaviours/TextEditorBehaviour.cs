@@ -91,6 +91,9 @@ namespace BRINOFEN.Base.Behaviours
                     entr.TextChanged -= OnTextChanged;
                     entr.Text = args.OldTextValue;
                     entr.TextChanged += OnTextChanged;
+                    // The rejected text never reaches Command, which keeps the text the editor
+                    // went back to.
+                    return;
                 }
             }
 

@@ -52,8 +52,10 @@ namespace BRINOFEN.Base.Models
             }
             else
             {
-                // This branch has no null check, so an empty selection here throws on the cast
-                // result.
+                // A cleared selection stops here, as it does at the top level.
+                if (string.IsNullOrEmpty(((TemplateWidgetNode)e.CurrentSelection.FirstOrDefault())?.Id))
+                    return;
+
                 var message = new ItemTappedMessage
                 {
                     NodeId = ((TemplateWidgetNode)e.CurrentSelection.FirstOrDefault()).Id
