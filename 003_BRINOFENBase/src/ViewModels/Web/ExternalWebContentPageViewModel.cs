@@ -111,7 +111,7 @@ namespace BRINOFEN.Base.ViewModels.Web
                         //This link opens in webview, so the login token is added only to known publisher links
                         if (IsPublisherLink(urlToLoad.Replace("[amp]", "&")) && Xamarin.Forms.Application.Current.Properties.ContainsKey("UserAccessToken"))
                         {
-                            SourceUrl = ((string)parameters["url"]).Replace("[amp]", "&") + "?login=" + Xamarin.Forms.Application.Current.Properties["UserAccessToken"]?.ToString();
+                            SourceUrl = ((string)parameters["url"]).Replace("[amp]", "&") + (urlToLoad.Contains("?") ? "&" : "?") + "login=" + Xamarin.Forms.Application.Current.Properties["UserAccessToken"]?.ToString();
                         }
                         else
                         {
@@ -123,9 +123,8 @@ namespace BRINOFEN.Base.ViewModels.Web
                         SourceUrl = ((string)parameters["url"]).Replace("[amp]", "&");
                     } 
 
-                    // This runs after SourceUrl is set, so the event records the final URL,
-                    // including any appended token.
-                    PushEvent();
+                    // The event records the URL as given, without any appended token.
+                    PushEvent(((string)parameters["url"]).Replace("[amp]", "&"));
                     LoaderMessage = "Loading...";
                     // The timer callback captures this counter, so each page visit starts its own
                     // count at 0.
@@ -216,12 +215,12 @@ namespace BRINOFEN.Base.ViewModels.Web
             ShowProgress = false;
         }
 
-        void PushEvent()
+        void PushEvent(string url)
         {
             var myEvent = new AnalyticsEvent()
             {
                 Key = "open_link",
-                Value = SourceUrl,
+                Value = url,
                 UserInfoKey = "user_authentication_id",
                 UserInfoValue = contentRepository.GetCurrentUserId()
             };
