@@ -156,6 +156,74 @@ namespace JALBEREX.Tests
             Assert.Empty(phone.Errors);
         }
 
+        /// <summary>The first article web view on the page the detail shows (the carousel or a search result).</summary>
+        static MXWebView ArticleView(Android.Phone phone) => phone.Invoke(() =>
+            Descendants(((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).CurrentPage).OfType<MXWebView>().First());
+
+        /// <summary>The article opened from search, on top of the carousel.</summary>
+        static void OpenSearchResult(Android.Phone phone)
+        {
+            var id = new Repository().GetArticleHtmlByQuery("SELECT * FROM ArticleHtml WHERE Name = '" + Article + "'").Id;
+            phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<INavigationService>().NavigateAsync("SearchResultDisplayPage?searchResultId=" + id));
+            phone.WaitForScreen(s => s.Contains("== Search result =="), Wait);
+        }
+
+        [Fact]
+        public async Task AWebLinkWithSeveralQueryValuesOpensItsWholeAddressInTheArticleAndInASearchResult()
+        {
+            const string Url = "https://guidance.example.org/search?topic=pneumonia&year=2024";
+            var (phone, server) = await OpenArticle();
+            await using var _ = server;
+            string Follow()
+            {
+                var view = ArticleView(phone);
+                phone.Invoke(() => view.SendLinkClicked(Url));
+                return phone.WaitForScreen(s => s.Contains("web: https://guidance.example.org/search"), Wait);
+            }
+            Assert.Contains("== " + Url + " ==", Follow());
+            BackToArticle(phone);
+            OpenSearchResult(phone);
+            Assert.Contains("== " + Url + " ==", Follow());
+        }
+
+        [Fact]
+        public async Task ARelativeLinkToAPdfOpensNothingAndLeavesThePdfLinkWorkingInTheArticleAndInASearchResult()
+        {
+            const string Relative = "viewer.html?file=https://guidance.example.org/pneumonia.pdf";
+            var (phone, server) = await OpenArticle();
+            await using var _ = server;
+            var console = new StringWriter();
+            var before = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(console));
+            try
+            {
+                // After the app's notice nothing opens; the article's own PDF link then opens as before.
+                string Notice(Action tap)
+                {
+                    tap();
+                    var notice = phone.WaitForScreen(s => s.Contains("This link opens in your browser.") || phone.Errors.Count > 0, Wait);
+                    Assert.Empty(phone.Errors);
+                    return phone.Run("tap " + Number(notice, "OK"));
+                }
+                var view = ArticleView(phone);
+                Notice(() => phone.Invoke(() => view.SendLinkClicked(Relative)));
+                phone.WaitQuiet(TimeSpan.FromSeconds(1), Wait);
+                Notice(() => TapLink(phone, "PDF"));
+                phone.WaitForScreen(s => console.ToString().Contains("[phone] open in browser: https://guidance.example.org/pneumonia.pdf"), Wait);
+
+                OpenSearchResult(phone);
+                view = ArticleView(phone);
+                Notice(() => phone.Invoke(() => view.SendLinkClicked(Relative)));
+                phone.WaitQuiet(TimeSpan.FromSeconds(1), Wait);
+                Assert.Empty(phone.Errors);
+                Assert.DoesNotContain("viewer.html", console.ToString());
+            }
+            finally
+            {
+                Console.SetOut(before);
+            }
+        }
+
         [Fact]
         public async Task ANumberedLinkInAPdfArticleMovesTheCarouselToThatPage()
         {

@@ -256,7 +256,9 @@ namespace BRINOFEN.Base.ViewModels
                 await _dialogService.DisplayAlertAsync(string.Empty, (string)Application.Current.Resources["LinksInBrowserTitle"], "OK");
             }
 
-            Device.OpenUri(new Uri(url));
+            // A relative or malformed string opens nothing.
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+                Device.OpenUri(uri);
             // The browser has the page now: the next such link opens it again.
             Application.Current.Properties["IsOpenPageInExternalBrowserOpen"] = false;
         }
@@ -434,7 +436,8 @@ namespace BRINOFEN.Base.ViewModels
                 (bool)Application.Current.Properties["IsSearchResultDisplayPageOpen"])
                 return;
             
-            NavigationParameters param = new NavigationParameters("url=" + externalContentUrl);
+            // Each "&" goes as "[amp]", so the query parsing keeps the URL whole.
+            NavigationParameters param = new NavigationParameters("url=" + externalContentUrl.Replace("&", "[amp]"));
             _navigationService.NavigateAsync("ExternalWebContentPage", param);
         }
 

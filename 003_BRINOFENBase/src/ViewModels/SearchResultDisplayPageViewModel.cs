@@ -89,9 +89,9 @@ namespace BRINOFEN.Base.ViewModels
 
         private void LoadExternalWebContent(string externalContentUrl)
         {
-            // The URL travels as a query string, so it must not contain unescaped & or =
-            // characters, which would be parsed as separators.
-            var navParameters = new NavigationParameters("url=" + externalContentUrl);
+            // The URL travels as a query string, so each "&" goes as "[amp]", which the web page
+            // turns back; an unescaped "&" would be parsed as a separator.
+            var navParameters = new NavigationParameters("url=" + externalContentUrl.Replace("&", "[amp]"));
             _navigationService.NavigateAsync("ExternalWebContentPage", navParameters);
         }
 
@@ -105,9 +105,10 @@ namespace BRINOFEN.Base.ViewModels
         private async void OpenExternalContentInNativeBrowser(string url)
         {
             // Launching is marshalled to the main thread, since the event can be published from
-            // another thread. new Uri throws for a relative or malformed string.
+            // another thread. A relative or malformed string opens nothing.
             await Device.InvokeOnMainThreadAsync(async () => {
-                await Xamarin.Essentials.Launcher.OpenAsync(new System.Uri(url));
+                if (System.Uri.TryCreate(url, System.UriKind.Absolute, out var uri))
+                    await Xamarin.Essentials.Launcher.OpenAsync(uri);
             });
         }
 
