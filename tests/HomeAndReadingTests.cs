@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using BRINOFEN.Base;
 using BRINOFEN.Base.Events;
 using BRINOFEN.Base.Messages;
+using BRINOFEN.Base.Models.Content.Learning;
 using BRINOFEN.Base.Models.Enums;
 using BRINOFEN.Base.Services;
 using Prism.Events;
@@ -123,6 +124,75 @@ namespace JALBEREX.Tests
             Assert.Contains("carousel 2/3", next);
             Assert.Contains("Recognising diabetic ketoacidosis", next);
             Assert.Contains("== March 2024 ==", next);
+        }
+
+        /// <summary>
+        /// Every issue downloaded and a signed-in subscriber, the start waited for until home; the
+        /// March 2024 issue is returned with the repository.
+        /// </summary>
+        static async Task<(Android.Phone Phone, IAsyncDisposable Server, Repository Repository, BRINOFEN.Base.Models.Folder March)> HomeWithEveryIssue()
+        {
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
+            var issues = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1");
+            foreach (var issue in issues)
+                await contentManager.GetContent(issue.Id);
+            repository.SaveUserInfo(new BRINOFEN.Base.Models.Profile.AppUser
+            {
+                Id = SubscriberId,
+                IsCurrentUser = true,
+                IsAuthorized = true,
+                LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff")
+            });
+            var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
+            WaitForHome(phone);
+            return (phone, server, repository, issues.Single(f => f.Name == "March 2024"));
+        }
+
+        const string SubscriberId = "4b1d7c2e-9a51-4f0e-8c3d-2f6a1e9b7c01";
+
+        static string ArticleId(Repository repository, string name) =>
+            repository.GetArticleHtmlByQuery("SELECT * FROM ArticleHtml WHERE Name = '" + name + "'").Id;
+
+        [Fact]
+        public async Task AnIssueOpenedAtAnArticleIsBuiltOnceAtThatArticle()
+        {
+            var (phone, server, repository, march) = await HomeWithEveryIssue();
+            await using var _ = server;
+            var console = new StringWriter();
+            var before = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(console));
+            try
+            {
+                // As a grid tile opens an article: the issue, positioned at the article.
+                phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<IEventAggregator>()
+                    .GetEvent<ContentMenuNavigationAndPositionEvent>()
+                    .Publish(new ContentNavigationAndPositionMessage { NodeId = march.Id, NodeTitle = march.Name, NodeIdForPosition = ArticleId(repository, "Recognising diabetic ketoacidosis") }));
+                phone.WaitForScreen(s => s.Contains("carousel 2/3") && s.Contains("Recognising diabetic ketoacidosis"), Wait);
+                var shown = phone.WaitQuiet(TimeSpan.FromSeconds(2), Wait);
+                Assert.Contains("carousel 2/3", shown);
+                Assert.Single(console.ToString().Split('\n'), l => l.Trim() == "[analytics] event  open_issue=March 2024");
+            }
+            finally
+            {
+                Console.SetOut(before);
+            }
+        }
+
+        [Fact]
+        public async Task AnArticleWithAnEntryOfNoTypeBesideItsNoteShowsTheNoteMark()
+        {
+            var (phone, server, repository, march) = await HomeWithEveryIssue();
+            await using var _ = server;
+            var article = ArticleId(repository, "Foot checks in diabetes");
+            repository.SaveUserContent(new UserContent { Id = "1", ArticleId = article, UserId = SubscriberId, Name = "Untitled" });
+            repository.SaveUserContent(new UserContent { Id = "2", ArticleId = article, UserId = SubscriberId, ContentType = FormType.NotesBookmarks.ToString(), Name = "Foot checks" });
+
+            phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<IEventAggregator>()
+                .GetEvent<ContentMenuNavigationEvent>()
+                .Publish(new ContentNavigationMessage { NodeId = march.Id, NodeTitle = march.Name }));
+            var shown = phone.WaitForScreen(s => s.Contains("(has notes)") || phone.Errors.Count > 0, Wait);
+            Assert.Empty(phone.Errors);
+            Assert.Contains("Foot checks in diabetes", shown);
         }
     }
 }

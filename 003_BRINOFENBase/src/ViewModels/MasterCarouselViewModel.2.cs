@@ -54,9 +54,8 @@ namespace BRINOFEN.Base.ViewModels
         {
             try
             {
-                // These checks are not exclusive: a request carrying both nodeId and
-                // positionNodeId loads the carousel twice, and the later plain nodeId load runs
-                // after the positioned one.
+                // These checks are not exclusive, but a request carrying both nodeId and
+                // positionNodeId loads the carousel only once, at that position.
                 if (parameters != null)
                 {
                     ////Handling shortcut 
@@ -84,7 +83,7 @@ namespace BRINOFEN.Base.ViewModels
                     {
                         await RebuildCarousel((String)parameters["nodeId"], false, (String)parameters["positionNodeId"]);
                     }
-                    if (parameters.ContainsKey("nodeId"))
+                    else if (parameters.ContainsKey("nodeId"))
                     {
                         // An empty nodeId with a group name loads the group layout with no start
                         // position.
@@ -450,11 +449,11 @@ namespace BRINOFEN.Base.ViewModels
             var nodeId = Items.ElementAt(Position).Id;
 
 
-            // If the id check fails, the method returns with IsFormPageOpen still true, so later
-            // bookmark taps are ignored until the flag is cleared.
+            // If the id check fails, the flag is cleared again, so a later bookmark tap can retry.
             if (String.IsNullOrWhiteSpace(nodeId))
             {
                 await _dialogService.DisplayAlertAsync("Bookmark problem", "There was a problem adding a bookmark, please try again.", "OK");
+                Application.Current.Properties["IsFormPageOpen"] = false;
                 return;
             }
 
@@ -471,6 +470,7 @@ namespace BRINOFEN.Base.ViewModels
             }
             catch (Exception ex)
             {
+                Application.Current.Properties["IsFormPageOpen"] = false;
                 await _errorLog.PostErrorMessage(_contentRepository, ex.Message, ex.StackTrace);
             }
 

@@ -485,7 +485,7 @@ namespace BRINOFEN.Base.ViewModels
 
             if (!parentFolder.IsMasterFolder)
             {
-                return _contentRepository.GetParentFolderForNodeId(parentFolder.Id).Id;
+                return _contentRepository.GetParentFolderForNodeId(parentFolder.Id)?.Id ?? string.Empty;
             }
 
             return parentFolder.Id;
@@ -593,7 +593,7 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     // NotesBookmarks entries set the note flag, and any other entry with a content
                     // type sets the content flag.
-                    if (uc.ContentType.Equals(FormType.NotesBookmarks.ToString()))
+                    if (FormType.NotesBookmarks.ToString().Equals(uc.ContentType))
                     {
                         ArticleHasNote = true;
                     }
