@@ -26,17 +26,15 @@ namespace BRINOFEN.Base.ViewModels
             SetupData();
         }
 
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         private int position;
         public int Position
         {
             get { return position; }
-            // Change notification is raised on every assignment, even when the value is unchanged.
+            // Change notification goes through BindableBase's PropertyChanged, the event bindings
+            // listen to, and only when the value changes.
             set
             {
-                position = value;
-                if (PropertyChanged != null)
-                    PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("Position"));
+                SetProperty(ref position, value);
             }
         }
 
