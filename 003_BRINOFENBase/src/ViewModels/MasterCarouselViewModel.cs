@@ -256,7 +256,9 @@ namespace BRINOFEN.Base.ViewModels
                 await _dialogService.DisplayAlertAsync(string.Empty, (string)Application.Current.Resources["LinksInBrowserTitle"], "OK");
             }
 
-            Device.OpenUri(new Uri(url));
+            // A relative or malformed string opens nothing.
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+                Device.OpenUri(uri);
             // The browser has the page now: the next such link opens it again.
             Application.Current.Properties["IsOpenPageInExternalBrowserOpen"] = false;
         }
@@ -434,7 +436,8 @@ namespace BRINOFEN.Base.ViewModels
                 (bool)Application.Current.Properties["IsSearchResultDisplayPageOpen"])
                 return;
             
-            NavigationParameters param = new NavigationParameters("url=" + externalContentUrl);
+            // Each "&" goes as "[amp]", so the query parsing keeps the URL whole.
+            NavigationParameters param = new NavigationParameters("url=" + externalContentUrl.Replace("&", "[amp]"));
             _navigationService.NavigateAsync("ExternalWebContentPage", param);
         }
 
@@ -482,7 +485,7 @@ namespace BRINOFEN.Base.ViewModels
 
             if (!parentFolder.IsMasterFolder)
             {
-                return _contentRepository.GetParentFolderForNodeId(parentFolder.Id).Id;
+                return _contentRepository.GetParentFolderForNodeId(parentFolder.Id)?.Id ?? string.Empty;
             }
 
             return parentFolder.Id;
@@ -590,7 +593,7 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     // NotesBookmarks entries set the note flag, and any other entry with a content
                     // type sets the content flag.
-                    if (uc.ContentType.Equals(FormType.NotesBookmarks.ToString()))
+                    if (FormType.NotesBookmarks.ToString().Equals(uc.ContentType))
                     {
                         ArticleHasNote = true;
                     }
