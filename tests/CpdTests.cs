@@ -19,7 +19,8 @@ namespace JALBEREX.Tests
     /// <summary>
     /// CPD on the phone stand-in with the stand-in server in-process: the article's MCQ test, a CPD
     /// record from the options popup, the user's CPD profile with the year's points, the change of
-    /// CPD year, the profile details, and a record exported from the profile page of an issue's home.
+    /// CPD year, the profile details, a saved record's form (go to article, another form type), and a
+    /// record exported from the profile page of an issue's home.
     /// </summary>
     [Collection("app")]
     public class CpdTests
@@ -147,6 +148,63 @@ namespace JALBEREX.Tests
 
             var section = Tap(phone, "(Planned Learning)", s => s.Contains("Asthma course"));
             Tap(phone, "Asthma course", s => s.Contains("== Planned learning ==") && s.Contains("entry: \"Asthma course\""));
+        }
+
+        /// <summary>A saved Reflection record of the inhaler article, titled "Sepsis case review", dated <paramref name="date"/>.</summary>
+        static void SaveReflection(Repository repository, string date) => repository.SaveUserContent(new UserContent
+        {
+            Id = "r1", UserId = UserId, ContentType = "Reflections", Name = "Sepsis case review", ArticleId = ArticleId,
+            UpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
+            Content = JsonConvert.SerializeObject(new[]
+            {
+                new LearningQuestionAnswer { Id = "1", Answer = "Sepsis case review" },
+                new LearningQuestionAnswer { Id = "14", Answer = date }
+            })
+        });
+
+        [Fact]
+        public async Task GoToArticleLeavesTheFormOnlyOnceTheDatePromptIsAnsweredAndTheRecordSaved()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+            // A date outside the CPD year: saving asks first.
+            SaveReflection(repository, "2001-05-01");
+
+            phone.Invoke(() => Top(phone).Navigate("GenericFormPage?key_form_id=r1"));
+            var form = phone.WaitForScreen(s => s.Contains("== Reflection ==") && s.Contains("(Go to article)"), Wait);
+            phone.Run("type " + N(form, "entry: \"Sepsis case review\"") + " Sepsis case review, revised");
+            var prompt = Tap(phone, "(Go to article)", s => s.Contains("CPD date warning"));
+            // The form stays until the prompt is answered.
+            phone.WaitQuiet(TimeSpan.FromSeconds(2), Wait);
+            Assert.IsType<BRINOFEN.Base.ViewModels.GenericFormPageViewModel>(phone.Invoke(() => Top(phone)));
+
+            phone.Run("tap " + N(prompt.Substring(prompt.IndexOf("CPD date warning")), "Continue"));
+            phone.WaitForScreen(s => s.Contains("carousel") && s.Contains("Inhaler technique"), Wait);
+            phone.WaitQuiet(TimeSpan.FromSeconds(2), Wait);
+            Assert.Equal("Sepsis case review, revised", repository.GetUserContentForId("r1").Name);
+        }
+
+        [Fact]
+        public async Task AnotherFormTypeChosenForASavedRecordOpensThatFormAndIsSaved()
+        {
+            var (phone, repository, server) = await StartAsync();
+            await using var _ = server;
+            // A form-type question on the Reflection and Planned learning forms, its options the two forms' ids.
+            repository.ExecuteSQLCommand("INSERT INTO FormQuestion (Id, InputType, QuestionText, Options) VALUES ('15', 'SelectFormType', 'Type of record', "
+                + "'[{\"Id\":\"7\",\"Name\":\"Reflection\",\"Value\":\"7\"},{\"Id\":\"12\",\"Name\":\"Planned learning\",\"Value\":\"12\"}]')");
+            repository.ExecuteSQLCommand("UPDATE Form SET Questions = '[{\"Id\":\"15\"},{\"Id\":\"1\"},{\"Id\":\"14\"},{\"Id\":\"40\"}]' WHERE Id IN ('7', '12')");
+            SaveReflection(repository, Year + "-03-01");
+
+            phone.Invoke(() => Top(phone).Navigate("GenericFormPage?key_form_id=r1"));
+            phone.WaitForScreen(s => s.Contains("== Reflection ==") && s.Contains("Type of record"), Wait);
+            Tap(phone, "Type of record", s => s.Contains("Planned learning") && !s.Contains("== Reflection =="));
+            var form = Tap(phone, "Planned learning", s => s.Contains("== Planned learning =="));
+            Assert.Contains("entry: \"Sepsis case review\"", form);
+            Tap(phone, "(Save)", s => !s.Contains("== Planned learning =="));
+
+            var record = repository.GetUserContentForId("r1");
+            Assert.Equal("PlannedLearning", record.ContentType);
+            Assert.Equal("Sepsis case review", record.Name);
         }
 
         [Fact]

@@ -185,7 +185,9 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     // The stored ContentType must match a FormType name, ignoring case. An unknown
                     // name throws, and the exception goes to OnNavigatedTo's catch.
-                    formType = (FormType)Enum.Parse(typeof(FormType), UserContent.ContentType, true);
+                    // Once the form is shown, a form type picked in the select list is kept instead.
+                    if (!IsInstantiated)
+                        formType = (FormType)Enum.Parse(typeof(FormType), UserContent.ContentType, true);
                     if (formType == FormType.Formal || formType == FormType.Informal)
                     {
                         ShowPointsCalculator = true;
@@ -271,9 +273,9 @@ namespace BRINOFEN.Base.ViewModels
                 try
                 {
                     // The entry is saved before leaving the page so answers are kept. A save
-                    // failure is logged but does not block the navigation. Because the result is
-                    // not awaited, the date prompt may still be open when navigation starts.
-                    SaveUserContent();
+                    // failure is logged but does not block the navigation, which starts only once
+                    // the save, and any date prompt, is done.
+                    await SaveUserContent();
                 }
                 catch (Exception ex)
                 {
