@@ -61,7 +61,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd
             }
             // The popup stack is cleared before the form page is pushed, so the form is not left
             // underneath the popup.
-            _navigationService.ClearPopupStackAsync(null, false);
+            await _navigationService.ClearPopupStackAsync(null, false);
             await _navigationService.NavigateAsync("GenericFormPage", parameters);
         }
 

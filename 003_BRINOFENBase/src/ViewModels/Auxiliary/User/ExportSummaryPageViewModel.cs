@@ -166,9 +166,9 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
         private void SaveInputEmail()
         {
-            // Throws if EmailAddress is null. The address is written only when it differs from the
+            // A null EmailAddress is skipped. The address is written only when it differs from the
             // stored one.
-            if (EmailAddress.Equals(_contentRepository.GetCurrentUserEmail()) == false)
+            if (EmailAddress?.Equals(_contentRepository.GetCurrentUserEmail()) == false)
             {
                 _contentRepository.SaveCurrentUserEmail(EmailAddress);
             }

@@ -118,7 +118,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         private void SaveInputEmail()
         {
             // The repository is written only when the address differs from the stored one.
-            if (!EmailAddress.Equals(_contentRepository.GetCurrentUserEmail()))
+            if (EmailAddress?.Equals(_contentRepository.GetCurrentUserEmail()) == false)
             {
                 _contentRepository.SaveCurrentUserEmail(EmailAddress);
             }
