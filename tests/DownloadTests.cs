@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using BRINOFEN.Base;
@@ -48,6 +49,31 @@ namespace JALBEREX.Tests
 
             Assert.True(before > 0);
             Assert.Equal(before, (await repository.GetChildStructureNodesAsync(issue.Id)).Count);
+        }
+
+        [Fact]
+        public async Task APackWhoseSqlFailsIsReportedAsNotApplied()
+        {
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
+            await using var _ = server;
+
+            await FileManager.WriteTextFile("DownloadsSandbox", "sync.json", "[\"INSERT INTO NoSuchTable VALUES (1)\"]");
+
+            Assert.False(await contentManager.HandleRetrievedData(false, true));
+        }
+
+        [Fact]
+        public async Task AnIssueDownloadFromAServerThatDoesNotAnswerEndsAsFailed()
+        {
+            var (server, repository, contentManager) = await AppData.FirstRunContent();
+            var issue = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1 AND IsDownloaded = 0")[0];
+            await server.DisposeAsync();
+
+            var download = contentManager.GetContent(issue.Id);
+
+            Assert.Same(download, await Task.WhenAny(download, Task.Delay(TimeSpan.FromSeconds(60))));
+            Assert.False(await download);
+            Assert.False(repository.GetFolderIsDownloaded(issue.Id));
         }
     }
 }

@@ -63,8 +63,7 @@ namespace BRINOFEN.Base.Services
 
             if (!response.Contains("Error:"))
             {
-                await HandleRetrievedData(true, true);
-                result = true;
+                result = await HandleRetrievedData(true, true);
             }
 
             _eventAggregator.GetEvent<CurrentDownloadProgressEvent>().Publish(1);
@@ -184,7 +183,7 @@ namespace BRINOFEN.Base.Services
                     catch { }
                 }
 
-                return true;
+                return sqlSuccess;
             }
                           
             return false;

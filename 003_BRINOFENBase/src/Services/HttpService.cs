@@ -43,12 +43,12 @@ namespace BRINOFEN.Base.Services
         /// <returns>Task&lt;System.String&gt;.</returns>
         public async Task<string> DownloadFilePost(string URL, int contentType, int _dbVersion, object jsonObject, string downloadsFolder, string dataPackZipName)
         {
-            // Retries with no upper bound: the loop exits only when DownloadFilePostOnce returns a
-            // status without "Error: ", so a server that keeps failing keeps this task alive and
-            // posts one error-log entry per attempt.
+            // Tries at most three times: the loop exits when DownloadFilePostOnce returns a status
+            // without "Error: ", or with the last "Error: " status after the third attempt, posting
+            // one error-log entry per failed attempt.
             var status = string.Empty;
 
-            // Counted on every attempt but never read, so it does not limit the number of retries.
+            // Counts the attempts, so a server that keeps failing stops the retries after three.
             int tryingCounter = 0;
 
             do
@@ -60,12 +60,12 @@ namespace BRINOFEN.Base.Services
                 tryingCounter++;
 
                 // The 4 second wait runs only between failed attempts; a first-try success returns
-                // with no delay. Example: three failures then a success take about 12 seconds of
+                // with no delay. Example: two failures then a success take about 8 seconds of
                 // waiting plus request time.
-                if (status.Contains("Error: "))
+                if (status.Contains("Error: ") && tryingCounter < 3)
                     await Task.Delay(4000);
 
-            } while (status.Contains("Error: "));
+            } while (status.Contains("Error: ") && tryingCounter < 3);
 
             return status;
         }
