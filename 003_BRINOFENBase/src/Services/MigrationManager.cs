@@ -148,12 +148,14 @@ namespace BRINOFEN.Base.Services
                         string updateLast = $"UPDATE UserContent SET UpdateDate = '{lastUpdate}' WHERE Id = (SELECT Id FROM UserContent WHERE UserId = '{userId.Replace("'", "''")}' ORDER BY UpdateDate DESC LIMIT 1)";
                         _contentRepository.ExecuteSQLCommand(updateLast);
                     }
-
-                    string saveDbVersion = "UPDATE Settings SET Value = 4 WHERE Key = 'DataBaseVersion'";
-                    _contentRepository.ExecuteSQLCommand(saveDbVersion);
                 }
                 catch (Exception)
                 { }
+
+                // As in the steps for versions 1 and 2, the version moves on even when a statement
+                // above throws, so the call below does not run this step again on rows it shifted.
+                string saveDbVersion = "UPDATE Settings SET Value = 4 WHERE Key = 'DataBaseVersion'";
+                _contentRepository.ExecuteSQLCommand(saveDbVersion);
 
                 ExecuteMigrationScripts();
 
