@@ -88,5 +88,21 @@ namespace JALBEREX.Tests
             Assert.Equal("Reflections on issue 3", note.Name);
             Assert.Equal(NoteContent, note.Content);
         }
+
+        [Fact]
+        public async Task ANoteNamedWithTheWordErrorReachesAFreshDataFolder()
+        {
+            await using var server = await ServerHost.StartAsync("http://127.0.0.1:0", ContentDir);
+            var (writer, writerManager) = SignedInPhone(server);
+            writer.SaveUserContent(new UserContent { Id = "-1", ArticleId = "4237e5c2-0e84-4fe6-9931-0c3d03f7e45c", UserId = UserId, ContentType = "Note", Content = NoteContent, Name = "Error in a dose calculation", UpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff") });
+            writerManager.CheckAndSyncUserData();
+            await Until(() => File.Exists(Path.Combine(server.DataDir, "userdata", UserId + ".json")));
+
+            var (repository, manager) = SignedInPhone(server);
+            manager.CheckAndSyncUserData();
+            await Until(() => repository.GetUserContentForUserId(UserId).Count > 0);
+
+            Assert.Equal("Error in a dose calculation", repository.GetUserContentForUserId(UserId).Single().Name);
+        }
     }
 }

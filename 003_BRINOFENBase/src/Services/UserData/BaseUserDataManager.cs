@@ -150,12 +150,12 @@ namespace BRINOFEN.Base.Services.UserData
         }
 
         /// <summary>
-        /// Takes the raw server JSON; empty or blank text, or any reply that contains "Error"
-        /// anywhere, is dropped without touching local storage.
+        /// Takes the raw server JSON; empty or blank text, or an "Error: " reply from HttpService,
+        /// is dropped without touching local storage.
         /// </summary>
         private async void StoreUserContent(string userContentresult)
         {
-            if (string.IsNullOrWhiteSpace(userContentresult) || userContentresult.Contains("Error"))
+            if (string.IsNullOrWhiteSpace(userContentresult) || userContentresult.StartsWith("Error: "))
             {
                 return;
             }

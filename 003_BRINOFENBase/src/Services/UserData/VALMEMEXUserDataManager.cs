@@ -125,22 +125,22 @@ namespace BRINOFEN.Base.Services.UserData
         /// </summary>
         async void StoreUserContent(string userContentresult)
         {
-            // A reply containing "Error" anywhere is treated as a failure, and local data is then
+            // An "Error: " reply from HttpService is treated as a failure, and local data is then
             // left as it is.
-            if (!string.IsNullOrWhiteSpace(userContentresult) && !userContentresult.Contains("Error"))
+            if (!string.IsNullOrWhiteSpace(userContentresult) && !userContentresult.StartsWith("Error: "))
             {
-                //clean out all current user content before updating with data from server
-                CleanupAllCurrentUserContent();
                 try
                 {
                     TimeStampedUserContent allUserContent = JsonConvert.DeserializeObject<TimeStampedUserContent>(userContentresult);
+                    //clean out all current user content before updating with data from server
+                    CleanupAllCurrentUserContent();
                     //SYNC - set current user id here
                     var currentUserId = _contentRepository.GetCurrentUserId();
                     foreach (var cpdContent in allUserContent.UserContentData)
                     {
                         // A user id longer than 80 characters is replaced with the current user id
                         // so the saved records belong to the signed-in user.
-                        if (cpdContent.UserId.Length > 80)
+                        if (cpdContent.UserId?.Length > 80)
                         {
                             //data from older webservice
                             cpdContent.UserId = currentUserId;
