@@ -16,11 +16,11 @@ namespace BRINOFEN.Base
             return DependencyService.Get<ISQLiteService>().GetConnection();
         }
 
-        public List<T> GetQuery<T>(string query) where T : new()
+        public List<T> GetQuery<T>(string query, params object[] args) where T : new()
         {
             using (var conn = Open())
             {
-                return conn.Query<T>(query);
+                return conn.Query<T>(query, args);
             }
         }
 

@@ -65,7 +65,7 @@ namespace BRINOFEN.Base
             var query = $"SELECT a.Content FROM ArticleHtml a WHERE a.Id = '{SqlEscape(articleId)}'";
             // Only Content is selected, so the other fields of the returned ArticleHtml are left
             // unfilled.
-            return (await baseRepoAsync.GetQueryAsync<ArticleHtml>(query)).FirstOrDefault().Content;
+            return (await baseRepoAsync.GetQueryAsync<ArticleHtml>(query))?.FirstOrDefault()?.Content;
         }
 
         public async Task<List<ArticleHtml>> GetArticlesSearchAsync(string searchTerm)

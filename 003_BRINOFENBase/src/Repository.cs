@@ -265,7 +265,7 @@ namespace BRINOFEN.Base
             // that.
             if (!results.IsMasterFolder)
             {
-                return GetParentFolderForNodeId(results.Id).Id;
+                return GetParentFolderForNodeId(results.Id)?.Id ?? string.Empty;
             }
 
             return results.Id;
@@ -376,8 +376,8 @@ namespace BRINOFEN.Base
         {
             var issueStructure = GetStructure(nodeId);
             // Resolves the newest child structure and loads it as an article by that structure's
-            // Id.
-            return GetArticleHtml(issueStructure.Id);
+            // NodeId; an issue with no child gives null.
+            return issueStructure == null ? null : GetArticleHtml(issueStructure.NodeId);
         }
 
         public Models.ArticleHtml GetLatestArticleFromIssue(string parentId)
@@ -1228,6 +1228,8 @@ namespace BRINOFEN.Base
                     {
                         folder.PublishedDate = null;
                     }
+
+                    respone.Add(folder);
                 }
             }
 
@@ -1893,8 +1895,8 @@ namespace BRINOFEN.Base
         /// <param name="email"></param>
         public string  SaveCurrentUserEmail(string email)
         {
-            string command = "UPDATE User a SET Email = '" + EscapeSql(email) + "' a WHERE a.IsCurrentUser = '1'";
-            var result = baseRepo.GetQuery<Models.Profile.AppUser>(command);
+            string command = "UPDATE User SET UserEmail = ? WHERE IsCurrentUser = '1'";
+            var result = baseRepo.GetQuery<Models.Profile.AppUser>(command, email);
             if (result == null)
             {
                 return null;
