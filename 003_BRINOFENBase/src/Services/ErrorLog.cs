@@ -74,7 +74,7 @@ namespace BRINOFEN.Base.Services
             ImageHandler imageHandler = new ImageHandler(logsFolder);
 
             //compile, dump and clean 
-            string path = StateManager.GetImageDirectory();
+            string path = DependencyService.Get<IFileAccessService>().GetLocalFilePath(logsFolder);
 
             IFolder folder = await FileSystem.Current.LocalStorage.GetFolderAsync(logsFolder);
 
@@ -103,7 +103,7 @@ namespace BRINOFEN.Base.Services
 
                         if (File.Exists(zippedFilePath))
                         {
-                            if (File.Exists(StateManager.GetImageDirectory() + "/" + zipFile))
+                            if (File.Exists(path + "/" + zipFile))
                             {
                                 // The log rows are cleared only once the zip exists, so nothing is
                                 // lost if zipping fails.
@@ -115,7 +115,7 @@ namespace BRINOFEN.Base.Services
                             return null;
                         }
 
-                        await folder.CreateFileAsync(zipFile, CreationCollisionOption.ReplaceExisting);
+                        await folder.CreateFileAsync(zipFile, CreationCollisionOption.OpenIfExists);
 
                         //clean up
                         var files = await folder.GetFilesAsync();

@@ -77,13 +77,13 @@ namespace BRINOFEN.Base.Services
             {
                 int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
                 // When no space falls within the first line, LastIndexOf returns -1 and Remove
-                // throws; this method has no catch.
-                trimmedTitle = title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n").Substring(0, doubleTheCharLinesCount) + "...";
+                // is skipped: the break goes in at the line length.
+                trimmedTitle = (firstWhiteSpace < 0 ? title.Insert(charLinesCount, "\n") : title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n")).Substring(0, doubleTheCharLinesCount) + "...";
             }
             else
             {
                 int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
-                trimmedTitle = title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n");
+                trimmedTitle = firstWhiteSpace < 0 ? title.Insert(charLinesCount, "\n") : title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n");
             }
 
             return trimmedTitle;
