@@ -163,6 +163,51 @@ namespace JALBEREX.Tests
         }
 
         [Fact]
+        public async Task AQueuedIssueThatFailsToDownloadOffersItsDownloadAgain()
+        {
+            await using var app = await FirstRun();
+            app.Repository.SaveUserInfo(new AppUser { Id = "reader", IsCurrentUser = true, IsAuthorized = true, PermissionList = "" });
+            var menu = app.NewMenu();
+            await Until(() => menu.Categories.Count == 1 && menu.Categories[0].Count == 3, "the root section", app.Repository);
+            var march = menu.Categories[0].First(i => i.Title == March);
+            var february = menu.Categories[0].First(i => i.Title == "February 2024");
+
+            // February is tapped while March's download shows 70 %, so it waits in the queue; the
+            // phone loses its network as March's download ends, before the queued one starts.
+            var februaryTapped = false;
+            Action<double> onProgress = progress =>
+            {
+                if (progress == 0.7 && !februaryTapped)
+                {
+                    februaryTapped = true;
+                    menu.DownloadClicked.Execute(february);
+                    System.Threading.SpinWait.SpinUntil(() => february.ShowQueuedIcon, TimeSpan.FromSeconds(30));
+                }
+                else if (progress == 1)
+                {
+                    Xamarin.Essentials.Connectivity.NetworkAccess = Xamarin.Essentials.NetworkAccess.None;
+                }
+            };
+            app.Events.GetEvent<CurrentDownloadProgressEvent>().Subscribe(onProgress);
+            try
+            {
+                menu.DownloadClicked.Execute(march);
+                await Until(() => app.Shell.Alerts.Contains("No Connection") && !february.IsDownloaded, "the queued issue's failed download", app.Repository);
+                var properties = Xamarin.Forms.Application.Current.Properties;
+                await Until(() => !(bool)properties["IsDonloadingInProgress"] && ((List<string>)properties["DownloadsQueue"]).Count == 0, "the queue to empty", app.Repository);
+            }
+            finally
+            {
+                Xamarin.Essentials.Connectivity.NetworkAccess = Xamarin.Essentials.NetworkAccess.Internet;
+            }
+
+            Assert.True(march.IsDownloaded);
+            Assert.True(february.ShowDownloadButton);
+            Assert.False(app.Repository.GetFolderIsDownloaded(february.Id));
+            GC.KeepAlive(onProgress);
+        }
+
+        [Fact]
         public async Task SharingAnArticleHandsItsTitleAndTheShareTextToTheShareSheet()
         {
             await using var app = await FirstRun();

@@ -571,7 +571,7 @@ namespace BRINOFEN.Base.ViewModels
                     var message = new ContentNavigationMessage()
                     {
                         NodeId = item.Id,
-                        NodeTitle = this._contentRepository.GetFolderName(item.Id).Name,
+                        NodeTitle = this._contentRepository.GetFolderName(item.Id)?.Name,
                     };
                     this._eventAggregator.GetEvent<ContentMenuNavigationEvent>().Publish(message);
                     this._eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(0);
@@ -1081,7 +1081,15 @@ namespace BRINOFEN.Base.ViewModels
                             menuItemInQueue.ShowProgressBar = true;
                         }
 
-                        await contentManagerCopy.GetContent(topItemInQueue);
+                        bool isQueuedItemDownloaded = await contentManagerCopy.GetContent(topItemInQueue);
+
+                        if (isQueuedItemDownloaded)
+                        {
+                            using (var db = DependencyService.Get<ISQLiteService>().GetConnection())
+                            {
+                                db.Execute("UPDATE Folder SET IsDownloaded = 1 WHERE Id = ?", topItemInQueue);
+                            }
+                        }
 
                         if (menuItemInQueue != null)
                         {
@@ -1089,7 +1097,7 @@ namespace BRINOFEN.Base.ViewModels
 
                             menuItemInQueue.ShowDownloadedState = true;
                             menuItemInQueue.ShowProgressBar = false;
-                            menuItemInQueue.IsDownloaded = true;
+                            menuItemInQueue.IsDownloaded = isQueuedItemDownloaded;
                         }
 
                         this._eventAggregator.GetEvent<CurrentDownloadProgressEvent>().Publish(0);
@@ -1208,6 +1216,9 @@ namespace BRINOFEN.Base.ViewModels
         {
             try
             {
+                // With root items not grouped, LoadRootMenuItems lists the root here while the mode
+                // is still Root.
+                var isRootList = !this.GroupRootLevelItems && this.MenuMode == MenuMode.Root;
                 Application.Current.Properties["MenuMode"] = MenuMode.FolderContent;
                 this.MenuMode = MenuMode.FolderContent;
 
@@ -1230,10 +1241,12 @@ namespace BRINOFEN.Base.ViewModels
                 folderNodes = folderNodes.OrderByDescending(x => x.NodePublishedDateTime).ToList();
 
                 // A folder with no children sends the menu back to the root level and reports
-                // failure.
+                // failure; an empty root list only reports failure, as going back would list it
+                // again.
                 if (folderNodes.Count == 0)
                 {
-                    this.LoadRootMenuItems();
+                    if (!isRootList)
+                        this.LoadRootMenuItems();
                     return false;
                 }
                 else
