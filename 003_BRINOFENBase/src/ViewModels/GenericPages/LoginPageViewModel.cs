@@ -41,11 +41,11 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
             // one later stored as e-mail or membership id.
             var result = await authService.AuthenticateAndAuthorizeUser(CredentialOne.Trim(), CredentialTwo.Trim());
 
-            // OnSuccess and OnError are not awaited, so CanLogin turns back on before they finish.
+            // CanLogin turns back on only once OnSuccess or OnError has finished.
             if (result != null)
-                OnSuccess(result);
+                await OnSuccess(result);
             else
-                OnError(string.Empty);
+                await OnError(string.Empty);
 
             CanLogin = true;
         }
@@ -60,9 +60,18 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
 
         private async Task OnSuccess(AuthResponse authResponse)
         {
-            var authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
-            var userStatus = await authService.CheckUserStatus(authResponse.UserId, authResponse.UserToken);
-            SaveNewUserData(authResponse, userStatus);
+            try
+            {
+                var authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
+                var userStatus = await authService.CheckUserStatus(authResponse.UserId, authResponse.UserToken);
+                await SaveNewUserData(authResponse, userStatus);
+            }
+            catch (Exception)
+            {
+                // A status check that came back without permissions, or a failed save, shows the
+                // same help page as a failed login.
+                await OnError(string.Empty);
+            }
         }
 
         private async Task OnError(string message)

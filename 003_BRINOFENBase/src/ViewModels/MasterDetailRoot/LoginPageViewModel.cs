@@ -158,6 +158,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
                     if (response.IsSuccess)
                     {
                         SaveNewUserData(response.Result, response.UserStatus);
+                        OnSuccess(response.Result);
                         PushEvent(true);
                     }
                     else
@@ -184,6 +185,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
                     if (response.IsSuccess)
                     {
                         SaveNewUserData(response.Result, response.UserStatus);
+                        OnSuccess(response.Result);
                         PushEvent(true);
                     }
                     else

@@ -125,56 +125,64 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 
 		public override async void SaveNewUserData(AuthResponse authResponse, UserStatusResponse userStatus)
         {
-            await _contentRepository.InsertOrUpdateSettingsData("CurrentUser", authResponse);
-            await _contentRepository.SeedUserFormsData(((Dictionary<string, object>)Application.Current.Properties)["JsonResponses"] as Dictionary<KeyValuePair<string, string>, string>);
-
-            if (authResponse != null)
+            try
             {
-                ((Dictionary<string, object>)Application.Current.Properties)["CurrentUser"] = authResponse;
+                await _contentRepository.InsertOrUpdateSettingsData("CurrentUser", authResponse);
+                await _contentRepository.SeedUserFormsData(((Dictionary<string, object>)Application.Current.Properties)["JsonResponses"] as Dictionary<KeyValuePair<string, string>, string>);
+
+                if (authResponse != null)
+                {
+                    ((Dictionary<string, object>)Application.Current.Properties)["CurrentUser"] = authResponse;
+                }
+
+                _contentRepository.RemoveFormResponse();
+                await _contentRepository.SeedResponsesToTheDb();
+
+                _contentRepository.RemoveLearningPath();
+                await _contentRepository.SeedLearningPathToDb();
+
+                StoreSSOLinks(userStatus.Features);
+
+				SSOUrlBase url = new SSOUrlBase();
+				var encodedUserId = WebUtility.HtmlEncode(authResponse.UserId);
+				var encodedUserEmail = WebUtility.HtmlEncode(((Dictionary<string, object>)Application.Current.Properties)["UserName"] as string);
+				var encodedPldUrl = WebUtility.HtmlEncode((string)Application.Current.Resources["pldUrl"]);
+				var encodedPdpUrl = WebUtility.HtmlEncode((string)Application.Current.Resources["pdpUrl"]);
+				url.pld_url_token_part1 = "<html lang=\"en\"><body onLoad=\"javascript:pld_url_token_part1()\"><form id=\"pldfrm1\" method=\"post\" action=\"" + encodedPldUrl + "\">User id: <input name=\"UserID\" id=\"txtUserId\" type=\"text\" value=\"" + encodedUserId + "\">Platform: <input name=\"Platform\" id=\"txtPlatform\" type=\"text\" value=\"PLD\"><input name=\"UserEmail\" id=\"txtUserEmail\" type=\"text\" value=\"" + encodedUserEmail + "\"></form><script type=\"text/javascript\">function pld_url_token_part1() {document.getElementById(\"pldfrm1\").submit();}</script></body></html>";
+				url.pdp_url_token_part1 = "<html lang=\"en\"><body onLoad=\"javascript:pdp_url_token_part1()\"><form id=\"pdpfrm1\" method=\"post\" action=\"" + encodedPdpUrl + "\">User id: <input name=\"UserID\" id=\"txtUserId\" type=\"text\" value=\"" + encodedUserId + "\">Platform: <input name=\"Platform\" id=\"txtPlatform\" type=\"text\" value=\"PDP\"><input name=\"UserEmail\" id=\"txtUserEmail\" type=\"text\" value=\"" + encodedUserEmail + "\"></form><script type=\"text/javascript\">function pdp_url_token_part1() {document.getElementById(\"pdpfrm1\").submit();}</script></body></html>";
+				url.highwire_url_token_header = (string)Application.Current.Resources["HighwireHeader"];
+
+				await _contentRepository.InsertOrUpdateSettingsData((string)Application.Current.Resources["UserAccessToken"], url);
+
+                _containerRegistry.RegisterInstance(_contentRepository);
+
+                _eventAggregator.GetEvent<LoginNotify>().Publish();
+
+                await DoLocationFrequencyCheck();
+
+				_eventAggregator.GetEvent<NotifyDataSeeding>().Publish();
+
+				_errorLog.PerformStackCleanup();
+                _errorLog.MarkUpToDate();
+
+				_analytics.UpdateLoginId(false);
+
+				string currentUser = string.Empty;
+				var userSettings = await _contentRepository.GetSettingsData(MagicStrings.CURRENT_USER);
+				if (userSettings != null)
+				{
+					var currentLoggedInUser = JsonConvert.DeserializeObject<AuthResponse>(userSettings.Value);
+					currentUser = currentLoggedInUser.UserId;
+				}
+
+				var currentSystemProperties = _analytics.SystemProperties(currentUser);
+				await _analytics.TrackAnalyticEvent(AnalyticsConstants.LOGIN_EVENT_ID, AnalyticsConstants.LOGIN_EVENT_NAME, currentSystemProperties, false);
             }
-
-            _contentRepository.RemoveFormResponse();
-            await _contentRepository.SeedResponsesToTheDb();
-
-            _contentRepository.RemoveLearningPath();
-            await _contentRepository.SeedLearningPathToDb();
-
-            StoreSSOLinks(userStatus.Features);
-
-			SSOUrlBase url = new SSOUrlBase();
-			var encodedUserId = WebUtility.HtmlEncode(authResponse.UserId);
-			var encodedUserEmail = WebUtility.HtmlEncode(((Dictionary<string, object>)Application.Current.Properties)["UserName"] as string);
-			var encodedPldUrl = WebUtility.HtmlEncode((string)Application.Current.Resources["pldUrl"]);
-			var encodedPdpUrl = WebUtility.HtmlEncode((string)Application.Current.Resources["pdpUrl"]);
-			url.pld_url_token_part1 = "<html lang=\"en\"><body onLoad=\"javascript:pld_url_token_part1()\"><form id=\"pldfrm1\" method=\"post\" action=\"" + encodedPldUrl + "\">User id: <input name=\"UserID\" id=\"txtUserId\" type=\"text\" value=\"" + encodedUserId + "\">Platform: <input name=\"Platform\" id=\"txtPlatform\" type=\"text\" value=\"PLD\"><input name=\"UserEmail\" id=\"txtUserEmail\" type=\"text\" value=\"" + encodedUserEmail + "\"></form><script type=\"text/javascript\">function pld_url_token_part1() {document.getElementById(\"pldfrm1\").submit();}</script></body></html>";
-			url.pdp_url_token_part1 = "<html lang=\"en\"><body onLoad=\"javascript:pdp_url_token_part1()\"><form id=\"pdpfrm1\" method=\"post\" action=\"" + encodedPdpUrl + "\">User id: <input name=\"UserID\" id=\"txtUserId\" type=\"text\" value=\"" + encodedUserId + "\">Platform: <input name=\"Platform\" id=\"txtPlatform\" type=\"text\" value=\"PDP\"><input name=\"UserEmail\" id=\"txtUserEmail\" type=\"text\" value=\"" + encodedUserEmail + "\"></form><script type=\"text/javascript\">function pdp_url_token_part1() {document.getElementById(\"pdpfrm1\").submit();}</script></body></html>";
-			url.highwire_url_token_header = (string)Application.Current.Resources["HighwireHeader"];
-
-			await _contentRepository.InsertOrUpdateSettingsData((string)Application.Current.Resources["UserAccessToken"], url);
-
-            _containerRegistry.RegisterInstance(_contentRepository);
-
-            _eventAggregator.GetEvent<LoginNotify>().Publish();
-
-            await DoLocationFrequencyCheck();
-
-			_eventAggregator.GetEvent<NotifyDataSeeding>().Publish();
-
-			_errorLog.PerformStackCleanup();
-            _errorLog.MarkUpToDate();
-
-			_analytics.UpdateLoginId(false);
-
-			string currentUser = string.Empty;
-			var userSettings = await _contentRepository.GetSettingsData(MagicStrings.CURRENT_USER);
-			if (userSettings != null)
-			{
-				var currentLoggedInUser = JsonConvert.DeserializeObject<AuthResponse>(userSettings.Value);
-				currentUser = currentLoggedInUser.UserId;
-			}
-
-			var currentSystemProperties = _analytics.SystemProperties(currentUser);
-			await _analytics.TrackAnalyticEvent(AnalyticsConstants.LOGIN_EVENT_ID, AnalyticsConstants.LOGIN_EVENT_NAME, currentSystemProperties, false);
+            catch (Exception)
+            {
+                // Callers cannot catch what this async void method throws, so a failed save
+                // ends here.
+            }
 		}
 
 		void StoreSSOLinks(List<string> features)
