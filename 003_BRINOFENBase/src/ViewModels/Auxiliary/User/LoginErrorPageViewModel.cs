@@ -21,9 +21,10 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         public async void GoToLogin()
         {
             var parameters = new NavigationParameters { { "url", "http://www.journal.example/information/mobile-apps" } };
-            // Opens the information page in the external web content page, then takes one step
-            // back once that navigation has finished.
-            await _navigationService.NavigateAsync("ExternalWebContentPage", parameters);
+            // Opens the information page in the external web content page, shown modally, then
+            // takes this page off the stack beneath it, so closing the information page returns
+            // to the login.
+            await _navigationService.NavigateAsync("ExternalWebContentPage", parameters, useModalNavigation: true);
             await _navigationService.GoBackAsync();
         }
 
