@@ -647,6 +647,14 @@ namespace BRINOFEN.Base
             return folderResults.FirstOrDefault().IsDownloaded;
         }
 
+        public void SetFolderIsDownloaded(string folderId)
+        {
+            using (var db = DependencyService.Get<ISQLiteService>().GetConnection())
+            {
+                db.Execute("UPDATE Folder SET IsDownloaded = 1 WHERE Id = ?", folderId);
+            }
+        }
+
         public string GetWidgetLayoutIdByFolderId(string folderId)
         {
             string command = "SELECT WidgetLayoutId FROM Folder WHERE Id = '" + EscapeSql(folderId) + "'";

@@ -1085,10 +1085,7 @@ namespace BRINOFEN.Base.ViewModels
 
                         if (isQueuedItemDownloaded)
                         {
-                            using (var db = DependencyService.Get<ISQLiteService>().GetConnection())
-                            {
-                                db.Execute("UPDATE Folder SET IsDownloaded = 1 WHERE Id = ?", topItemInQueue);
-                            }
+                            this._contentRepository.SetFolderIsDownloaded(topItemInQueue);
                         }
 
                         if (menuItemInQueue != null)
