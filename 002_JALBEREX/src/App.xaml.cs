@@ -137,10 +137,10 @@ namespace JALBEREX
             try
             {
                 //Does user classify for an RateApp Popup ?
-                var result = contentRepo.GetCurrentUser() != null && await CanAskForRatingAsync(contentRepo);
+                var canOfferRating = contentRepo.GetCurrentUser() != null && await CanAskForRatingAsync(contentRepo);
 
                 //If app may be offered to rate ...
-                if (result)
+                if (canOfferRating)
                 {
                     // Track rate app usage
                     await contentRepo.SetSettingsKeyAndValue(MXConstants.USER_ACTION_OPEN_APP,DateTime.Now.ToString());
@@ -230,8 +230,7 @@ namespace JALBEREX
             // time.
             var currentDate = DateTime.UtcNow;
 
-            var timeSpan = currentDate.Subtract(latestDate);
-            var days = timeSpan.TotalDays;
+            var days = currentDate.Subtract(latestDate).TotalDays;
 
             if (days > delayInDays) {
                 return true;

@@ -8,7 +8,7 @@ namespace JALBEREX.ResourceDictionaries
 	public partial class Strings : ResourceDictionary
 	{
 		/// <summary>
-		/// Holds the missing-article title and message shown as user-facing text.
+		/// Holds user-facing text: the missing-article title and message and the profile and export titles.
 		/// </summary>
 		public Strings ()
 		{

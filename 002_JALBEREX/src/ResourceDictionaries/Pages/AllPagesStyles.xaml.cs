@@ -8,7 +8,7 @@ namespace JALBEREX.ResourceDictionaries.Pages
 	public partial class AllPagesStyles : ResourceDictionary
 	{
 		/// <summary>
-		/// Currently declares no entries; the constructor still must load the XAML.
+		/// Loads the page styles declared in the XAML.
 		/// </summary>
 		public AllPagesStyles ()
 		{
