@@ -155,10 +155,10 @@ namespace BRINOFEN.Base
         public async Task<string> GetWidgetLayoutIdsAsync(string folderId)
         {
             const string query = "SELECT WidgetLayoutId FROM Folder WHERE Id = '{0}'";
-            var layout = await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, SqlEscape(folderId)));
+            var folders = await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, SqlEscape(folderId)));
             // No matching folder gives an empty string rather than null.
-            if (layout.Count == 0) return string.Empty;
-            return layout.FirstOrDefault().WidgetLayoutId;
+            if (folders.Count == 0) return string.Empty;
+            return folders.FirstOrDefault().WidgetLayoutId;
         }
 
         public async Task<string> GetWidgetWidgetLayoutIdsAsync(string widgetLayoutId, string widgetId)
@@ -190,11 +190,11 @@ namespace BRINOFEN.Base
             const string query = @"SELECT f.Id FROM Folder f
                         WHERE Id = (SELECT s.ParentId FROM Structure s
                         WHERE s.NodeId = '{0}')";
-            var structureItem = await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, SqlEscape(id)));
+            var parentFolders = await baseRepoAsync.GetQueryAsync<Folder>(string.Format(query, SqlEscape(id)));
             // A node with no parent row, or whose parent is not a folder, yields an empty string.
-            if (structureItem != null && structureItem.Count > 0)
+            if (parentFolders != null && parentFolders.Count > 0)
             {
-                return structureItem.FirstOrDefault().Id;
+                return parentFolders.FirstOrDefault().Id;
             }
             return string.Empty;
         }
@@ -364,15 +364,15 @@ namespace BRINOFEN.Base
 
         public async Task UpdateCPDDataDownloadedInSettingsAsync(bool didForceCPDDataDownload)
         {
-            var result = $"0";
+            var flagValue = $"0";
             if (didForceCPDDataDownload)
             {
-                result = $"1";
+                flagValue = $"1";
             }
 
             // INSERT OR REPLACE keeps a single value for this key. It is stored as the text "1" or
             // "0" rather than a boolean.
-            await ExecuteSQLCommandAsync($"INSERT OR REPLACE INTO Settings ([Key], [Value]) VALUES('hasForcedInitialCPDDataDownload', '{result}')");
+            await ExecuteSQLCommandAsync($"INSERT OR REPLACE INTO Settings ([Key], [Value]) VALUES('hasForcedInitialCPDDataDownload', '{flagValue}')");
         }
 
         public async Task UpdateUserContentUpdateDateAsync(string userId)

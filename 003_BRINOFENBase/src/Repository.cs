@@ -135,7 +135,7 @@ namespace BRINOFEN.Base
         public void ResetAppDatabase()
         {
             // Get all the table names
-            string commandNames = @"SELECT name as TableName FROM sqlite_master
+            string tableNamesQuery = @"SELECT name as TableName FROM sqlite_master
                                          WHERE type = 'table' AND name != 'Form'  AND name != 'FormQuestion'";  // << always pull down forms List<>
 
 
@@ -144,10 +144,10 @@ namespace BRINOFEN.Base
             // a string.
             if ((string)Application.Current.Resources["RootParentId"] == "366D49E4-E8DB-476A-B739-9168578BD452")
             {
-                commandNames += " AND name != 'WidgetLayout' AND name != 'Widget'"; 
+                tableNamesQuery += " AND name != 'WidgetLayout' AND name != 'Widget'"; 
             }
 
-            List<Models.Structure.Structure> tableNameList = baseRepo.GetQuery<Models.Structure.Structure>(commandNames);
+            List<Models.Structure.Structure> tableNameList = baseRepo.GetQuery<Models.Structure.Structure>(tableNamesQuery);
 
             // Loop through them to delete all data, but ommit the ones we want to keep (Settings, Form, FormQuestion)
             foreach (var table in tableNameList)
@@ -255,20 +255,20 @@ namespace BRINOFEN.Base
 
         public string GetMasterParentFolderId(string articleId)
         {
-            var results = GetParentFolderForNodeId(articleId);
-            if (results == null)
+            var parentFolder = GetParentFolderForNodeId(articleId);
+            if (parentFolder == null)
             {
                 return string.Empty;
             }
 
             // A non-master parent is resolved only one level further up; there is no search beyond
             // that.
-            if (!results.IsMasterFolder)
+            if (!parentFolder.IsMasterFolder)
             {
-                return GetParentFolderForNodeId(results.Id)?.Id ?? string.Empty;
+                return GetParentFolderForNodeId(parentFolder.Id)?.Id ?? string.Empty;
             }
 
-            return results.Id;
+            return parentFolder.Id;
         }
 
         /// <summary>
@@ -391,11 +391,11 @@ namespace BRINOFEN.Base
                             ORDER BY a.PublishedDate DESC
                             LIMIT 1";
 
-            List<Models.ArticleHtml> articleReuslt = baseRepo.GetQuery<Models.ArticleHtml>(statement);
+            List<Models.ArticleHtml> articleResults = baseRepo.GetQuery<Models.ArticleHtml>(statement);
 
-            if (articleReuslt != null && articleReuslt.Count > 0)
+            if (articleResults != null && articleResults.Count > 0)
             {
-                return articleReuslt.FirstOrDefault();
+                return articleResults.FirstOrDefault();
             }
 
             return null;
@@ -560,23 +560,23 @@ namespace BRINOFEN.Base
             List<KeyValuePair<string, string>> foldersWithTimeStamps = new List<KeyValuePair<string, string>>();
             foreach (Folder folder in folderResults)
             {
-                ContentPublishingType checkFolderType;
+                ContentPublishingType folderType;
 
                 if (!string.IsNullOrWhiteSpace(folder.ContentPublishingType))
                 {
                     // Enum.Parse throws if the stored text is not a ContentPublishingType name.
                     // Folders with a blank type are treated as IssueBasedTOC.
-                    checkFolderType = (ContentPublishingType)Enum.Parse(typeof(ContentPublishingType), folder.ContentPublishingType);
+                    folderType = (ContentPublishingType)Enum.Parse(typeof(ContentPublishingType), folder.ContentPublishingType);
                 }
                 else
                 {
-                    checkFolderType = ContentPublishingType.IssueBasedTOC;
+                    folderType = ContentPublishingType.IssueBasedTOC;
                 }
                 
                 // Tag-based folders report the UpdatedDate of their most recently updated child
                 // article, taken from the NodePublishedDate alias. They fall back to the folder's
                 // own UpdatedDate when the folder has no article children.
-                if (checkFolderType == ContentPublishingType.TagBased)
+                if (folderType == ContentPublishingType.TagBased)
                 {
                     var structure = GetLatestUpdatedArticleInFolder(folder.Id);
                     if (structure == null)
@@ -957,11 +957,11 @@ namespace BRINOFEN.Base
                         WHERE Id = (SELECT s.ParentId FROM Structure s
                         WHERE s.NodeId = '" + EscapeSql(id) + @"')";
 
-            var result = baseRepo.GetQuery<Folder>(command).FirstOrDefault();
+            var parentFolder = baseRepo.GetQuery<Folder>(command).FirstOrDefault();
 
-            if (result != null)
+            if (parentFolder != null)
             {
-                return result.Name;
+                return parentFolder.Name;
             }
 
             return string.Empty;
@@ -1203,7 +1203,7 @@ namespace BRINOFEN.Base
         {
             var folders = await GetFoldersAsync(rootNodeIdsRaw);
 
-            List<Folder> respone = new List<Folder>();
+            List<Folder> response = new List<Folder>();
 
             foreach (var folder in folders)
             {
@@ -1217,7 +1217,7 @@ namespace BRINOFEN.Base
                         folder.PublishedDate = default(DateTime).ToString();
                     }
 
-                    respone.Add(folder);
+                    response.Add(folder);
                 }
                 else
                 {
@@ -1237,11 +1237,11 @@ namespace BRINOFEN.Base
                         folder.PublishedDate = null;
                     }
 
-                    respone.Add(folder);
+                    response.Add(folder);
                 }
             }
 
-            return respone;
+            return response;
         }
 
         public async Task<List<Widget>> GetWidgetsForLayoutAsync(string widgetLayoutId)
@@ -1633,13 +1633,13 @@ namespace BRINOFEN.Base
             // The returned result covers only this flag update, not the timestamp update that
             // follows.
             string command = "UPDATE UserContent SET Deleted = 1 WHERE Id = '" + EscapeSql(userContentId) + "'";
-            var Success = baseRepo.ExecuteScalarCommand(command);
+            var success = baseRepo.ExecuteScalarCommand(command);
 
             // Update Usercontent Timestamp
             string commandTimeStamp = "UPDATE UserContent SET UpdateDate = '"  + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff")  + "' WHERE Id = '" + EscapeSql(userContentId) + "'";
             baseRepo.ExecuteScalarCommand(commandTimeStamp);
 
-            return Success;
+            return success;
         }
 
         public List<UserContent> GetUserContentForArticleId(string articleId, string userId)
@@ -1688,9 +1688,9 @@ namespace BRINOFEN.Base
             baseRepo.DeleteValue(content);
         }
 
-        public void DeleteAllUserContent(List<UserContent> contenTList)
+        public void DeleteAllUserContent(List<UserContent> contentList)
         {
-            foreach (var content in contenTList)
+            foreach (var content in contentList)
             {
                 baseRepo.DeleteValue(content);
             }
@@ -2067,9 +2067,9 @@ namespace BRINOFEN.Base
             if (results.Count > 1)
             {
                 string valueResult = string.Empty;
-                foreach (Models.Structure.Settings valueCount in results)
+                foreach (Models.Structure.Settings setting in results)
                 {
-                    valueResult += "\n" + valueCount.Value;                
+                    valueResult += "\n" + setting.Value;                
                 }
                 return valueResult;
             }
