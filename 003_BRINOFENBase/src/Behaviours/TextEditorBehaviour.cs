@@ -80,17 +80,17 @@ namespace BRINOFEN.Base.Behaviours
 
         void OnTextChanged(object sender, TextChangedEventArgs args)
         {
-            var entr = (EditorNoUnderline) sender;
+            var editor = (EditorNoUnderline) sender;
 
-            if (entr.Text != null && !string.Equals(args.OldTextValue, args.NewTextValue))
+            if (editor.Text != null && !string.Equals(args.OldTextValue, args.NewTextValue))
             {
-                if (entr.Text.Length > MaxLength)
+                if (editor.Text.Length > MaxLength)
                 {
                     // Setting Text raises TextChanged again, so the handler is unhooked around the
                     // revert to keep it from running on itself.
-                    entr.TextChanged -= OnTextChanged;
-                    entr.Text = args.OldTextValue;
-                    entr.TextChanged += OnTextChanged;
+                    editor.TextChanged -= OnTextChanged;
+                    editor.Text = args.OldTextValue;
+                    editor.TextChanged += OnTextChanged;
                     // The rejected text never reaches Command, which keeps the text the editor
                     // went back to.
                     return;

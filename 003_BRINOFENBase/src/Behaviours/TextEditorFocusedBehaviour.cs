@@ -87,20 +87,20 @@ namespace BRINOFEN.Base.Behaviours
                 return;
             }
 
-            var gridEditorfocus = sender as EditorNoUnderline;
+            var editor = sender as EditorNoUnderline;
             // The Id stays empty when the binding context is not a FormQuestion.
-            var qustionId = string.Empty;
+            var questionId = string.Empty;
 
-            if (gridEditorfocus?.BindingContext as FormQuestion != null)
+            if (editor?.BindingContext as FormQuestion != null)
             {
-                var bindingContext = gridEditorfocus?.BindingContext as FormQuestion;
-                qustionId = bindingContext.Id;
+                var bindingContext = editor?.BindingContext as FormQuestion;
+                questionId = bindingContext.Id;
             }
 
             var parameter = new QustionIdAndText
             {
-                Id = qustionId,
-                Text = gridEditorfocus.Text,
+                Id = questionId,
+                Text = editor.Text,
                 TextLimit = TextLimit
             };
 
