@@ -41,8 +41,7 @@ namespace BRINOFEN.Base
         {
             try
             {
-                var list = await conn.QueryAsync<T>(query);
-                return list;
+                return await conn.QueryAsync<T>(query);
             }
             catch (Exception)
             {

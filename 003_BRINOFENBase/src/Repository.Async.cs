@@ -180,9 +180,7 @@ namespace BRINOFEN.Base
         public async Task<List<Structure>> GetStructureParentsByNodeIdAsync(string parentId)
         {
             string query = $"SELECT s.NodeId, s.TableName FROM Structure s WHERE ParentId = '{SqlEscape(parentId)}'";
-            var structures = await baseRepoAsync.GetQueryAsync<Structure>(query);
-
-            return structures;
+            return await baseRepoAsync.GetQueryAsync<Structure>(query);
         }
 
         public async Task<string> GetHomeNodeForNodeIdAsync(string id)
@@ -282,8 +280,7 @@ namespace BRINOFEN.Base
             {
                 return null;
             }
-            var widgetLayout = widgetLayouts.FirstOrDefault();
-            return widgetLayout;
+            return widgetLayouts.FirstOrDefault();
         }
 
         #endregion
@@ -344,7 +341,7 @@ namespace BRINOFEN.Base
 
         public async Task ExecuteTextSizeUpdateCommand_DeleteSetting(string size)
         {
-            var result = await ExecuteSQLCommandAsync("DELETE FROM Settings WHERE [Key] = 'TextSize'");
+            await ExecuteSQLCommandAsync("DELETE FROM Settings WHERE [Key] = 'TextSize'");
 
             // Inserts the new TextSize 100 ms after the delete, on the UI timer. Returning false
             // makes the timer fire only once. The insert's task is not awaited, so this method
@@ -359,7 +356,7 @@ namespace BRINOFEN.Base
         public async Task InsertValueIntoSettingsAsync(string key, string value)
         {
             //write new value
-            var result = await ExecuteSQLCommandAsync($"INSERT INTO Settings ([Key], [Value]) VALUES('{SqlEscape(key)}', '{SqlEscape(value)}')");
+            await ExecuteSQLCommandAsync($"INSERT INTO Settings ([Key], [Value]) VALUES('{SqlEscape(key)}', '{SqlEscape(value)}')");
         }
 
         public async Task UpdateCPDDataDownloadedInSettingsAsync(bool didForceCPDDataDownload)
@@ -388,9 +385,7 @@ namespace BRINOFEN.Base
             var query =
                 string.Format("SELECT * FROM Settings a WHERE a.Key = '{0}'", SqlEscape(key));
 
-            var setting = await baseRepoAsync.GetQueryAsync<BRINOFEN.Base.Models.Structure.Settings>(query);
-
-            return setting;
+            return await baseRepoAsync.GetQueryAsync<BRINOFEN.Base.Models.Structure.Settings>(query);
         }
         #endregion
         #endregion
@@ -409,18 +404,14 @@ namespace BRINOFEN.Base
         {
             // Newest records come first. Records marked Deleted are left out.
             var query = $"SELECT * FROM UserContent a WHERE a.ContentType = '{SqlEscape(formType)}' AND a.UserId = '{SqlEscape(userId)}' AND Deleted = 0 ORDER BY UpdateDate DESC";
-            var items = await baseRepoAsync.GetQueryAsync<UserContent>(query);
-
-            return items;
+            return await baseRepoAsync.GetQueryAsync<UserContent>(query);
         }
 
         public async Task<List<UserContent>> GetUserShareLogAsync(string userId)
         {
             // Share log entries are told apart from other user content by an Id starting with '-'.
             var query = $"SELECT * FROM UserContent a WHERE a.UserId = '{SqlEscape(userId)}' AND a.Id LIKE '-%'";
-            var items = await baseRepoAsync.GetQueryAsync<UserContent>(query);
-
-            return items;
+            return await baseRepoAsync.GetQueryAsync<UserContent>(query);
         }
         #endregion
         #endregion

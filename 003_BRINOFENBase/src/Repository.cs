@@ -1076,9 +1076,7 @@ namespace BRINOFEN.Base
             string command = @"SELECT Id, Name, PublishedDate FROM Folder 
                         WHERE ContentPublishingType = 'IssueBased' AND IsMasterFolder = 1 AND IsDownloaded = 1";
 
-            var result = await baseRepoAsync.GetQueryAsync<Models.Folder>(command);
-
-            return result;
+            return await baseRepoAsync.GetQueryAsync<Models.Folder>(command);
         }
 
         /// <summary>
