@@ -1621,7 +1621,7 @@ namespace BRINOFEN.Base
         }
 
         /// <summary>
-        /// 7. Flag a UserData instance as Deleted, and update the timeStampfor when this change occurs
+        /// Flag a UserData instance as Deleted, and update the timeStampfor when this change occurs
         /// </summary>
         /// <param name="userContentId"></param>
         /// <returns></returns>
