@@ -75,7 +75,7 @@ namespace BRINOFEN.Base.Services
             return result;
         }
 
-        public async Task<bool> UpdateContent(bool checkForNewContetWhenDone = false)
+        public async Task<bool> UpdateContent(bool checkForNewContentWhenDone = false)
         {
             if (!NetworkService.CheckNetworkStatus())
             {
@@ -97,7 +97,7 @@ namespace BRINOFEN.Base.Services
                     {
                         result = await HandleRetrievedData(true, true, "", true);
 
-                        if (!checkForNewContetWhenDone)
+                        if (!checkForNewContentWhenDone)
                         {
                             _eventAggregator.GetEvent<ReloadCarouselContentEvent>().Publish(true);
                         }                            
@@ -106,7 +106,7 @@ namespace BRINOFEN.Base.Services
             }
             catch { }
 
-            if (checkForNewContetWhenDone)
+            if (checkForNewContentWhenDone)
             {
                 CheckForNewContent();
             }
@@ -147,14 +147,14 @@ namespace BRINOFEN.Base.Services
 
         public async Task<bool> HandleRetrievedData(bool extractZip, bool deleteSandbox, string sqlCommandsFileName = "", bool isUpdate = false)
         {
-            var extractFiles = false;
+            var zipExtracted = false;
             
             if (extractZip)
             {
-                extractFiles = await Task.Run(() => Compression.Extract(downloadsFolder, dataPackZipName, downloadsFolder));
+                zipExtracted = await Task.Run(() => Compression.Extract(downloadsFolder, dataPackZipName, downloadsFolder));
             }
 
-            if (extractFiles || !extractZip)
+            if (zipExtracted || !extractZip)
             {
                 await CopyNewImages(downloadsFolder);
 
@@ -165,7 +165,7 @@ namespace BRINOFEN.Base.Services
                     backups = await DeleteStructureNodesForUpdatingIssuesAndReturnThemAsBackup(downloadsFolder, syncDBSQLClearIssuesToUpdate);
                 }
 
-                var sqlSuccess = await ExecuteQSLCommandsTransaction(downloadsFolder, sqlCommandsFileName);
+                var sqlSuccess = await ExecuteSQLCommandsTransaction(downloadsFolder, sqlCommandsFileName);
                 
                 if (!sqlSuccess && isUpdate && (bool)Application.Current.Resources["SupportFlatPlan"])
                 {
@@ -198,17 +198,17 @@ namespace BRINOFEN.Base.Services
                     return new List<Structure>();
                 }
                 
-                var clear = await FileManager.FileExists(updateSandboxPath, syncDBSQLClearIssuesToUpdate);
+                var fileExists = await FileManager.FileExists(updateSandboxPath, syncDBSQLClearIssuesToUpdate);
 
-                if (!clear)
+                if (!fileExists)
                 {
                     return new List<Structure>();
                 }
 
-                var fileContnet = await FileManager.ReadTextFile(updateSandboxPath, syncDBSQLClearIssuesToUpdate);
+                var fileContent = await FileManager.ReadTextFile(updateSandboxPath, syncDBSQLClearIssuesToUpdate);
 
                 var clearStructOrigIds =
-                    JsonConvert.DeserializeObject<List<string>>(fileContnet);
+                    JsonConvert.DeserializeObject<List<string>>(fileContent);
 
                 var toClearList = new List<Structure>();
 
@@ -267,16 +267,16 @@ namespace BRINOFEN.Base.Services
 
         public async Task<int> DeleteImages(string updateSandboxPath)
         {
-            var deleteImages = await FileManager.FileExists(updateSandboxPath, removeImagesJsonFile);
+            var fileExists = await FileManager.FileExists(updateSandboxPath, removeImagesJsonFile);
 
-            if (!deleteImages)
+            if (!fileExists)
             {
                 return -1;
             }
 
-            var fileContnet = await FileManager.ReadTextFile(updateSandboxPath, removeImagesJsonFile);
+            var fileContent = await FileManager.ReadTextFile(updateSandboxPath, removeImagesJsonFile);
             
-            var toDeleteList = JsonConvert.DeserializeObject<List<string>>(fileContnet);
+            var toDeleteList = JsonConvert.DeserializeObject<List<string>>(fileContent);
             
             var deletedCount = 0;
 
@@ -307,16 +307,16 @@ namespace BRINOFEN.Base.Services
                     sqlCommandsFileName = syncDBSQLCommandsFile;
                 }
                 
-                var clear = await FileManager.FileExists(updateSandboxPath, sqlCommandsFileName);
+                var fileExists = await FileManager.FileExists(updateSandboxPath, sqlCommandsFileName);
 
-                if (!clear)
+                if (!fileExists)
                 {
                     return false;
                 }
                 
-                var fileContnet = await FileManager.ReadTextFile(updateSandboxPath, sqlCommandsFileName);
+                var fileContent = await FileManager.ReadTextFile(updateSandboxPath, sqlCommandsFileName);
             
-                var sqlCommands = JsonConvert.DeserializeObject<List<string>>(fileContnet);
+                var sqlCommands = JsonConvert.DeserializeObject<List<string>>(fileContent);
                 
                 _contentRepository.StandaloneBulkTransaction(sqlCommands);
             
@@ -328,7 +328,7 @@ namespace BRINOFEN.Base.Services
             }
         }
         
-        public async Task<bool> ExecuteQSLCommandsTransaction(string updateSandboxPath, string sqlCommandsFileName = "")
+        public async Task<bool> ExecuteSQLCommandsTransaction(string updateSandboxPath, string sqlCommandsFileName = "")
         {
             try
             {
@@ -337,16 +337,16 @@ namespace BRINOFEN.Base.Services
                     sqlCommandsFileName = syncDBSQLCommandsFile;
                 }
 
-                var clear = await FileManager.FileExists(updateSandboxPath, sqlCommandsFileName);
+                var fileExists = await FileManager.FileExists(updateSandboxPath, sqlCommandsFileName);
 
-                if (!clear)
+                if (!fileExists)
                 {
                     return false;
                 }
 
-                var fileContnet = await FileManager.ReadTextFile(updateSandboxPath, sqlCommandsFileName);
+                var fileContent = await FileManager.ReadTextFile(updateSandboxPath, sqlCommandsFileName);
 
-                var sqlCommands = JsonConvert.DeserializeObject<List<string>>(fileContnet);
+                var sqlCommands = JsonConvert.DeserializeObject<List<string>>(fileContent);
 
                 foreach (var sqlCommand in sqlCommands)
                 {
@@ -411,9 +411,9 @@ namespace BRINOFEN.Base.Services
             return true;
         }
 
-        public async Task DeleteArticleImages(string aticleId)
+        public async Task DeleteArticleImages(string articleId)
         {
-            var linkedImages = await _contentRepository.GetArticleImagesAsync(aticleId);
+            var linkedImages = await _contentRepository.GetArticleImagesAsync(articleId);
 
             foreach (var image in linkedImages)
             {

@@ -65,8 +65,8 @@ namespace BRINOFEN.Base.Services
                     saveDbVersion = "INSERT OR REPLACE INTO Settings ([Key], [Value]) VALUES('DataBaseVersion', '3')";
                     _contentRepository.ExecuteSQLCommand(saveDbVersion);
 
-                    string sqlAddResetWidget = "ALTER TABLE Widget ADD DataQuery Text";
-                    _contentRepository.ExecuteSQLCommand(sqlAddResetWidget);
+                    string sqlAddDataQuery = "ALTER TABLE Widget ADD DataQuery Text";
+                    _contentRepository.ExecuteSQLCommand(sqlAddDataQuery);
                 }
                 catch (Exception)
                 { }
@@ -83,8 +83,8 @@ namespace BRINOFEN.Base.Services
                     string updateQuestionsForm = "UPDATE Form SET Questions = '[{\"Id\":1}, {\"Id\":8},{\"Id\":12},{\"Id\":13},{\"Id\":9}]' WHERE Id = 4";
                     _contentRepository.ExecuteSQLCommand(updateQuestionsForm);
 
-                    string updateQuestionType = "UPDATE FormQuestion\r\n                                                SET QuestionText = 'Please give the name of your peer on this occasion'\r\n                                                WHERE Id = 8";
-                    _contentRepository.ExecuteSQLCommand(updateQuestionType);
+                    string updateQuestionText = "UPDATE FormQuestion\r\n                                                SET QuestionText = 'Please give the name of your peer on this occasion'\r\n                                                WHERE Id = 8";
+                    _contentRepository.ExecuteSQLCommand(updateQuestionText);
 
                     string insertQuestion_12 =
                         "INSERT INTO FormQuestion (Id, InputType, QuestionText)\r\n                                                   VALUES (12, 'LongText', 'Please give the contact details of your peer on this occasion')";
@@ -97,47 +97,47 @@ namespace BRINOFEN.Base.Services
                     //We add one hour in time to correct past time under 12 hour local time formatting due to a bug
 
                     string userId = _contentRepository.GetCurrentUserId();
-                    List<UserContent> uncs = _contentRepository.GetUserContentForUserId(userId);
+                    List<UserContent> userContents = _contentRepository.GetUserContentForUserId(userId);
 
-                    foreach (UserContent unc in uncs)
+                    foreach (UserContent userContent in userContents)
                     {
-                        _contentRepository.LogError("userContentTimeStampBeforeUpdate", unc.UpdateDate);
+                        _contentRepository.LogError("userContentTimeStampBeforeUpdate", userContent.UpdateDate);
 
-                        DateTime uncDate = new DateTime();
-                        bool testedDate = false;
+                        DateTime updateDate = new DateTime();
+                        bool isDateParsed = false;
                         
                         try
                         {
-                            uncDate = DateTime.Parse(unc.UpdateDate);
-                            testedDate = true;
+                            updateDate = DateTime.Parse(userContent.UpdateDate);
+                            isDateParsed = true;
                         }
                         catch (Exception)
                         {
-                            testedDate = false;
+                            isDateParsed = false;
                         }
 
-                        if (!testedDate)
+                        if (!isDateParsed)
                         {
                             try
                             {
-                                uncDate = new DateTime(long.Parse(unc.UpdateDate));
+                                updateDate = new DateTime(long.Parse(userContent.UpdateDate));
                             }
                             catch (Exception)
                             { }
                         }
 
-                        if (uncDate == new DateTime())
+                        if (updateDate == new DateTime())
                         {
-                            uncDate = DateTime.UtcNow;
+                            updateDate = DateTime.UtcNow;
                         }
 
                         // Every entry is shifted back one hour; when the date cannot be parsed,
                         // the current UTC time minus one hour is stored.
-                        unc.UpdateDate = uncDate.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss.fffffff");
+                        userContent.UpdateDate = updateDate.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss.fffffff");
 
-                        _contentRepository.SaveUserContent(unc);
+                        _contentRepository.SaveUserContent(userContent);
 
-                        _contentRepository.LogError("userContentTimeStampAfterUpdate", unc.UpdateDate);
+                        _contentRepository.LogError("userContentTimeStampAfterUpdate", userContent.UpdateDate);
                     }
 
                     if(!String.IsNullOrWhiteSpace(userId))
@@ -166,8 +166,8 @@ namespace BRINOFEN.Base.Services
             // the version is saved, and the same step runs again next time.
             if (dbVersion == 4)
             {
-                string sqlAddJson = "ALTER TABLE User ADD PermissionList TEXT";
-                _contentRepository.ExecuteSQLCommand(sqlAddJson);
+                string sqlAddPermissionList = "ALTER TABLE User ADD PermissionList TEXT";
+                _contentRepository.ExecuteSQLCommand(sqlAddPermissionList);
 
                 string sqlAddToken = "ALTER TABLE User ADD UserToken TEXT";
                 _contentRepository.ExecuteSQLCommand(sqlAddToken);
@@ -220,8 +220,8 @@ namespace BRINOFEN.Base.Services
                 string sqlAddActiveYear = "ALTER TABLE User ADD ActiveCPDYear TEXT";
                 _contentRepository.ExecuteSQLCommand(sqlAddActiveYear);
                 
-                string sqlAddGroup2 = "ALTER TABLE Structure ADD [Group] TEXT";
-                _contentRepository.ExecuteSQLCommand(sqlAddGroup2);
+                string sqlAddGroupToStructure = "ALTER TABLE Structure ADD [Group] TEXT";
+                _contentRepository.ExecuteSQLCommand(sqlAddGroupToStructure);
 
                 string sqlAddValmemexUserId = "ALTER TABLE User ADD VALMEMEXUserId int";
                 _contentRepository.ExecuteSQLCommand(sqlAddValmemexUserId);
@@ -274,13 +274,13 @@ namespace BRINOFEN.Base.Services
             {
                 if (((string)(Xamarin.Forms.Application.Current.Resources["RootParentId"])) == "63819644-076B-4604-B1FE-CABA97CC3057")
                 {
-                    string insertQuestion27 = "UPDATE Folder SET ContentPublishingType = 'IssueBasedTOC' WHERE ContentPublishingType IS NULL AND IsMasterFolder = 1";
-                    _contentRepository.ExecuteSQLCommand(insertQuestion27);
+                    string setFolderPublishingType = "UPDATE Folder SET ContentPublishingType = 'IssueBasedTOC' WHERE ContentPublishingType IS NULL AND IsMasterFolder = 1";
+                    _contentRepository.ExecuteSQLCommand(setFolderPublishingType);
                 }
                 else if (((string)(Xamarin.Forms.Application.Current.Resources["RootParentId"])) == "2958B82C-F178-4975-924A-D7E4572DF252")
                 {
-                    string insertQuestion27 = "UPDATE Folder SET ContentPublishingType = 'FeedBased' WHERE ContentPublishingType IS NULL AND IsMasterFolder = 1";
-                    _contentRepository.ExecuteSQLCommand(insertQuestion27);
+                    string setFolderPublishingType = "UPDATE Folder SET ContentPublishingType = 'FeedBased' WHERE ContentPublishingType IS NULL AND IsMasterFolder = 1";
+                    _contentRepository.ExecuteSQLCommand(setFolderPublishingType);
                 }
 
                 string updateQuestionText = "UPDATE FormQuestion SET QuestionText = 'Describe an unplanned event or activity that enabled you to learn something new or refresh your knowledge or skills' WHERE Id = 6";
@@ -304,17 +304,17 @@ namespace BRINOFEN.Base.Services
 
             if (dbVersion == 9)
             {
-                string sqlAddDeletedCEPEntry = "ALTER TABLE Folder ADD Deleted integer default 0";
-                _contentRepository.ExecuteSQLCommand(sqlAddDeletedCEPEntry);
+                string sqlAddDeletedToFolder = "ALTER TABLE Folder ADD Deleted integer default 0";
+                _contentRepository.ExecuteSQLCommand(sqlAddDeletedToFolder);
 
                 string removeInvalidResults =
                     "UPDATE User SET IsAuthorized = 0, IsCurrentUser = 0 WHERE length(Id) > 80";
                 _contentRepository.ExecuteSQLCommand(removeInvalidResults);
 
                 //V10 log file
-                string addLogTableOne =
+                string createErrorLogTable =
                     "CREATE TABLE ErrorLog(\r\n                                                Id integer primary key,\r\n                                                ExceptionMessage text,\r\n                                                StackTrace text,\r\n                                                DateStamp text,\r\n                                                AppId text)";
-                _contentRepository.ExecuteSQLCommand(addLogTableOne);
+                _contentRepository.ExecuteSQLCommand(createErrorLogTable);
 
                 string saveDbVersion = "UPDATE Settings SET Value = 10 WHERE Key = 'DataBaseVersion'";
                 _contentRepository.ExecuteSQLCommand(saveDbVersion);
