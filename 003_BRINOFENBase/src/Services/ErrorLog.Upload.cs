@@ -62,9 +62,9 @@ namespace BRINOFEN.Base.Services
 
             await Compression.Compress(logsFolder, logTextFile, zipFile, logsFolder);
 
-            bool file = await FileManager.FileExists(logsFolder, logTextFile);
+            bool fileExists = await FileManager.FileExists(logsFolder, logTextFile);
 
-            if (file)
+            if (fileExists)
             {
                 await FileManager.DeleteFile(logsFolder, logTextFile);
             }

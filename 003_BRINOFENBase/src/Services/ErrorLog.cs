@@ -59,7 +59,7 @@ namespace BRINOFEN.Base.Services
 
                     if (isFolderEmptyOrNotExists)
                     {
-                        string folderAlreadyExists = await imageHandler.CreateFolderIfItDoesNotExist();
+                        string folderPath = await imageHandler.CreateFolderIfItDoesNotExist();
                     }
 
                     //dump
@@ -69,7 +69,7 @@ namespace BRINOFEN.Base.Services
             return null;
         }
 
-        public async Task<string> BuildLogFile(Repository _contentRepository)
+        public async Task<string> BuildLogFile(Repository contentRepository)
         {
             ImageHandler imageHandler = new ImageHandler(logsFolder);
 
@@ -78,7 +78,7 @@ namespace BRINOFEN.Base.Services
 
             IFolder folder = await FileSystem.Current.LocalStorage.GetFolderAsync(logsFolder);
 
-            List<ErrorLogModel> localErrorLog = await _contentRepository.GetErrorLogsAsync();
+            List<ErrorLogModel> localErrorLog = await contentRepository.GetErrorLogsAsync();
 
             // Even when no user id is found, a non-empty log returns the zip path without building
             // a zip.
@@ -86,7 +86,7 @@ namespace BRINOFEN.Base.Services
             {
                 UserContentDataRequestModel userContent = new UserContentDataRequestModel
                 {
-                    User = _contentRepository.GetCurrentUser()
+                    User = contentRepository.GetCurrentUser()
                 };
 
                 string zippedFilePath = $"{path}/{zipFile}";
@@ -95,7 +95,7 @@ namespace BRINOFEN.Base.Services
                 {
                     var logContent = CompileLogContent(userContent, localErrorLog);
 
-                    string textFileAlreadyExists = await imageHandler.WriteDebugLog(logTextFile, logContent);
+                    string logFilePath = await imageHandler.WriteDebugLog(logTextFile, logContent);
 
                     if (File.Exists($"{path}/{logTextFile}"))
                     {
@@ -107,7 +107,7 @@ namespace BRINOFEN.Base.Services
                             {
                                 // The log rows are cleared only once the zip exists, so nothing is
                                 // lost if zipping fails.
-                                _contentRepository.ExecuteSQLCommand("DELETE FROM ERRORLOG");
+                                contentRepository.ExecuteSQLCommand("DELETE FROM ERRORLOG");
                             }
                         }
                         else

@@ -71,10 +71,10 @@ namespace BRINOFEN.Base.Services
         }
 
         /// <summary>
-        /// Despite the name, this deletes the file when it exists. Returns false when the file is
+        /// Deletes the file when it exists. Returns false when the file is
         /// absent or the delete fails.
         /// </summary>
-        public async Task<bool> IsImageExist(string fileName)
+        public async Task<bool> DeleteImageIfExists(string fileName)
         {
             if (await FileManager.FileExists(IMAGES_DIRECTORY, fileName))
             {

@@ -36,13 +36,13 @@ namespace BRINOFEN.Base.Services
                 }
                 else
                 {
-                    int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
+                    int lastWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
 
-                    if (firstWhiteSpace > charLinesCount - 10)
+                    if (lastWhiteSpace > charLinesCount - 10)
                     {
-                        // Cutting at firstWhiteSpace - 1 also drops the character just before the
+                        // Cutting at lastWhiteSpace - 1 also drops the character just before the
                         // space.
-                        trimmedTitle = title.Substring(0, firstWhiteSpace - 1) + "...";
+                        trimmedTitle = title.Substring(0, lastWhiteSpace - 1) + "...";
                     }
                     else
                     {
@@ -75,15 +75,15 @@ namespace BRINOFEN.Base.Services
             }
             else if (title.Length > doubleTheCharLinesCount)
             {
-                int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
+                int lastWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
                 // When no space falls within the first line, LastIndexOf returns -1 and Remove
                 // is skipped: the break goes in at the line length.
-                trimmedTitle = (firstWhiteSpace < 0 ? title.Insert(charLinesCount, "\n") : title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n")).Substring(0, doubleTheCharLinesCount) + "...";
+                trimmedTitle = (lastWhiteSpace < 0 ? title.Insert(charLinesCount, "\n") : title.Remove(lastWhiteSpace, 1).Insert(lastWhiteSpace, "\n")).Substring(0, doubleTheCharLinesCount) + "...";
             }
             else
             {
-                int firstWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
-                trimmedTitle = firstWhiteSpace < 0 ? title.Insert(charLinesCount, "\n") : title.Remove(firstWhiteSpace, 1).Insert(firstWhiteSpace, "\n");
+                int lastWhiteSpace = title.Substring(0, charLinesCount).LastIndexOf(' ');
+                trimmedTitle = lastWhiteSpace < 0 ? title.Insert(charLinesCount, "\n") : title.Remove(lastWhiteSpace, 1).Insert(lastWhiteSpace, "\n");
             }
 
             return trimmedTitle;

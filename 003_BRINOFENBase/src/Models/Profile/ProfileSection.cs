@@ -66,12 +66,12 @@ namespace BRINOFEN.Base.Models.Profile
 
                 // Groups that are all empty give zero rows. That selects listFrame and leaves
                 // Height equal to HeaderHeight alone.
-                GetStyle(rowCount);
+                SetFrameStyle(rowCount);
                 this.Height = this.HeaderHeight + (rowCount * (this.RowHeight + this.CushionPadding));
             }
         }
 
-        private void GetStyle(int count)
+        private void SetFrameStyle(int count)
         {
             // Indexing the resource dictionary throws if either key is not defined in the
             // application resources.

@@ -90,14 +90,14 @@ namespace BRINOFEN.Base.Models.Content.BackCovers
                 };
                 backCoverImage.Style = (Style)Application.Current.Resources["backCoverImageStyle"];
 
-                var goToNextArticle = new RoundedCornerButton
+                var goToPreviousIssueButton = new RoundedCornerButton
                 {
                     Style = (Style)Application.Current.Resources["goToNextIssueBtton"]
                 };
-                goToNextArticle.Clicked += OnGoToPreviousIssueClicked; 
+                goToPreviousIssueButton.Clicked += OnGoToPreviousIssueClicked; 
 
                 backCoverWrapper.Children.Add(backCoverImage);
-                buttonWrapper.Children.Add(goToNextArticle);
+                buttonWrapper.Children.Add(goToPreviousIssueButton);
             }
             else
             {
