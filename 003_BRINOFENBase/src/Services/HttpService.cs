@@ -36,12 +36,12 @@ namespace BRINOFEN.Base.Services
         /// </summary>
         /// <param name="URL">The URL.</param>
         /// <param name="contentType">Type of the content.</param>
-        /// <param name="_dbVersion">The database version.</param>
+        /// <param name="dbVersion">The database version.</param>
         /// <param name="jsonObject">The json object.</param>
         /// <param name="downloadsFolder">The downloads folder.</param>
         /// <param name="dataPackZipName">Name of the data pack zip.</param>
         /// <returns>Task&lt;System.String&gt;.</returns>
-        public async Task<string> DownloadFilePost(string URL, int contentType, int _dbVersion, object jsonObject, string downloadsFolder, string dataPackZipName)
+        public async Task<string> DownloadFilePost(string URL, int contentType, int dbVersion, object jsonObject, string downloadsFolder, string dataPackZipName)
         {
             // Tries at most three times: the loop exits when DownloadFilePostOnce returns a status
             // without "Error: ", or with the last "Error: " status after the third attempt, posting
@@ -55,7 +55,7 @@ namespace BRINOFEN.Base.Services
             {
                 // Each attempt builds a new client, re-serializes jsonObject and posts the same
                 // form fields, so every retry is an identical request.
-                status = await DownloadFilePostOnce(URL, contentType, _dbVersion, jsonObject, downloadsFolder, dataPackZipName);
+                status = await DownloadFilePostOnce(URL, contentType, dbVersion, jsonObject, downloadsFolder, dataPackZipName);
 
                 tryingCounter++;
 
@@ -141,12 +141,10 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
                 // Both the message and the stack trace go to the server error log; the caller
                 // receives only the message, behind the "Error: " prefix.
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 status = "Error: " + exception.Message;
@@ -232,10 +230,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 status = "Error: " + exception.Message;
@@ -295,10 +291,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return "Error: " + exception.Message;
@@ -351,10 +345,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return "Error: " + exception.Message;
@@ -398,10 +390,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return "Error: " + exception.Message;
@@ -445,10 +435,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return "Error: " + exception.Message;
@@ -485,12 +473,12 @@ namespace BRINOFEN.Base.Services
                             // If the body is empty or the literal null, DeserializeObject returns
                             // null and the next line throws; that exception is caught and the
                             // method returns null.
-                            var r = JsonConvert.DeserializeObject<AuthResponse>(result);
+                            var authResponse = JsonConvert.DeserializeObject<AuthResponse>(result);
                             // LoginType is always overwritten with the Email value from the
                             // response, whatever the server sent for LoginType.
-                            r.LoginType = r.Email;
+                            authResponse.LoginType = authResponse.Email;
 
-                            return r;
+                            return authResponse;
                         }
                         else
                         {
@@ -501,10 +489,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return null;
@@ -552,10 +538,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return new UserStatusResponse() { Permissions = new List<string>() { "ErrorCheckingConnection" } };
@@ -584,8 +568,7 @@ namespace BRINOFEN.Base.Services
                     {
                         if (response.IsSuccessStatusCode)
                         {
-                            var result = await response.Content.ReadAsStringAsync();
-                            return result;
+                            return await response.Content.ReadAsStringAsync();
                         }
                         else
                         {
@@ -601,10 +584,8 @@ namespace BRINOFEN.Base.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                var exception = ex;
-
                 await _errorLog.PostErrorMessage(_contentRepository, exception.Message, exception.StackTrace);
 
                 return null;

@@ -237,8 +237,7 @@ namespace BRINOFEN.Base.Services.UserData
                 UserContentDataRequestModel userContentDataRequestModel = await GetUserContentData();
                 AppUser user = await _contentRepository.GetCurrentUserAsync();
                 HttpService httpService = new HttpService(_errorLog, _contentRepository);
-                string result = await httpService.SendUserDataModelToServer(_pushUserContentToServer, user.LoginType, JsonConvert.SerializeObject(userContentDataRequestModel));
-                return result;
+                return await httpService.SendUserDataModelToServer(_pushUserContentToServer, user.LoginType, JsonConvert.SerializeObject(userContentDataRequestModel));
             }
         }
 
@@ -316,9 +315,7 @@ namespace BRINOFEN.Base.Services.UserData
         public async Task<string> SendUserActivity(string json)
         {
             HttpService httpService = new HttpService(_errorLog, _contentRepository);
-            string response = await httpService.SendUserReport(_exportSummaryUrl, json);
-
-            return response;
+            return await httpService.SendUserReport(_exportSummaryUrl, json);
         }
         #endregion
         #endregion

@@ -22,14 +22,14 @@ namespace BRINOFEN.Base.Services.UserData
             // are saved with whatever id they carry.
             if (userContent.Id == null && currentUser.LoginType.ToLower() == "member")
             {
-                var nextAvailableId = await GetNextNegaiveIdForNewRecord(userContent.UserId);
+                var nextAvailableId = await GetNextNegativeIdForNewRecord(userContent.UserId);
                 userContent.Id = nextAvailableId.ToString();
             }
           
             _contentRepository.SaveUserContent(userContent);
         }
 
-        async Task<int> GetNextNegaiveIdForNewRecord(string userId)
+        async Task<int> GetNextNegativeIdForNewRecord(string userId)
         {
             var allUnsyncedRecordsForUser = await _contentRepository.GetAllUnsyncedNewUserContnetRecords(userId);
             if (allUnsyncedRecordsForUser != null && allUnsyncedRecordsForUser.Count > 0)
@@ -66,8 +66,7 @@ namespace BRINOFEN.Base.Services.UserData
             }
             UserContentDataRequestModel userContentDataForServer = await GetUserContentData();
             var currentUser = _contentRepository.GetCurrentUser();
-            var httpResult = await new HttpService((IErrorLog)_errorLog,this._contentRepository).SendUserDataModelToServer(_pushUserContentToServer,currentUser.LoginType, JsonConvert.SerializeObject(userContentDataForServer));
-            return httpResult;
+            return await new HttpService(_errorLog,this._contentRepository).SendUserDataModelToServer(_pushUserContentToServer,currentUser.LoginType, JsonConvert.SerializeObject(userContentDataForServer));
         }
 
         public async Task GetUserContentFromServer(bool isCalledFromForceCPDDataDownload = false)
@@ -91,7 +90,7 @@ namespace BRINOFEN.Base.Services.UserData
                                DeprecatedUserId = deprecatedUserId
                            };
             var dataAsString = JsonConvert.SerializeObject(data);
-            var userContentresult = await new HttpService((IErrorLog)_errorLog,this._contentRepository).GetUserDataModelFromServer(_getUserContentFromServer, dataAsString);
+            var userContentresult = await new HttpService(_errorLog,this._contentRepository).GetUserDataModelFromServer(_getUserContentFromServer, dataAsString);
             // An empty reply clears local content only on a forced download, so a normal sync with
             // no data keeps the records the user already has.
             if (string.IsNullOrWhiteSpace(userContentresult))
