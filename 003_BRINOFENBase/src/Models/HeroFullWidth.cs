@@ -28,7 +28,7 @@ namespace BRINOFEN.Base.Models
 		private readonly IPageDialogService _dialogService;
 		private readonly IErrorLog _errorLog;
 
-		private double _downloadProgess;
+		private double _downloadProgress;
 		private ProgressBar progressBar = new ProgressBar { IsVisible = false };
 		private EventHandler ImageTappedHandler;
 
@@ -56,11 +56,11 @@ namespace BRINOFEN.Base.Models
 		{
 			get
 			{
-				return _downloadProgess;
+				return _downloadProgress;
 			}
 			set
 			{
-				_downloadProgess = value;
+				_downloadProgress = value;
 				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(DownloadProgess)));
 			}
 		}
@@ -89,7 +89,7 @@ namespace BRINOFEN.Base.Models
 				return stackLayout;
 			}
 
-			double multipleier = 0.0;
+			double multiplier = 0.0;
 
 			var frame = new Frame
 			{
@@ -156,7 +156,7 @@ namespace BRINOFEN.Base.Models
 				TextColor = MXGlobalInfo.GetInstance().GetColorForNodeId(folder.Id, false)
 			};
 
-			Models.Structure.Image img1 = new Models.Structure.Image();
+			Models.Structure.Image coverImage = new Models.Structure.Image();
 
 			ContentPublishingType folderType;
 
@@ -175,12 +175,12 @@ namespace BRINOFEN.Base.Models
 			// repository picks for continuous publishing.
 			if (folderType == ContentPublishingType.IssueBased || folderType == ContentPublishingType.IssueBasedTOC)
 			{
-				img1 = _contentRepository.GetImageById(folder?.ImageId);
+				coverImage = _contentRepository.GetImageById(folder?.ImageId);
 			}
 			else
 			{
 				var coverImageId = _contentRepository.GetCoverImageIdForContinuousPublishing(folder.Id);
-				img1 = _contentRepository.GetImageById(coverImageId);
+				coverImage = _contentRepository.GetImageById(coverImageId);
 			}
 
 			var tapGestureRecognizer = new TapGestureRecognizer();
@@ -213,8 +213,8 @@ namespace BRINOFEN.Base.Models
 
 					progressBar.IsVisible = true;
 
-					var service = DependencyService.Get<IAnalytics>();
-					var contentManager = new ContentManager(_contentRepository, _eventAggregator, service, _dialogService, _errorLog);
+					var analytics = DependencyService.Get<IAnalytics>();
+					var contentManager = new ContentManager(_contentRepository, _eventAggregator, analytics, _dialogService, _errorLog);
 					await contentManager.GetContent(folder.Id);
 
 					progressBar.IsVisible = false;
@@ -228,20 +228,20 @@ namespace BRINOFEN.Base.Models
 			};
 			tapGestureRecognizer.Tapped += ImageTappedHandler;
 
-			img.Source = ImageHandler.GetImageLocation(img1?.Location);
+			img.Source = ImageHandler.GetImageLocation(coverImage?.Location);
 			img.GestureRecognizers.Add(tapGestureRecognizer);
 			textStackLayout.GestureRecognizers.Add(tapGestureRecognizer);
 
 			// Marks a cover not yet downloaded. It carries the same recognizer, so tapping it
 			// starts the same flow.
-			var newImage = new Xamarin.Forms.Image()
+			var downloadOverlay = new Xamarin.Forms.Image()
 			{
 				Source = "download_overlay.png",
 				Aspect = Aspect.Fill,
 				IsVisible = !folder.IsDownloaded
 			};
 
-			newImage.GestureRecognizers.Add(tapGestureRecognizer);
+			downloadOverlay.GestureRecognizers.Add(tapGestureRecognizer);
 
 			staticTitleLabel.Text = dataProperties.StaticTitleText;
 			staticTitleLabel.TextColor = Color.FromHex(dataProperties.StaticTitleColor);
@@ -295,19 +295,19 @@ namespace BRINOFEN.Base.Models
 				coverStackLayout.Style = (Style)Application.Current.Resources["templateCoverContainerTabletStyle"];
 				img.Style = (Style)Application.Current.Resources["heroImageTabletStyle"];
 
-				multipleier = (double)Application.Current.Resources["TemplateHeightMultiplierTablet"];
+				multiplier = (double)Application.Current.Resources["TemplateHeightMultiplierTablet"];
 
 				// Height follows width. A 1200-wide tile with a multiplier of 0.5 is 600 high.
-				containerLayout.Children.Add(img, Constraint.Constant(0), Constraint.Constant(0), Constraint.RelativeToParent(parent => parent.Width), Constraint.RelativeToParent(parent => parent.Width * multipleier));
+				containerLayout.Children.Add(img, Constraint.Constant(0), Constraint.Constant(0), Constraint.RelativeToParent(parent => parent.Width), Constraint.RelativeToParent(parent => parent.Width * multiplier));
 
-				double overlaySize1 = 0;
+				double tabletOverlaySize = 0;
 				// Same bottom-right overlay as the phone layout: 28% of the cover width, square,
-				// sharing overlaySize set in the X constraint.
-				containerLayout.Children.Add(newImage, Constraint.RelativeToView(img, (parent, view) =>
+				// sharing tabletOverlaySize set in the X constraint.
+				containerLayout.Children.Add(downloadOverlay, Constraint.RelativeToView(img, (parent, view) =>
 				{
-					overlaySize1 = view.Width * 0.28;
-					return view.Width - overlaySize1;
-				}), Constraint.RelativeToView(img, (parent, view) => view.Height - overlaySize1), Constraint.RelativeToView(img, (parent, view) => overlaySize1), Constraint.RelativeToView(img, (parent, view) => overlaySize1));
+					tabletOverlaySize = view.Width * 0.28;
+					return view.Width - tabletOverlaySize;
+				}), Constraint.RelativeToView(img, (parent, view) => view.Height - tabletOverlaySize), Constraint.RelativeToView(img, (parent, view) => tabletOverlaySize), Constraint.RelativeToView(img, (parent, view) => tabletOverlaySize));
 
 				textStackLayout.Style = (Style)Application.Current.Resources["templateHeroTitleGroupTabletStyle"];
 
@@ -319,16 +319,16 @@ namespace BRINOFEN.Base.Models
 				folderTitleLabel.Style = (Style)Application.Current.Resources["heroSecondTitleTabletStyle"];
 				folderSummaryLabel.Style = (Style)Application.Current.Resources["heroSubtitleTabletStyle"];
 
-				var innerFrame1 = new Frame();
-				innerFrame1.Style = (Style)Application.Current.Resources["heroFrame"];
+				var tabletInnerFrame = new Frame();
+				tabletInnerFrame.Style = (Style)Application.Current.Resources["heroFrame"];
 
-				innerFrame1.Content = containerLayout;
+				tabletInnerFrame.Content = containerLayout;
 
 				textStackLayout.Children.Add(topTitleLabel);
 				textStackLayout.Children.Add(folderTitleLabel);
 				textStackLayout.Children.Add(folderSummaryLabel);
 
-				coverStackLayout.Children.Add(innerFrame1);
+				coverStackLayout.Children.Add(tabletInnerFrame);
 				coverStackLayout.Children.Add(this.progressBar);
 
 				stackLayout.Children.Add(coverStackLayout);
@@ -351,15 +351,15 @@ namespace BRINOFEN.Base.Models
 			var stackL = new StackLayout { Spacing = 0, Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand };
 
 			img.Style = (Style)Application.Current.Resources["heroImageStyle"];
-			multipleier = (double)Application.Current.Resources["TemplateHeightMultiplier"];
+			multiplier = (double)Application.Current.Resources["TemplateHeightMultiplier"];
 
-			containerLayout.Children.Add(img, Constraint.Constant(0), Constraint.Constant(0), Constraint.RelativeToParent(parent => parent.Width), Constraint.RelativeToParent(parent => parent.Width * multipleier));
+			containerLayout.Children.Add(img, Constraint.Constant(0), Constraint.Constant(0), Constraint.RelativeToParent(parent => parent.Width), Constraint.RelativeToParent(parent => parent.Width * multiplier));
 
 			double overlaySize = 0;
 			// overlaySize is set only here and read by the Y, width and height constraints, so
 			// this X lambda must run before them. For an image 1000 wide and 500 high, the overlay
 			// is 280 square at X 720, Y 220, in the bottom-right corner.
-			containerLayout.Children.Add(newImage, Constraint.RelativeToView(img, (parent, view) =>
+			containerLayout.Children.Add(downloadOverlay, Constraint.RelativeToView(img, (parent, view) =>
 			{
 				overlaySize = view.Width * 0.28;
 				return view.Width - overlaySize;
@@ -398,9 +398,9 @@ namespace BRINOFEN.Base.Models
 			if ((bool)Application.Current.Resources["HomeTemplateHeroItemShouldGoToArticle"])
 			{
 				var issueItem = GetFirstArticle(id);
-				var playMessage = new ContentNavigationAndPositionMessage { NodeId = id, NodeTitle = title, NodeIdForPosition = issueItem?.Id };
+				var positionMessage = new ContentNavigationAndPositionMessage { NodeId = id, NodeTitle = title, NodeIdForPosition = issueItem?.Id };
 
-				_eventAggregator.GetEvent<ContentMenuNavigationAndPositionEvent>().Publish(playMessage);
+				_eventAggregator.GetEvent<ContentMenuNavigationAndPositionEvent>().Publish(positionMessage);
 				return;
 			}
 
@@ -448,8 +448,7 @@ namespace BRINOFEN.Base.Models
 
 		private ArticleHtml GetFirstArticle(string id)
 		{
-			var issueItem = _contentRepository.GetLatestArticleFromIssue(id);
-			return issueItem;
+			return _contentRepository.GetLatestArticleFromIssue(id);
 		}
 
 		public override void Cleanup()
