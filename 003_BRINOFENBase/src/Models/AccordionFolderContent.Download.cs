@@ -20,7 +20,7 @@ namespace BRINOFEN.Base.Models
         /// Handles a tap on a folder: for a folder not yet on the device it counts the attempt,
         /// requires sign-in, downloads, then opens the folder either way.
         /// </summary>
-        private async Task ContentTabbedCommand(TapGestureRecognizer imgTapGestureRecognizer, Folder contentFolder, VisualElement downloadingMessage)
+        private async Task ContentTappedCommand(TapGestureRecognizer imgTapGestureRecognizer, Folder contentFolder, VisualElement downloadingMessage)
         {
             // Unhooked for the whole download so repeated taps cannot start a second download of
             // the same folder.
@@ -48,8 +48,8 @@ namespace BRINOFEN.Base.Models
 
                 var analytics = DependencyService.Get<IAnalytics>();
 
-                var content = new ContentManager(_contentRepository, _eventAggregator, analytics, _dialogService, _errorLog);
-                await content.GetContent(contentFolder.Id);
+                var contentManager = new ContentManager(_contentRepository, _eventAggregator, analytics, _dialogService, _errorLog);
+                await contentManager.GetContent(contentFolder.Id);
 
                 if (ProgressBar != null)
                 {

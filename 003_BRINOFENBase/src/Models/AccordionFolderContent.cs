@@ -129,7 +129,7 @@ namespace BRINOFEN.Base.Models
                         {
                             try
                             {
-                                await ContentTabbedCommand(imgTapGestureRecognizer, contentFolder, downloadingMessage);
+                                await ContentTappedCommand(imgTapGestureRecognizer, contentFolder, downloadingMessage);
                             }
                             catch (Exception ex)
                             {
@@ -221,12 +221,12 @@ namespace BRINOFEN.Base.Models
                             item.NodeName = _contentRepository.GetNodeNameByIdAndTableName(item.NodeId, item.TableName);
                         }
 
-                        var contentHollder = new StackLayout() { Spacing = 0, VerticalOptions = LayoutOptions.FillAndExpand };
-                        var y = 0; var cnt = 0;
+                        var contentHolder = new StackLayout() { Spacing = 0, VerticalOptions = LayoutOptions.FillAndExpand };
+                        var colorIndex = 0; var nodeNumber = 0;
                         var hasLastStyleBeenApplied = false;
                         foreach (var node in childMenuItems)
                         {
-                            cnt++;
+                            nodeNumber++;
                             try
                             {
                                 if (node.TableName == "Folder")
@@ -236,16 +236,16 @@ namespace BRINOFEN.Base.Models
                                         continue;
                                     // Wraps the colour index so the groups cycle through
                                     // GroupingColors. With 5 colours, the sixth group uses index
-                                    // 0. y advances for every item that is not skipped, including
+                                    // 0. colorIndex advances for every item that is not skipped, including
                                     // pages that are not folders.
-                                    if (y >= settings.GroupingColors.Count())
-                                        y = 0;
+                                    if (colorIndex >= settings.GroupingColors.Count())
+                                        colorIndex = 0;
 
-                                    var itemHeader = new StackLayout { Orientation = StackOrientation.Horizontal, BackgroundColor = Color.FromHex(settings.GroupingColors[y]), HeightRequest = Device.Idiom == TargetIdiom.Tablet ? 100 : 60 };
+                                    var itemHeader = new StackLayout { Orientation = StackOrientation.Horizontal, BackgroundColor = Color.FromHex(settings.GroupingColors[colorIndex]), HeightRequest = Device.Idiom == TargetIdiom.Tablet ? 100 : 60 };
                                     // Only on iOS phones, and only when the last child is a
                                     // folder, does its header get a 50-unit bottom margin. The
                                     // extra 50 is also added to that group's expand height.
-                                    if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && cnt == childMenuItems.Count)
+                                    if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && nodeNumber == childMenuItems.Count)
                                     {
                                         itemHeader.Margin = new Thickness(0, 0, 0, 50);
                                         hasLastStyleBeenApplied = true;
@@ -274,7 +274,7 @@ namespace BRINOFEN.Base.Models
                                     itemHeader.Children.Add(itemLabel);
                                     itemHeader.Children.Add(arrow);
 
-                                    contentHollder.Children.Add(itemHeader);
+                                    contentHolder.Children.Add(itemHeader);
 
                                     var itemCollection = new StackLayout { VerticalOptions = LayoutOptions.StartAndExpand, Spacing = 0 };
                                     var childItems = new System.Collections.Generic.List<BRINOFEN.Base.Models.Structure.Structure>();
@@ -293,11 +293,11 @@ namespace BRINOFEN.Base.Models
                                         childItems = _contentRepository.GetMenuChildItems(node.NodeId.ToLower())
                                                                    ?.OrderByDescending(x => x.NodePublishedDateTime)?.ToList();
                                     }
-                                    var cnt2 = 0;
+                                    var childNumber = 0;
                                     var isLastItemStyled = false;
                                     foreach (var item in childItems)
                                     {
-                                        cnt2++;
+                                        childNumber++;
                                         //Menu Item for the child element
                                         if (item.NodeName.ToLower().Contains("ad |"))
                                             continue;
@@ -317,7 +317,7 @@ namespace BRINOFEN.Base.Models
                                         // Only the final page of the last group, on an iOS phone,
                                         // takes the bottom margin. Its id is saved so collapsing
                                         // can move the margin back to the header.
-                                        if ((Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && cnt2 == childItems.Count) && hasLastStyleBeenApplied)
+                                        if ((Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && childNumber == childItems.Count) && hasLastStyleBeenApplied)
                                         {
                                             lastNodeId = item.NodeId;
                                             stackLayout.Margin = new Thickness(0,0,0,50);
@@ -346,23 +346,23 @@ namespace BRINOFEN.Base.Models
                                             arrow.Source = MXConstants.AccordionCollapsedGroupIcon;
                                             // s is the header StackLayout, because the recognizer
                                             // is attached to itemHeader.
-                                            var visualElementContentHollder = (StackLayout)s;
+                                            var groupHeader = (StackLayout)s;
                                             // When this group holds the margined last page, the
                                             // 50-unit bottom margin moves back onto the header as
                                             // the group collapses.
                                             if (childItems.Any(x => x.NodeId == lastNodeId))
                                             {
-                                                visualElementContentHollder.Margin = new Thickness(0, 0, 0, 50);
+                                                groupHeader.Margin = new Thickness(0, 0, 0, 50);
                                             }
                                             Action<double> callback = v => { itemCollection.HeightRequest = v; };
                                             // The animation heights assume 100 per page on tablets
                                             // and 50 on phones. Skipped "ad |" pages are still
                                             // counted in childItems.Count, so the animated height
                                             // can exceed the visible rows. Both animations use the
-                                            // same name on contentHollder, so a new tap replaces
+                                            // same name on contentHolder, so a new tap replaces
                                             // one that is still running.
                                             new Animation(callback, childItems.Count * (Device.Idiom == TargetIdiom.Tablet ? 100 : 50), 0)
-                                                .Commit(contentHollder, "SimpleAnimation", 16, 180, Easing.Linear, (v, c) => { itemCollection.IsVisible = false; }, () => false);
+                                                .Commit(contentHolder, "SimpleAnimation", 16, 180, Easing.Linear, (v, c) => { itemCollection.IsVisible = false; }, () => false);
                                         }
                                         else
                                         {
@@ -382,7 +382,7 @@ namespace BRINOFEN.Base.Models
                                             // 200. Adding the iOS last-item compensation gives
                                             // 250.
                                             new Animation(callback, 0, lastItemHeightiPhoneCompensate + (childItems.Count * (Device.Idiom == TargetIdiom.Tablet ? 100 : 50)))
-                                                .Commit(contentHollder, "SimpleAnimation", 16, 180, Easing.Linear, (v, c) => { itemCollection.IsVisible = true; }, () => false);
+                                                .Commit(contentHolder, "SimpleAnimation", 16, 180, Easing.Linear, (v, c) => { itemCollection.IsVisible = true; }, () => false);
                                         }
                                     };
                                     itemHeader.GestureRecognizers.Add(itemTapGestureRecognizer);
@@ -393,12 +393,12 @@ namespace BRINOFEN.Base.Models
                                         Color = (Color)Application.Current.Resources["accordionItemsLineSeparatorColor"],
                                         Style = (Xamarin.Forms.Style)Application.Current.Resources["AccordionOuterBoxLineSeparatorStyle"]
                                     };
-                                    contentHollder.Children.Add(outerCollectionLineSeparator);
+                                    contentHolder.Children.Add(outerCollectionLineSeparator);
 
                                     // Groups start collapsed; the header tap expands them.
                                     itemCollection.IsVisible = false;
-                                    contentHollder.Children.Add(itemCollection);
-                                    y++;
+                                    contentHolder.Children.Add(itemCollection);
+                                    colorIndex++;
                                 }
                                 else
                                 {
@@ -418,7 +418,7 @@ namespace BRINOFEN.Base.Models
                                     var childItemArrow = new Image { Source = MXConstants.AccordionItemIcon, WidthRequest = Device.Idiom == TargetIdiom.Tablet ? 32 : 32, HorizontalOptions = LayoutOptions.EndAndExpand };
 
                                     stackLayout.Children.Add(childItemNameLabel);
-                                    contentHollder.Children.Add(stackLayout);
+                                    contentHolder.Children.Add(stackLayout);
 
                                     var lineSeparator = new BoxView
                                     {
@@ -426,8 +426,8 @@ namespace BRINOFEN.Base.Models
                                         Color = (Color)Application.Current.Resources["accordionItemsLineSeparatorColor"],
                                         Style = (Xamarin.Forms.Style)Application.Current.Resources["AccordionOuterBoxLineSeparatorStyle"]
                                     };
-                                    contentHollder.Children.Add(lineSeparator);
-                                    y++;
+                                    contentHolder.Children.Add(lineSeparator);
+                                    colorIndex++;
                                 }
                             }
                             catch (Exception ex)
@@ -440,7 +440,7 @@ namespace BRINOFEN.Base.Models
                         }
 
                         var scrollView = new ScrollView();
-                        scrollView.Content = contentHollder;
+                        scrollView.Content = contentHolder;
 
                         mainStackLayout.Children.Add(scrollView);
 

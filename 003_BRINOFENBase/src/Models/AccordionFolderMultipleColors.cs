@@ -40,7 +40,7 @@ namespace BRINOFEN.Base.Models
         {
         }
 
-        public override StackLayout BuildConentMenu()
+        public override StackLayout BuildContentMenu()
         {
             // Names are filled in per node after the children are fetched, so one repository
             // lookup runs per child.
@@ -59,14 +59,14 @@ namespace BRINOFEN.Base.Models
             };
 
             var colorsCount = 0;
-            var nr = 0;
-            bool lastItemHasheight = false;
+            var nodeNumber = 0;
+            bool lastGroupHasMargin = false;
 
-            // nr counts every node, hidden ones included, so the last-item check below matches
+            // nodeNumber counts every node, hidden ones included, so the last-item check below matches
             // only when the final node is itself a visible folder.
             foreach (var node in contentNodes)
             {
-                nr++;
+                nodeNumber++;
 
                 if (node.TableName == "Folder")
                 {
@@ -97,11 +97,11 @@ namespace BRINOFEN.Base.Models
                         };
 
                         // On an iPhone the last folder header gets a 50-point bottom margin;
-                        // lastItemHasheight lets its last child carry that margin too.
-                        if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && nr == contentNodes.Count)
+                        // lastGroupHasMargin lets its last child carry that margin too.
+                        if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && nodeNumber == contentNodes.Count)
                         {
                             rootStackLayout.Margin = new Thickness(0, 0, 0, 50);
-                            lastItemHasheight = true;
+                            lastGroupHasMargin = true;
                             lastItemHeightiPhoneCompensate = 50;
                         }
 
@@ -185,7 +185,7 @@ namespace BRINOFEN.Base.Models
 
                                 // Records the id of the folder's last child so the collapse
                                 // handler can restore the header's bottom margin for this folder.
-                                if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && childItemsCount == childItems.Count && lastItemHasheight)
+                                if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == "iOS" && childItemsCount == childItems.Count && lastGroupHasMargin)
                                 {
                                     lastNodeId = child.NodeId;
                                     childStackLayout.Margin = new Thickness(0, 0, 0, 50);

@@ -108,7 +108,7 @@ namespace BRINOFEN.Base.Models
                 // ----------------------------------------------------------------;
                 var tableMenu = new ScrollView
                 {
-                    Content = BuildConentMenu()
+                    Content = BuildContentMenu()
                 };
 
                 container.Children.Add(tableMenu);
@@ -320,14 +320,14 @@ namespace BRINOFEN.Base.Models
             image.GestureRecognizers.Add(imgTapGestureRecognizer);
 
 
-            Image playButton = new Image
+            Image downloadOverlay = new Image
             {
                 Opacity = 0.5,
                 Source = (string)Application.Current.Resources["accordionCoverDownloadOverlayIcon"],
                 Aspect = Aspect.AspectFit,
                 IsVisible = (bool)Application.Current.Resources["useOverlayOnAccordionTemplate"] && !contentFolder.IsDownloaded
             };
-            playButton.GestureRecognizers.Add(imgTapGestureRecognizer);
+            downloadOverlay.GestureRecognizers.Add(imgTapGestureRecognizer);
 
             var relativeLayout = new RelativeLayout
             {
@@ -345,7 +345,7 @@ namespace BRINOFEN.Base.Models
             // bottom-right corner. For example, a 400-wide image gives a 112 square at x 288. The
             // Y, width and height constraints read overlaySize, which is only set inside the X
             // constraint.
-            relativeLayout.Children.Add(playButton,
+            relativeLayout.Children.Add(downloadOverlay,
                                         Constraint.RelativeToView(image, (parent, view) => { overlaySize = view.Width * 0.28; return view.Width - overlaySize; }),
                                         Constraint.RelativeToView(image, (parent, view) => view.Height - overlaySize),
                                         Constraint.RelativeToView(image, (parent, view) => overlaySize),
@@ -409,7 +409,7 @@ namespace BRINOFEN.Base.Models
         // ----------------------------------------------------------------;
         // ---------------------Build Content Menu-------------------------;
         // ----------------------------------------------------------------;
-        public virtual StackLayout BuildConentMenu()
+        public virtual StackLayout BuildContentMenu()
         {
             // The names are filled in before the loop below, because it filters and labels on
             // NodeName.
@@ -427,18 +427,18 @@ namespace BRINOFEN.Base.Models
             };
 
             int groupIndex = 0;
-            int keepCount = 0;
+            int nodeNumber = 0;
             bool lastGroupAdded = false;
 
             #region Build Child Layout
             foreach (BRINOFEN.Base.Models.Structure.Structure node in contentNodes)
             {
-                keepCount++;
+                nodeNumber++;
 
                 //In Case the Child Item is a Folder
                 if (node.TableName == "Folder")
                 {
-                    // Nodes whose name contains "ad |", in any case, are skipped. keepCount has
+                    // Nodes whose name contains "ad |", in any case, are skipped. nodeNumber has
                     // already been incremented for them.
                     if (node.NodeName.ToLower().Contains("ad |"))
                     {
@@ -470,11 +470,11 @@ namespace BRINOFEN.Base.Models
                     };
 
                     // On iPhone only, the last top-level node gets 50 points of bottom room.
-                    // keepCount counts skipped ad nodes too, so this fires only when the group
+                    // nodeNumber counts skipped ad nodes too, so this fires only when the group
                     // itself is the final node in the list.
                     if (Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == Device.iOS)
                     {
-                        if (keepCount == contentNodes.Count)
+                        if (nodeNumber == contentNodes.Count)
                         {
                             groupContainer.Margin = new Thickness(0, 0, 0, 50);
                             lastGroupAdded = true;
@@ -520,11 +520,11 @@ namespace BRINOFEN.Base.Models
                     {
                         childContentItems = _contentRepository.GetMenuChildItems(node.NodeId.ToLower())?.OrderByDescending(x => x.NodePublishedDateTime).ToList();
                     }
-                    int contCount = 0;
+                    int childNumber = 0;
                     bool didSetBottomBorderMark = false;
                     foreach (BRINOFEN.Base.Models.Structure.Structure child in childContentItems)
                     {
-                        contCount++;
+                        childNumber++;
 
                         if (child.NodeName.ToLower().Contains("ad |"))
                         {
@@ -574,9 +574,9 @@ namespace BRINOFEN.Base.Models
                         };
 
                         // Only the last child of the last group on an iPhone gets the 50-point
-                        // bottom margin. contCount also counts skipped ad children, so if the last
+                        // bottom margin. childNumber also counts skipped ad children, so if the last
                         // child is an ad, no item gets the margin.
-                        if ((Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == Device.iOS && contCount == childContentItems.Count) && lastGroupAdded)
+                        if ((Device.Idiom == TargetIdiom.Phone && Device.RuntimePlatform == Device.iOS && childNumber == childContentItems.Count) && lastGroupAdded)
                         {
                             // We are in phone, the device is an iPhone and we just added the last item in the last group
                             // We must allow some more room 
@@ -613,12 +613,12 @@ namespace BRINOFEN.Base.Models
                         {
                             arrow.Source = MXConstants.AccordionCollapsedGroupIcon;
 
-                            var groupActivity = (StackLayout)s;
+                            var tappedGroup = (StackLayout)s;
 
                             //In Case the Child Items List holds the last item, keep the bottom room on the group
                             if ((childContentItems.Any(x => x.NodeId == lastNodeId)))
                             {
-                                groupActivity.Margin = new Thickness(0, 0, 0, 50);
+                                tappedGroup.Margin = new Thickness(0, 0, 0, 50);
                             }
 
                             // Collapse starts from the child count times the row height, down to
@@ -639,12 +639,12 @@ namespace BRINOFEN.Base.Models
                         {
                             arrow.Source = MXConstants.AccordionExpanedGroupIcon;
 
-                            var groupActivity = (StackLayout)s;
+                            var tappedGroup = (StackLayout)s;
                             // On expand, the group's bottom room is removed, because the last item
                             // inside the list now carries it.
-                            if (groupActivity.Margin.Bottom == 50)
+                            if (tappedGroup.Margin.Bottom == 50)
                             {
-                                groupActivity.Margin = new Thickness(0, 0, 0, 0);
+                                tappedGroup.Margin = new Thickness(0, 0, 0, 0);
                             }
                             this.lastItemHeightiPhoneCompensate = 0;
 
@@ -656,9 +656,9 @@ namespace BRINOFEN.Base.Models
                             // This is the target height: rows × row height, plus the phone
                             // compensation. For example, 5 rows on a phone give 250 plus the
                             // compensation.
-                            var existant = childContentItems.Count * (Device.Idiom == TargetIdiom.Tablet ? 100 : 50);
+                            var itemsHeight = childContentItems.Count * (Device.Idiom == TargetIdiom.Tablet ? 100 : 50);
                             var deviceCompensate = Device.Idiom == TargetIdiom.Phone ? lastItemHeightiPhoneCompensate : 0;
-                            var calcHeight = deviceCompensate + existant;
+                            var calcHeight = deviceCompensate + itemsHeight;
 
                             var animate = new Animation(
                             v => itemsContainer.HeightRequest = v,
