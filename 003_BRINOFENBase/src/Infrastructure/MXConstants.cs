@@ -24,7 +24,7 @@ namespace BRINOFEN.Base.Infrastructure
         public const string RATE_APP_DECLINED = "RATE_APP_DECLINED";
 
         /// <summary>
-        /// Links in article HTML that the app handles itself (ArticleHtml.HadleSpecialLinkBehavior).
+        /// Links in article HTML that the app handles itself (ArticleHtml.HandleSpecialLinkBehavior).
         /// </summary>
         public static readonly List<string> SPECIAL_BEHAVIOR_LINKS = new List<string>
         {

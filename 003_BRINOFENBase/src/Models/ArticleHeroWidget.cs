@@ -125,18 +125,18 @@ namespace BRINOFEN.Base.Models
             heroImage.GestureRecognizers.Add(tapGestureRecognizer);
             tapGestureRecognizer.Tapped += ImageTappedHandler;
 
-            string id = string.Empty;
+            string imageId = string.Empty;
             // When the article has no image of its own, the first image found in its content is
             // used instead.
             if (string.IsNullOrWhiteSpace(article.ImageId))
             {
-                id = _contentRepository.GetFirstArticleImageId(article.Id);
+                imageId = _contentRepository.GetFirstArticleImageId(article.Id);
             }
             else
             {
-                id = article.ImageId;
+                imageId = article.ImageId;
             }
-            var articleImage = _contentRepository.GetImageById(id);
+            var articleImage = _contentRepository.GetImageById(imageId);
 
             // A missing image record passes a null location through. The second argument is always
             // 0 here.

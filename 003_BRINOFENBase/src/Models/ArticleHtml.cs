@@ -143,7 +143,7 @@ namespace BRINOFEN.Base.Models
         {
             if (MXConstants.SPECIAL_BEHAVIOR_LINKS.Any(x => args.Link.Contains(x)))
             {
-                HadleSpecialLinkBehavior(args.Link);
+                HandleSpecialLinkBehavior(args.Link);
             }
         }
 
@@ -152,11 +152,11 @@ namespace BRINOFEN.Base.Models
             if (MXConstants.SPECIAL_BEHAVIOR_LINKS.Any(x => e.Url.Contains(x)))
             {
                 e.Cancel = true;
-                HadleSpecialLinkBehavior(e.Url);
+                HandleSpecialLinkBehavior(e.Url);
             }
         }
 
-        void HadleSpecialLinkBehavior(string link)
+        void HandleSpecialLinkBehavior(string link)
         {
             if (!link.Contains("forms.zohopublic.com"))
             {
@@ -258,18 +258,18 @@ namespace BRINOFEN.Base.Models
             }
         }
 
-        void RegisteredAction(bool showCustonNavBar)
+        void RegisteredAction(bool showCustomNavBar)
         {
-            MessagingCenter.Send<ArticleHtml, bool>(this, "ScrollMessage", showCustonNavBar);
+            MessagingCenter.Send<ArticleHtml, bool>(this, "ScrollMessage", showCustomNavBar);
         }
 
-        string GetCurrentUSerToken()
+        string GetCurrentUserToken()
         {
             Repository contentRepo = new Repository();
             try
             {
-                Profile.AppUser acc = contentRepo.GetCurrentUser();
-                return acc.UserToken;
+                Profile.AppUser user = contentRepo.GetCurrentUser();
+                return user.UserToken;
             }
             catch (Exception)
             {

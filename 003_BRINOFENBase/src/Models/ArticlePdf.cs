@@ -51,11 +51,11 @@ namespace BRINOFEN.Base.Models
                 }
 
                 string lastPart = args.Link.Split('/').Last();
-                int IndexNumber = -1;
-                if (Int32.TryParse(lastPart, out IndexNumber))
+                int carouselIndex = -1;
+                if (Int32.TryParse(lastPart, out carouselIndex))
                 {
-                    IndexNumber--;
-                    _eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(IndexNumber);
+                    carouselIndex--;
+                    _eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(carouselIndex);
                 }
             };
 
