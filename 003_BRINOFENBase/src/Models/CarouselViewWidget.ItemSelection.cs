@@ -22,13 +22,13 @@ namespace BRINOFEN.Base.Models
     public partial class CarouselViewWidget : WidgetBase, IAuthorizableContent
     {
         // The carousel lists articles at the top of a home page, so it stays at level 0.
-        int current_level;
+        int currentLevel;
 
         void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Only the top level opens an article; deeper levels hand the tap to menu handling
             // through the event aggregator.
-            if (current_level == 0)
+            if (currentLevel == 0)
             {
                 var carouselItem = (TemplateWidgetNode)e.CurrentSelection.FirstOrDefault();
                 // A null selection or an item without an Id stops here, before any authorization
@@ -90,8 +90,8 @@ namespace BRINOFEN.Base.Models
         {
             // A new AuthService is built per call from the widget's shared services, so no
             // authorization state carries over between taps.
-            var _authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
-            return await _authService.HandleUserAuthorizationAsync(nodeId);
+            var authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
+            return await authService.HandleUserAuthorizationAsync(nodeId);
         }
     }
 }

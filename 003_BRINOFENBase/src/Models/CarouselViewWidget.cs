@@ -152,7 +152,7 @@ namespace BRINOFEN.Base.Models
             grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
-            int item = 0;
+            int column = 0;
             foreach (var carouselItem in CarouselItems)
             {
                 // RetryCount 0 means a failed load is not retried, so RetryDelay has no effect
@@ -204,7 +204,7 @@ namespace BRINOFEN.Base.Models
                 carouselItemLayout.Children.Add(carouselItemHeader);
                 carouselItemLayout.Children.Add(carouselItemDescription);
 
-                var tapGingerRecognizer = new TapGestureRecognizer();
+                var tapGestureRecognizer = new TapGestureRecognizer();
                 // The lambda captures carouselItem, so each tile authorizes and opens its own
                 // article.
                 EventHandler itemTappedHandler = async (object sender, EventArgs e) =>
@@ -214,16 +214,16 @@ namespace BRINOFEN.Base.Models
                 };
                 this.ItemTappedHandler += itemTappedHandler;
 
-                tapGingerRecognizer.Tapped += itemTappedHandler;
+                tapGestureRecognizer.Tapped += itemTappedHandler;
 
-                carouselItemLayout.GestureRecognizers.Add(tapGingerRecognizer);
+                carouselItemLayout.GestureRecognizers.Add(tapGestureRecognizer);
 
                 // The item counter sets the column (0, 1, 2) and the row is always 0. With an
                 // empty CarouselItems the grid has one empty row.
-                grid.Children.Add(carouselItemLayout, item, 0);
+                grid.Children.Add(carouselItemLayout, column, 0);
                 // The counter is incremented before the comparison, so the loop breaks right after
                 // the item placed in column 2.
-                if (++item >= 3)
+                if (++column >= 3)
                 {
                     break;
                 }
@@ -307,12 +307,12 @@ namespace BRINOFEN.Base.Models
                 itemCellLayout.Children.Add(headerLabel);
                 itemCellLayout.Children.Add(descriptionLabel);
 
-                var tapGingerRecognizer = new TapGestureRecognizer();
+                var tapGestureRecognizer = new TapGestureRecognizer();
                 EventHandler itemTappedHandler = (object sender, EventArgs e) => OnCarouselViewTapped(carouselView, e);
                 this.ItemTappedHandler += itemTappedHandler;
-                tapGingerRecognizer.Tapped += itemTappedHandler;
+                tapGestureRecognizer.Tapped += itemTappedHandler;
 
-                itemCellLayout.GestureRecognizers.Add(tapGingerRecognizer);
+                itemCellLayout.GestureRecognizers.Add(tapGestureRecognizer);
                 return itemCellLayout;
             });
             return carouselView;

@@ -33,7 +33,7 @@ namespace BRINOFEN.Base.Models
 			if (!isAuthorized)
 				return;
 
-			if (current_level == 0)
+			if (currentLevel == IDENTIFIER_LEVEL_ZERO)
 			{
 				// On platforms other than iOS and Android nothing is published at the top level.
 				if (Device.RuntimePlatform == "iOS")
@@ -114,8 +114,8 @@ namespace BRINOFEN.Base.Models
 
 		async Task<bool> HandleUserAuthorizationAsync(string nodeId)
 		{
-			var _authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
-			return await _authService.HandleUserAuthorizationAsync(nodeId);
+			var authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
+			return await authService.HandleUserAuthorizationAsync(nodeId);
 		}
 
 		async Task<bool> HandleUserAthenticationAsync(bool isFreeContent)

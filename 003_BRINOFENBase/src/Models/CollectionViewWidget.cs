@@ -90,7 +90,7 @@ namespace BRINOFEN.Base.Models
         /// <summary>
         /// Stays at -1 until LoadSelf picks a branch. Every item in one load gets the same level.
         /// </summary>
-        private int current_level = -1;
+        private int currentLevel = -1;
 
         #endregion
 
@@ -148,19 +148,19 @@ namespace BRINOFEN.Base.Models
                     items = items.GetRange(0, ITEMS_COUNT_BE_ALLOWED);
                 }
 
-                current_level = IDENTIFIER_LEVEL_ZERO;
+                currentLevel = IDENTIFIER_LEVEL_ZERO;
                 foreach (var collectionItem in items)
                 {
-                    string imageString = string.Empty;
+                    string imageId = string.Empty;
                     // Feed cells take their cover image from the folder's continuous-publishing
                     // content rather than the folder's own ImageId.
                     if (WidgetSettings != null && WidgetSettings.CellType == "Feed")
                     {
-                        imageString = _contentRepository.GetCoverImageIdForContinuousPublishing(collectionItem.Id);
+                        imageId = _contentRepository.GetCoverImageIdForContinuousPublishing(collectionItem.Id);
                     }
                     else
                     {
-                        imageString = collectionItem.ImageId;
+                        imageId = collectionItem.ImageId;
                     }
 
                     dataItems.Add(new CollectionViewNode
@@ -168,7 +168,7 @@ namespace BRINOFEN.Base.Models
                         Id = collectionItem.Id,
                         Name = collectionItem.Name,
                         Summary = collectionItem.Summary,
-                        ImageId = imageString,
+                        ImageId = imageId,
                         PublishedDate = collectionItem.PublishedDate,
                         IsDownloaded = collectionItem.IsDownloaded,
                         ParentName = _contentRepository.GetFolderName(collectionItem.Id)?.Name
@@ -181,18 +181,18 @@ namespace BRINOFEN.Base.Models
                 // Articles are not capped, unlike folders.
                 var articles = _contentRepository.GetArticleHtmlsByQuery(widget.DataQuery.Replace("[NODE_ID]", "'" + ParentNodeId + "'"));
 
-                current_level = IDENTIFIER_LEVEL_ONE;
-                foreach (var articleContnentNode in articles)
+                currentLevel = IDENTIFIER_LEVEL_ONE;
+                foreach (var articleNode in articles)
                 {
                     dataItems.Add(new CollectionViewNode
                     {
-                        Id = articleContnentNode.Id,
-                        Name = articleContnentNode.Name,
-                        Summary = articleContnentNode.Summary,
-                        PublishedDate = articleContnentNode.PublishedDate,
-                        ImageId = GetFirstImageForParentIfImageNotSet(articleContnentNode),
+                        Id = articleNode.Id,
+                        Name = articleNode.Name,
+                        Summary = articleNode.Summary,
+                        PublishedDate = articleNode.PublishedDate,
+                        ImageId = GetFirstImageForParentIfImageNotSet(articleNode),
                         ParentName = string.IsNullOrWhiteSpace(parentName) ? 
-                            _contentRepository.GetParentFolderForNodeId(articleContnentNode.Id)?.Name : parentName,
+                            _contentRepository.GetParentFolderForNodeId(articleNode.Id)?.Name : parentName,
                         IsDownloaded = true
                     });
                 }
@@ -207,7 +207,7 @@ namespace BRINOFEN.Base.Models
                 templateItems.Add(new TemplateWidgetNode
                 {
                     Id = item.Id,
-                    LevelIdentifier = current_level, //Distingush folder item and article item
+                    LevelIdentifier = currentLevel, //Distingush folder item and article item
                     Title = item.Name,
                     SubTitle = item.Summary,
                     ImagePath = ImageHandler.GetImageLocation(imageUri),
@@ -246,17 +246,17 @@ namespace BRINOFEN.Base.Models
                 collectionView.CellHeight = (int)Math.Round(MXGlobalInfo.GetInstance().CalculateSingleItemHeight(columnCount, WidgetSettings.CellType, WidgetSettings.ImageAspect));
 
                 //In Android, for Parent control, just increase/decrease certain height of its each row.
-                var adjustH = (Device.Idiom == TargetIdiom.Tablet) ?
+                var rowHeightAdjust = (Device.Idiom == TargetIdiom.Tablet) ?
                             (int)Application.Current.Resources["CollectionViewAndroidCellHeightAdjust"] :
                             (int)Application.Current.Resources["CollectionViewAndroidCellHeightAdjustPhone"];
 
                 if (WidgetSettings.CellType != "Issue")
                 {
-                    collectionViewHeight += templateItems.Count * adjustH;
+                    collectionViewHeight += templateItems.Count * rowHeightAdjust;
                 }
                 else
                 {
-                    collectionViewHeight += templateItems.Count * adjustH;
+                    collectionViewHeight += templateItems.Count * rowHeightAdjust;
                 }
 
                 collectionView.HeightRequest = collectionViewHeight;
@@ -293,15 +293,15 @@ namespace BRINOFEN.Base.Models
             }
         }
 
-        private string GetFirstImageForParentIfImageNotSet(ArticleHtml articleContnentNode)
+        private string GetFirstImageForParentIfImageNotSet(ArticleHtml articleNode)
         {
-            if (string.IsNullOrEmpty(articleContnentNode.ImageId))
+            if (string.IsNullOrEmpty(articleNode.ImageId))
             {
-                return _contentRepository.GetFirstArticleImageId(articleContnentNode.Id);
+                return _contentRepository.GetFirstArticleImageId(articleNode.Id);
             }
             else
             {
-                return articleContnentNode.ImageId;
+                return articleNode.ImageId;
             }
         }
 
@@ -338,11 +338,11 @@ namespace BRINOFEN.Base.Models
             var singleItemHeight = MXGlobalInfo.GetInstance().CalculateSingleItemHeight(columnCount, WidgetSettings.CellType, WidgetSettings.ImageAspect);
 
             // How many rows in the collection view (number of items displayed)?
-            int columnRows = collectionItemsCount / columnCount;
+            int fullRowCount = collectionItemsCount / columnCount;
             // Only full rows get the 10-unit gap. For example, 7 items in 3 columns with a
             // 200-high cell: 2 full rows give 2×200 + 2×10 = 420, and the remaining item adds one
             // more 200 with no gap, for 620. columnCount must be non-zero or the division throws.
-            float collectionViewHeight = columnRows * singleItemHeight + (columnRows * 10); //Little space near cell item            
+            float collectionViewHeight = fullRowCount * singleItemHeight + (fullRowCount * 10); //Little space near cell item            
             if (collectionItemsCount % columnCount > 0)
             {
                 collectionViewHeight += singleItemHeight;

@@ -67,8 +67,8 @@ namespace BRINOFEN.Base.Models
 
         async Task<bool> HandleUserAuthorizationAsync(string nodeId)
         {
-            var _authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
-            return await _authService.HandleUserAuthorizationAsync(nodeId);
+            var authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
+            return await authService.HandleUserAuthorizationAsync(nodeId);
         }
     }
 }
