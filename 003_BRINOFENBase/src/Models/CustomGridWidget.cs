@@ -21,7 +21,7 @@ namespace BRINOFEN.Base.Models
     /// <summary>
     /// Shape of the JSON held in the widget's StyleProperties, deserialized by InstantiateSettings.
     /// </summary>
-    public class CustomGriWidgetSettings
+    public class CustomGridWidgetSettings
     {
 		public List<Idtoimagemapping> IdToImageMapping {get;set;}
     }
@@ -68,7 +68,7 @@ namespace BRINOFEN.Base.Models
 			_deviceInfo = DependencyService.Get<IDeviceInfo>();
 			ChildItemSelected = new DelegateCommand<string>(NodeClicked);
 		}
-        public CustomGriWidgetSettings WidgetSettings{get;set;}
+        public CustomGridWidgetSettings WidgetSettings{get;set;}
         public DelegateCommand<string> ChildItemSelected { get;  set; }
 		
         public override View LoadSelf()
@@ -125,12 +125,12 @@ namespace BRINOFEN.Base.Models
 			
 			// Two columns on phones and three on tablets; the row count rounds up, e.g. 7 folders
 			// on a phone give 3 full rows plus one partial, so 4 rows.
-			var columsNumber = 2;
+			var columnCount = 2;
 			if(Device.Idiom == TargetIdiom.Tablet){
-				columsNumber = 3;
+				columnCount = 3;
 			}
-			var rows = ((currentNodes.Count)/columsNumber);
-            if((currentNodes.Count) % columsNumber > 0){
+			var rows = ((currentNodes.Count)/columnCount);
+            if((currentNodes.Count) % columnCount > 0){
 				rows++;
 			}
 			// Square tiles: height is one column width per row, e.g. a ScreenWidth of 360 with 2
@@ -140,12 +140,12 @@ namespace BRINOFEN.Base.Models
 				Padding = 1d,
 				ColumnSpacing = 1d,
 				RowSpacing = 1d,
-                HeightRequest = (_deviceInfo.ScreenWidth/ columsNumber) * rows,
+                HeightRequest = (_deviceInfo.ScreenWidth/ columnCount) * rows,
                 BackgroundColor = Color.FromHex("#009EE3"),
 			};
 
             //Setup a grid Structure
-			for (int i = 0; i < (columsNumber); i++)
+			for (int i = 0; i < (columnCount); i++)
 			{
 				gridContent.ColumnDefinitions.Add(new ColumnDefinition()
 				{
@@ -166,7 +166,7 @@ namespace BRINOFEN.Base.Models
 			int itemIterator = 0;
 			for (int j = 0; j < rows; j++)
 			{
-                for (int i = 0; i < columsNumber; i++)
+                for (int i = 0; i < columnCount; i++)
 				{
 					// Ends the last, partial row; the outer loop also runs out because rows was
 					// rounded up, so no empty cells are created.
@@ -193,7 +193,7 @@ namespace BRINOFEN.Base.Models
                         Text = currentNode.Name.ToUpper()
 					};
 					
-					var StackUnderline = new StackLayout()
+					var tileContent = new StackLayout()
 					{
 						HorizontalOptions = LayoutOptions.CenterAndExpand,
 						VerticalOptions = LayoutOptions.CenterAndExpand
@@ -216,9 +216,9 @@ namespace BRINOFEN.Base.Models
 					ChildImage.GestureRecognizers.Add(tapEvent);
 					StackContainer.GestureRecognizers.Add(tapEvent);
 					
-					StackUnderline.Children.Add(ChildImage);
-					StackUnderline.Children.Add(Label);
-					StackContainer.Children.Add(StackUnderline);
+					tileContent.Children.Add(ChildImage);
+					tileContent.Children.Add(Label);
+					StackContainer.Children.Add(tileContent);
                     gridContent.Children.Add(StackContainer, i, j);
 					
 					itemIterator++;
@@ -252,8 +252,8 @@ namespace BRINOFEN.Base.Models
 			return scroll;
         }
 
-		private CustomGriWidgetSettings InstantiateSettings(string styleProperties){
-			return JsonConvert.DeserializeObject<CustomGriWidgetSettings>(styleProperties);
+		private CustomGridWidgetSettings InstantiateSettings(string styleProperties){
+			return JsonConvert.DeserializeObject<CustomGridWidgetSettings>(styleProperties);
 		}
 
         public override void Cleanup()

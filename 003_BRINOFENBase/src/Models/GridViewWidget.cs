@@ -55,13 +55,13 @@ namespace BRINOFEN.Base.Models
             };
 
             var _gridMembers = new List<CollectionViewNode>();
-            var node = _contentRepository.GetWidgetById(Id);           
+            var widget = _contentRepository.GetWidgetById(Id);           
             // A missing widget yields an empty grid rather than an exception.
-            if (node == null) return GV_FullGrid;
+            if (widget == null) return GV_FullGrid;
 
             // The query template's [NODE_ID] placeholder is replaced with the quoted ParentNodeId.
             // The value is concatenated, so a quote inside the Id changes the query.
-            var articles = _contentRepository.GetArticleHtmlsByQuery(node.DataQuery.Replace("[NODE_ID]", "'" + (ParentNodeId) + "'"));
+            var articles = _contentRepository.GetArticleHtmlsByQuery(widget.DataQuery.Replace("[NODE_ID]", "'" + (ParentNodeId) + "'"));
 
             // Column counts and row height come from app resources and must be ints; a missing key
             // or another boxed type throws on the cast.
@@ -75,29 +75,29 @@ namespace BRINOFEN.Base.Models
                 });
             }
             // Round up: 5 articles over 2 columns give 3 rows, each of the fixed W_GV_RowHeight.
-            var _RowCount = articles.Count / columnsNumber;
+            var rowCount = articles.Count / columnsNumber;
             if (articles.Count % columnsNumber > 0)
             {
-                _RowCount++;
+                rowCount++;
             }
 
-            for (var x = 0; x < _RowCount; x++)
+            for (var x = 0; x < rowCount; x++)
             {
                 GV_FullGrid.RowDefinitions.Add(new RowDefinition
                 {
                     Height = new GridLength((int)Application.Current.Resources["W_GV_RowHeight"], GridUnitType.Absolute),
                 });
             }
-            var _index = 0;
+            var articleIndex = 0;
 
             //Row
-            for (int i = 0; i < _RowCount; i++)
+            for (int i = 0; i < rowCount; i++)
             {
                 //Column
                 for (int j = 0; j < columnsNumber; j++)
                 {
                     // Stops filling the final partial row once the articles run out.
-                    if (_index >= articles.Count) { break; }
+                    if (articleIndex >= articles.Count) { break; }
                     var Frame_Holder = new Frame
                     {
                         Style = (Style)Application.Current.Resources["formEditorFrame"]
@@ -110,7 +110,7 @@ namespace BRINOFEN.Base.Models
                     var GV_Item_Border_Box = new BoxView
                     {
                         WidthRequest = 10,
-                        Style = (Style)Application.Current.Resources[String.Format("W_GV_ParentStack_{0}", GetStyleForName(articles[_index].Name))],
+                        Style = (Style)Application.Current.Resources[String.Format("W_GV_ParentStack_{0}", GetStyleForName(articles[articleIndex].Name))],
                     };
                     var GV_ParentStack = new StackLayout()
                     {
@@ -120,13 +120,13 @@ namespace BRINOFEN.Base.Models
                     };
                     var GV_Item_Label = new Label()
                     {
-                        Text = articles[_index].Name,
+                        Text = articles[articleIndex].Name,
                         Style = (Style)Application.Current.Resources["W_GV_Label"],
                     };
 
                     var tapEvent = new TapGestureRecognizer();
                     tapEvent.Command = ChildItemSelected;
-                    tapEvent.CommandParameter = articles[_index].Id;
+                    tapEvent.CommandParameter = articles[articleIndex].Id;
 
                     // The Frame itself carries no recognizer; taps land through the label or the
                     // horizontal stack.
@@ -144,7 +144,7 @@ namespace BRINOFEN.Base.Models
                     GV_FullGrid.Children.Add(Frame_Holder, j, i);
 
 
-                    _index++;
+                    articleIndex++;
                 }
             }
 

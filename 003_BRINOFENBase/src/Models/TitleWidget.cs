@@ -57,12 +57,12 @@ namespace BRINOFEN.Base.Models
                 Style = (Style)Application.Current.Resources["logoWidgetTitleContainerStyle"]
             };
 
-            var primaryLable = new Label
+            var primaryLabel = new Label
             {
                 Style = (Style)Application.Current.Resources["labelWidgetStyle"]
             };
 
-            var secondaryLable = new Label
+            var secondaryLabel = new Label
             {
                 Style = (Style)Application.Current.Resources["labelWidgetSecondStyle"]
             };
@@ -88,8 +88,8 @@ namespace BRINOFEN.Base.Models
 
             logostackLayout.Children.Add(primaryLogo);
             logostackLayout.Children.Add(secondaryLogo);
-            stackLayout.Children.Add(primaryLable);
-            stackLayout.Children.Add(secondaryLable);
+            stackLayout.Children.Add(primaryLabel);
+            stackLayout.Children.Add(secondaryLabel);
             // Logos come first, then the label stack, then the underline; that order sets the
             // vertical layout.
             main_stackLayout.Children.Add(logostackLayout);
