@@ -36,8 +36,8 @@ namespace BRINOFEN.Base.ViewModels
         private async Task NavigateToWebPage(string url)
         {
             // The user must confirm before the link leaves the app; Cancel does nothing.
-            var result = await _dialogService.DisplayAlertAsync("External Content", "You are trying to open a pdf in an external browser", "OK", "Cancel");
-            if (result)
+            var confirmed = await _dialogService.DisplayAlertAsync("External Content", "You are trying to open a pdf in an external browser", "OK", "Cancel");
+            if (confirmed)
             {
                 Device.OpenUri(new Uri(url));
             }
@@ -181,7 +181,7 @@ namespace BRINOFEN.Base.ViewModels
                 PushEvent(_contentRepository.GetFolderName(nodeId)?.Name);
             }
 
-            NavBarColor = SetNavBarColor(nodeId);
+            NavBarColor = GetNavBarColor(nodeId);
             Items = items;
             // Positioning happens after Items is assigned, because the target page must already be
             // in the collection.
@@ -299,7 +299,7 @@ namespace BRINOFEN.Base.ViewModels
                         // Subfolders are started without awaiting each one, so their children are
                         // added to the shared collection as each task finishes, not in
                         // published-date order, and sibling order across folders is not fixed.
-                        tasks.Add(CollectChildNodes(((Structure)item).NodeId, carouselItems));
+                        tasks.Add(CollectChildNodes(item.NodeId, carouselItems));
                     }
                     else
                     {
@@ -329,9 +329,9 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     // Position must be a valid index into Items; the rebuild reloads the master
                     // parent folder of the current page and keeps that page selected.
-                    var nodeId = Items.GetItem(Position);
+                    var currentItem = Items.GetItem(Position);
 
-                    var node = (NodeBase)nodeId;
+                    var node = (NodeBase)currentItem;
 
                     var parent = await _contentRepository.GetParentMasterFolderForNodeIdAsync(node.Id);
 
@@ -363,17 +363,15 @@ namespace BRINOFEN.Base.ViewModels
 
         private async Task OnShareTapped()
         {
-            var x = (NodeBase)Items.GetItem(Position);
+            var currentNode = (NodeBase)Items.GetItem(Position);
 
             // An empty slot at the current position means there is nothing to share.
-            if (x == null)
+            if (currentNode == null)
                 return;
 
-            var m = await _contentRepository.GetArticleTitleAndShareLinkAsync(x.Id);
-            ArticleHtml model = m as ArticleHtml;
+            ArticleHtml model = await _contentRepository.GetArticleTitleAndShareLinkAsync(currentNode.Id);
 
-            // Only results that are ArticleHtml have a title and web link; anything else is
-            // ignored.
+            // Only a stored article has a title and web link; without one nothing is shared.
             if (model != null)
             {
                 var result = await _sharingService.Share(model.Name, model.WebLink);

@@ -195,7 +195,7 @@ namespace BRINOFEN.Base.ViewModels
         private void SubscribeEvents()
         {
             _eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Subscribe(SetCarouselPositionByNodeIndex);
-            _eventAggregator.GetEvent<ContentFolderTappedEvent>().Subscribe(LodCarouselItemsNoNavigation);
+            _eventAggregator.GetEvent<ContentFolderTappedEvent>().Subscribe(LoadCarouselItemsNoNavigation);
             _eventAggregator.GetEvent<ReloadCarouselContentEvent>().Subscribe(isCalledFromContentUpdate => CarouselPositionChanged(isCalledFromContentUpdate));
             _eventAggregator.GetEvent<OpenExternalContentInNativeBrowserEvent>().Subscribe(OpenExternalContentInNativeBrowser);
             _eventAggregator.GetEvent<OpenVideoPlayerPageEvent>().Subscribe(videoLink => OnVideoPlayerTapped(videoLink));
@@ -281,8 +281,7 @@ namespace BRINOFEN.Base.ViewModels
             {
                 if (parameters.ContainsKey("HasNavBar"))
                 {
-                    var hasNavBar = (bool)parameters["HasNavBar"];
-                    HasNavigationBar = hasNavBar;
+                    HasNavigationBar = (bool)parameters["HasNavBar"];
                 }
 
                 if (parameters.ContainsKey("issueNameKey"))
@@ -454,7 +453,7 @@ namespace BRINOFEN.Base.ViewModels
             await InitializeAsync(new NavigationParameters { { KEY_GO_TO_ARTICLE_ID, message.NodeId } });
         }
 
-        private void LodCarouselItemsNoNavigation(ContentNavigationMessage message)
+        private void LoadCarouselItemsNoNavigation(ContentNavigationMessage message)
         {
             // RebuildCarousel is not awaited; it leaves Title alone, so the title set here stays.
             RebuildCarousel(message.NodeId, false, "");
@@ -504,17 +503,16 @@ namespace BRINOFEN.Base.ViewModels
             if (index > -1)
             {
                 Position = index;
-                var tempTitle = _contentRepository.GetParentFolderNameForNodeId(nodeId);
-                Title = tempTitle;
+                Title = _contentRepository.GetParentFolderNameForNodeId(nodeId);
                 return;
             }
 
             string firstChildId = _contentRepository.GetFirstChild(nodeId);
 
-            int index2 = Items.ToList().FindIndex(i => i.Id == firstChildId);
-            if (index2 > -1)
+            int firstChildIndex = Items.ToList().FindIndex(i => i.Id == firstChildId);
+            if (firstChildIndex > -1)
             {
-                Position = index2;
+                Position = firstChildIndex;
             }
 
             var folder = _contentRepository.GetFolder(nodeId);
@@ -524,7 +522,7 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
-        private Color SetNavBarColor(string nodeId)
+        private Color GetNavBarColor(string nodeId)
         {
             // A single app bar color is used unless per-node colors are enabled. With multiple
             // publications, the parent folder's color is used instead of the node's.
@@ -619,7 +617,7 @@ namespace BRINOFEN.Base.ViewModels
         /// </summary>
         private void PushEvent(bool isArticle, string contentName)
         {
-            var event1 = new AnalyticsEvent()
+            var analyticsEvent = new AnalyticsEvent()
             {
                 Key = isArticle ? "open_article" : "open_template",
                 Value = contentName,
@@ -627,12 +625,12 @@ namespace BRINOFEN.Base.ViewModels
                 UserInfoValue = _contentRepository.GetCurrentUserId()
             };
 
-            analytics.PushEvent(event1);
+            analytics.PushEvent(analyticsEvent);
         }
 
         private void PushEvent(string issueName)
         {
-            var event1 = new AnalyticsEvent()
+            var analyticsEvent = new AnalyticsEvent()
             {
                 Key = "open_issue",
                 Value = issueName,
@@ -640,12 +638,12 @@ namespace BRINOFEN.Base.ViewModels
                 UserInfoValue = _contentRepository.GetCurrentUserId()
             };
 
-            analytics.PushEvent(event1);
+            analytics.PushEvent(analyticsEvent);
         }
 
         void PushNoUnaccreditedContentUnlockedEvent(string issueId)
         {
-            var event1 = new AnalyticsEvent()
+            var analyticsEvent = new AnalyticsEvent()
             {
                 Key = "no_unaccredited_content_unlocked",
                 Value = issueId,
@@ -653,12 +651,12 @@ namespace BRINOFEN.Base.ViewModels
                 UserInfoValue = _contentRepository.GetCurrentUserId()
             };
 
-            analytics.PushEvent(event1);
+            analytics.PushEvent(analyticsEvent);
         }
 
         private void PushShareEvent(string articleTitle)
         {
-            var event1 = new AnalyticsEvent()
+            var analyticsEvent = new AnalyticsEvent()
             {
                 Key = "share",
                 Value = articleTitle,
@@ -666,7 +664,7 @@ namespace BRINOFEN.Base.ViewModels
                 UserInfoValue = _contentRepository.GetCurrentUserId()
             };
 
-            analytics.PushEvent(event1);
+            analytics.PushEvent(analyticsEvent);
         }
 
         #endregion
@@ -675,13 +673,13 @@ namespace BRINOFEN.Base.ViewModels
         {
             // The property holds a resource key, and that resource is a format string. Without the
             // property the format is empty and the link is an empty string.
-            var completeUrl = Application.Current.Properties.ContainsKey(MXConstants.APPLICATION_PROPERTIES_SHARING_LINK) ?
+            var linkFormat = Application.Current.Properties.ContainsKey(MXConstants.APPLICATION_PROPERTIES_SHARING_LINK) ?
                                 (string)Application.Current.Resources[Application.Current.Properties[MXConstants.APPLICATION_PROPERTIES_SHARING_LINK].ToString()]
                                 : string.Empty;
 
             // With the format "id={0}" and node id "abc", the link is "id=abc&nonShared=1".
-            var modificatedNodeId = nodeId + "&nonShared=1";
-            return string.Format(completeUrl, modificatedNodeId);
+            var modifiedNodeId = nodeId + "&nonShared=1";
+            return string.Format(linkFormat, modifiedNodeId);
         }
 
         /// <summary>
