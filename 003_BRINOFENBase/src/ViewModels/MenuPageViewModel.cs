@@ -315,9 +315,9 @@ namespace BRINOFEN.Base.ViewModels
                 this.DoExpandClicked(category);
             });
 
-            this.ItemClicked = new DelegateCommand<Models.Structure.Grouping<ViewModels.Menu.SelectCategoryViewModel, ExpandableMenuItem>>(title =>
+            this.ItemClicked = new DelegateCommand<Models.Structure.Grouping<ViewModels.Menu.SelectCategoryViewModel, ExpandableMenuItem>>(category =>
             {
-                this.DoItemClicked(title);
+                this.DoItemClicked(category);
             });
 
             this.DownloadClicked = new DelegateCommand<ExpandableMenuItem>(menuItem =>
@@ -378,10 +378,10 @@ namespace BRINOFEN.Base.ViewModels
         private void DoGoToTemplate(string param)
         {
             // Expand the first category that has items.
-            var newCategories = this.Categories.FirstOrDefault(c => c.Count > 0);
-            if (newCategories != null)
+            var firstCategoryWithItems = this.Categories.FirstOrDefault(c => c.Count > 0);
+            if (firstCategoryWithItems != null)
             {
-                this.DoExpandClicked(newCategories);
+                this.DoExpandClicked(firstCategoryWithItems);
             }
 
             this._eventAggregator.GetEvent<ToggleMasterIsPresentedEvent>().Publish(false);
@@ -417,11 +417,11 @@ namespace BRINOFEN.Base.ViewModels
 
             if (category.Key.Selected)
             {
-                var result = new List<ExpandableMenuItem>();
+                var childItems = new List<ExpandableMenuItem>();
 
                 try
                 {
-                    result = await this.GetChildItems(category.Key.Category);
+                    childItems = await this.GetChildItems(category.Key.Category);
                 }
                 catch (Exception ex)
                 {
@@ -430,7 +430,7 @@ namespace BRINOFEN.Base.ViewModels
 
                 // If loading throws, the error is logged and the category stays marked as expanded
                 // with no children.
-                category.AddRange(result);
+                category.AddRange(childItems);
             }
             else
             {
@@ -467,9 +467,9 @@ namespace BRINOFEN.Base.ViewModels
             if ((bool)Application.Current.Resources["AddGoToTemplateItemInMenu"])
             {
                 var publishingType = await this._contentRepository.GetFolderPublishingType(category.Id);
-                var isProAndRootPub = await this.IsPublicationParentFolder(category.Id);
+                var isPublicationParentFolder = await this.IsPublicationParentFolder(category.Id);
 
-                if (publishingType == ContentPublishingType.FeedBased || publishingType == ContentPublishingType.TagBased || isProAndRootPub)
+                if (publishingType == ContentPublishingType.FeedBased || publishingType == ContentPublishingType.TagBased || isPublicationParentFolder)
                 {
                     childItems.Add(new ExpandableMenuItem()
                     {
@@ -602,61 +602,61 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
-        private async void DoItemClicked(Models.Structure.Grouping<ViewModels.Menu.SelectCategoryViewModel, ExpandableMenuItem> title)
+        private async void DoItemClicked(Models.Structure.Grouping<ViewModels.Menu.SelectCategoryViewModel, ExpandableMenuItem> category)
         {
-            if (title.Key.Category.MenuItemType == MenuItemType.ArticleHtml)
+            if (category.Key.Category.MenuItemType == MenuItemType.ArticleHtml)
             {
-                this.MenuItemTapped(title.Key.Category.Id);
+                this.MenuItemTapped(category.Key.Category.Id);
             }
-            else if (title.Key.Category.MenuItemType == MenuItemType.Folder &&
-                (!title.Key.Category.IsMasterFolder || this.MenuMode == MenuMode.Root || this.MenuMode == MenuMode.FolderContent))
+            else if (category.Key.Category.MenuItemType == MenuItemType.Folder &&
+                (!category.Key.Category.IsMasterFolder || this.MenuMode == MenuMode.Root || this.MenuMode == MenuMode.FolderContent))
             {
-                if (title.Key.Category.IsMasterFolder)
+                if (category.Key.Category.IsMasterFolder)
                 {
                     if (this.MenuMode == MenuMode.Root)
                     {
-                        this.LoadSelectedContentInCarousel(title.Key.Category.Id, title.Key.Category.Title);
-                        await this.PopulateCategoryItems(title);
+                        this.LoadSelectedContentInCarousel(category.Key.Category.Id, category.Key.Category.Title);
+                        await this.PopulateCategoryItems(category);
                     }
                     else
                     {
                         if ((bool)Application.Current.Resources["MenuGroupTapOnlyPopulatesItems"])
                         {
-                            await this.PopulateCategoryItems(title);
+                            await this.PopulateCategoryItems(category);
                         }
                         else
                         {
-                            this.LoadSelectedContentInCarousel(title.Key.Category.Id, title.Key.Category.Title);
-                            await this.PopulateCategoryItems(title);
+                            this.LoadSelectedContentInCarousel(category.Key.Category.Id, category.Key.Category.Title);
+                            await this.PopulateCategoryItems(category);
                         }
                     }
                 }
                 else
                 {
-                    await this.PopulateCategoryItems(title);
+                    await this.PopulateCategoryItems(category);
                 }
             }
-            else if (title.Key.Category.MenuItemType == MenuItemType.Group)
+            else if (category.Key.Category.MenuItemType == MenuItemType.Group)
             {
                 var message = new ContentNavigationMessage()
                 {
-                    NodeTitle = title.Key.Category.Title,
-                    NodeGroupName = title.Key.Category.Group,
+                    NodeTitle = category.Key.Category.Title,
+                    NodeGroupName = category.Key.Category.Group,
                 };
                 this._eventAggregator.GetEvent<ContentMenuNavigationEvent>().Publish(message);
                 this._eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(0);
 
-                await this.PopulateCategoryItems(title);
+                await this.PopulateCategoryItems(category);
             }
-            else if (title.Key.Category.MenuItemType == MenuItemType.Publication)
+            else if (category.Key.Category.MenuItemType == MenuItemType.Publication)
             {
                 if ((bool)Application.Current.Resources["MenuGroupTapOnlyPopulatesItems"])
                 {
-                    await this.PopulateCategoryItems(title);
+                    await this.PopulateCategoryItems(category);
                 }
                 else
                 {
-                    await this.ResetNavStackNavigateToCarouselNodeAsync(title.Key.Category.Id.ToLower());
+                    await this.ResetNavStackNavigateToCarouselNodeAsync(category.Key.Category.Id.ToLower());
                 }
             }
             else
@@ -665,8 +665,8 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     var message = new ContentNavigationMessage()
                     {
-                        NodeId = title.Key.Category.Id,
-                        NodeTitle = title.Key.Category.Title
+                        NodeId = category.Key.Category.Id,
+                        NodeTitle = category.Key.Category.Title
                     };
                     this._eventAggregator.GetEvent<ContentMenuNavigationEvent>().Publish(message);
                     this._eventAggregator.GetEvent<CarouselContentNavigationEvent>().Publish(message);
@@ -676,43 +676,43 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     // Tapping the root node either expands it in place when root items are
                     // grouped, or reloads the menu with the root's children.
-                    if (title.Key.Category.Id == this.RootNodeId)
+                    if (category.Key.Category.Id == this.RootNodeId)
                     {
                         if (this.GroupRootLevelItems)
                         {
-                            this.DoExpandClicked(title);
-                            this.ShoudMenuHeaderUseInnerStyle(false);
+                            this.DoExpandClicked(category);
+                            this.ShouldMenuHeaderUseInnerStyle(false);
                         }
                         else
                         {
-                            await this.TryLoadMenuItems(title.Key.Category.Id);
+                            await this.TryLoadMenuItems(category.Key.Category.Id);
                         }
                     }
                     else
                     {
-                        if (title.Key.Category.IsMasterFolder)
+                        if (category.Key.Category.IsMasterFolder)
                         {
                             // The menu only moves into a master folder's contents when that folder
                             // is downloaded; the carousel is sent to the folder either way.
-                            if (this._contentRepository.GetFolderIsDownloaded(title.Key.Category.Id))
+                            if (this._contentRepository.GetFolderIsDownloaded(category.Key.Category.Id))
                             {
-                                this.LoadCurrentMenuItemsAndChangeTitle(title.Key.Category.Id, title.Key.Category.Title);
-                                this.ShoudMenuHeaderUseInnerStyle(true);
+                                this.LoadCurrentMenuItemsAndChangeTitle(category.Key.Category.Id, category.Key.Category.Title);
+                                this.ShouldMenuHeaderUseInnerStyle(true);
                                 this.CanGoBack = true;
                                 this.PrevParentId = this.RootNodeId;
                             }
 
                             var message = new ContentNavigationMessage()
                             {
-                                NodeId = title.Key.Category.Id,
-                                NodeTitle = title.Key.Category.Title,
+                                NodeId = category.Key.Category.Id,
+                                NodeTitle = category.Key.Category.Title,
                             };
                             this._eventAggregator.GetEvent<ContentMenuNavigationEvent>().Publish(message);
                             this._eventAggregator.GetEvent<SetCarouselPositionByIndexEvent>().Publish(0);
                         }
                         else
                         {
-                            await this.PopulateCategoryItems(title);
+                            await this.PopulateCategoryItems(category);
                         }
                     }
                 }
@@ -755,9 +755,9 @@ namespace BRINOFEN.Base.ViewModels
         {
             // When loading fails or finds no children, the title and back state are left
             // unchanged; TryLoadMenuItems has already fallen back to the root menu.
-            var result = await this.TryLoadMenuItems(nodeId);
+            var isLoaded = await this.TryLoadMenuItems(nodeId);
 
-            if (!result)
+            if (!isLoaded)
             {
                 return;
             }
@@ -785,7 +785,7 @@ namespace BRINOFEN.Base.ViewModels
                 this.CurrentPublicationTitle = (string)Application.Current.Resources["allContentItemsRootTitle"];
             }
 
-            this.ShoudMenuHeaderUseInnerStyle(true);
+            this.ShouldMenuHeaderUseInnerStyle(true);
             this.CanGoBack = true;
             this.PrevParentId = this.RootNodeId;
         }
@@ -924,7 +924,7 @@ namespace BRINOFEN.Base.ViewModels
                 return;
             }
 
-            this.ShoudMenuHeaderUseInnerStyle(false);
+            this.ShouldMenuHeaderUseInnerStyle(false);
             this.LoadRootMenuItems();
             this.CanGoBack = false;
         }
@@ -972,9 +972,9 @@ namespace BRINOFEN.Base.ViewModels
 
             try
             {
-                bool result = BRINOFEN.Base.Services.NetworkService.CheckNetworkStatus();
+                bool isConnected = BRINOFEN.Base.Services.NetworkService.CheckNetworkStatus();
 
-                if (!result)
+                if (!isConnected)
                 {
                     await this._dialogService.DisplayAlertAsync(
                           "No Connection",
@@ -1116,7 +1116,7 @@ namespace BRINOFEN.Base.ViewModels
 
         private void DoBackClicked(string prevParentId)
         {
-            this.ShoudMenuHeaderUseInnerStyle(false);
+            this.ShouldMenuHeaderUseInnerStyle(false);
             // Flips the flag rather than setting it to false; this holds only because back is
             // offered only while CanGoBack is true.
             this.CanGoBack = !this.CanGoBack;
@@ -1219,7 +1219,7 @@ namespace BRINOFEN.Base.ViewModels
                 Application.Current.Properties["MenuMode"] = MenuMode.FolderContent;
                 this.MenuMode = MenuMode.FolderContent;
 
-                this.PublicationColor = this.SetNavBarColor(parentId);
+                this.PublicationColor = this.GetNavBarColor(parentId);
 
                 var folderNodes = this._contentRepository.GetChildrenNodeIdAndTableName(parentId);
 
@@ -1250,10 +1250,10 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     if ((bool)Application.Current.Resources["ApplyCustomMenuItemsLogic"])
                     {
-                        string nodeIdsToIgnore = (string)Application.Current.Resources["MenuNodeIdsToIgnore"];
+                        string nodeIdToIgnore = (string)Application.Current.Resources["MenuNodeIdsToIgnore"];
                         // Removes at most one node, the one whose id equals the configured id;
                         // Remove with no match changes nothing.
-                        var itemToExclude = folderNodes.FirstOrDefault(x => x.NodeId == nodeIdsToIgnore);
+                        var itemToExclude = folderNodes.FirstOrDefault(x => x.NodeId == nodeIdToIgnore);
                         folderNodes.Remove(itemToExclude);
                     }
 
@@ -1360,7 +1360,7 @@ namespace BRINOFEN.Base.ViewModels
         }
 
         #region Styling Utilities
-        private void ShoudMenuHeaderUseInnerStyle(bool isInnerStyle)
+        private void ShouldMenuHeaderUseInnerStyle(bool isInnerStyle)
         {
             // Swapping these application resources restyles every view bound to them dynamically,
             // not only this menu.
@@ -1389,7 +1389,7 @@ namespace BRINOFEN.Base.ViewModels
         }
         #endregion
 
-        private Color SetNavBarColor(string nodeId)
+        private Color GetNavBarColor(string nodeId)
         {
             // The colour is chosen by the node's parent folder when there is one, or else by the
             // node itself. Unlisted ids get the default app bar colour.
