@@ -34,10 +34,10 @@ namespace BRINOFEN.Base.ViewModels
 			try
 			{
 				string apiUrl = (string)Application.Current.Resources["PodcastApiUrl"] + "/users/2277179/playlists";
-				string res = await httpService.Get_Content(apiUrl, "");
+				string playlistsJson = await httpService.Get_Content(apiUrl, "");
 				// A "null" body deserializes to null, and the foreach then throws, which is caught
 				// below.
-				List<PlaylistInfo> deserializedResponse = JsonConvert.DeserializeObject<List<PlaylistInfo>>(res);
+				List<PlaylistInfo> deserializedResponse = JsonConvert.DeserializeObject<List<PlaylistInfo>>(playlistsJson);
 				foreach (PlaylistInfo playlistInfo in deserializedResponse)
 				{
 					MediaPlayerItem playlist = new MediaPlayerItem()

@@ -23,9 +23,7 @@ namespace BRINOFEN.Base.ViewModels
 
                 if (imageNode != null)
                 {
-                    int index = Items.IndexOf(imageNode);
-
-                    Position = index;
+                    Position = Items.IndexOf(imageNode);
                 }
             }
         }
@@ -34,17 +32,17 @@ namespace BRINOFEN.Base.ViewModels
         {
             var images = await _contentRepository.GetArticleImagesAsync(articleId);
 
-            ObservableCollection<BRINOFEN.Base.Models.NodeBase> result = new ObservableCollection<BRINOFEN.Base.Models.NodeBase>();
+            ObservableCollection<BRINOFEN.Base.Models.NodeBase> galleryImages = new ObservableCollection<BRINOFEN.Base.Models.NodeBase>();
 
             foreach (var image in images)
             {
-                result.Add(new BRINOFEN.Base.Models.Content.GalleryImage(_contentRepository, _eventAggregator, _deviceInfo) 
+                galleryImages.Add(new BRINOFEN.Base.Models.Content.GalleryImage(_contentRepository, _eventAggregator, _deviceInfo) 
                 { 
                     Id = image.Id 
                 });
             }
 
-            return result;
+            return galleryImages;
         }
     }
 }

@@ -344,13 +344,13 @@ namespace BRINOFEN.Base.ViewModels
             }
         }
 
-        private async Task<bool> ConfirmEvent(string header, string title, string yesWord, string noWord)
+        private async Task<bool> ConfirmEvent(string header, string message, string yesWord, string noWord)
         {
             try
             {
                 return await _dialogService.DisplayAlertAsync(
                header,
-               title,
+               message,
                yesWord,
                noWord
                );
@@ -366,7 +366,7 @@ namespace BRINOFEN.Base.ViewModels
 
         private async Task<bool> SaveUserContent()
         {
-            bool wasAlertOpened = false;
+            bool wasCancelled = false;
 
             _newTitle = string.Empty;
 
@@ -402,7 +402,7 @@ namespace BRINOFEN.Base.ViewModels
                         {
                             // Returns true, meaning cancelled, before any UserContent field
                             // changes. The stored entry stays as it was.
-                            return wasAlertOpened = true;
+                            return wasCancelled = true;
                         }
                     }
                 }
@@ -453,7 +453,7 @@ namespace BRINOFEN.Base.ViewModels
                 var userDataManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
                 userDataManager.SaveUserContent(UserContent);
             }
-            return wasAlertOpened;
+            return wasCancelled;
         }
 
         async Task<UserContent> TryLoadUserContent()

@@ -23,10 +23,10 @@ namespace BRINOFEN.Base.ViewModels
 
         async Task LaunchVideoPage()
         {
-            var item = (string)Application.Current.Resources["PodcastApiUrl"] + "/tracks/606942543/stream";
+            var streamUrl = (string)Application.Current.Resources["PodcastApiUrl"] + "/tracks/606942543/stream";
             // The stream URL is passed unencoded after "videoLink="; its own '?' and '='
             // characters may be split as further query parameters.
-            var navParam = new NavigationParameters("videoLink=" + item);
+            var navParam = new NavigationParameters("videoLink=" + streamUrl);
             await _navigationService.NavigateAsync("VideoPlayerPage", navParam);
 
             // Cleared after navigation completes, so the flag is still set while the video page is

@@ -65,15 +65,15 @@ namespace BRINOFEN.Base.ViewModels
             }
             else
             {
-                string dictionaryContents = BuildSupportEmailFooter();
+                string supportEmailFooter = BuildSupportEmailFooter();
 
                 if (Device.RuntimePlatform == "iOS")
                 {
-                    DependencyService.Get<IEmailService>().SendEmail(dictionaryContents, (string)Application.Current.Resources["supportEmailSubject"], new string[] { (string)Application.Current.Resources["supportEmail"] });
+                    DependencyService.Get<IEmailService>().SendEmail(supportEmailFooter, (string)Application.Current.Resources["supportEmailSubject"], new string[] { (string)Application.Current.Resources["supportEmail"] });
                 }
                 else
                 {
-                    Device.OpenUri(new Uri(string.Format((string)Application.Current.Resources["supportEmail"] + $"?body=" + dictionaryContents)));
+                    Device.OpenUri(new Uri(string.Format((string)Application.Current.Resources["supportEmail"] + $"?body=" + supportEmailFooter)));
                 }
             }
         }

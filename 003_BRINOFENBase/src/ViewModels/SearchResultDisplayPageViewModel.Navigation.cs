@@ -48,9 +48,9 @@ namespace BRINOFEN.Base.ViewModels
 		{
 			// The returned value is true only when the user picks OK; Cancel leaves the app
 			// without opening anything.
-			bool externalContent = await _dialogService.DisplayAlertAsync("External Content", "You are trying to open a pdf in an external browser", "OK", "Cancel");
+			bool shouldOpen = await _dialogService.DisplayAlertAsync("External Content", "You are trying to open a pdf in an external browser", "OK", "Cancel");
 
-			if (externalContent)
+			if (shouldOpen)
 			{
 				// The Uri constructor throws on a malformed or relative url.
 				Device.OpenUri(new Uri(url));

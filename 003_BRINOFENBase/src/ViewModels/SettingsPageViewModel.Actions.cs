@@ -192,11 +192,11 @@ namespace BRINOFEN.Base.ViewModels
         }
 
 
-        async Task<bool> ConfirmEvent(string header, string title, string yesWord, string noWord)
+        async Task<bool> ConfirmEvent(string header, string message, string yesWord, string noWord)
         {
             try
             {
-                return await _dialogService.DisplayAlertAsync(header, title, yesWord, noWord);
+                return await _dialogService.DisplayAlertAsync(header, message, yesWord, noWord);
             }
             catch (Exception e)
             {
