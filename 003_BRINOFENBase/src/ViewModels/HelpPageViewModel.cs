@@ -100,8 +100,7 @@ namespace BRINOFEN.Base.ViewModels
                 return;
             }
 
-            var helpItems = JsonConvert.DeserializeObject<List<HelpItem>>(helpItemsJsonSetting.Value);
-            this.HelpItems = helpItems;
+            this.HelpItems = JsonConvert.DeserializeObject<List<HelpItem>>(helpItemsJsonSetting.Value);
         }
 
         private string BuildSupportEmailFooter()

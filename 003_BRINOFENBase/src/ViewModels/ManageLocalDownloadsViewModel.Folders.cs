@@ -73,8 +73,7 @@ namespace BRINOFEN.Base.ViewModels
                 // Carousel and menus are told to reload before the list itself is rebuilt.
                 _eventAggregator.GetEvent<ReloadCarouselContentEvent>().Publish(true);
                 _eventAggregator.GetEvent<MenuResetEvent>().Publish(true);
-				var downloadedFolders = await GetDownloadedMasterFolders();
-				DownloadedItems = downloadedFolders;
+				DownloadedItems = await GetDownloadedMasterFolders();
 
 				}
 		}

@@ -100,8 +100,7 @@ namespace BRINOFEN.Base.ViewModels
             }
             catch (Exception e)
             {
-                var ex = new Exception("SearchPageViewModel " + e.Message);
-                _errorLog.LogError(ex);
+                _errorLog.LogError(new Exception("SearchPageViewModel " + e.Message));
             }
         }
 

@@ -87,8 +87,7 @@ namespace BRINOFEN.Base.ViewModels
                 // open.
                 if (string.IsNullOrWhiteSpace(selectListOptions)) return;
 
-                var items = JsonConvert.DeserializeObject<List<SelectListItem>>(selectListOptions);
-                Items = items;
+                Items = JsonConvert.DeserializeObject<List<SelectListItem>>(selectListOptions);
             }
             catch (Exception)
             {

@@ -181,8 +181,7 @@ namespace BRINOFEN.Base.ViewModels
 
         private void GetAppInfo()
         {
-            string version = appVersionProvider.AppVersion;
-            AppVersion = version;
+            AppVersion = appVersionProvider.AppVersion;
         }
 
 
