@@ -88,11 +88,11 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             set => SetProperty(ref _userMessage, value);
         }
 
-        private float _userOveralPoints;
+        private float _userOverallPoints;
         public float UserOvelallPoints
         {
-            get => _userOveralPoints;
-            set => SetProperty(ref _userOveralPoints, value);
+            get => _userOverallPoints;
+            set => SetProperty(ref _userOverallPoints, value);
         }
 
 

@@ -33,7 +33,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
                     // Each call toggles the category, so selecting it again collapses it and
                     // clears its children.
                     category.Key.Selected = !category.Key.Selected;
-                    var lcategory = new NewGrouping<LearningItemGroup, ExpandableProfileItem>(category.Key, new List<ExpandableProfileItem>());
+                    var loadedCategory = new NewGrouping<LearningItemGroup, ExpandableProfileItem>(category.Key, new List<ExpandableProfileItem>());
 
                     if (category.Key.Selected)
                     {
@@ -42,12 +42,12 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
                         foreach (var item in await GetChildItems(category.Key.Category.Id))
                         {
                             category.Add(item);
-                            lcategory.Add(item);
+                            loadedCategory.Add(item);
                         }
                     }
                     else category.Clear();
 
-                    lcategory = null;
+                    loadedCategory = null;
                 }
             }
             catch (Exception ex)
@@ -112,7 +112,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
             }
         }
 
-        public async Task CPDQuestionControlNevigateToExptest(NavigationParameters obj)
+        public async Task NavigateToNewRecordAsync(NavigationParameters obj)
         {
             // The resource flag picks between the options page and opening the form selection
             // directly.
@@ -122,28 +122,28 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
                 OpenFormForType(FormType.CPDFormSelect);
         }
 
-        public async Task OnGenericSelected(ExpandableProfileItem title)
+        public async Task OnGenericSelected(ExpandableProfileItem item)
         {
             // MCQ items open their results by article id, while all other types open the saved
             // form by its id.
-            if (title.Type.Equals(FormType.MCQ.ToString()))
+            if (item.Type.Equals(FormType.MCQ.ToString()))
             {
                 var navigationParams = new NavigationParameters
                 {
-                    { "a_id", title.ArticleId }
+                    { "a_id", item.ArticleId }
                 };
 
                 try
                 {
                     await _navigationService.NavigateAsync("McqResultPage", navigationParams);
                 }
-                catch (Exception ex) { string n = ex.Message; }
+                catch (Exception ex) { string message = ex.Message; }
             }
             else
             {
                 var navigationParams = new NavigationParameters
                 {
-                    { "key_form_id", title.Id }
+                    { "key_form_id", item.Id }
                 };
                 await _navigationService.NavigateAsync("GenericFormPage", navigationParams);
             }

@@ -25,7 +25,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         public const string KEY_SHOULD_UPDATE_SECTIONS = "key_update_sections";
 
         AppUser _user;
-        float _userOveralPoints;
+        float _userOverallPoints;
         ProfileSection _sectionPlanned;
         ProfileSection _sectionUnplanned;
         ProfileSection _sectionMcqModules;
@@ -133,11 +133,11 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 		{
 			get
 			{
-				return _userOveralPoints;
+				return _userOverallPoints;
 			}
 			set
 			{
-				SetProperty(ref _userOveralPoints, value);
+				SetProperty(ref _userOverallPoints, value);
 			}
 		}
 
@@ -214,7 +214,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 
 			ClosePage = new DelegateCommand(DoClosePageAsync);
 
-			AddNewRecord = new DelegateCommand(async () => await CPDQuestionControlNevigateToExptest(null));
+			AddNewRecord = new DelegateCommand(async () => await NavigateToNewRecordAsync(null));
 
 			EditProfile = new DelegateCommand(DoOpenEditProfileAsync);
 
@@ -267,9 +267,9 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 			}
 		}
 
-		void DoItemClicked(ExpandableProfileItem title)
+		void DoItemClicked(ExpandableProfileItem item)
 		{
-			OnGenericSelected(title);
+			OnGenericSelected(item);
         }
 
         public virtual void DoShowComponentInfo (string obj)

@@ -19,10 +19,10 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         /// </summary>
         public async void LoadSavedBookmarks()
         {
-            var uContents = await _contentRepository.GetUserFormRecordsAsync("NotesBookmarks", User.Id);
+            var userContents = await _contentRepository.GetUserFormRecordsAsync("NotesBookmarks", User.Id);
 
             var userDataItems = new ObservableCollection<UserDataItem>();
-            foreach (UserContent content in uContents)
+            foreach (UserContent content in userContents)
             {
                 var dataItem = new UserDataItem
                 {

@@ -38,7 +38,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         {
             _contentRepository = contentRepository;
             _errorLog = errorLog;
-            SelectCPDYear = new DelegateCommand(DoShowAvailableYearsSelectLsit);
+            SelectCPDYear = new DelegateCommand(DoShowAvailableYearsSelectList);
             ChangeCPDYear = new DelegateCommand(DoChangeCPDYear);
             SwitchToActiveCPDYear = new DelegateCommand(DoSwitchToActiveCPDYear);
 
@@ -134,13 +134,13 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
             }
 
         }
-        private void ChangeCPDYearAndReloadPage(string selectedYar)
+        private void ChangeCPDYearAndReloadPage(string selectedYear)
         {
             AppUser currentUser = _contentRepository.GetCurrentUser();
 
             try
             {
-                currentUser.CPDYear = selectedYar;
+                currentUser.CPDYear = selectedYear;
                 _contentRepository.SaveUserInfo(currentUser);
                 // The flag is derived by comparing the year strings, so it is true only for an
                 // exact text match.
@@ -176,11 +176,11 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
 
             if (User != null)
             {
-                UserOvelallPoints = CalculateUserOveralPoints(); 
+                UserOvelallPoints = CalculateUserOverallPoints(); 
             }
         }
 
-        private void DoShowAvailableYearsSelectLsit()
+        private void DoShowAvailableYearsSelectList()
         {
         }
 
@@ -203,7 +203,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         /// in the viewed CPD year. Example: records of 2 and 3.5 points dated in 2021 give 5.5 when
         /// the viewed year is 2021.
         /// </summary>
-        protected float CalculateUserOveralPoints()
+        protected float CalculateUserOverallPoints()
         {
             List<UserContent> userContents = _contentRepository.GetUserContentForUserId(User.Id);
             float pointsToBeReturned = 0;
@@ -272,8 +272,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
                 _errorLog.PostErrorMessage(_contentRepository, exc.Message, exc.StackTrace);
             }
 
-            ObservableCollectionFast<int> orderedListOfDistinctyears = new ObservableCollectionFast<int>(distinctYears.OrderBy(x => x));
-            return orderedListOfDistinctyears;
+            return new ObservableCollectionFast<int>(distinctYears.OrderBy(x => x));
         }
 
         /// <summary>
@@ -283,7 +282,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.Cpd.ProfilePages
         private void RefreshPage(bool reloadPicker = false)
         {
             InitUserInfo();
-            UserOvelallPoints = CalculateUserOveralPoints();
+            UserOvelallPoints = CalculateUserOverallPoints();
             InitSections();
         }
     }
