@@ -41,16 +41,16 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         /// A record that is listed but missing from the repository is treated as still updating.
         /// The user is told to retry and the sections are rebuilt.
         /// </summary>
-        private async Task TappedRecord(ExpandableProfileItem title)
+        private async Task TappedRecord(ExpandableProfileItem item)
         {
-            if (_contentRepository.GetUserContentForId(title.Id) == null)
+            if (_contentRepository.GetUserContentForId(item.Id) == null)
             {
                 await _dialogService.DisplayAlertAsync("Record updating", "Your record is updating. Please try again.", "OK");
                 InitSections();
             }
             else
             {
-                OpenRespectiveForm(title);
+                OpenRespectiveForm(item);
             }
         }
 
@@ -58,17 +58,17 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
         /// Declared async void, so the caller cannot await it. An exception thrown on the
         /// generic-form path is never observed by TappedRecord.
         /// </summary>
-        private async void OpenRespectiveForm(ExpandableProfileItem title)
+        private async void OpenRespectiveForm(ExpandableProfileItem item)
         {
             // MCQ records open the result page by article id; every other type opens the generic
             // form by record id.
-            if (title.Type.Equals(FormType.MCQ.ToString()))
+            if (item.Type.Equals(FormType.MCQ.ToString()))
             {
-                NavigationParameters pm = new NavigationParameters();
-                pm.Add("a_id", title.ArticleId);
+                NavigationParameters navigationParams = new NavigationParameters();
+                navigationParams.Add("a_id", item.ArticleId);
                 try
                 {
-                    await _navigationService.NavigateAsync("McqResultPage", pm);
+                    await _navigationService.NavigateAsync("McqResultPage", navigationParams);
 
                 }
                 catch (Exception ex)
@@ -81,9 +81,9 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             }
             else
             {
-                NavigationParameters p = new NavigationParameters();
-                p.Add("key_form_id", title.Id);
-                await _navigationService.NavigateAsync("GenericFormPage", p);
+                NavigationParameters navigationParams = new NavigationParameters();
+                navigationParams.Add("key_form_id", item.Id);
+                await _navigationService.NavigateAsync("GenericFormPage", navigationParams);
             }
         }
 

@@ -291,10 +291,10 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             category.Key.Selected = true;
         }
 
-        private async void DoItemClicked(ExpandableProfileItem title)
+        private async void DoItemClicked(ExpandableProfileItem item)
         {
             // A record opens in its form, an MCQ in its result.
-            await TappedRecord(title);
+            await TappedRecord(item);
         }
 
         /// <summary>
@@ -313,16 +313,16 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             switch(category.Key.Category.Id)
             {
                 case "PlannedLearning":
-                    var pl= await GetChildItems(category.Key.Category.Id);
-                    foreach (var item in pl)
+                    var plannedItems= await GetChildItems(category.Key.Category.Id);
+                    foreach (var item in plannedItems)
                     {
                         profileCategory.Add(item);
                     }
                     break;
 
                 case "UnplannedLearning":
-                    var ul = await GetChildItems(category.Key.Category.Id);
-                    foreach (var item in ul)
+                    var unplannedItems = await GetChildItems(category.Key.Category.Id);
+                    foreach (var item in unplannedItems)
                     {
                         profileCategory.Add(item);
                     }
@@ -330,36 +330,36 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
                 case "MCQ":
                     var mcq = await GetChildItems(category.Key.Category.Id);
-                    foreach (var link in mcq)
+                    foreach (var item in mcq)
                     {
-                        profileCategory.Add(link);
+                        profileCategory.Add(item);
                     }
                     break;
 
                 case "PeerDiscussion":
-                    var pd = await GetChildItems(category.Key.Category.Id);
-                    foreach (var link in pd)
+                    var peerDiscussionItems = await GetChildItems(category.Key.Category.Id);
+                    foreach (var item in peerDiscussionItems)
                     {
-                        profileCategory.Add(link);
+                        profileCategory.Add(item);
                     }
                     break;
 
                 case "ReflectiveAccount":
-                    var ra = await GetChildItems(category.Key.Category.Id);
-                    foreach (var link in ra)
+                    var reflectiveAccountItems = await GetChildItems(category.Key.Category.Id);
+                    foreach (var item in reflectiveAccountItems)
                     {
-                        profileCategory.Add(link);
+                        profileCategory.Add(item);
                     }
                     break;
 
                 case "NotesBookmarks":
-                    var nb = await GetChildItems(category.Key.Category.Id);
+                    var notesBookmarksItems = await GetChildItems(category.Key.Category.Id);
                     // This second Clear has no effect, because the group was already cleared
                     // above.
                     profileCategory.Clear();
-                    foreach (var link in nb)
+                    foreach (var item in notesBookmarksItems)
                     {
-                        profileCategory.Add(link);
+                        profileCategory.Add(item);
                     }
                     break;
             }  
