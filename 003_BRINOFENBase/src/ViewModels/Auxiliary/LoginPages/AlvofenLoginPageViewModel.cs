@@ -51,12 +51,12 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.LoginPages
 			SSOUrlBase url = new SSOUrlBase();
 
 			var highWireUrlResource = (string)Application.Current.Resources["HighwireLink"];
-			var SoukUrl = (string)Application.Current.Resources["PublisherUrl"];
+			var publisherUrl = (string)Application.Current.Resources["PublisherUrl"];
 
 			url.hw_url_token_email = highWireUrlResource.Replace("[email]", ((Dictionary<string, object>)Application.Current.Properties)["UserName"] as string);
 
 			((Dictionary<string, object>)Application.Current.Properties)["hw_url_token_email"] = url.hw_url_token_email;
-			((Dictionary<string, object>)Application.Current.Properties)["publisherUrl"] = SoukUrl;
+			((Dictionary<string, object>)Application.Current.Properties)["publisherUrl"] = publisherUrl;
 
 			await _contentRepository.InsertOrUpdateSettingsData((string)Application.Current.Resources["UserAccessToken"], url);
 

@@ -28,21 +28,21 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                 { 
                     // Worked example: a stored CPDYear of "2023" gives 2024. A non-numeric or null
                     // year throws here and goes to the error log.
-                    int currentYear = int.Parse(user.CPDYear) + 1;
+                    int newCpdYear = int.Parse(user.CPDYear) + 1;
                      DateTime utcDate = DateTime.UtcNow;
 
                     // A new year is refused only when it would sit more than one year past the
                     // current UTC year. In 2024, "2025" becomes 2026 and is refused, while "2024"
                     // becomes 2025 and is allowed.
-                    if (utcDate.Year + 1 < currentYear)
+                    if (utcDate.Year + 1 < newCpdYear)
                     {
                         SecondStepTitle = "Unable to start new CPD year";
                         SecondStepMessage = "You have already started your new CPD year and are unable to start another at this point.";
                     }
                     else
                     {
-                        user.CPDYear = currentYear.ToString();
-                        user.ActiveCPDYear = currentYear.ToString();
+                        user.CPDYear = newCpdYear.ToString();
+                        user.ActiveCPDYear = newCpdYear.ToString();
                         _contentRepository.SaveUserInfo(user);
 
                         SecondStepTitle = "New CPD year started";

@@ -108,7 +108,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
                     // used for the analytics event.
                     string currentUserId = _contentRepository.GetCurrentUserId();
 
-                    var userFilesTimeStamps = _contentRepository.GetUserContentForUserId(currentUserId);
+                    var userContents = _contentRepository.GetUserContentForUserId(currentUserId);
 
                     var currentUser = _contentRepository.GetUserForUserId(currentUserId);
 
@@ -118,9 +118,9 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
                     // Every content item of the user gets its timestamp updated, so all of them
                     // are marked as changed after the plan year moves.
-                    foreach (UserContent userFileTimeStamp in userFilesTimeStamps)
+                    foreach (UserContent userContent in userContents)
                     {
-                        _contentRepository.UpdateUserContentTimeStamp(userFileTimeStamp.UserId);
+                        _contentRepository.UpdateUserContentTimeStamp(userContent.UserId);
                     }
 
 

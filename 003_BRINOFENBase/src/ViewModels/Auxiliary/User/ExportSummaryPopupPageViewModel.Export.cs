@@ -82,7 +82,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             // The user is fetched again just before the user details are copied into the summary.
             user = await _contentRepository.GetCurrentUserAsync();
 
-            UserInformation usr = new UserInformation()
+            UserInformation userInfo = new UserInformation()
             {
                 Name = user.Name,
                 VALMEMEXMembershipNumber = user.ValmemexMembershipId,
@@ -100,7 +100,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
             {
                 Email = EmailAddress,
                 UserContent = filteredUserContent,
-                UserInfo = usr,
+                UserInfo = userInfo,
                 ExportContentType = (int)Application.Current.Resources["CPDContentExportType"],
                 AppVersion = _contentRepository.GetCurrentDBVersion(),
                 AppId = (string)Application.Current.Resources["RootParentId"]
@@ -141,7 +141,7 @@ namespace BRINOFEN.Base.ViewModels.Auxiliary.User
 
         private async Task GotItTapped()
         {
-            var shouldBack = await _navigationService.GoBackAsync();
+            await _navigationService.GoBackAsync();
         }
     }
 }
