@@ -24,12 +24,12 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
             // the offline message.
             if (!networkService.IsConnected())
             {
-                ShowNetworkError("Offline", "You appear to be offline, please connect to the internet to login");
+                ShowInfoPage("Offline", "You appear to be offline, please connect to the internet to login");
                 return;
             }
             if (string.IsNullOrEmpty(CredentialOne) || string.IsNullOrEmpty(CredentialTwo))
             {
-                ShowNetworkError("Empty Fields", "Please fill in both fields in order to login.");
+                ShowInfoPage("Empty Fields", "Please fill in both fields in order to login.");
                 return;
             }
 
@@ -39,18 +39,18 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
             var authService = new AuthService(_contentRepository, _eventAggregator, _navigationService, _dialogService, _errorLog);
             // Both credentials are trimmed before sending; the untrimmed first credential is the
             // one later stored as e-mail or membership id.
-            var result = await authService.AuthenticateAndAuthorizeUser(CredentialOne.Trim(), CredentialTwo.Trim());
+            var authResponse = await authService.AuthenticateAndAuthorizeUser(CredentialOne.Trim(), CredentialTwo.Trim());
 
             // CanLogin turns back on only once OnSuccess or OnError has finished.
-            if (result != null)
-                await OnSuccess(result);
+            if (authResponse != null)
+                await OnSuccess(authResponse);
             else
                 await OnError(string.Empty);
 
             CanLogin = true;
         }
 
-        private async Task ShowNetworkError(string title, string message)
+        private async Task ShowInfoPage(string title, string message)
         {
             var navParam = new NavigationParameters();
             navParam.Add("key_message", message);
@@ -84,11 +84,11 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
             await _navigationService.NavigateAsync("LoginErrorPage", navParam);
         }
 
-        private async Task SaveNewUserData(AuthResponse result, UserStatusResponse userStatus)
+        private async Task SaveNewUserData(AuthResponse authResponse, UserStatusResponse userStatus)
         {
             // A response without a user id is treated as a failed login and shows the same help
             // page as OnError.
-            if (string.IsNullOrEmpty(result.UserId))
+            if (string.IsNullOrEmpty(authResponse.UserId))
             {
                 PushEvent(false);
 
@@ -102,12 +102,12 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
 
             // An existing local record for this id is updated in place; otherwise a new one is
             // inserted.
-            var currentUser = _contentRepository.GetUserForUserId(result.UserId);
+            var currentUser = _contentRepository.GetUserForUserId(authResponse.UserId);
 
             // The login type is compared without regard to case; a type that is neither value
             // leaves both flags false.
-            IsSubscriber = result.LoginType.ToLower() == "subscriber";
-            IsValmemexMember = result.LoginType.ToLower() == "member";
+            IsSubscriber = authResponse.LoginType.ToLower() == "subscriber";
+            IsValmemexMember = authResponse.LoginType.ToLower() == "member";
 
             if (currentUser == null)
             {
@@ -115,14 +115,14 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
                 // for members, and left empty for other types.
                 var newUser = new AppUser
                 {
-                    Id = result.UserId,
-                    UserToken = result.UserToken,
-                    IsAuthorized = (result.Status == 1),
+                    Id = authResponse.UserId,
+                    UserToken = authResponse.UserToken,
+                    IsAuthorized = (authResponse.Status == 1),
                     IsCurrentUser = true,
                     LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
                     UserEmail = IsSubscriber ? CredentialOne : string.Empty,
                     ValmemexMembershipId = IsValmemexMember ? CredentialOne : string.Empty,
-                    LoginType = result.LoginType,
+                    LoginType = authResponse.LoginType,
                     PermissionList = string.Join("_", userStatus.Permissions)
                 };
 
@@ -132,12 +132,12 @@ namespace BRINOFEN.Base.ViewModels.GenericPages
             }
             else
             {
-                currentUser.UserToken = result.UserToken;
-                currentUser.IsAuthorized = (result.Status == 1);
+                currentUser.UserToken = authResponse.UserToken;
+                currentUser.IsAuthorized = (authResponse.Status == 1);
                 currentUser.IsCurrentUser = true;
                 // The stored e-mail and membership id are left as they were on an existing user.
                 currentUser.LastAuth = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
-                currentUser.LoginType = result.LoginType;
+                currentUser.LoginType = authResponse.LoginType;
                 currentUser.PermissionList = string.Join("_", userStatus.Permissions);
                 _contentRepository.UpdateUserInfo(currentUser);
 

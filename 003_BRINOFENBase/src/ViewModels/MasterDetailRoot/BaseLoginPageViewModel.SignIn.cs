@@ -32,7 +32,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         /// Shows the shared info page with the given title and message, passed under the
         /// "key_title" and "key_message" keys.
         /// </summary>
-        async Task ShowNetworkError (string title, string message)
+        async Task ShowInfoPage (string title, string message)
 
         {
 
@@ -64,13 +64,13 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
 
                 // Not awaited, so the method falls through and returns null while the info page is
                 // still opening.
-                ShowNetworkError ("Offline", "You appear to be offline, please connect to the internet to login");
+                ShowInfoPage ("Offline", "You appear to be offline, please connect to the internet to login");
 
             } else if (string.IsNullOrEmpty(CredentialOne) || string.IsNullOrEmpty(CredentialTwo))
 
             {
 
-                ShowNetworkError ("Empty Fields", "Please fill in both fields in order to login.");
+                ShowInfoPage ("Empty Fields", "Please fill in both fields in order to login.");
 
             } else {
 

@@ -135,14 +135,14 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         }
 
         /// <summary>
-        /// Errors are shown through ShowNetworkError and the exception path only logs. The loading
+        /// Errors are shown through ShowAlert and the exception path only logs. The loading
         /// indicator is always dismissed in the finally block.
         /// </summary>
         private async void DoLogin()
         {
             if (!networkService.IsConnected())
             {
-                ShowNetworkError(AppConstant.ALERT_TITLE_NO_CONNECTION, AppConstant.MESSAGE_INTERNET_ACCESS);
+                ShowAlert(AppConstant.ALERT_TITLE_NO_CONNECTION, AppConstant.MESSAGE_INTERNET_ACCESS);
                 return;
             }
 
@@ -163,7 +163,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
                     }
                     else
                     {
-                        ShowNetworkError(AppConstant.ALERT_TITLE_ERROR, response.ErrorMessage);
+                        ShowAlert(AppConstant.ALERT_TITLE_ERROR, response.ErrorMessage);
                         PushEvent(false);
                     }
 
@@ -176,7 +176,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
 
                     if (!isValidUserId) //UserId = Email address
                     {
-                        ShowNetworkError(AppConstant.ALERT_TITLE_ERROR, AppConstant.MESSAGE_RECORD_NOT_FOUND);
+                        ShowAlert(AppConstant.ALERT_TITLE_ERROR, AppConstant.MESSAGE_RECORD_NOT_FOUND);
                         PushEvent(false);
                         return;
                     }
@@ -190,7 +190,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
                     }
                     else
                     {
-                        ShowNetworkError(AppConstant.ALERT_TITLE_ERROR, response.ErrorMessage);
+                        ShowAlert(AppConstant.ALERT_TITLE_ERROR, response.ErrorMessage);
                         PushEvent(false);
                     }
                 }
@@ -209,7 +209,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             }
         }
 
-        private void ShowNetworkError(string title, string message)
+        private void ShowAlert(string title, string message)
         {
             // Shows the alert on the first modal page if there is one, otherwise on the main page,
             // so it appears above the login popup. The alert is not awaited.
@@ -219,9 +219,9 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             currentPage.DisplayAlert(title, message, "Ok");
         }
 
-        private void SaveNewUserData(AuthResponse result, UserStatusResponse userStatus)
+        private void SaveNewUserData(AuthResponse authResponse, UserStatusResponse userStatus)
         {
-            _contentRepository.SaveNewUserData(result);
+            _contentRepository.SaveNewUserData(authResponse);
             // The CPD cycle year is saved from the account creation date returned at login.
             _contentRepository.SaveActiveUserCPDCycleYear(userStatus.CreationDate);
 
@@ -296,10 +296,10 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
             int userId;
             // A non-numeric user id parses to 0.
             int.TryParse(_contentRepository.GetCurrentUserId(), out userId);
-            var save = _contentRepository.GetSavedCompleteArticlesForUserId(userId, false);
-            if (save != null && save.Count != 0)
+            var savedArticles = _contentRepository.GetSavedCompleteArticlesForUserId(userId, false);
+            if (savedArticles != null && savedArticles.Count != 0)
             {
-                Preferences.Set(AppConstant.SEARCH_RESULTS, save[0].SearchResults);
+                Preferences.Set(AppConstant.SEARCH_RESULTS, savedArticles[0].SearchResults);
                 _eventAggregator.GetEvent<ViewAccruedPointsEvent>().Publish();
             }
 
@@ -333,22 +333,22 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         {
             // The same event object is reused for both properties. This works only if
             // SetUserProperty reads the values at the moment it is called.
-            AnalyticsEvent loggedInUserId = new AnalyticsEvent();
-            loggedInUserId.Key = "user_authentication_id";
-            loggedInUserId.Value = userId;
-            _analytics.SetUserProperty(loggedInUserId);
+            AnalyticsEvent userProperty = new AnalyticsEvent();
+            userProperty.Key = "user_authentication_id";
+            userProperty.Value = userId;
+            _analytics.SetUserProperty(userProperty);
 
-            loggedInUserId.Key = "user_type";
-            loggedInUserId.Value = userType;
-            _analytics.SetUserProperty(loggedInUserId);
+            userProperty.Key = "user_type";
+            userProperty.Value = userType;
+            _analytics.SetUserProperty(userProperty);
         }
 
-        private void DoSelectLoginType(string obj)
+        private void DoSelectLoginType(string loginType)
         {
             // Any value other than the two login-type constants sets both flags to false and gives
             // the email and surname labels.
-            IsValmemexMember = obj.Equals(LOGIN_TYPE_VALMEMEX);
-            IsSubscriber = obj.Equals(LOGIN_TYPE_SUBSCRIBER);
+            IsValmemexMember = loginType.Equals(LOGIN_TYPE_VALMEMEX);
+            IsSubscriber = loginType.Equals(LOGIN_TYPE_SUBSCRIBER);
             FirstLoginFieldName = IsValmemexMember ? FIELD_NAME_VALMEMEX : FIELD_NAME_EMAIL;
             SecondLoginFieldName = IsValmemexMember ? FIELD_NAME_SURNAME : FIELD_NAME_PASSWORD;
             SecondFieldIsPassword = IsSubscriber;
