@@ -26,12 +26,12 @@ namespace BRINOFEN.Base.ViewModels.Content
             {
                 ArticleId = (string) parameters["articleId"];
 
-                var plainReferenceText =
+                var referenceLines =
                     await _contentRepository.GetReferenceContentByArticleIdAndReferenceId(
                         (string) parameters["articleId"], (string) parameters["referenceId"]);
                 // Reference lines are joined with HTML breaks, so PlainReferenceText holds markup
                 // and CopyTextToClipboard strips the tags.
-                PlainReferenceText = string.Join("</br>", plainReferenceText);
+                PlainReferenceText = string.Join("</br>", referenceLines);
 
                 var html = @"<!DOCTYPE html>
                 <html>
@@ -73,10 +73,10 @@ namespace BRINOFEN.Base.ViewModels.Content
 
                 if (e.Url.Contains(".pdf"))
                 {
-                    var pdfAlert = await _dialogService.DisplayAlertAsync("External Content",
+                    var openPdf = await _dialogService.DisplayAlertAsync("External Content",
                         "You are trying to open a pdf in an external browser", "OK", "Cancel");
 
-                    if (pdfAlert)
+                    if (openPdf)
                     {
                         Device.OpenUri(new Uri(e.Url));
                     }

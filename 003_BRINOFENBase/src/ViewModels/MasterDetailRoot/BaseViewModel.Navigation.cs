@@ -21,7 +21,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         /// <summary>
         /// Navigates by page name with no parameters.
         /// </summary>
-        async Task INavigateToPage(string name)
+        async Task NavigateToPage(string name)
 
         {
 
@@ -31,7 +31,7 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
 
 
 
-        async Task IGoBackOnePage()
+        async Task GoBackOnePage()
 
         {
 

@@ -195,9 +195,9 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         /// </summary>
         ObservableCollection<NodeBase> GetWizardItems()
         {
-            int _wizardPages = (int)Xamarin.Forms.Application.Current.Resources["numberOfWizardPages"];
+            int wizardPageCount = (int)Xamarin.Forms.Application.Current.Resources["numberOfWizardPages"];
             ObservableCollection<NodeBase> items = new ObservableCollection<NodeBase>();
-            for (int i = 1; i <= _wizardPages; i++)
+            for (int i = 1; i <= wizardPageCount; i++)
             {
                 items.Add(new WizardPage { PageNumber =i });
             }

@@ -18,23 +18,23 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         {
             // Values are joined into a query string without escaping, so an '&' or '=' in a title
             // would split the parameters.
-            NavigationParameters navigateHeadless =
+            NavigationParameters carouselParameters =
                 new NavigationParameters("nodeId=" + message.NodeId +
                                          "&nodeTitle=" + message.NodeTitle +
                                          "&nodeGroupName=" + message.NodeGroupName);
 
-            await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", navigateHeadless);
+            await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", carouselParameters);
         }
 
         async Task ContentNodeNavigationWithPosition(ContentNavigationAndPositionMessage message)
         {
             // Sends positionNodeId in place of nodeGroupName.
-            NavigationParameters navigateHeadless =
+            NavigationParameters carouselParameters =
                 new NavigationParameters("nodeId=" + message.NodeId +
                                          "&nodeTitle=" + message.NodeTitle +
                                          "&positionNodeId=" + message.NodeIdForPosition);
 
-            await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", navigateHeadless);
+            await _navigationService.NavigateAsync("BaseNavigationPage/MasterCarousel", carouselParameters);
         }
 
         async Task Logout(bool isFreeContent)

@@ -79,9 +79,9 @@ namespace BRINOFEN.Base.ViewModels.MasterDetailRoot
         /// Gestures are on at carousel position 0 or while the master pane is open. Otherwise they
         /// are off, including when MainPage is not a MasterDetailPage.
         /// </summary>
-        private void HandleToggleIsGestureEnabled(CarouselPositionMessage mesage)
+        private void HandleToggleIsGestureEnabled(CarouselPositionMessage message)
         {
-            if (mesage.CarouselPosition == 0)
+            if (message.CarouselPosition == 0)
             {
                 IsGestureEnabled = true;
                 return;
