@@ -1661,7 +1661,7 @@ namespace BRINOFEN.Base
             return toReturn;
         }
 
-        public async Task<List<UserContent>> GetAllUnsyncedNewUserContnetRecords(string userId)
+        public async Task<List<UserContent>> GetAllUnsyncedNewUserContentRecords(string userId)
         {
             List<UserContent> toReturn = new List<UserContent>();
 

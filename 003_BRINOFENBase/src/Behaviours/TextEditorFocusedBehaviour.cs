@@ -6,7 +6,7 @@ using Xamarin.Forms;
 namespace BRINOFEN.Base.Behaviours
 {
     /// <summary>
-    /// On focus, this behaviour sends Command a QustionIdAndText holding the FormQuestion Id, the
+    /// On focus, this behaviour sends Command a QuestionIdAndText holding the FormQuestion Id, the
     /// current editor text and TextLimit.
     /// </summary>
     internal class TextEditorFocusedBehaviour : Behavior<EditorNoUnderline>
@@ -97,7 +97,7 @@ namespace BRINOFEN.Base.Behaviours
                 questionId = bindingContext.Id;
             }
 
-            var parameter = new QustionIdAndText
+            var parameter = new QuestionIdAndText
             {
                 Id = questionId,
                 Text = editor.Text,

@@ -43,7 +43,7 @@ namespace BRINOFEN.Base.Infrastructure
         /// </summary>
         public const string AccordionItemIcon = "accordion_item.png";
         public const string AccordionCollapsedGroupIcon = "accordion_group_collapsed.png";
-        public const string AccordionExpanedGroupIcon = "accordion_group_expanded.png";
+        public const string AccordionExpandedGroupIcon = "accordion_group_expanded.png";
 
         // Matches every HTML tag that does not close itself ("<p>", "</p>", not "<br/>"); the text
         // editor strips these from an answer before saving it.

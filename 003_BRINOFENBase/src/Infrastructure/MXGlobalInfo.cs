@@ -77,7 +77,7 @@ namespace BRINOFEN.Base.Infrastructure
         /// The columns of a collection widget's list: issue covers sit two across on a phone and
         /// four on a larger screen, other cells one and three; never more columns than items.
         /// </summary>
-        public int CalculateColletctionViewColumns(int itemsCount, string cellType)
+        public int CalculateCollectionViewColumns(int itemsCount, string cellType)
         {
             bool phone = Device.Idiom == TargetIdiom.Phone;
             int columns = cellType == "Issue" ? (phone ? 2 : 4) : (phone ? 1 : 3);

@@ -366,7 +366,7 @@ namespace BRINOFEN.Base.Models
                                         }
                                         else
                                         {
-                                            arrow.Source = MXConstants.AccordionExpanedGroupIcon;
+                                            arrow.Source = MXConstants.AccordionExpandedGroupIcon;
                                             if (((StackLayout)s).Margin.Bottom == 50)
                                             {
                                                 ((StackLayout)s).Margin = new Thickness(0);

@@ -231,7 +231,7 @@ namespace BRINOFEN.Base.Models
                             }
                             else
                             {
-                                arrow.Source = MXConstants.AccordionExpanedGroupIcon;
+                                arrow.Source = MXConstants.AccordionExpandedGroupIcon;
                                 // Expand: the header margin is dropped while open because the
                                 // items now sit below it.
                                 if (((StackLayout)s).Margin.Bottom == 50)

@@ -637,7 +637,7 @@ namespace BRINOFEN.Base.Models
                         }
                         else
                         {
-                            arrow.Source = MXConstants.AccordionExpanedGroupIcon;
+                            arrow.Source = MXConstants.AccordionExpandedGroupIcon;
 
                             var tappedGroup = (StackLayout)s;
                             // On expand, the group's bottom room is removed, because the last item

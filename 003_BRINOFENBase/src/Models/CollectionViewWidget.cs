@@ -229,7 +229,7 @@ namespace BRINOFEN.Base.Models
             };
 
             //=========Necessary prerequisites for calculating the parent control heights======
-            var columnCount = MXGlobalInfo.GetInstance().CalculateColletctionViewColumns(templateItems.Count, WidgetSettings.CellType);
+            var columnCount = MXGlobalInfo.GetInstance().CalculateCollectionViewColumns(templateItems.Count, WidgetSettings.CellType);
             // The height is computed up front because the parent layout needs an explicit
             // HeightRequest to size the list.
             float collectionViewHeight = CalculateCollectionViewHeight(templateItems.Count);
@@ -332,7 +332,7 @@ namespace BRINOFEN.Base.Models
         private float CalculateCollectionViewHeight(int collectionItemsCount)
         {
             // How many columns will there be?
-            int columnCount = MXGlobalInfo.GetInstance().CalculateColletctionViewColumns(collectionItemsCount, WidgetSettings.CellType);
+            int columnCount = MXGlobalInfo.GetInstance().CalculateCollectionViewColumns(collectionItemsCount, WidgetSettings.CellType);
 
             // How tall will each cell be? (We want all cells to be the same height)
             var singleItemHeight = MXGlobalInfo.GetInstance().CalculateSingleItemHeight(columnCount, WidgetSettings.CellType, WidgetSettings.ImageAspect);

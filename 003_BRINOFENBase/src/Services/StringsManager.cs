@@ -18,7 +18,7 @@ namespace BRINOFEN.Base.Services
         {
         }
 
-        public string TrunicateTitleForMenu(string title, int lineLengthTablet, int lineLengthPhone)
+        public string TruncateTitleForMenu(string title, int lineLengthTablet, int lineLengthPhone)
         {
             try
             {
@@ -59,7 +59,7 @@ namespace BRINOFEN.Base.Services
             return "Error";
         }
 
-        public string TrunicateTitleForMenuTwoRows(string title, int lineLengthTablet, int lineLengthPhone)
+        public string TruncateTitleForMenuTwoRows(string title, int lineLengthTablet, int lineLengthPhone)
         {
             string trimmedTitle = string.Empty;
 

@@ -75,7 +75,7 @@ namespace BRINOFEN.Base.ViewModels
         public DelegateCommand OpenMasterCarouselCommand { get; set; }
 
         DelegateCommand<object> _openQuestionCommand;
-        /// <summary>Opens the sub-page of a question: a FormQuestion (tapped) or a QustionIdAndText
+        /// <summary>Opens the sub-page of a question: a FormQuestion (tapped) or a QuestionIdAndText
         /// (sent by TextEditorFocusedBehaviour).</summary>
         public DelegateCommand<object> OpenQuestionCommand => _openQuestionCommand ?? (_openQuestionCommand = new DelegateCommand<object>(DoOpenQuestion));
 
@@ -164,7 +164,7 @@ namespace BRINOFEN.Base.ViewModels
             string text;
             int textLimit = TEXT_LIMIT;
 
-            if (item is QustionIdAndText idAndText)
+            if (item is QuestionIdAndText idAndText)
             {
                 id = idAndText.Id;
                 text = idAndText.Text;

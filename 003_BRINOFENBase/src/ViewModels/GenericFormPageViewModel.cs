@@ -330,13 +330,13 @@ namespace BRINOFEN.Base.ViewModels
                 {
                     var userDataManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
                     userDataManager.MarkDeletedUserContent(UserContent.Id);
-                    userDataManager.UpploadUserContentToServer();
+                    userDataManager.UploadUserContentToServer();
                 }
                 else
                 {
                     var userDataManager = new BaseUserDataManager(_contentRepository, _eventAggregator, _errorLog);
                     userDataManager.MarkDeletedUserContent(UserContent.Id);
-                    userDataManager.UpploadUserContentToServer();
+                    userDataManager.UploadUserContentToServer();
                 }
 
                 ShouldUpdateInfo = true;

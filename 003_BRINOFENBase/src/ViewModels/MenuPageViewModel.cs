@@ -503,7 +503,7 @@ namespace BRINOFEN.Base.ViewModels
                         childItems.Add(new ExpandableMenuItem
                         {
                             Id = child.NodeId,
-                            Title = this._stringsManager.TrunicateTitleForMenu(firstNode.NodeName, 80, 50),
+                            Title = this._stringsManager.TruncateTitleForMenu(firstNode.NodeName, 80, 50),
                             IsDownloaded = Convert.ToBoolean(firstNode.IsDownloaded),
                             IsMasterFolder = firstNode.NodeIsMasterFolder,
                             PublishedDate = firstNode.NodePublishedDate

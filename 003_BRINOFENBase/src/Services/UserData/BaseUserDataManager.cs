@@ -69,7 +69,7 @@ namespace BRINOFEN.Base.Services.UserData
 
                 else if (localUserDataState == LocalUserDataState.Newer)
                 {
-                    await UpploadUserContentToServer();
+                    await UploadUserContentToServer();
                 }
             }
             catch (Exception ex)
@@ -224,7 +224,7 @@ namespace BRINOFEN.Base.Services.UserData
         /// Returns an error text when offline; otherwise the server's reply string is passed back
         /// unchanged.
         /// </summary>
-        public async Task<string> UpploadUserContentToServer()
+        public async Task<string> UploadUserContentToServer()
         {
             if (!NetworkService.CheckNetworkStatus())
             {

@@ -31,7 +31,7 @@ namespace BRINOFEN.Base.Services.UserData
 
         async Task<int> GetNextNegativeIdForNewRecord(string userId)
         {
-            var allUnsyncedRecordsForUser = await _contentRepository.GetAllUnsyncedNewUserContnetRecords(userId);
+            var allUnsyncedRecordsForUser = await _contentRepository.GetAllUnsyncedNewUserContentRecords(userId);
             if (allUnsyncedRecordsForUser != null && allUnsyncedRecordsForUser.Count > 0)
             {
                 try

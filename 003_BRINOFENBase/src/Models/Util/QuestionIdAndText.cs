@@ -4,7 +4,7 @@ namespace BRINOFEN.Base.Models.Util
     /// What TextEditorFocusedBehaviour hands to its command: the focused question's Id, the
     /// editor's text and the character limit for the text editor page.
     /// </summary>
-    public class QustionIdAndText
+    public class QuestionIdAndText
     {
         public string Id { get; set; }
         public string Text { get; set; }
