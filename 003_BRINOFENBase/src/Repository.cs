@@ -1523,7 +1523,7 @@ namespace BRINOFEN.Base
         }
         #endregion
 
-        #region Continuous Publishing CPD Values - Force Data Download during one (1) of three possiblilties
+        #region Continuous Publishing CPD Values - Force Data Download during one (1) of three possibilities
 
         public bool HasForcedUserContentDownloadOnInitialStart()
         {

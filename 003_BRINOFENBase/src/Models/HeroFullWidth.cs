@@ -52,7 +52,7 @@ namespace BRINOFEN.Base.Models
 
 		public bool ShowProgressBar { get; set; }
 
-		public double DownloadProgess
+		public double DownloadProgress
 		{
 			get
 			{
@@ -61,12 +61,12 @@ namespace BRINOFEN.Base.Models
 			set
 			{
 				_downloadProgress = value;
-				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(DownloadProgess)));
+				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(DownloadProgress)));
 			}
 		}
 
 		/// <summary>
-		/// Hides the base event. DownloadProgess raises only this one, so listeners bound through
+		/// Hides the base event. DownloadProgress raises only this one, so listeners bound through
 		/// the base type get no notification.
 		/// </summary>
 		public new event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;

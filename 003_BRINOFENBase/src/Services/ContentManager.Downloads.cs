@@ -298,7 +298,7 @@ namespace BRINOFEN.Base.Services
             return await FileManager.DeleteLocalPath(updateSandboxPath);
         }
 
-        public async Task<bool> ExecuteSQLtransaction(string updateSandboxPath, string sqlCommandsFileName = "")
+        public async Task<bool> ExecuteSQLTransaction(string updateSandboxPath, string sqlCommandsFileName = "")
         {
             try
             {

@@ -1382,7 +1382,7 @@ namespace BRINOFEN.Base.ViewModels
         }
         #endregion
 
-        #region Eveents Handlers
+        #region Events Handlers
         private void UpdateDownloadProgress(double downloadProgress)
         {
             this.DownloadProgress = downloadProgress;
