@@ -232,6 +232,7 @@ namespace JALBEREX.Tests
             Assert.True(shared);
             Assert.Contains($"title=\"{article.Name}\"", shareSheet.ToString());
             Assert.Contains("text=\"I saw this article on The JALBEREX app and thought you should see it.\"", shareSheet.ToString());
+            Assert.Contains(" url=https://journal.example.org/2024-03/", shareSheet.ToString());
         }
 
         [Fact]

@@ -519,7 +519,7 @@ namespace BRINOFEN.Base
         public async Task<Models.ArticleHtml> GetArticleTitleAndShareLinkAsync(string articleId)
         {
             string command = string.Format("" +
-                "SELECT a.Name, x.ShareLink FROM ArticleHtml a \r\n" +
+                "SELECT a.Name, x.ShareLink AS WebLink FROM ArticleHtml a \r\n" +
                 "INNER JOIN Structure x ON x.NodeId = a.Id \r\n WHERE a.Id = '{0}'", EscapeSql(articleId));
 
             // The inner join means an article with no Structure row gives null.

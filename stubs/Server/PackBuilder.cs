@@ -115,7 +115,7 @@ public sealed class PackBuilder
 
         foreach (var article in issue.Articles)
         {
-            Structure(article.Id, issue.Id, article.PdfFile != null ? "ArticlePdf" : "ArticleHtml", article.PublishedDate);
+            Structure(article.Id, issue.Id, article.PdfFile != null ? "ArticlePdf" : "ArticleHtml", article.PublishedDate, article.ShareLink);
 
             if (changedSince != null && string.CompareOrdinal(article.UpdatedDate, changedSince) <= 0)
                 continue;
@@ -226,12 +226,12 @@ public sealed class PackBuilder
 
     /// <summary>Structure rows have no single-column key (a node may sit under several parents), so
     /// the row for this parent is deleted before it is written again.</summary>
-    void Structure(string nodeId, string? parentId, string tableName, string publishedDate)
+    void Structure(string nodeId, string? parentId, string tableName, string publishedDate, string? shareLink = null)
     {
         _sql.Add("DELETE FROM Structure WHERE Id = " + Literal(nodeId) +
                  " AND ParentId " + (parentId == null ? "IS NULL" : "= " + Literal(parentId)));
         Insert("Structure", ("Id", nodeId), ("ParentId", parentId), ("NodeId", nodeId),
-            ("TableName", tableName), ("NodePublishedDate", publishedDate), ("ShareLink", null), ("Group", null));
+            ("TableName", tableName), ("NodePublishedDate", publishedDate), ("ShareLink", shareLink), ("Group", null));
     }
 
     void Upsert(string table, params (string column, object? value)[] values) => Write("INSERT OR REPLACE INTO", table, values);
