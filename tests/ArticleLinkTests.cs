@@ -261,21 +261,38 @@ namespace JALBEREX.Tests
             await using var _ = server;
             phone.Invoke(() => ((PrismApplication)phone.App).Container.Resolve<INavigationService>().NavigateAsync("HelpPage"));
             var help = phone.WaitForScreen(s => s.Contains("(Podcast player)"), Wait);
-            for (int time = 0; time < 2; time++)
+            // What the player is asked to play is written to the console.
+            var console = new StringWriter();
+            var before = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(console));
+            int Played() => console.ToString().Split('\n').Count(l => l.Contains("[media] playing: ") && l.Trim().EndsWith("/tracks/606942677/stream"));
+            try
             {
-                phone.Run("tap " + Number(help, "(Podcast player)"));
-                var playlists = phone.WaitForScreen(s => s.Contains("== All Podcasts ==") && s.Contains("Diabetes in primary care"), Wait);
-                Assert.Contains("5 tracks", playlists);
-                phone.Run("tap " + Number(playlists, "The JALBEREX Podcast"));
-                var tracks = phone.WaitForScreen(s => s.Contains("Inhaler technique in five minutes"), Wait);
-                Assert.DoesNotContain("(playing)", tracks);
-                var playing = phone.Run("tap " + Number(tracks, "Inhaler technique in five minutes"));
-                playing = phone.WaitForScreen(s => s.Contains("/tracks/606942677/stream"), Wait);
-                Assert.Contains("Inhaler technique in five minutes (playing)", playing.Replace(" | ", " "));
-                phone.Run("back");
-                phone.WaitForScreen(s => s.Contains("== All Podcasts =="), Wait);
-                phone.Run("back");
-                help = phone.WaitForScreen(s => s.Contains("(Podcast player)"), Wait);
+                for (int time = 0; time < 2; time++)
+                {
+                    phone.Run("tap " + Number(help, "(Podcast player)"));
+                    var playlists = phone.WaitForScreen(s => s.Contains("== All Podcasts ==") && s.Contains("Diabetes in primary care"), Wait);
+                    Assert.Contains("5 tracks", playlists);
+                    phone.Run("tap " + Number(playlists, "The JALBEREX Podcast"));
+                    var tracks = phone.WaitForScreen(s => s.Contains("Inhaler technique in five minutes"), Wait);
+                    Assert.DoesNotContain("(playing)", tracks);
+                    var playing = phone.Run("tap " + Number(tracks, "Inhaler technique in five minutes"));
+                    playing = phone.WaitForScreen(s => s.Contains("/tracks/606942677/stream"), Wait);
+                    Assert.Contains("Inhaler technique in five minutes (playing)", playing.Replace(" | ", " "));
+                    // Retry connection plays the chosen track again.
+                    var played = Played();
+                    phone.Run("tap " + Number(playing, "(Retry connection)"));
+                    phone.WaitForScreen(s => Played() > played || phone.Errors.Count > 0, Wait);
+                    Assert.Empty(phone.Errors);
+                    phone.Run("back");
+                    phone.WaitForScreen(s => s.Contains("== All Podcasts =="), Wait);
+                    phone.Run("back");
+                    help = phone.WaitForScreen(s => s.Contains("(Podcast player)"), Wait);
+                }
+            }
+            finally
+            {
+                Console.SetOut(before);
             }
         }
 

@@ -19,7 +19,11 @@ namespace JALBEREX.Views
         void OnTrackTapped(object sender, ItemTappedEventArgs e)
         {
             if (e.Item is MediaPlayerItem track)
+            {
+                // The chosen track is the one "Retry connection" plays again.
+                Application.Current.Properties["PodcastIdToBePlayed"] = track.Id;
                 (BindingContext as BaseMediaPlayerPageViewModel)?.Play(track.Id);
+            }
         }
     }
 }
