@@ -191,13 +191,31 @@ namespace JALBEREX.Tests
         public async Task ResetAppEmptiesTheContentAndGoesBackToTheLoadingPage()
         {
             await using var run = await FirstRun();
-            var settings = run.NewSettings();
+            var wait = TimeSpan.FromSeconds(60);
+            var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
+            // After the reset no settings row names the server: the app's own setting does.
+            phone.Invoke(() => Application.Current.Resources["ContentServerUrl"] = run.Server.Url);
+            string Tap(string text, Func<string, bool> then)
+            {
+                var line = phone.Screen().Split('\n').First(l => l.Contains(text) && l.Contains("["));
+                phone.Run("tap " + line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1));
+                return phone.WaitForScreen(then, wait);
+            }
+            if (phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), wait).Contains("== Login =="))
+                phone.Run("back");
+            phone.WaitForScreen(s => s.Contains("2024-01-cover.png"), wait);
+            phone.WaitQuiet(TimeSpan.FromSeconds(2), wait);
 
-            settings.ResetApp.Execute();
-            await Until(() => run.Shell.Pages.Contains("InitialDataLoadingPage"), "the loading page", run.Repository);
-            Assert.Equal(new[] { "Warning!" }, run.Shell.Alerts);
-            Assert.True(string.IsNullOrWhiteSpace(run.Repository.GetRootNodeId()));
+            phone.Run("menu");
+            Tap("(Settings)", s => s.Contains("== Settings =="));
+            Tap("(Reset app)", s => s.Contains("Warning!"));
+            var loading = Tap("Reset app", s => s.Contains("InitialDataLoadingPage") || phone.Errors.Count > 0);
+
+            Assert.Contains("(NEXT)", loading);
             Assert.Empty(await run.Repository.SearchLocalArticlesAsync(Word));
+            // The loading page downloads the content again.
+            await Until(() => !string.IsNullOrWhiteSpace(run.Repository.GetRootNodeId()), "the content downloaded again", run.Repository);
+            phone.WaitQuiet(TimeSpan.FromSeconds(2), wait);
         }
 
         [Fact]

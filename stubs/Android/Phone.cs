@@ -45,6 +45,7 @@ namespace Android
         Screen screen;
         string lastText;
         List<Page> shown = new List<Page>();
+        readonly HashSet<NavigationPage> hooked = new HashSet<NavigationPage>();
         static readonly TimeSpan drainTimeout = TimeSpan.FromSeconds(30);
 
         Phone() { }
@@ -248,6 +249,7 @@ namespace Android
             var showing = Showing(App.MainPage?.Navigation.ModalStack.LastOrDefault() ?? App.MainPage);
             foreach (var p in shown.Where(p => !showing.Contains(p)).Reverse().ToList()) p.SendDisappearing();
             foreach (var p in chain.Concat(showing)) p.IsPlatformEnabled = true;
+            foreach (var n in chain.Concat(showing).OfType<NavigationPage>().Where(hooked.Add)) ((INavigationPageController)n).PopRequested += OnPopRequested;
             foreach (var p in showing.Where(p => !shown.Contains(p)).ToList()) p.SendAppearing();
             shown = showing;
 
@@ -263,6 +265,16 @@ namespace Android
                 LastChange = DateTime.UtcNow;
                 ScreenChanged?.Invoke(text);
             }
+        }
+
+        /// <summary>As the platform's pop animation: an animated pop ends on a later turn of the UI loop, and the page
+        /// stays in the NavigationPage's stack until then (a push asked for meanwhile follows it).</summary>
+        static void OnPopRequested(object sender, Xamarin.Forms.Internals.NavigationRequestedEventArgs e)
+        {
+            if (!e.Animated) return;
+            var ended = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            UiLoop.Main.Post(() => ended.SetResult(true), true);
+            e.Task = ended.Task;
         }
 
         /// <summary>Called by FormsAppCompatActivity.LoadApplication.</summary>

@@ -95,7 +95,7 @@ namespace BRINOFEN.Base.Services
 
             if (dataUrlSetting == null || string.IsNullOrWhiteSpace(dataUrlSetting.Value))
             {
-                dataDomain = "https://cdn.contentpublisher.example";
+                dataDomain = (string)Application.Current.Resources["ContentServerUrl"];
             }
             else
             {
