@@ -24,8 +24,8 @@ namespace JALBEREX.Tests
 {
     /// <summary>
     /// Search, the search result page, settings, help and the rate-app prompt, through the app's
-    /// view models against the stand-in server; the rate prompt's counting through the app on the
-    /// phone stand-in. The screen's part (navigation and alerts) is the recording Shell below.
+    /// view models against the stand-in server; the rate prompt's counting and the reset through
+    /// the app on the phone stand-in. The screen's part (navigation and alerts) is the recording Shell below.
     /// </summary>
     [Collection("app")]
     public class SearchSettingsHelpTests
