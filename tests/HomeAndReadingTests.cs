@@ -46,7 +46,7 @@ namespace JALBEREX.Tests
         /// Waits for the home screen. The issue widget asks an unsigned reader to sign in when it
         /// starts the newest issue's download; the sign-in page is closed with back.
         /// </summary>
-        static string WaitForHome(Android.Phone phone)
+        internal static string WaitForHome(Android.Phone phone)
         {
             var screen = phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), Wait);
             if (screen.Contains("== Login =="))

@@ -197,13 +197,10 @@ namespace JALBEREX.Tests
             phone.Invoke(() => Application.Current.Resources["ContentServerUrl"] = run.Server.Url);
             string Tap(string text, Func<string, bool> then)
             {
-                var line = phone.Screen().Split('\n').First(l => l.Contains(text) && l.Contains("["));
-                phone.Run("tap " + line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1));
+                phone.Run("tap " + ArticleLinkTests.Number(phone.Screen(), text));
                 return phone.WaitForScreen(then, wait);
             }
-            if (phone.WaitForScreen(s => s.Contains("2024-01-cover.png") || s.Contains("== Login =="), wait).Contains("== Login =="))
-                phone.Run("back");
-            phone.WaitForScreen(s => s.Contains("2024-01-cover.png"), wait);
+            HomeAndReadingTests.WaitForHome(phone);
             phone.WaitQuiet(TimeSpan.FromSeconds(2), wait);
 
             phone.Run("menu");

@@ -248,8 +248,11 @@ namespace Android
             var chain = Chain(root);
             var showing = Showing(App.MainPage?.Navigation.ModalStack.LastOrDefault() ?? App.MainPage);
             foreach (var p in shown.Where(p => !showing.Contains(p)).Reverse().ToList()) p.SendDisappearing();
-            foreach (var p in chain.Concat(showing)) p.IsPlatformEnabled = true;
-            foreach (var n in chain.Concat(showing).OfType<NavigationPage>().Where(hooked.Add)) ((INavigationPageController)n).PopRequested += OnPopRequested;
+            foreach (var p in chain.Concat(showing))
+            {
+                p.IsPlatformEnabled = true;
+                if (p is NavigationPage n && hooked.Add(n)) ((INavigationPageController)n).PopRequested += OnPopRequested;
+            }
             foreach (var p in showing.Where(p => !shown.Contains(p)).ToList()) p.SendAppearing();
             shown = showing;
 
