@@ -31,12 +31,13 @@ namespace JALBEREX.Tests
         const string ArticleId = "48ff84e9-66bb-4a16-878d-4e9890d5b79b";
         static readonly string Year = DateTime.UtcNow.Year.ToString();
 
-        /// <summary>A signed-in user with a CPD year, January 2024 downloaded, the app started.</summary>
+        /// <summary>A signed-in user with a CPD year, every issue downloaded, the app started.</summary>
         static async Task<(Android.Phone Phone, Repository Repository, IAsyncDisposable Server)> StartAsync()
         {
             var (server, repository, contentManager) = await AppData.FirstRunContent();
-            var january = repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1").Single(f => f.Name == "January 2024");
-            await contentManager.GetContent(january.Id);
+            // An issue not yet downloaded is downloaded and opened by the home page by itself, at a time of its own.
+            foreach (var issue in repository.GetFoldersByQuery("SELECT * FROM Folder WHERE IsMasterFolder = 1"))
+                await contentManager.GetContent(issue.Id);
             repository.SaveUserInfo(new AppUser
             {
                 Id = UserId,
@@ -53,8 +54,6 @@ namespace JALBEREX.Tests
             if (home.Contains("== Login =="))
                 phone.Run("back");
             phone.WaitForScreen(s => s.Contains("2024-01-cover.png"), Wait);
-            // The app opens the latest issue by itself after start: the tests begin once it is done.
-            phone.WaitQuiet(TimeSpan.FromSeconds(6), Wait);
             return (phone, repository, server);
         }
 
