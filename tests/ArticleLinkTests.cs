@@ -297,7 +297,7 @@ namespace JALBEREX.Tests
         }
 
         /// <summary>The number shown on the screen line holding the text.</summary>
-        internal static int Number(string screen, string text)
+        static int Number(string screen, string text)
         {
             var line = screen.Split('\n').First(l => l.Contains(text) && l.Contains("["));
             var open = line.IndexOf('[');

@@ -64,7 +64,7 @@ namespace JALBEREX.Tests
             return Regex.Match(line, @"\[(\d+)\]").Groups[1].Value;
         }
 
-        static string Tap(Android.Phone phone, string text, Func<string, bool> then)
+        internal static string Tap(Android.Phone phone, string text, Func<string, bool> then)
         {
             phone.Run("tap " + N(phone.Screen(), text));
             return phone.WaitForScreen(then, Wait);

@@ -195,18 +195,13 @@ namespace JALBEREX.Tests
             var phone = Android.Phone.Start(typeof(JALBEREX.Droid.MainActivity));
             // After the reset no settings row names the server: the app's own setting does.
             phone.Invoke(() => Application.Current.Resources["ContentServerUrl"] = run.Server.Url);
-            string Tap(string text, Func<string, bool> then)
-            {
-                phone.Run("tap " + ArticleLinkTests.Number(phone.Screen(), text));
-                return phone.WaitForScreen(then, wait);
-            }
             HomeAndReadingTests.WaitForHome(phone);
             phone.WaitQuiet(TimeSpan.FromSeconds(2), wait);
 
             phone.Run("menu");
-            Tap("(Settings)", s => s.Contains("== Settings =="));
-            Tap("(Reset app)", s => s.Contains("Warning!"));
-            var loading = Tap("Reset app", s => s.Contains("InitialDataLoadingPage") || phone.Errors.Count > 0);
+            CpdTests.Tap(phone, "(Settings)", s => s.Contains("== Settings =="));
+            CpdTests.Tap(phone, "(Reset app)", s => s.Contains("Warning!"));
+            var loading = CpdTests.Tap(phone, "Reset app", s => s.Contains("InitialDataLoadingPage") || phone.Errors.Count > 0);
 
             Assert.Contains("(NEXT)", loading);
             Assert.Empty(await run.Repository.SearchLocalArticlesAsync(Word));
