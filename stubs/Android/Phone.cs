@@ -45,7 +45,8 @@ namespace Android
         Screen screen;
         string lastText;
         List<Page> shown = new List<Page>();
-        readonly HashSet<NavigationPage> hooked = new HashSet<NavigationPage>();
+        readonly System.Runtime.CompilerServices.ConditionalWeakTable<NavigationPage, object> hooked =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<NavigationPage, object>();
         static readonly TimeSpan drainTimeout = TimeSpan.FromSeconds(30);
 
         Phone() { }
@@ -251,7 +252,7 @@ namespace Android
             foreach (var p in chain.Concat(showing))
             {
                 p.IsPlatformEnabled = true;
-                if (p is NavigationPage n && hooked.Add(n)) ((INavigationPageController)n).PopRequested += OnPopRequested;
+                if (p is NavigationPage n && hooked.TryAdd(n, null)) ((INavigationPageController)n).PopRequested += OnPopRequested;
             }
             foreach (var p in showing.Where(p => !shown.Contains(p)).ToList()) p.SendAppearing();
             shown = showing;
