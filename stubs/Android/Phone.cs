@@ -45,8 +45,6 @@ namespace Android
         Screen screen;
         string lastText;
         List<Page> shown = new List<Page>();
-        readonly System.Runtime.CompilerServices.ConditionalWeakTable<NavigationPage, object> hooked =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<NavigationPage, object>();
         static readonly TimeSpan drainTimeout = TimeSpan.FromSeconds(30);
 
         Phone() { }
@@ -252,7 +250,9 @@ namespace Android
             foreach (var p in chain.Concat(showing))
             {
                 p.IsPlatformEnabled = true;
-                if (p is NavigationPage n && hooked.TryAdd(n, null)) ((INavigationPageController)n).PopRequested += OnPopRequested;
+                if (!(p is INavigationPageController n)) continue;
+                n.PopRequested -= OnPopRequested; // hooked once, and nothing here holds the page
+                n.PopRequested += OnPopRequested;
             }
             foreach (var p in showing.Where(p => !shown.Contains(p)).ToList()) p.SendAppearing();
             shown = showing;
